@@ -1,0 +1,10 @@
+namespace NORRARO.Vridge.Launcher.Global
+{
+    public enum MessageType
+    {
+        INFORMATION,
+        WARNING,
+        ERROR,
+        SUCCESS
+    }
+}

@@ -1,0 +1,72 @@
+/*
+ * Describes the Nolo add-on as an Integration. Toggling it saves the enabled flag at once. Its
+ * config dialog edits the current settings through a NoloIntegrationConfigVM, and those edits are
+ * written back and saved only when the dialog closes with a true parameter.
+ */
+using GalaSoft.MvvmLight;
+using MaterialDesignThemes.Wpf;
+using NORRARO.Vridge.Launcher.ViewModels.Integrations.Nolo;
+using NORRARO.Vridge.Launcher.Views.Modal.StaticSettingsViews.Integrations;
+using NORRARO.Vridge.SharedUtils.Settings;
+
+namespace NORRARO.Vridge.Launcher.Model.Integrations
+{
+
+    public class NoloIntegration : Integration
+    {
+        public override string Name => "NoloWirelessIntegrationName";
+        public override string InstructionsLink => "http://go.example/integration-nolowireless";
+
+        /// <summary>
+        /// Kept between LaunchConfig and the closing handler so the handler can reach the edited
+        /// Model.
+        /// </summary>
+        NoloIntegrationConfigVM lastOpenedConfigViewModel;
+
+        public NoloIntegration()
+        {
+            ActiveChanged += (d, isActive) =>
+            {
+                VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = isActive;
+                VridgeSettings.Save(null);
+            };
+        }
+
+        public override async void LaunchConfig()
+        {
+            var view = new NoloWirelessSettingsView();
+
+            lastOpenedConfigViewModel = (NoloIntegrationConfigVM)GetSettingsDataContext(false);
+            view.DataContext = lastOpenedConfigViewModel;
+
+            await DialogHost.Show(view, "rootDialog", SettingsClosedEventHandler);
+        }
+
+        void SettingsClosedEventHandler(object sender, DialogClosingEventArgs eventArgs)
+        {
+            // A dialog closed without a result saves nothing. Any non-bool parameter would make
+            // the cast below throw.
+            if (eventArgs.Parameter == null)
+                return;
+
+            if ((bool)eventArgs.Parameter)
+            {
+                VridgeSettings.Current.RemoteSettings.NoloSettings = lastOpenedConfigViewModel.Model;
+
+                lastOpenedConfigViewModel = null;
+
+                VridgeSettings.Save(null);
+            }
+        }
+
+        public override ViewModelBase GetSettingsDataContext(bool asLiveSettingsVM)
+        {
+            // Hands over the current settings object itself, so the view model's setters change it
+            // in memory.
+            return new NoloIntegrationConfigVM(VridgeSettings.Current.RemoteSettings.NoloSettings, asLiveSettingsVM);
+        }
+
+        public override void StartIntegration() { }
+        public override void StopIntegration() { }
+    }
+}

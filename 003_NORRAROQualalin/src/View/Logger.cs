@@ -1,0 +1,10 @@
+namespace NORRARO.Qualalin.View
+{
+    public static class Logger
+    {
+        public static void Debug(string msg)
+        {
+            System.Console.WriteLine(msg);
+        }
+    }
+}

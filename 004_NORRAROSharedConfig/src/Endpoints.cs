@@ -1,0 +1,17 @@
+namespace NORRARO.Shared.Config
+{
+    public static class Endpoints
+    {
+        public static int VridgeStreamingDataPort = 18481;
+        public static int CyvovexClientServerPort = 38216;
+        public static int CyvovexClientBroadcastPort = 38217;
+
+
+
+        public static int APIStatusPort = 38218;
+        public static int APIControlPort = 38219;
+        public static int APIHeadTrack = 38220;
+        public static int APIControllers = 38221;
+        public static int APIBroadcast = 38222;
+    }
+}

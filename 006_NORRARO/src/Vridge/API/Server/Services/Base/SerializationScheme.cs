@@ -1,0 +1,8 @@
+namespace NORRARO.Vridge.API.Server.Services.Base
+{
+    public enum SerializationScheme
+    {
+        ProtoBuf,
+        NET
+    }
+}

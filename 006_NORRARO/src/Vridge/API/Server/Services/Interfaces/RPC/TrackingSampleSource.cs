@@ -1,0 +1,9 @@
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
+{
+    public enum TrackingSampleSource
+    {
+        APIInternal,
+        APIExternal,
+        FreeTrack
+    }
+}

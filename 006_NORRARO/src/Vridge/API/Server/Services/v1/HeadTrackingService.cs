@@ -1,0 +1,178 @@
+using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages.Control.Responses;
+using NORRARO.Vridge.API.Server.Services.Base;
+using NORRARO.Vridge.API.Server.Services.Interfaces;
+using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
+using NORRARO.VridgeAPI.Client.PreviousVersions.Messages.v2.HeadTracking.Requests;
+using NORRARO.VridgeAPI.Client.PreviousVersions.Messages.v2.HeadTracking.Responses;
+using System;
+using ServicesConfig =  NORRARO.Shared.Config.Endpoints;
+
+namespace NORRARO.Vridge.API.Server.Services.v1
+{
+    /// <summary>
+    /// Real TCP responder service for head tracking messages.
+    /// </summary>
+    internal class HeadTrackingService : TcpResponderService, IHeadTrackingService
+    {
+        #region Public Properties
+        public override int TimeoutSec => 15;
+
+        public override int Port => ServicesConfig.APIHeadTrack;
+
+        public override int Version => 1;
+        #endregion
+
+        #region Protected Properties
+        protected virtual int CurrentVersion => 1;
+        #endregion
+
+        #region Construction
+        /// <summary>
+        /// Basic constructor. Starts listener thread and initializes status for this service.
+        /// </summary>
+        public HeadTrackingService(VridgeAPIServer server) : base(server, null)
+        {
+            LocalAddress = "tcp://localhost:" + Port;
+            Status = new EndpointStatus(EndpointNames.HeadTracking){ Code = 2 }; // running
+            IsPublic = true;
+            StartTCP(LocalAddress);
+        }
+        #endregion
+
+        #region Overrides
+        public override void Kill()
+        {
+            base.Kill();
+            Server.Vridge.HeadTracking.DisconnectExternalAPI();
+        }
+        #endregion
+
+        #region Protected Functions
+        protected override byte[] GetResponseForRequest(byte[] frame)
+        {
+            // Convert the message into its serialized form, depending on what the header in bytes 1+2 (short) says we have
+            var request = Deserialize<HeadTrackingRequest>(frame);
+            if (request.TaskType == 255) // kill all
+            {
+                // Third party asked us to kill off the head tracking service. This immediately cuts the supply of tracking data for DirectMode
+                // and forces the output device back to the backup source or to whatever source SteamVR wants to use. We don't set NeverStream = true on TrackPresenter
+                // any more, because a third party might want to reconnect at a later time. Their new connection will then be visible to SteamVR as a redetection of
+                // the driver and the driver's RuntimeReset() will be called. We can do things in there if we ever want to refresh the supply or something else!
+                isKilled = true;
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.RequestedKillService);
+            }
+            else if (request.TaskType == 100) // blocking request for rotation
+            {
+                Server.Vridge.HeadTracking.NotifySyncRequestReceived();
+                float[] data = Server.Vridge.HeadTracking.WaitForLatestRotation(1);
+                if (data != null)
+                {
+                    return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
+                }
+
+                // no head tracking data available. Inform the driver.
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.HeadTrackingDataRequestedButNotYetAvailable);
+            }
+            else if (request.TaskType == 200) // blocking request for matrix
+            { 
+                float[] data = Server.Vridge.HeadTracking.LatestPhonePoseMatrix;
+                if (data != null)
+                {
+                    return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
+                }
+
+                // no head tracking data available. Inform the driver.
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.HeadTrackingDataRequestedButNotYetAvailable);
+            }
+            else if (request.TaskType == 201) // Async offset applied
+            {
+                Server.Vridge.HeadTracking.NotifyAsyncOffsetApplied(request.Data);
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
+            }
+            else if (request.TaskType == 210) // Async offset reset
+            {
+                Server.Vridge.HeadTracking.ResetAsyncOffset();
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
+            }
+            else if (request.TaskType == 50) // Recenter head tracking data
+            {
+                Server.Vridge.HeadTracking.Recenter();
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
+            }
+            else if (request.TaskType == 254) // Change state
+            {
+                Server.Vridge.HeadTracking.ChangeState(request.Data[0]);
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
+            }
+            else if (request.TaskType < 20) // Update tracking data for tasks 0-19
+            {
+                // The declared length has to fit inside the data that was actually sent
+                if (request.Data == null || request.DataLength < 0 || request.DataLength > request.Data.Length)
+                {
+                    return BuildHeadTrackingResponse(HeadTrackingResponse.Response.InvalidRequestCode);
+                }
+
+                switch (request.TaskType)
+                {
+                    // We remember which type of Task we just received. This allows us to 
+                    // return the latest data of that type for calls to GetLatestHeadTrackerPose()
+                    case 5: // position only
+                        Server.Vridge.HeadTracking.NotifyPositionDataReceived();
+                        break;
+                    // These are either rotation or full pose
+                    case 0: // rotation only
+                    case 3: // matrix data only
+                    case 4: // Pose + RotOnly
+                    case 6: // rotation + position
+                        Server.Vridge.HeadTracking.NotifyFullDataReceived();
+                        break;
+                }
+
+                // Create exact copy of the data array with the exact length
+                // We don't copy into the original array, because we cache data[] for everything and  
+                // convert it to other forms. 
+                var data = new byte[request.DataLength];
+                Array.Copy(request.Data, data, request.DataLength);
+
+                // Update head tracking data
+                Server.Vridge.HeadTracking.UpdateTrackingData(request.TaskType, data, TrackingSampleSource.APIExternal);
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
+            }
+            else
+            {
+                return BuildHeadTrackingResponse(HeadTrackingResponse.Response.InvalidRequestCode);
+            }
+            
+        }
+
+        private byte[] BuildHeadTrackingResponse(HeadTrackingResponse.Response code, float[] data = null)
+        {
+            if (code == HeadTrackingResponse.Response.SendingData)
+            {
+                var response = new HeadTrackingResponse
+                {
+                    ReplyCode = (byte) code,
+                    Version = CurrentVersion,
+                    Data = data,
+                    // The length is always 16 floats * 4
+                    DataLength = 64
+                };
+                return Serialize(response);
+            }
+
+            // We don't send back or deserialize any data for this tracking service.
+            {
+                var response = new HeadTrackingResponse
+                {
+                    ReplyCode = (byte) code,
+                    Version = CurrentVersion,
+                    Data = null
+                };
+
+                return Serialize(response);
+            }
+        }
+        #endregion
+    }
+}

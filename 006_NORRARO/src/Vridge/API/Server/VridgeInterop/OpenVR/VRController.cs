@@ -1,0 +1,23 @@
+using System.Runtime.InteropServices;
+using NORRARO.Vridge.API.Client.Messages.OpenVR;
+
+namespace NORRARO.Vridge.API.Server.VridgeInterop.OpenVR
+{
+    [StructLayout(LayoutKind.Sequential, Size = 180)]
+    public struct VRController
+    {
+        public int ControllerId;
+        public int Status;
+        public double Timestamp;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)] public float[] OrientationMatrix;
+
+        public VRControllerState_t ButtonState;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public double[] Acceleration;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        public double[] Velocity;
+    }
+}

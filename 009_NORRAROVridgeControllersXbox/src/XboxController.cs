@@ -1,0 +1,417 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using NORRARO.Vridge.API.Client.Messages.BasicTypes;
+using NORRARO.Vridge.Controllers.Model2DOF;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
+using XboxLogger = NORRARO.Vridge.Controllers.Xbox.Logger;
+
+namespace NORRARO.Vridge.Controllers.Xbox
+{
+    public class XboxController
+    {
+        private const long BUTTONS_DEBOUNCE_MILLISECONDS = 500;
+        private const double ANALOG_TRIGGER_THRESHOLD = 0.2;
+        private const int CONTROLLERS_ID_OFFSET = 4872;
+
+        public bool IsRunning { get; private set; }
+        private InputState inputState;
+        private InputState previousInputState;
+
+        public XboxSettings GetCurrentSettings 
+        { get => VridgeSettings.Current == null || VridgeSettings.Current.GamepadControllerSettings == null
+                ? XboxSettings.Default : VridgeSettings.Current.GamepadControllerSettings;
+        }
+
+        private Model2DOF.PlayerModel PlayerModel;
+
+        Stopwatch LeftSystemButtonTimer = new Stopwatch();
+        Stopwatch RightSystemButtonTimer = new Stopwatch();
+
+        float leftTouchpadPositionX;
+        float leftTouchpadPositionY;
+        float rightTouchpadPositionX;
+        float rightTouchpadPositionY;
+        private long debounceAccumulator;
+        private int reconnectionAttempts;
+        private int maxReconnectionAttempts = 10;
+
+        public XboxController()
+        {
+            inputState = new InputState();
+
+            PlayerModel = new PlayerModel("Xbox Controller", CONTROLLERS_ID_OFFSET);
+        }
+
+        public void StartController()
+        {
+            if (!IsRunning)
+            {
+                Task.Run(() => { IsRunning = true; InitController(); Update(); });
+            }
+            else
+            {
+                XboxLogger.Info("Controller already running.");
+            }
+        }
+
+        public void StopController()
+        {
+            if (IsRunning)
+            {
+                XboxLogger.Info("Stopping controller.");
+                IsRunning = false;
+                GetCurrentSettings.IsEnabled = false;
+
+                if (VridgeSettings.Current != null)
+                {
+                    XboxLogger.Info("Savings controllers position.");
+                    VridgeSettings.Save();
+                }
+                try
+                {
+                    PlayerModel.Disconnect();
+
+                }
+                catch (Exception e)
+                {
+                    XboxLogger.Error("API Disconnection: " + e);
+                }
+
+            }
+            else
+            {
+                XboxLogger.Info("Controller already stopped.");
+            }
+        }
+
+        private void InitController()
+        {
+            try
+            {
+                XboxLogger.Info("Connecting 2DOF model to API.");
+                PlayerModel.Reconnect();
+                XboxLogger.Info("Connection success");
+            }
+            catch (Exception e)
+            {
+                XboxLogger.Error("Could not connect to API. Error: " + e);
+                Thread.Sleep(2500);
+                if (reconnectionAttempts >= maxReconnectionAttempts)
+                {
+                    XboxLogger.Error("Couldn't connect. Attempts limits reached. Aborting.");
+                    reconnectionAttempts = 0;
+                    StopController();
+                }
+                else
+                {
+                    XboxLogger.Info("Trying to reconnect... Attempt: " + (reconnectionAttempts + 1));
+                    reconnectionAttempts++;
+                    InitController();
+                }
+            }
+
+        }
+
+        private void Update()
+        {
+            Stopwatch stopWatch = new Stopwatch();
+            stopWatch.Start();
+
+            long prevTime = stopWatch.ElapsedMilliseconds;
+            while (IsRunning)
+            {
+                long curTime = stopWatch.ElapsedMilliseconds;
+                long dt = curTime - prevTime; // difference in ms
+                debounceAccumulator += dt;
+                try
+                {
+                    HandleInput(this.inputState);
+                    PlayerModel.Update(dt);
+
+                }
+                catch (TimeoutException te)
+                {
+                    XboxLogger.Error("Disconnected: " + te.Message);
+                    XboxLogger.Info("Attempting to reconnect to API.");
+                    InitController();
+                }
+                catch (Exception e)
+                {
+                    XboxLogger.Error("Aborting: " + e);
+                    StopController();
+                    break;
+
+                }
+                prevTime = stopWatch.ElapsedMilliseconds;
+                Thread.Sleep(20);
+            }
+            XboxLogger.Info("Stopped.");
+
+        }
+
+        private void SpecialUp()
+        {
+            switch (PlayerModel.CurrentSpecialAction)
+            {
+                case SpecialActionType.Arms:
+                    PlayerModel.IncreaseArmsLength();
+                    break;
+                case SpecialActionType.Hands:
+                    PlayerModel.DecreaseHandTilt();
+                    break;
+                case SpecialActionType.Head:
+                    PlayerModel.DecreaseHeadShouldersDistance();
+                    break;
+                case SpecialActionType.Shoulders:
+                    PlayerModel.IncreaseShouldersWidth();
+                    break;
+            }
+        }
+        private void SpecialDown()
+        {
+            switch (PlayerModel.CurrentSpecialAction)
+            {
+                case SpecialActionType.Arms:
+                    PlayerModel.DecreaseArmsLength();
+                    break;
+                case SpecialActionType.Hands:
+                    PlayerModel.IncreaseHandTilt();
+                    break;
+                case SpecialActionType.Head:
+                    PlayerModel.IncreaseHeadShouldersDistance();
+                    break;
+                case SpecialActionType.Shoulders:
+                    PlayerModel.DecreaseShouldersWidth();
+                    break;
+            }
+        }
+
+        private void HandleTouchPadPosition(HandType handType)
+        {
+            if (handType == HandType.Left)
+            {
+                leftTouchpadPositionX = (float)inputState.RightThumbPosition.X;
+                leftTouchpadPositionY = (float)inputState.RightThumbPosition.Y;
+            }
+            else if (handType == HandType.Right)
+            {
+                rightTouchpadPositionX = (float)inputState.RightThumbPosition.X;
+                rightTouchpadPositionY = (float)inputState.RightThumbPosition.Y;
+            }
+        }
+
+        private void HandleInput(InputState inputState)
+        {
+            previousInputState = inputState.GetCopy();
+            inputState.Update();
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveForward]))
+            {
+                PlayerModel.MoveForward(1);
+            }
+            else if (inputState.LeftThumbPosition.Y > 0.2)
+            {
+                PlayerModel.MoveForward(Math.Abs(inputState.LeftThumbPosition.Y));
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveBackward]))
+            {
+                PlayerModel.MoveBackward(1);
+            }
+            else if (inputState.LeftThumbPosition.Y < -0.2)
+            {
+                PlayerModel.MoveBackward(Math.Abs(inputState.LeftThumbPosition.Y));
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeLeft]))
+            {
+                PlayerModel.StrafeLeft(1);
+            }
+            else if (inputState.LeftThumbPosition.X < -0.2)
+            {
+                PlayerModel.StrafeLeft(Math.Abs(inputState.LeftThumbPosition.X));
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeRight]))
+            {
+                PlayerModel.StrafeRight(1);
+            }
+            else if (inputState.LeftThumbPosition.X > 0.2)
+            {
+                PlayerModel.StrafeRight(Math.Abs(inputState.LeftThumbPosition.X));
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Crouch]))
+            {
+                PlayerModel.Crouch();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Jump]))
+            {
+                PlayerModel.Jump();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectArms]))
+            {
+                PlayerModel.SelectActionType(SpecialActionType.Arms);
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectHands]))
+            {
+                PlayerModel.SelectActionType(SpecialActionType.Hands);
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectHead]))
+            {
+                PlayerModel.SelectActionType(SpecialActionType.Head);
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectShoulders]))
+            {
+                PlayerModel.SelectActionType(SpecialActionType.Shoulders);
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectNextAction]))
+            {
+
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SelectNextAction, GetCurrentSettings) ||
+                    debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
+                {
+                    PlayerModel.SelectNextSpecialAction();
+                    inputState.VibrateMinorRotor(100);
+                    debounceAccumulator = 0;
+                }
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectPreviousAction]))
+            {
+
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SelectPreviousAction, GetCurrentSettings) ||
+                    debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
+                {
+                    PlayerModel.SelectPreviousSpecialAction();
+                    inputState.VibrateMinorRotor(100);
+                    debounceAccumulator = 0;
+                }
+
+            }
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ActionUp]))
+            {
+                SpecialUp();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ActionDown]))
+            {
+                SpecialDown();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftMenuButton]))
+            {
+                PlayerModel.LeftControllerMenuPress();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightMenuButton]))
+            {
+                PlayerModel.RightControllerMenuPress();
+            }
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftSystemButton]))
+            {
+                if (GetCurrentSettings.Model2DOFSettings.DelayLeftSystemPress)
+                {
+                    if (!LeftSystemButtonTimer.IsRunning)
+                    {
+                        LeftSystemButtonTimer.Start();
+                    }
+
+                    if (LeftSystemButtonTimer.ElapsedMilliseconds > 1000)
+                    {
+                        PlayerModel.LeftControllerSystemPress();
+                        LeftSystemButtonTimer.Reset();
+                    }
+                }
+                else
+                {
+                    PlayerModel.LeftControllerSystemPress();
+                }
+            }
+            else
+            {
+                LeftSystemButtonTimer.Restart();
+            }
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightSystemButton]))
+            {
+                if (GetCurrentSettings.Model2DOFSettings.DelayRightSystemPress)
+                {
+                    if (!RightSystemButtonTimer.IsRunning)
+                    {
+                        RightSystemButtonTimer.Start();
+                    }
+
+                    if (RightSystemButtonTimer.ElapsedMilliseconds > 1000)
+                    {
+                        PlayerModel.RightControllerSystemPress();
+                        RightSystemButtonTimer.Reset();
+                    }
+                }
+                else
+                {
+                    PlayerModel.RightControllerSystemPress();
+                }
+            }
+            else
+            {
+                RightSystemButtonTimer.Restart();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftGripButton]))
+            {
+                PlayerModel.LeftControllerGripPress();
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightGripButton]))
+            {
+                PlayerModel.RightControllerGripPress();
+            }
+
+            bool TriggerOnlyThenGrip = inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.TriggerOnlyThenGrip]);
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftTriggerButton]) || inputState.LeftTrigger > 0)
+            {
+                if (inputState.LeftTrigger > 0.95)
+                {
+                    PlayerModel.LeftControllerTriggerPress(TriggerOnlyThenGrip, 1);
+                }
+                else
+                {
+                    PlayerModel.LeftControllerTriggerPress(TriggerOnlyThenGrip, inputState.LeftTrigger);
+                }
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightTriggerButton]) || inputState.RightTrigger > 0)
+            {
+                if (inputState.RightTrigger > 0.95)
+                {
+                    PlayerModel.RightControllerTriggerPress(TriggerOnlyThenGrip, 1);
+                }
+                else
+                {
+                    PlayerModel.RightControllerTriggerPress(TriggerOnlyThenGrip, inputState.RightTrigger);
+                }
+            }
+
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftTouchpadButton]))
+            {
+                HandleTouchPadPosition(HandType.Left);
+                PlayerModel.LeftControllerTouchpadPress(TriggerOnlyThenGrip,
+                    leftTouchpadPositionX, leftTouchpadPositionY);
+            }
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightTouchpadButton]))
+            {
+                HandleTouchPadPosition(HandType.Right);
+                PlayerModel.RightControllerTouchpadPress(TriggerOnlyThenGrip,
+                    rightTouchpadPositionX, rightTouchpadPositionY);
+            }
+
+            previousInputState = inputState.GetCopy();
+        }
+
+        private bool IsLastCycleActionEqual(Model2DOFActionTypes actionType, XboxSettings settings)
+        {
+            var mappedCurrentState = inputState.IsButtonPressed(settings.ButtonBindings[actionType]);
+            var mappedPreviousState = previousInputState.IsButtonPressed(settings.ButtonBindings[actionType]);
+
+            return mappedPreviousState == mappedCurrentState;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace NORRARO.WebAPI.Contracts.DTO.Requests
+{
+    public class GemeRatingDTO
+    {
+        public GemeRatingDTO(int rating, int gameId)
+        {
+            Rating = rating;
+            GameId = gameId;
+        }
+        public int GameId { get; private set; }
+        public int Rating { get; private set; }
+    }
+}

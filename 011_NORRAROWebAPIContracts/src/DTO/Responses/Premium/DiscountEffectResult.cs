@@ -1,0 +1,9 @@
+namespace NORRARO.WebAPI.Contracts.DTO.Responses.Premium
+{
+    public enum DiscountEffectResult
+    {
+        None,
+        CodeLoweredPrice,
+        Invalid
+    }
+}

@@ -1,0 +1,7 @@
+namespace NORRARO.WebAPI.Contracts.DTO.Responses.Publisher
+{
+    class GameVersionSetDTO
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace NORRARO.WebAPI.Contracts.Types
+{
+    public enum ContactPreferences
+    {
+        Unknown = 0,
+        AllowEmails,
+        DenyEmails
+    }
+}

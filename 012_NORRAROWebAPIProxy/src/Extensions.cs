@@ -1,0 +1,29 @@
+namespace NORRARO.WebAPI.Proxy
+{
+    using Exceptions;
+    using System;
+    using System.Net.Http;
+    using System.Threading.Tasks;
+    public static class Extensions
+    {
+        public static async Task<T> ReadAsAsyncAndThrowIfNotRecognized<T>(this HttpContent content)
+        {
+            try
+            {
+                var obj = await content.ReadAsAsync<T>();
+
+                var rea = obj;
+                if ((object)rea != null)
+                    return rea;
+
+                throw new APIClientException(WebAPI.Contracts.APIErrors.ServerResponseNotRecognized);
+            }
+            catch (Exception ex)
+            {
+                throw new APIClientException(WebAPI.Contracts.APIErrors.ServerResponseNotRecognized, ex);
+            }
+        }
+
+
+    }
+}

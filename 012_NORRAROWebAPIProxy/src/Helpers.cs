@@ -1,0 +1,7 @@
+namespace NORRARO.WebAPI.Proxy
+{
+    internal class Helpers
+    {
+       
+    }
+}

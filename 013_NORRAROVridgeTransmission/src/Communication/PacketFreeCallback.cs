@@ -1,0 +1,3 @@
+namespace NORRARO.Vridge.Transmission.Communication
+{
+}

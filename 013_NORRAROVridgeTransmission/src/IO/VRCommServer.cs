@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Threading;
+using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.SharedUtils;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.Transmission.D3D11;
+using NORRARO.Vridge.Transmission.Diagnostic;
+using NORRARO.Vridge.Transmission.Status;
+using NORRARO.Vridge.Transmission.Utils;
+using Extensions = NORRARO.Vridge.Transmission.Utils.Extensions;
+
+namespace NORRARO.Vridge.Transmission.IO
+{
+    class VRCommServer
+    {
+        private const int RetryDelayMs = 1000;
+        private const int InitialPayloadBufferSize = 64 * 1024;
+
+        private NamedPipeServerStream streamIn;
+        private NamedPipeServerStream streamOut;
+
+        private Thread sendingThread;
+        private Thread readingThread;
+
+        private readonly byte[] headerBuffer = new byte[8];
+
+        private readonly BlockingCollection<Packet> packetOutQueue = new BlockingCollection<Packet>();
+
+        private CancellationTokenSource
+            outCancellationTokenSource = new CancellationTokenSource(),
+            inCancellationTokenSource = new CancellationTokenSource();
+
+        private readonly object lockSending = new object();
+
+        public VRCommServer()
+        {
+            var listenThread = new Thread(AwaitNextClient) {IsBackground = true};
+            listenThread.Start();
+        }
+        public void SetFramerate(int fps)
+        {
+            Send(new Packet(PacketType.SET_FPS, BitConverter.GetBytes(fps)));
+        }
+
+        private void SendSteamLicenseStatus()
+        {
+            var hasLicense = DRM.HasSteamVridgeLicense();
+            Logger.Info("Sending steam license status: "+hasLicense);
+            Send(new Packet(PacketType.STEAM_LICENSE_STATUS, BitConverter.GetBytes(hasLicense)));
+        }
+
+        public void Send(Packet p)
+        {
+            if (streamOut == null)
+                return;
+
+            if (!streamOut.IsConnected)
+                return;
+
+            try
+            {
+                lock (lockSending)
+                {
+                    streamOut.Write(BitConverter.GetBytes(p.Length), 0, 4);
+                    streamOut.Flush();
+                    streamOut.Write(BitConverter.GetBytes((int) p.Type), 0, 4);
+                    streamOut.Flush();
+                    streamOut.Write(p.Data, 0, p.Length);
+                    streamOut.Flush();
+
+                    VridgeStatus.PingVrConnectionState(true);
+
+                    Counters.VRPacketsSentPerSec.Hit();
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+                outCancellationTokenSource.Cancel();
+                inCancellationTokenSource.Cancel();
+
+                SafelyClosePipe(streamIn);
+                SafelyClosePipe(streamOut);
+            }
+        }
+
+        private void ReadingLoop(object o)
+        {
+            var localCancellationToken = inCancellationTokenSource;
+
+            Logger.Info($"Client connected on thread {Thread.CurrentThread.ManagedThreadId}.");
+
+            // Initial set
+            SetFramerate(VridgeSettings.Current.FPS);
+
+            SendSteamLicenseStatus();
+            
+            try
+            {
+                while (!localCancellationToken.IsCancellationRequested)
+                {
+                    Extensions.BlockingRead(streamIn, headerBuffer, 0, 8);
+
+                    var length = BitConverter.ToInt32(headerBuffer, 0);
+                    var type = BitConverter.ToInt32(headerBuffer, 4);
+
+                    var data = ReadPayload(streamIn, length);
+
+
+                    var packet = new Packet {Length = length, Type = (PacketType) type, Data = data};
+
+                    ProcessIncomingVRPacket(packet);
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Closing IPC - pipe reading error: " + e);
+            }
+
+            VridgeStatus.PingVrConnectionState(false);
+
+            Logger.Info("Client disconnecting.");
+            SafelyClosePipe(streamIn);
+            outCancellationTokenSource.Cancel();
+        }
+
+        private static byte[] ReadPayload(Stream stream, int length)
+        {
+            if (length < 0)
+                throw new InvalidDataException("Invalid packet length: " + length);
+
+            // The buffer grows only as payload bytes actually arrive.
+            var data = new byte[Math.Min(length, InitialPayloadBufferSize)];
+            Extensions.BlockingRead(stream, data, 0, data.Length);
+
+            while (data.Length < length)
+            {
+                var read = data.Length;
+                Array.Resize(ref data, (int) Math.Min(length, 2L * read));
+                Extensions.BlockingRead(stream, data, read, data.Length - read);
+            }
+
+            return data;
+        }
+
+        private void SendingLoop()
+        {
+            var localCancellationToken = outCancellationTokenSource;
+
+            while (!localCancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    var packet = packetOutQueue.Take(outCancellationTokenSource.Token);
+                    Send(packet);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+            }
+
+            SafelyClosePipe(streamOut);
+        }
+
+        private void ProcessIncomingVRPacket(Packet p)
+        {
+            switch (p.Type)
+            {
+                case PacketType.VR_FRAME_INFO:
+                    var frameInfo = Helpers.ByteArrayToStructure<Packets.old_Payloads.FrameInfo>(p.Data);
+                    Router.Instance.UseVRSource(frameInfo);
+                    break;
+                case PacketType.HAPTIC_FEEDBACK:
+                    var payload = Helpers.ByteArrayToStructure<Packets.old_Payloads.HapticFeedbackPayload>(p.Data);
+                    Router.Instance.Tracking.Controllers.SendHapticPulse(
+                        payload.ControllerId,
+                        payload.Duration,
+                        payload.Timestamp);
+
+                    break;
+                case PacketType.TRIAL_STATUS:
+                    var remainingTrialTime = BitConverter.ToInt32(p.Data, 0);
+                    Router.Instance.UpdateTrialTime(remainingTrialTime);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        private void AwaitNextClient()
+        {
+            while (true)
+            {
+                try
+                {
+                    var ps = new PipeSecurity();
+                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.ReadWrite,
+                        AccessControlType.Allow));
+                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.FullControl,
+                        AccessControlType.Allow));
+
+                    var newInIn = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1In", PipeDirection.In, 100,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.WriteThrough, 0, 0, ps);
+
+                    newInIn.WaitForConnection();
+                    Logger.Info("New pipe client connecting.");
+
+                    inCancellationTokenSource.Cancel();
+                    inCancellationTokenSource = new CancellationTokenSource();
+                    outCancellationTokenSource.Cancel();
+                    outCancellationTokenSource = new CancellationTokenSource();
+
+                    streamIn = newInIn;
+                    streamOut = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1Out", PipeDirection.Out, 100,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.WriteThrough, 0, 0, ps);
+                    streamOut.WaitForConnection();
+
+                    readingThread = new Thread(ReadingLoop) {IsBackground = true};
+                    sendingThread = new Thread(SendingLoop) {IsBackground = true};
+                    
+                    Logger.Info("Client connected in both directions.");
+                    readingThread.Start(streamIn);
+                    sendingThread.Start();
+                    
+                }
+                catch (IOException e)
+                {
+                    Logger.Error("Cannot open new pipe - Error: " + e);
+                    Thread.Sleep(RetryDelayMs);
+                }
+            }
+
+// ReSharper disable once FunctionNeverReturns
+        }
+
+        private void SafelyClosePipe(NamedPipeServerStream pipe)
+        {
+            try
+            {
+                if (pipe == null)
+                    return;
+
+                if (pipe.IsConnected)
+                    pipe.Disconnect();
+                pipe.Dispose();
+            }
+            catch (ObjectDisposedException)
+            {
+                Logger.Info("Attempted to close disposed pipe.");
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                Logger.Info("Pipe already closed");
+            }
+            catch (IOException)
+            {
+                Logger.Info("Pipe has no client on the other end.");
+            }
+        }
+
+        public void DisconnetCurrentClient()
+        {
+            if (readingThread.IsAlive)
+            {
+                inCancellationTokenSource.Cancel();
+                outCancellationTokenSource.Cancel();
+            }
+        }
+    }
+}

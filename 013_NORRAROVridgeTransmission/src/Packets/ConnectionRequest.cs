@@ -1,0 +1,13 @@
+/*
+ * An empty message identified only by its connection-request packet type.
+ */
+namespace NORRARO.Vridge.Transmission.Packets
+{
+    class ConnectionRequest : ProtoPacket
+    {
+        public ConnectionRequest()
+        {
+            Type = ProtoPacketType.TConnectionRequest;
+        }
+    }
+}
