@@ -10,7 +10,7 @@ using RallaTix.Lib.Client.Model.Auth;
 namespace RallaTix.Lib.Client {
     public class RallaTixClient {
 
-        public RestClient Client { get; } = new RestClient("https://webapi.vendor.example/api/");
+        public RestClient Client { get; } = new RestClient(Environment.GetEnvironmentVariable("RALLATIX_API_URL") ?? "https://webapi.vendor.example/api/");
 
         public RallaTixClient(string userAgent) {
             Client.AddDefaultHeader("User-Agent", userAgent);

@@ -3,6 +3,11 @@ using System.ServiceModel;
 namespace NORRARO.WebAPI.Contracts
 {
     [ServiceContract]
+    public interface IVREService
+    {
+    }
+
+    [ServiceContract]
     public interface IPublicService : IVREService
     {
         [OperationContract]
