@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
 
 namespace NORRARO.Vridge.SharedUtils.Settings
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Insights;
-using NORRARO.Vridge.SharedUtils.Extensions;
 using System.Windows.Forms;
 
 namespace NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using NLog.Targets;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
-using NORRARO.Vridge.SharedUtils.Extensions;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;

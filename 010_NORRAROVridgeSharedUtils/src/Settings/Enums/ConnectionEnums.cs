@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
-using NORRARO.Vridge.SharedUtils.Settings.Attributes;
 
 namespace NORRARO.Vridge.SharedUtils.Settings.Enums
 {

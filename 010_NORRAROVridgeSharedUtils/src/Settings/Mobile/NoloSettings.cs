@@ -5,6 +5,7 @@
  * attributes.
  */
 using ProtoBuf;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
 
 namespace NORRARO.Vridge.SharedUtils.Settings.Mobile
 {

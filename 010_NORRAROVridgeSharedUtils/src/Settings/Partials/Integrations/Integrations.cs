@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using NORRARO.Vridge.SharedUtils.Settings.Attributes;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
 
 namespace NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations

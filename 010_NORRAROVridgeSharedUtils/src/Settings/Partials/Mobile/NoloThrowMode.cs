@@ -1,6 +1,4 @@
 using System.Drawing;
-using NORRARO.Vridge.SharedUtils.Converters;
-using NORRARO.Vridge.SharedUtils.Settings.Attributes;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
@@ -9,9 +7,6 @@ using Newtonsoft.Json.Converters;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Gamewarp;
-using NORRARO.Vridge.SharedUtils.Converters.OculusCameraConfig;
-using static NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile.GPS;
-using NORRARO.Vridge.SharedUtils.Settings.Partials.UIBlocks;
 using Newtonsoft.Json.Serialization;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using NORRARO.Vridge.SharedUtils.Settings;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
+using Xunit;
+
+namespace NORRARO.Tests._010
+{
+    [Collection("VridgeSettings")]
+    public class VridgeSettingsTests
+    {
+        [Fact]
+        public void SaveWritesWhatLoadReadsBackAndMissingFileIsCreatedWithDefaults()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var path = Path.Combine(dir, "vridge.cfg");
+            VridgeSettings.UseDefaultSettings();
+            VridgeSettings.Current.BitrateMbps = 42;
+            VridgeSettings.Save(path);
+            VridgeSettings.UseDefaultSettings();
+            VridgeSettings.Load(path);
+            Assert.Equal(42, VridgeSettings.Current.BitrateMbps);
+            Assert.Contains("\"FPSMode\": \"", File.ReadAllText(path));
+
+            var old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                VridgeSettings.InitAndLoad(NORRARO.Vridge.SharedUtils.AppType.Launcher);
+                Assert.True(File.Exists(VridgeSettings.SettingsPath));
+                Assert.Equal(new VridgeSettings().BitrateMbps, VridgeSettings.Current.BitrateMbps);
+            }
+            finally { Environment.CurrentDirectory = old; }
+        }
+
+        [Fact]
+        public void ChangingTheFileOnDiskRaisesSettingsChangedWithTheChangedNames()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "Config"));
+            var old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            var got = new List<string>();
+            var raised = new ManualResetEventSlim();
+            EventHandler<List<string>> h = (s, names) => { lock (got) got.AddRange(names); raised.Set(); };
+            try
+            {
+                VridgeSettings.UseDefaultSettings();
+                VridgeSettings.Save();
+                VridgeSettingsWatcher.BeginWatch();
+                VridgeSettingsWatcher.SettingsChanged += h;
+                var changed = VridgeSettings.Current.Snapshot();
+                changed.FPS = 30;
+                File.WriteAllText(VridgeSettings.SettingsPath, changed.ToString());
+                Assert.True(raised.Wait(5000));
+                Thread.Sleep(300);
+                lock (got) Assert.Equal(new[] { nameof(VridgeSettings.FPS) }, new HashSet<string>(got));
+            }
+            finally { VridgeSettingsWatcher.SettingsChanged -= h; Environment.CurrentDirectory = old; }
+        }
+    }
+}
