@@ -15,7 +15,7 @@ namespace NORRARO.Vridge.SharedUtils.AppRating
         /// <summary>
         /// The path is relative, so it resolves against the current working directory.
         /// </summary>
-        private static readonly string statFilePath = "Config\\counters.json";
+        private static readonly string statFilePath = Path.Combine("Config", "counters.json");
         /// <summary>
         /// Sessions streaming more frames than this count as longer, e.g. 7 minutes at 60 fps is
         /// 25200 frames.
