@@ -16,11 +16,11 @@ namespace NORRARO.WebAPI.Proxy
                 if ((object)rea != null)
                     return rea;
 
-                throw new APIClientException(WebAPI.Contracts.APIErrors.ServerResponseNotRecognized);
+                throw new APIClientException(WebAPI.Contracts.APIErrors.FORMAT_NOT_RECOGNIZED);
             }
             catch (Exception ex)
             {
-                throw new APIClientException(WebAPI.Contracts.APIErrors.ServerResponseNotRecognized, ex);
+                throw new APIClientException(WebAPI.Contracts.APIErrors.FORMAT_NOT_RECOGNIZED, ex);
             }
         }
 

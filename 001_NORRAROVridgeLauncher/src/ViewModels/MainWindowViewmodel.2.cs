@@ -362,11 +362,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 				AccountService.Logout();
 				string message;
 				bool logToConsole = false;
-				if (ex.Error == APIErrors.InvalidCredentials)
+				if (ex.Error == APIErrors.BAD_CREDENTIALS)
 				{
 					message = LocalizeDictionary.Instance.GetLocalizedObject("InvalidCredentials", null, LocalizeDictionary.Instance.Culture).ToString();
 				}
-				else if (ex.Error == APIErrors.ServerDown)
+				else if (ex.Error == APIErrors.UNAVAILABLE)
 				{
 					message = LocalizeDictionary.Instance.GetLocalizedObject("ErrorNoConnection", null, LocalizeDictionary.Instance.Culture).ToString();
 					logToConsole = true;
@@ -384,7 +384,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 				{
 					message = LocalizeDictionary.Instance.GetLocalizedObject("ErrorClientUpdateMissing", null, LocalizeDictionary.Instance.Culture).ToString();
 				}
-				else if (ex.Error == APIErrors.AccountNotConfirmed)
+				else if (ex.Error == APIErrors.MAIL_NOT_CONFIRMED)
 				{
 					message = LocalizeDictionary.Instance.GetLocalizedObject("ErrorAccountNotConfirmed", null, LocalizeDictionary.Instance.Culture).ToString();
 				}

@@ -29,7 +29,7 @@ namespace NORRARO.WebAPI.Proxy.Attributes
                 if (curErr != null)
                 {
                     // Checks if API is Unavailable for whatever reason
-                    if (curErr.Error == APIErrors.TryAgainLater)
+                    if (curErr.Error == APIErrors.UNAVAILABLE)
                     {
                         // Runs exactly MaxTries rounds, each sleeping and then invoking; a
                         // MaxTries of zero or less gives no retry, and an IntervalSeconds of 5

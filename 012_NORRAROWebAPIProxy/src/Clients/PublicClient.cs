@@ -35,7 +35,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             }
             else if (httpResponse.StatusCode == HttpStatusCode.Conflict)
             {
-                throw new APIClientException(APIErrors.EmailInUse);
+                throw new APIClientException(APIErrors.TAKEN);
             }
             else
             {

@@ -4,6 +4,9 @@ namespace NORRARO.WebAPI.Proxy.Exceptions
 
     public class APIClientException : System.Exception
     {
+        public APIClientException() : this(APIErrors.SERVER_ERROR)
+        {
+        }
 
         public APIClientException(APIErrors err) : base(err.ToString())
         {
@@ -35,14 +38,14 @@ namespace NORRARO.WebAPI.Proxy.Exceptions
         {
             switch (Error)
             {
-                case APIErrors.ServerError: return "Server error";
-                case APIErrors.ConnectionFailed: return "Connection failed";
-                case APIErrors.ServerResponseNotRecognized: return "Server response not recognized. Try updating your application.";
-                case APIErrors.BadRequest: return "Bad request";
-                case APIErrors.NotUnique: return "Value was not unique";
-                case APIErrors.NotFound: return "Not found";
-                case APIErrors.Forbidden: return "Forbidden";
-                case APIErrors.BadCredentials: return "Bad credentials";
+                case APIErrors.SERVER_ERROR: return "Server error";
+                case APIErrors.CONNECTION_FAILED: return "Connection failed";
+                case APIErrors.FORMAT_NOT_RECOGNIZED: return "Server response not recognized. Try updating your application.";
+                case APIErrors.BAD_REQUEST: return "Bad request";
+                case APIErrors.TAKEN: return "Value was not unique";
+                case APIErrors.NOT_FOUND: return "Not found";
+                case APIErrors.FORBIDDEN: return "Forbidden";
+                case APIErrors.BAD_CREDENTIALS: return "Bad credentials";
                 default: return "Unknown error";
             }
         }
