@@ -13,5 +13,9 @@ namespace NORRARO.Shared.Config
         public static int APIHeadTrack = 38220;
         public static int APIControllers = 38221;
         public static int APIBroadcast = 38222;
+        public static int APIWindowOut = 38223;
+        public static int APIMessenger = 38224;
+        public static int APICyvovexVridgeInterop = 38225;
+        public static int APIHeadTrackInternal = 38226;
     }
 }

@@ -56,13 +56,34 @@ namespace NORRARO.Vridge.API.Client.Messages.v3.Controller
         LockedInRoomSpace = 3
     }
 
+    /// <summary>Whether a controller is on; a controller's status field carries it.</summary>
+    public enum TrackedDeviceStatus
+    {
+        Active = 0,
+        Deactivated = 1
+    }
+
+    /// <summary>Pose quality a sender reports in the status field: DoNotUse reads as Deactivated.</summary>
+    public enum TrackedPoseQuality
+    {
+        HighQuality = TrackedDeviceStatus.Active,
+        DoNotUse = TrackedDeviceStatus.Deactivated
+    }
+
+    /// <summary>Degrees of freedom of a controller's pose.</summary>
+    public enum DevicePoseType
+    {
+        ThreeDoF = 0,
+        SixDoF = 1
+    }
+
     [ProtoContract]
     public class VRController
     {
         [ProtoMember(1)] public int ControllerId { get; set; }
         [ProtoMember(2)] public int Status { get; set; }
         [ProtoMember(3)] public float[] OrientationMatrix { get; set; }
-        [ProtoMember(4)] public VRControllerState_t ButtonState { get; set; }
+        [ProtoMember(4)] public VRControllerState_t ButtonState; // a field: callers change its axes in place
         [ProtoMember(5)] public double[] Velocity { get; set; }
         [ProtoMember(6)] public double[] Acceleration { get; set; }
         [ProtoMember(7)] public HandType SuggestedHand { get; set; }

@@ -10,7 +10,7 @@ namespace NORRARO.Vridge.API.ClientInternal.Proxy
 {
     public class InteropProxy : ClientProxyBasePB
     {
-        public InteropProxy() : base($"tcp://localhost: {Endpoints.APICyvovexVridgeInterop}")
+        public InteropProxy() : base($"tcp://localhost:{Endpoints.APICyvovexVridgeInterop}")
         {
             AutoRestartOnTimeout = true;
         }

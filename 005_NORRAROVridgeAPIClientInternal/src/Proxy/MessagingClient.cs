@@ -20,7 +20,7 @@ namespace NORRARO.Vridge.API.ClientInternal.Proxy
 
         public MessagingClient()
         {
-            socket = new SubscriberSocket($"tcp://localhost: {Endpoints.APIMessenger}");
+            socket = new SubscriberSocket($"tcp://localhost:{Endpoints.APIMessenger}");
             socket.Subscribe("StringEvent", Encoding.UTF8);
             socket.Options.Linger = TimeSpan.FromSeconds(1);
             socket.ReceiveReady += BroadcastReceived;

@@ -1,5 +1,5 @@
 using ProtoBuf;
-using NORRARO.Vridge.Launcher.Enums;
+using NORRARO.Vridge.SharedUtils.Settings.Enums;
 
 namespace NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop
 {

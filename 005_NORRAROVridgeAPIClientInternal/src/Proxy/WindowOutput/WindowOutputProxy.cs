@@ -33,7 +33,7 @@ namespace NORRARO.Vridge.API.ClientInternal.Proxy.WindowOutput
         public WindowOutputResponse RequestTextureSpecs()
         {
             WindowOutputRequest request =
-                new WindowOutputRequest(WindowOutputRequestCode.RequestForTextureSpecs);
+                new WindowOutputRequest(WindowOutputRequestCode.RequestTextureSpecs);
 
             return base.SendMessage<WindowOutputResponse>(request , 100000);
         }
