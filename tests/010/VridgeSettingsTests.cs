@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
+using SharpDX.XInput;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using Xunit;
 
@@ -51,12 +53,15 @@ namespace NORRARO.Tests._010
                 VridgeSettings.Save();
                 VridgeSettingsWatcher.BeginWatch();
                 VridgeSettingsWatcher.SettingsChanged += h;
-                var changed = VridgeSettings.Current.Snapshot();
+                var changed = VridgeSettings.Snapshot();
                 changed.FPS = 30;
+                changed.MouseKeyboardControllerSettings.IsEnabled = true;
+                changed.GamepadControllerSettings.ButtonBindings[Model2DOFActionTypes.Jump] = GamepadButtonFlags.Y;
                 File.WriteAllText(VridgeSettings.SettingsPath, changed.ToString());
                 Assert.True(raised.Wait(5000));
                 Thread.Sleep(300);
-                lock (got) Assert.Equal(new[] { nameof(VridgeSettings.FPS) }, new HashSet<string>(got));
+                lock (got) Assert.Equal(new HashSet<string> { nameof(VridgeSettings.FPS), "MouseKeyboardControllerSettings.IsEnabled",
+                    "GamepadControllerSettings.ButtonBindings.Jump" }, new HashSet<string>(got));
             }
             finally { VridgeSettingsWatcher.SettingsChanged -= h; Environment.CurrentDirectory = old; }
         }

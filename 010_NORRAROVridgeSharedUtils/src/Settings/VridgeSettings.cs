@@ -7,7 +7,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
+using NORRARO.Vridge.SharedUtils.Settings.Mobile;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Gamewarp;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 using SharpDX.XInput;
 
 namespace NORRARO.Vridge.SharedUtils.Settings
@@ -27,6 +30,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
         {
             Formatting = Formatting.Indented,
             Converters = { new StringEnumConverter() },
+            ContractResolver = new OrderedContractResolver(),
             ObjectCreationHandling = ObjectCreationHandling.Replace
         };
 
@@ -35,6 +39,9 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 .Where(p => p.CanRead && p.CanWrite && p.GetCustomAttribute<JsonIgnoreAttribute>() == null);
 
         public Resolution Resolution { get; set; } = new Resolution(1920, 1080);
+        /// <summary>Resolution with the encoder alignment of this machine's GPU applied.</summary>
+        [JsonIgnore]
+        public Resolution ResolutionAligned => Resolution.GetAligned(Resolution.DefaultAlignment);
         public int BitrateMbps { get; set; } = 10;
         public EncoderType PrefEncoder { get; set; }
         public EncoderCodec Codec { get; set; }
@@ -44,12 +51,38 @@ namespace NORRARO.Vridge.SharedUtils.Settings
         public int VideoNvencIntraRefreshPeriod { get; set; }
         public int VideoNvencIntraRefreshDuration { get; set; }
         public bool VideoNvencFrameInvalidation { get; set; }
-        public DeviceDefinition MostRecentDevice { get; set; }
+        public int VideoEccMinPercent { get; set; } = 5;
+        public int VideoEccMaxPercent { get; set; } = 30;
+        /// <summary>When set, used instead of the adaptive error-correction percent.</summary>
+        public int? VideoEccFixedPercent { get; set; }
+        public float Gamma { get; set; } = 1f;
+        public int RenderScale { get; set; } = 100;
+        public GPUSelectionMode GPUSelectionMode { get; set; }
+        public int GPUIndex { get; set; }
+        public bool SteamVRFakeSensor { get; set; }
+        public bool SteamVRAutostart { get; set; }
+        public bool IsAudioStreamingEnabled { get; set; } = true;
+        public ConnectionMode ConnectionMode { get; set; }
         public ConnectionType ConnectionType { get; set; }
-        public Dictionary<VridgeHotkeys, Hotkey> Hotkeys { get; set; } = new Dictionary<VridgeHotkeys, Hotkey>
-        {
-            { VridgeHotkeys.Recenter, new Hotkey { GamepadCombo = GamepadButtonFlags.Back | GamepadButtonFlags.Start } }
-        };
+        public FreeTrackMode FreeTrackMode { get; set; }
+        public DeviceDefinition MostRecentDevice { get; set; }
+        public string MobileDeviceIp { get; set; }
+        public string MobileDeviceName { get; set; }
+        public int MobileDeviceAcceptedProtocolVersion { get; set; }
+        public RemoteSettings RemoteSettings { get; set; } = RemoteSettings.Default;
+        public FinchSettings FinchSettings { get; set; } = FinchSettings.Default;
+        public DofRemapperSettings DofRemapperSettings { get; set; } = DofRemapperSettings.Default;
+        public double ControllerPoseAgeDefault { get; set; } = 0.04;
+        public double ControllerPoseAgeQuest { get; set; } = 0.04;
+        public bool MoonlightMode { get; set; }
+        public GamewarpSettings GamewarpSettings { get; set; } = GamewarpSettings.Default;
+        public bool GamewarpInputSimulationAllowed { get; set; }
+        public MouseKeyboardSettings MouseKeyboardControllerSettings { get; set; } = MouseKeyboardSettings.Default;
+        public XboxSettings GamepadControllerSettings { get; set; } = XboxSettings.Default;
+        /// <summary>One entry for every hotkey; Recenter defaults to Back + Start on the gamepad.</summary>
+        public Dictionary<VridgeHotkeys, Hotkey> Hotkeys { get; set; } =
+            Enum.GetValues(typeof(VridgeHotkeys)).Cast<VridgeHotkeys>().ToDictionary(h => h,
+                h => h == VridgeHotkeys.Recenter ? new Hotkey(GamepadButtonFlags.Back | GamepadButtonFlags.Start) : new Hotkey());
 
         /// <summary>Loads the file; starts the watcher after creating the file with defaults when missing.</summary>
         public static void InitAndLoad(AppType appType)
@@ -89,7 +122,11 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             }
         }
 
-        public VridgeSettings Snapshot() => JsonConvert.DeserializeObject<VridgeSettings>(JsonConvert.SerializeObject(this, JsonSettings), JsonSettings);
+        /// <summary>An independent copy of Current.</summary>
+        public static VridgeSettings Snapshot() => JsonConvert.DeserializeObject<VridgeSettings>(JsonConvert.SerializeObject(Current, JsonSettings), JsonSettings);
+
+        /// <summary>Takes every setting of other as an independent copy.</summary>
+        public void CopyFrom(VridgeSettings other) => JsonConvert.PopulateObject(JsonConvert.SerializeObject(other, JsonSettings), this, JsonSettings);
 
         public override string ToString() => JsonConvert.SerializeObject(this, JsonSettings);
     }
@@ -121,40 +158,4 @@ namespace NORRARO.Vridge.SharedUtils.Settings
     {
         public string SessionId { get; } = Guid.NewGuid().ToString();
     }
-}
-
-namespace NORRARO.Vridge.SharedUtils.Settings
-{
-    public class MouseKeyboardSettings
-    {
-        public bool IsEnabled { get; set; }
-        public bool InvertMouseWheel { get; set; }
-
-        /// <summary>Names each changed sub-setting as "propName.Sub".</summary>
-        public static IEnumerable<string> GetChangedProperties(string propName, MouseKeyboardSettings a, MouseKeyboardSettings b) => ChangedProperties.Of(propName, a, b);
-    }
-
-    public class XboxSettings
-    {
-        public bool IsEnabled { get; set; }
-
-        public static IEnumerable<string> GetChangedProperties(string propName, XboxSettings a, XboxSettings b) => ChangedProperties.Of(propName, a, b);
-    }
-
-    static class ChangedProperties
-    {
-        public static IEnumerable<string> Of<T>(string propName, T a, T b) =>
-            typeof(T).GetProperties().Where(p => !Equals(p.GetValue(a), p.GetValue(b))).Select(p => propName + "." + p.Name).ToList();
-    }
-}
-
-namespace NORRARO.Vridge.SharedUtils.Settings.Partials
-{
-    public class Hotkey
-    {
-        public SharpDX.XInput.GamepadButtonFlags GamepadCombo { get; set; }
-        public override bool Equals(object obj) => obj is Hotkey h && h.GamepadCombo == GamepadCombo;
-        public override int GetHashCode() => GamepadCombo.GetHashCode();
-    }
-
 }
