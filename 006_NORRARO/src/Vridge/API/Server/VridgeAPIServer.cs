@@ -31,10 +31,11 @@ namespace NORRARO.Vridge.API.Server {
 
     public NORRARO.Vridge.API.Server.VridgeInterop.VridgeBridge Vridge;
 
-    public VridgeAPIServer(Action<string> logCallback, IRouterRPC router) {
-      Logger.LogMethod                     = logCallback;
+    public VridgeAPIServer(ILogProxy logProxy, IRouterRPC router) {
+      Logger.LogMethod                     = logProxy.Info;
       Instance                             = this;
       Vridge                               = new VridgeBridge(router);
+      router.Tracking.Controllers.OnHapticPulse += (sender, pulse) => Vridge.Broadcasts.SendHapticPulse(pulse.controllerId, pulse.pulseDuration, pulse.pulseTimestamp);
 
       // Setup the internally only services
       WindowOutputService       = new WindowOutputService(this, "internal");

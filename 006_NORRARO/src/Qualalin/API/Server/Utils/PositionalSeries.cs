@@ -3,7 +3,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using SharpDX;
-using NORRARO.Qualalin.API.Client.Messages.v3;
+using NORRARO.Vridge.API.Client.Messages.v3;
 using Vector3 = SharpDX.Vector3;
 
 namespace NORRARO.Qualalin.API.Server.Utils; 

@@ -142,7 +142,7 @@ namespace NORRARO.Vridge.API.Server.Services
                     TimeoutSec = endpoint.TimeoutSec
                 });
             }
-            catch (NetMQ.EndpointNotFoundException)
+            catch (Exceptions.EndpointNotFoundException)
             {
                 controlSocket.SendAsJson(ControlResponseHeader.ResponseNotAvailable);
             }
@@ -165,7 +165,7 @@ namespace NORRARO.Vridge.API.Server.Services
                     TimeoutSec = endpoint.TimeoutSec
                 });
             }
-            catch (NetMQ.EndpointNotFoundException)
+            catch (Exceptions.EndpointNotFoundException)
             {
                 controlSocket.SendAsJson(ControlResponseHeader.ResponseNotAvailable);
             }

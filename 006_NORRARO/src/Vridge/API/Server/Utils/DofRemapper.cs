@@ -124,7 +124,7 @@ namespace NORRARO.Vridge.API.Server.Utils
         {
             // The X sign is mirrored for the left hand so that one set of right-hand offsets
             // serves both arms.
-            Vector3 handScalar = new Vector3(hand == HandType.HandLeft ? -1 : 1, 1, 1);
+            Vector3 handScalar = new Vector3(hand == HandType.Left ? -1 : 1, 1, 1);
 
             // "origin rotation" provided by controller pose is baked into 'controllerAnchor' via hmd 'translationVector',
             //  the poses just flow along, and we can continue fresh-calculating origin for every frame

@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using NORRARO.Qualalin.API.Server.Utils;
 using SharpDX;
 
 
@@ -20,6 +22,21 @@ namespace NORRARO.Vridge.API.Server.Utils
         }
 
         private static int debugCounter = 0;
+
+        private const int SeriesSize = 30;
+        private const float VelocityWindowSec = 0.1f;
+        private static readonly ConcurrentDictionary<int, PositionalSeries> SeriesPerDevice = new ConcurrentDictionary<int, PositionalSeries>();
+
+        /// <summary>
+        /// Velocity of a device over the last VelocityWindowSec seconds of its positions (timestamp in seconds).
+        /// </summary>
+        public static double[] DeriveVelocity(int deviceId, Vector3 position, double timestamp)
+        {
+            var series = SeriesPerDevice.GetOrAdd(deviceId, _ => new PositionalSeries(SeriesSize));
+            series.Push(new NORRARO.Vridge.API.Client.Messages.v3.TimestampedVector3(timestamp, new System.Numerics.Vector3(position.X, position.Y, position.Z)));
+            var velocity = series.DeriveVelocity(VelocityWindowSec);
+            return new double[] { velocity.X, velocity.Y, velocity.Z };
+        }
 
         /// <summary>
         /// A supplied 3-element velocity takes priority and does not update the stored position. On

@@ -12,6 +12,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
   using System.Threading;
   using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
   using NORRARO.Vridge.SharedUtils.Settings;
+  using NORRARO.Vridge.SharedUtils.Settings.Enums;
 
   public class VridgeBridge
   {
@@ -26,7 +27,6 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     public VridgeBridge(IRouterRPC router)
     {
       Router                        = router;
-      HeadTracking                  = new HeadTrackingBridge();
       Controller                    = new ControllerBridge();
       Broadcasts                    = new BroadcastBridge();
       WindowOutput                  = new WindowOutputBridge();
@@ -162,28 +162,28 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void UpdateTrackingData(int dataFormat, byte[] data, TrackingSampleSource source) {
 
-      if (FreeTrackMode == FreeTrackMode.Extended) {
+      if (FreeTrackMode == FreeTrackMode.FreeTrackFull) {
         if (source != TrackingSampleSource.FreeTrack)
           return;
-      } else if (FreeTrackMode == FreeTrackMode.Enabled) {
+      } else if (FreeTrackMode == FreeTrackMode.PhoneOrientationFreeTrackPosition) {
         if (source == TrackingSampleSource.APIExternal)
           return;
-      } else if (FreeTrackMode == FreeTrackMode.Disabled) {
+      } else if (FreeTrackMode == FreeTrackMode.PhoneOrientation) {
         if (source == TrackingSampleSource.FreeTrack)
           return;
       }
 
-      if (FreeTrackMode != FreeTrackMode.Disabled && source == TrackingSampleSource.APIExternal)
+      if (FreeTrackMode != FreeTrackMode.PhoneOrientation && source == TrackingSampleSource.APIExternal)
         return;
 
       var packetData = new byte[data.Length + 4];
       Array.Copy(data, packetData, data.Length);
       Array.Copy(BitConverter.GetBytes(dataFormat), 0, packetData, data.Length, 4);
-      var packet = new Packet(PacketType.TrackingData, packetData);
+      var packet = new Packet(PacketType.HeadOrientation, packetData);
 
       if (dataFormat == 6 || dataFormat == 0) {
         LatestPoseMatrix = UnpackPacketToPoseMatrix(packet);
-        if (source == TrackingSampleSource.Other)
+        if (source == TrackingSampleSource.Internal)
           LatestPhonePoseMatrix = UnpackPacketToPoseMatrix(packet);
         modifiableDataReady.Set();
       }
@@ -201,13 +201,13 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
         }
       }
 
-      if (source == TrackingSampleSource.Other && Mode == WorkingMode.ExternalWritesAllData)
+      if (source == TrackingSampleSource.Internal && Mode == WorkingMode.ExternalWritesAllData)
         return;
 
       // Phone headtracking
-      if (source == TrackingSampleSource.Other && packet.Data.Length == 68) {
+      if (source == TrackingSampleSource.Internal && packet.Data.Length == 68) {
         ApplyOffsetIfNeeded(packet);
-        VridgeAPIServer.Instance.Vridge.Router.HeadTrackingDispatcher?.UpdateTracking(packet);
+        VridgeAPIServer.Instance.Vridge.Router.Tracking.Head.SubmitHeadTrackingData(dataFormat, data, source);
       } else {
         VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(packet);
       }
@@ -239,7 +239,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     public void Recenter() {
       var data = new byte[4];
       Array.Copy(BitConverter.GetBytes(50), 0, data, 0, 4);
-      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.TrackingData, data));
+      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.HeadOrientation, data));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -247,7 +247,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       var data = new byte[5];
       data[0] = newStatus;
       Array.Copy(BitConverter.GetBytes(254), 0, data, 1, 4);
-      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.TrackingData, data));
+      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.HeadOrientation, data));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -297,14 +297,14 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       var nptData = new FreeTrackClient();
       TFreeTrackData data = new TFreeTrackData();
       Packet ptrData = new Packet();
-      ptrData.Type = PacketType.TrackingData;
+      ptrData.Type = PacketType.HeadOrientation;
 
       while (true) {
         if (nptData.IsInitialized) {
           bool res = nptData.FTGetData(ref data);
           if (res) {
-            var head = FreeTrackClient.GetByte(data, FreeTrackMode == FreeTrackMode.Extended);
-            var datatype = FreeTrackMode == FreeTrackMode.Extended ? 3 : 5;
+            var head = FreeTrackClient.GetByte(data, FreeTrackMode == FreeTrackMode.FreeTrackFull);
+            var datatype = FreeTrackMode == FreeTrackMode.FreeTrackFull ? 3 : 5;
             UpdateTrackingData(datatype, head, TrackingSampleSource.FreeTrack);
 
             Thread.Sleep(5);

@@ -2,7 +2,6 @@ using System;
 using NetMQ;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
 using NORRARO.Vridge.API.ClientInternal;
-using NORRARO.Vridge.API.ClientInternal.Common;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Requests;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
@@ -55,21 +54,19 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
             var request = Deserialize<InteropRequest>(frame);
             switch (request.Code)
             {
-                case InteropReqCode.FloatParam:
-                    return Serialize(Server.Vridge.Router.SetOutputSettings(request.OutputSettings));
-                case InteropReqCode.HasConnection:
+                case InteropReqCode.CheckStatus:
                     InteropReply response;
                     if (Server.Vridge.Router.IsStreaming)
                     {
-                        response = new InteropReply(InteropRepCode.IsStreaming);
+                        response = new InteropReply(InteropRepCode.StatusStreaming);
                     }
                     else if (Server.Vridge.Router.IsMobileLinkAlive)
                     {
-                        response = new InteropReply(InteropRepCode.IsConnected);
+                        response = new InteropReply(InteropRepCode.StatusMobileConnected);
                     }
                     else
                     {
-                        response = new InteropReply(InteropRepCode.NoConnection);
+                        response = new InteropReply(InteropRepCode.StatusAlive);
                     }
                     return Serialize(response);
                 case InteropReqCode.ConnectionScan:
@@ -78,10 +75,10 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
                     LegacyGameStartReq req = (LegacyGameStartReq) request;
                     var status = Server.Vridge.Router.StartLegacyGame(req.Path);
                     return Serialize(new LegacyGameStartRep(status));
-                case InteropReqCode.Moonlight:
+                case InteropReqCode.SetMoonlight:
                     Server.Vridge.Router.MoonlightHandler.SetMoonlight(request.BoolParam);
                     return Serialize(new InteropReply(true));
-                case InteropReqCode.LaunchSteamVR:
+                case InteropReqCode.StartSteamvr:
                     Server.Vridge.Router.StartSteamvr();
                     return Serialize(new InteropReply(true));
                 case InteropReqCode.StopStreaming:

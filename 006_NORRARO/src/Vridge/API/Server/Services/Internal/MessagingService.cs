@@ -1,3 +1,4 @@
+using NetMQ;
 using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
 using NORRARO.Vridge.API.Server.Services.Base;

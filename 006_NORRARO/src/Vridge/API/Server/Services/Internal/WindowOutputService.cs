@@ -53,11 +53,11 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
             var request = Deserialize<WindowOutputRequest>(frame);
             switch (request.Code)
             {
-                case WindowOutputRequestCode.WaitForNextFrame:
+                case WindowOutputRequestCode.RequestNewFrame:
                     {
                         return Serialize(WaitForNextFrame((IntPtr) request.Handle));
                     }
-                case WindowOutputRequestCode.QueryTextureInfo:
+                case WindowOutputRequestCode.RequestTextureSpecs:
                     {
                         return GetTextureSpecs();
                     }

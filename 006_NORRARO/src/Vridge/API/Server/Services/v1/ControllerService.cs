@@ -1,5 +1,6 @@
 using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
+using NORRARO.Vridge.API.Client.Messages.v3.Controller;
 using NORRARO.Vridge.API.Server.Services.Base;
 using NORRARO.Vridge.API.Server.Services.Interfaces;
 using NORRARO.VridgeAPI.Client.PreviousVersions.Messages.v1.Controller.Requests;
@@ -39,7 +40,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
         /// </summary>
         public ControllerService(VridgeAPIServer server) : base(server, null)
         {
-            EndpointAddress = "tcp://localhost:" + Port;
+            LocalAddress = EndpointAddress = "tcp://localhost:" + Port;
             Status = new EndpointStatus(EndpointNames.Controller) {Code = 2}; // running
 
             StartTCP(EndpointAddress);
@@ -70,11 +71,11 @@ namespace NORRARO.Vridge.API.Server.Services.v1
                 });
             }
 
-            Server.Vridge.Controller.UpdateControllerData(
+            Server.Vridge.Router.Tracking.Controllers.UpdateControllerData(
                 request.ControllerState.ControllerId,
                 request.ControllerState.Status,
                 request.ControllerState.OrientationMatrix,
-                request.ControllerState.ButtonState);
+                request.ControllerState.ButtonState, null, null, HeadRelation.Unrelated, default);
             return OkResponse;
         }
         #endregion

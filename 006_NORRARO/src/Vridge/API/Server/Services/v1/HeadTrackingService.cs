@@ -44,7 +44,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
         public override void Kill()
         {
             base.Kill();
-            Server.Vridge.HeadTracking.DisconnectExternalAPI();
+            Server.Vridge.Router.Tracking.Head.DisconnectExternalAPI();
         }
         #endregion
 
@@ -64,8 +64,8 @@ namespace NORRARO.Vridge.API.Server.Services.v1
             }
             else if (request.TaskType == 100) // blocking request for rotation
             {
-                Server.Vridge.HeadTracking.NotifySyncRequestReceived();
-                float[] data = Server.Vridge.HeadTracking.WaitForLatestRotation(1);
+                Server.Vridge.Router.Tracking.Head.NotifySyncRequestReceived();
+                float[] data = Server.Vridge.Router.Tracking.Head.WaitForLatestRotation(1);
                 if (data != null)
                 {
                     return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
@@ -76,7 +76,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
             }
             else if (request.TaskType == 200) // blocking request for matrix
             { 
-                float[] data = Server.Vridge.HeadTracking.LatestPhonePoseMatrix;
+                float[] data = Server.Vridge.Router.Tracking.Head.LatestAbsolutePose;
                 if (data != null)
                 {
                     return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
@@ -87,22 +87,22 @@ namespace NORRARO.Vridge.API.Server.Services.v1
             }
             else if (request.TaskType == 201) // Async offset applied
             {
-                Server.Vridge.HeadTracking.NotifyAsyncOffsetApplied(request.Data);
+                Server.Vridge.Router.Tracking.SetYawApiOffset(request.Data);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 210) // Async offset reset
             {
-                Server.Vridge.HeadTracking.ResetAsyncOffset();
+                Server.Vridge.Router.Tracking.ResetYawApiOffset();
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 50) // Recenter head tracking data
             {
-                Server.Vridge.HeadTracking.Recenter();
+                Server.Vridge.Router.Tracking.Recenter();
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 254) // Change state
             {
-                Server.Vridge.HeadTracking.ChangeState(request.Data[0]);
+                Server.Vridge.Router.Tracking.Head.ChangeState(request.Data[0]);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType < 20) // Update tracking data for tasks 0-19
@@ -113,21 +113,6 @@ namespace NORRARO.Vridge.API.Server.Services.v1
                     return BuildHeadTrackingResponse(HeadTrackingResponse.Response.InvalidRequestCode);
                 }
 
-                switch (request.TaskType)
-                {
-                    // We remember which type of Task we just received. This allows us to 
-                    // return the latest data of that type for calls to GetLatestHeadTrackerPose()
-                    case 5: // position only
-                        Server.Vridge.HeadTracking.NotifyPositionDataReceived();
-                        break;
-                    // These are either rotation or full pose
-                    case 0: // rotation only
-                    case 3: // matrix data only
-                    case 4: // Pose + RotOnly
-                    case 6: // rotation + position
-                        Server.Vridge.HeadTracking.NotifyFullDataReceived();
-                        break;
-                }
 
                 // Create exact copy of the data array with the exact length
                 // We don't copy into the original array, because we cache data[] for everything and  
@@ -136,7 +121,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
                 Array.Copy(request.Data, data, request.DataLength);
 
                 // Update head tracking data
-                Server.Vridge.HeadTracking.UpdateTrackingData(request.TaskType, data, TrackingSampleSource.APIExternal);
+                Server.Vridge.Router.Tracking.Head.SubmitHeadTrackingData(request.TaskType, data, TrackingSampleSource.APIExternal);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else

@@ -51,15 +51,15 @@ namespace NORRARO.Vridge.API.Server.Services.v3
                 return Serialize(new ControllerStateResponse {Version = CurrentVersion, ReplyCode = RequestCode.ShutdownAPI});
             }
 
-            // The right hand is treated as the leading controller, so only right-hand frames move
-            // the shared body rotation.
-            Server.Vridge.DofRemapper.Remap3To6Dof(req.ControllerState.OrientationMatrix, req.ControllerState.SuggestedHand, req.ControllerState.SuggestedHand == HandType.HandRight);
-
-            // The orientation matrix passed here is the same array that the remapper changed in
-            // place. It now carries the computed position.
-            Server.Vridge.Controller.UpdateControllerData(req.ControllerState.ControllerId, req.ControllerState.Status,
-                    req.ControllerState.OrientationMatrix, req.ControllerState.ButtonState, req.ControllerState.Velocity, req.ControllerState.Acceleration,
-                    null);
+            // Through the controller router, as the phone's controllers go: a sample with an orientation
+            // but no position gets the arm model there.
+            var c = req.ControllerState;
+            if (c.Orientation != null)
+                Server.Vridge.Router.Tracking.Controllers.UpdateControllerData(c.ControllerId, c.Status, c.Orientation, c.Position,
+                    c.ButtonState, c.Velocity, c.Acceleration, c.HeadRelation, c.SuggestedHand);
+            else
+                Server.Vridge.Router.Tracking.Controllers.UpdateControllerData(c.ControllerId, c.Status,
+                    c.OrientationMatrix, c.ButtonState, c.Velocity, c.Acceleration, c.HeadRelation, c.SuggestedHand);
             return OkResponse;
         }
 

@@ -52,7 +52,7 @@ namespace NORRARO.Vridge.API.Server.Services.v3
         public override void Kill()
         {
             base.Kill();
-            Server.Vridge.HeadTracking.DisconnectExternalAPI();
+            Server.Vridge.Router.Tracking.Head.DisconnectExternalAPI();
         }
         #endregion
 
@@ -76,8 +76,8 @@ namespace NORRARO.Vridge.API.Server.Services.v3
             }
             else if (request.TaskType == 100) // blocking request for rotation
             {
-                Server.Vridge.HeadTracking.NotifySyncRequestReceived();
-                float[] data = Server.Vridge.HeadTracking.WaitForLatestRotation(3);
+                Server.Vridge.Router.Tracking.Head.NotifySyncRequestReceived();
+                float[] data = Server.Vridge.Router.Tracking.Head.WaitForLatestRotation(3);
                 if (data != null)
                 {
                     return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
@@ -88,7 +88,7 @@ namespace NORRARO.Vridge.API.Server.Services.v3
             }
             else if (request.TaskType == 200) // blocking request for matrix
             { 
-                float[] data = Server.Vridge.HeadTracking.LatestPoseMatrix;
+                float[] data = Server.Vridge.Router.Tracking.Head.LatestOffsetPose;
                 if (data != null)
                 {
                     return BuildHeadTrackingResponse(HeadTrackingResponse.Response.SendingData, data);
@@ -99,44 +99,29 @@ namespace NORRARO.Vridge.API.Server.Services.v3
             }
             else if (request.TaskType == 201) // Async offset applied
             {
-                Server.Vridge.HeadTracking.NotifyAsyncOffsetApplied(request.Data);
+                Server.Vridge.Router.Tracking.SetYawApiOffset(request.Data);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 210) // Async offset reset
             {
-                Server.Vridge.HeadTracking.ResetAsyncOffset();
+                Server.Vridge.Router.Tracking.ResetYawApiOffset();
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 50) // Recenter head tracking data
             {
-                Server.Vridge.HeadTracking.Recenter();
+                Server.Vridge.Router.Tracking.Recenter();
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 254) // Change state
             {
-                Server.Vridge.HeadTracking.ChangeState(request.Data[0]);
+                Server.Vridge.Router.Tracking.Head.ChangeState(request.Data[0]);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType < 20) // Update tracking data for tasks 0-19
             {
-                switch (request.TaskType)
-                {
-                    // We remember which type of Task we just received. This allows us to 
-                    // return the latest data of that type for calls to GetLatestHeadTrackerPose()
-                    case 5: // position only
-                        Server.Vridge.HeadTracking.NotifyPositionDataReceived();
-                        break;
-                    // These are either rotation or full pose
-                    case 0: // rotation only
-                    case 3: // matrix data only
-                    case 4: // Pose + RotOnly
-                    case 6: // rotation + position
-                        Server.Vridge.HeadTracking.NotifyFullDataReceived();
-                        break;
-                }
 
                 // Update head tracking data
-                Server.Vridge.HeadTracking.UpdateTrackingData(request.TaskType, request.Data, TrackingSource);
+                Server.Vridge.Router.Tracking.Head.SubmitHeadTrackingData(request.TaskType, request.Data, TrackingSource);
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else

@@ -3,7 +3,7 @@ using NORRARO.Vridge.API.Client.Messages.OpenVR;
 
 namespace NORRARO.Vridge.API.Server.VridgeInterop.OpenVR
 {
-    [StructLayout(LayoutKind.Sequential, Size = 180)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4, Size = 204)]
     public struct VRController
     {
         public int ControllerId;
@@ -19,5 +19,10 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop.OpenVR
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
         public double[] Velocity;
+
+        // 1 = left hand
+        public int Role;
+        public double PoseTimeOffset;
+        public int ControllerType;
     }
 }

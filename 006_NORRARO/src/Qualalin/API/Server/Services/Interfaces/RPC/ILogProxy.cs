@@ -1,4 +1,4 @@
-namespace NORRARO.Qualalin.API.Server.Services.Interfaces.RPC; 
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC; 
 
 // Interface to be implemented by multiple types that can be used as target to write logs to external sources
 public interface ILogProxy

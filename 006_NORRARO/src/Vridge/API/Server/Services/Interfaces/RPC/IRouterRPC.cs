@@ -5,6 +5,7 @@ using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Requests;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
+using NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking;
 
 namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 {
@@ -15,7 +16,6 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         List<PhoneDefinition> ConnectableMobileDevices { get; }
 
-        InteropRepCode SetOutputSettings(OutputSettings settings);
         void SendVrPacket(Packet packet);
 
         bool IsMobileLinkAlive { get; }
@@ -30,6 +30,6 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         IMoonlightHandler MoonlightHandler { get; }
 
-        IHeadTrackingDispatcher HeadTrackingDispatcher { get; }
+        ITrackingRouter Tracking { get; }
     }
 }

@@ -4,6 +4,8 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
     {
         APIInternal,
         APIExternal,
-        FreeTrack
+        FreeTrack,
+        // the phone's own tracking
+        Internal
     }
 }

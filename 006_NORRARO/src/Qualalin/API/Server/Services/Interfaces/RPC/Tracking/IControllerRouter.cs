@@ -1,9 +1,9 @@
 using System;
-using NORRARO.Qualalin.API.Client.Messages.BasicTypes;
-using NORRARO.Qualalin.API.Client.Messages.OpenVR;
-using NORRARO.Qualalin.API.Client.Messages.v3.Controller;
+using NORRARO.Vridge.API.Client.Messages.BasicTypes;
+using NORRARO.Vridge.API.Client.Messages.OpenVR;
+using NORRARO.Vridge.API.Client.Messages.v3.Controller;
 
-namespace NORRARO.Qualalin.API.Server.Services.Interfaces.RPC.Tracking; 
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking; 
 
 public interface IControllerRouter
 {

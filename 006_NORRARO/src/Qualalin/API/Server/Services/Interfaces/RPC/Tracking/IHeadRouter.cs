@@ -1,4 +1,4 @@
-namespace NORRARO.Qualalin.API.Server.Services.Interfaces.RPC.Tracking; 
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking; 
 
 public interface IHeadRouter
 {

@@ -1,6 +1,6 @@
-using NORRARO.Shared.Config.Qualalin.Network;
+using NORRARO.Shared.Config.Vridge.Network;
 
-namespace NORRARO.Qualalin.API.Server.Services.Interfaces.RPC.Tracking; 
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking; 
 
 public interface IPosePair
 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace NORRARO.Qualalin.API.Server.Services.Interfaces.RPC.Tracking; 
+namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking; 
 
 public interface ITrackingRouter : IDisposable
 {

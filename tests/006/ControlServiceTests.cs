@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using NetMQ;
+using NetMQ.Sockets;
+using Newtonsoft.Json;
+using NORRARO.Shared.Config;
+using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages;
+using NORRARO.Vridge.API.Client.Messages.BasicTypes;
+using NORRARO.Vridge.API.Client.Messages.Control;
+using NORRARO.Vridge.API.Client.Messages.Control.Requests;
+using NORRARO.Vridge.API.Client.Messages.Control.Responses;
+using NORRARO.Vridge.API.Client.Messages.OpenVR;
+using NORRARO.Vridge.API.Client.Messages.v3.Controller;
+using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
+using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
+using NORRARO.Vridge.API.Server;
+using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
+using NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking;
+using Xunit;
+
+public class ControlServiceTests
+{
+    [Fact]
+    public void UnknownEndpointIsRefusedAndControlKeepsAnswering()
+    {
+        new VridgeAPIServer(new NoLog(), new NoRouter()).Start();
+        using (var socket = new RequestSocket($"tcp://127.0.0.1:{Endpoints.APIControlPort}"))
+        {
+            string Ask(object request)
+            {
+                socket.SendFrame(JsonConvert.SerializeObject(request));
+                Assert.True(socket.TryReceiveFrameString(TimeSpan.FromSeconds(5), out var reply), "control endpoint did not answer");
+                return reply;
+            }
+
+            var refused = JsonConvert.DeserializeObject<ControlResponseHeader>(Ask(new RequestEndpoint
+            {
+                Code = RequestCode.RequestEndpoint, ProtocolVersion = 3, RequestedEndpointName = "NoSuchEndpoint", RequestingAppName = "test"
+            }));
+            Assert.Equal(NORRARO.Vridge.API.Client.Messages.Control.Responses.ResponseCode.NotAvailable, refused.Code);
+
+            var status = JsonConvert.DeserializeObject<APIStatus>(Ask(new ControlRequestHeader { Code = RequestCode.RequestStatus, ProtocolVersion = 3 }));
+            Assert.Contains(status.Endpoints, e => e.Name == EndpointNames.HeadTracking);
+        }
+    }
+
+    private class NoLog : ILogProxy
+    {
+        public void Debug(string msg) { }
+        public void Info(string msg) { }
+    }
+
+    // A host with no phone, no driver and no tracking input.
+    private class NoRouter : IRouterRPC, ITrackingRouter, IControllerRouter
+    {
+        public IWindowOutput WindowOutput => null;
+        public List<PhoneDefinition> ConnectableMobileDevices => new List<PhoneDefinition>();
+        public void SendVrPacket(Packet packet) { }
+        public bool IsMobileLinkAlive => false;
+        public bool IsStreaming => false;
+        public StartStatus StartLegacyGame(string gamePath) => StartStatus.UndefinedError;
+        public void StartSteamvr() { }
+        public void StopStreaming() { }
+        public IMoonlightHandler MoonlightHandler => null;
+        public ITrackingRouter Tracking => this;
+
+        public IHeadRouter Head => null;
+        public IControllerRouter Controllers => this;
+        public float RecenterYawOffset => 0;
+        public float ApiYawOffset => 0;
+        public void Recenter() { }
+        public void SetYawApiOffset(byte[] requestData) { }
+        public void ResetYawApiOffset() { }
+        public void MoveToHeadSpace(float[] pose) { }
+        public void Dispose() { }
+
+        public event EventHandler<(int controllerId, ushort pulseDuration, uint pulseTimestamp)> OnHapticPulse;
+        public void UpdateControllerData(int controllerId, int status, float[] orientation, float[] position, VRControllerState_t buttonState,
+            double[] velocity, double[] acceleration, HeadRelation headRelation, HandType suggestedHand, double? timestamp = null,
+            double? poseTimeOffset = null, bool isStickyAutoUpdate = false, int controllerType = 0) { }
+        public void UpdateControllerData(int controllerId, int status, float[] orientationMatrix, VRControllerState_t buttonState,
+            double[] velocity, double[] acceleration, HeadRelation headRelation, HandType suggestedHand, double? timestamp = null,
+            double? poseTimeOffset = null) { }
+        public void SendHapticPulse(int controllerId, ushort pulseDuration, uint pulseTimestamp) { }
+        public void SendStickyControllers(IPosePair finalPose) { }
+    }
+}
