@@ -13,6 +13,7 @@ using NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking;
 using NORRARO.Vridge.API.Server.Utils;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.Transmission.Utils;
+using VRController = NORRARO.Vridge.API.Server.VridgeInterop.OpenVR.VRController;
 
 namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 {
@@ -161,7 +162,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 
             try
             {
-                Router.Instance.SendVrPacket(new NORRARO.Shared.Config.Vridge.Network.Packet(NORRARO.Shared.Config.Vridge.Network.PacketType.ControllerPose, Helpers.StructToByteArray(controllerData)));
+                Router.Instance.SendVrPacket(new NORRARO.Shared.Config.Vridge.Network.Packet(NORRARO.Shared.Config.Vridge.Network.PacketType.ControllerPose, API.Server.Helpers.StructToByteArray(controllerData)));
             }
             catch (InvalidOperationException)
             {

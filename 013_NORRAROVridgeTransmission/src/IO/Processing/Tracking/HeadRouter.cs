@@ -91,7 +91,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             switch (FreeTrackUserSetting)
             {
                 case FreeTrackMode.OverridesAll when source != TrackingSampleSource.FreeTrack:
-                case FreeTrackMode.OverriddenByExternalApi when source == TrackingSampleSource.ExternalApi:
+                case FreeTrackMode.OverriddenByExternalApi when source == TrackingSampleSource.APIExternal:
                 case FreeTrackMode.OverridesStandardInput when source == TrackingSampleSource.FreeTrack:
                     return;
             }
@@ -105,7 +105,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             }
             
             // pauses external rotational data if enough time has passed since last external positional update
-            if (source == TrackingSampleSource.ExternalApi)
+            if (source == TrackingSampleSource.APIExternal)
             {
                 rotationalTimeoutTimer.Stop();
                 rotationalTimeoutTimer.Reset();
@@ -140,6 +140,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             // Internal positions are treated as head-space and rotated by the recenter yaw while
             // updating.
             currentPose.Update(dataFormat, data, source == TrackingSampleSource.Internal);
+            newPoseLock.Set();
             
             var poseToSend = currentPose.WithOffsets();
             

@@ -120,10 +120,9 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                 try
                 {
                     Controllers.UpdateControllerData(controller.ControllerId, (int) poseQuality, controller.Orientation, controller.Position,
-                        controller.ButtonState, ownQuadDimensions: null, ownQuadTranslation: null,
+                        controller.ButtonState, null, null,
                         controller.HeadRelation, controller.SuggestedHand, controller.Timestamp,
-                        poseAgeSeconds: poseAgeSec, idIsHardwareFingerprint: false,
-                        poseDofSpace: poseDofSpace);
+                        poseTimeOffset: poseAgeSec, controllerType: poseDofSpace);
                 }
                 catch (Exception e)
                 {
