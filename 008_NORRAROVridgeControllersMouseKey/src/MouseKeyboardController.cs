@@ -217,16 +217,16 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
         {
             switch (PlayerModel.CurrentSpecialAction)
             {
-                case SpecialActionType.ArmsLength:
+                case SpecialActionType.ExtendArms:
                     PlayerModel.IncreaseArmsLength();
                     break;
-                case SpecialActionType.HandTilt:
+                case SpecialActionType.HandsTilt:
                     PlayerModel.DecreaseHandTilt();
                     break;
                 case SpecialActionType.HeadShouldersDistance:
                     PlayerModel.DecreaseHeadShouldersDistance();
                     break;
-                case SpecialActionType.ShouldersWidth:
+                case SpecialActionType.ShoulderWidth:
                     PlayerModel.IncreaseShouldersWidth();
                     break;
             }
@@ -236,16 +236,16 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
         {
             switch (PlayerModel.CurrentSpecialAction)
             {
-                case SpecialActionType.ArmsLength:
+                case SpecialActionType.ExtendArms:
                     PlayerModel.DecreaseArmsLength();
                     break;
-                case SpecialActionType.HandTilt:
+                case SpecialActionType.HandsTilt:
                     PlayerModel.IncreaseHandTilt();
                     break;
                 case SpecialActionType.HeadShouldersDistance:
                     PlayerModel.IncreaseHeadShouldersDistance();
                     break;
-                case SpecialActionType.ShouldersWidth:
+                case SpecialActionType.ShoulderWidth:
                     PlayerModel.DecreaseShouldersWidth();
                     break;
             }
@@ -304,26 +304,26 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
 
         void HandleInput(InputState inputState)
         {
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Forward].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Forward].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveForward].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveForward].MouseBinding))
             {
                 PlayerModel.MoveForward(1);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Backward].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Backward].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveBackward].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.MoveBackward].MouseBinding))
             {
                 PlayerModel.MoveBackward(1);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Left].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Left].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeLeft].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeLeft].MouseBinding))
             {
                 PlayerModel.StrafeLeft(1);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Right].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.Right].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeRight].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.StrafeRight].MouseBinding))
             {
                 PlayerModel.StrafeRight(1);
             }
@@ -340,34 +340,34 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 PlayerModel.Jump();
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ArmsLength].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ArmsLength].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialArmsLength].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialArmsLength].MouseBinding))
             {
-                PlayerModel.SelectActionType(SpecialActionType.ArmsLength);
+                PlayerModel.SelectActionType(SpecialActionType.ExtendArms);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HandTilt].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HandTilt].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHandsTilt].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHandsTilt].MouseBinding))
             {
-                PlayerModel.SelectActionType(SpecialActionType.HandTilt);
+                PlayerModel.SelectActionType(SpecialActionType.HandsTilt);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HeadShouldersDistance].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HeadShouldersDistance].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHeadShoulderDistance].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHeadShoulderDistance].MouseBinding))
             {
                 PlayerModel.SelectActionType(SpecialActionType.HeadShouldersDistance);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ShouldersWidth].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ShouldersWidth].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialShouldersWidth].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialShouldersWidth].MouseBinding))
             {
-                PlayerModel.SelectActionType(SpecialActionType.ShouldersWidth);
+                PlayerModel.SelectActionType(SpecialActionType.ShoulderWidth);
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.NextAction].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.NextAction].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialNext].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialNext].MouseBinding))
             {
-                if (!IsLastCycleActionEqual(Model2DOFActionTypes.NextAction, GetCurrentSettings) ||
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SpecialNext, GetCurrentSettings) ||
                     debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
                 {
                     PlayerModel.SelectNextSpecialAction();
@@ -375,10 +375,10 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 }
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.PreviousAction].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.PreviousAction].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialPrevious].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialPrevious].MouseBinding))
             {
-                if (!IsLastCycleActionEqual(Model2DOFActionTypes.PreviousAction, GetCurrentSettings) ||
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SpecialPrevious, GetCurrentSettings) ||
                     debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
                 {
                     PlayerModel.SelectPreviousSpecialAction();
@@ -386,14 +386,14 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 }
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.IncreaseSpecialAction].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.IncreaseSpecialAction].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialIncrease].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialIncrease].MouseBinding))
             {
                 WheelUp();
             }
 
-            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.DecreaseSpecialAction].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.DecreaseSpecialAction].MouseBinding))
+            if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialDecrease].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialDecrease].MouseBinding))
             {
                 WheelDown();
             }
@@ -470,8 +470,8 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 PlayerModel.RightControllerGripPress();
             }
 
-            var handle = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HandleTouchPads].KeyBinding) ||
-                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.HandleTouchPads].MouseBinding);
+            var handle = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode].KeyBinding) ||
+                inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode].MouseBinding);
 
             var leftTouchpadPress = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].KeyBinding) ||
                       inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].MouseBinding);

@@ -158,16 +158,16 @@ namespace NORRARO.Vridge.Controllers.Xbox
         {
             switch (PlayerModel.CurrentSpecialAction)
             {
-                case SpecialActionType.Arms:
+                case SpecialActionType.ExtendArms:
                     PlayerModel.IncreaseArmsLength();
                     break;
-                case SpecialActionType.Hands:
+                case SpecialActionType.HandsTilt:
                     PlayerModel.DecreaseHandTilt();
                     break;
-                case SpecialActionType.Head:
+                case SpecialActionType.HeadShouldersDistance:
                     PlayerModel.DecreaseHeadShouldersDistance();
                     break;
-                case SpecialActionType.Shoulders:
+                case SpecialActionType.ShoulderWidth:
                     PlayerModel.IncreaseShouldersWidth();
                     break;
             }
@@ -176,16 +176,16 @@ namespace NORRARO.Vridge.Controllers.Xbox
         {
             switch (PlayerModel.CurrentSpecialAction)
             {
-                case SpecialActionType.Arms:
+                case SpecialActionType.ExtendArms:
                     PlayerModel.DecreaseArmsLength();
                     break;
-                case SpecialActionType.Hands:
+                case SpecialActionType.HandsTilt:
                     PlayerModel.IncreaseHandTilt();
                     break;
-                case SpecialActionType.Head:
+                case SpecialActionType.HeadShouldersDistance:
                     PlayerModel.IncreaseHeadShouldersDistance();
                     break;
-                case SpecialActionType.Shoulders:
+                case SpecialActionType.ShoulderWidth:
                     PlayerModel.DecreaseShouldersWidth();
                     break;
             }
@@ -250,26 +250,26 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 PlayerModel.Jump();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectArms]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialArmsLength]))
             {
-                PlayerModel.SelectActionType(SpecialActionType.Arms);
+                PlayerModel.SelectActionType(SpecialActionType.ExtendArms);
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectHands]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHandsTilt]))
             {
-                PlayerModel.SelectActionType(SpecialActionType.Hands);
+                PlayerModel.SelectActionType(SpecialActionType.HandsTilt);
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectHead]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialHeadShoulderDistance]))
             {
-                PlayerModel.SelectActionType(SpecialActionType.Head);
+                PlayerModel.SelectActionType(SpecialActionType.HeadShouldersDistance);
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectShoulders]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialShouldersWidth]))
             {
-                PlayerModel.SelectActionType(SpecialActionType.Shoulders);
+                PlayerModel.SelectActionType(SpecialActionType.ShoulderWidth);
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectNextAction]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialNext]))
             {
 
-                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SelectNextAction, GetCurrentSettings) ||
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SpecialNext, GetCurrentSettings) ||
                     debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
                 {
                     PlayerModel.SelectNextSpecialAction();
@@ -277,10 +277,10 @@ namespace NORRARO.Vridge.Controllers.Xbox
                     debounceAccumulator = 0;
                 }
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SelectPreviousAction]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialPrevious]))
             {
 
-                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SelectPreviousAction, GetCurrentSettings) ||
+                if (!IsLastCycleActionEqual(Model2DOFActionTypes.SpecialPrevious, GetCurrentSettings) ||
                     debounceAccumulator > BUTTONS_DEBOUNCE_MILLISECONDS)
                 {
                     PlayerModel.SelectPreviousSpecialAction();
@@ -290,24 +290,24 @@ namespace NORRARO.Vridge.Controllers.Xbox
 
             }
 
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ActionUp]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialIncrease]))
             {
                 SpecialUp();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.ActionDown]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.SpecialDecrease]))
             {
                 SpecialDown();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftMenuButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerMenuPress]))
             {
                 PlayerModel.LeftControllerMenuPress();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightMenuButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerMenuPress]))
             {
                 PlayerModel.RightControllerMenuPress();
             }
 
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftSystemButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerSystemPress]))
             {
                 if (GetCurrentSettings.Model2DOFSettings.DelayLeftSystemPress)
                 {
@@ -332,7 +332,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
                 LeftSystemButtonTimer.Restart();
             }
 
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightSystemButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerSystemPress]))
             {
                 if (GetCurrentSettings.Model2DOFSettings.DelayRightSystemPress)
                 {
@@ -356,18 +356,18 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 RightSystemButtonTimer.Restart();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftGripButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerGripPress]))
             {
                 PlayerModel.LeftControllerGripPress();
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightGripButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerGripPress]))
             {
                 PlayerModel.RightControllerGripPress();
             }
 
-            bool TriggerOnlyThenGrip = inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.TriggerOnlyThenGrip]);
+            bool TriggerOnlyThenGrip = inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode]);
 
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftTriggerButton]) || inputState.LeftTrigger > 0)
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTriggerPress]) || inputState.LeftTrigger > 0)
             {
                 if (inputState.LeftTrigger > 0.95)
                 {
@@ -378,7 +378,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
                     PlayerModel.LeftControllerTriggerPress(TriggerOnlyThenGrip, inputState.LeftTrigger);
                 }
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightTriggerButton]) || inputState.RightTrigger > 0)
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTriggerPress]) || inputState.RightTrigger > 0)
             {
                 if (inputState.RightTrigger > 0.95)
                 {
@@ -390,13 +390,13 @@ namespace NORRARO.Vridge.Controllers.Xbox
                 }
             }
 
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftTouchpadButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress]))
             {
                 HandleTouchPadPosition(HandType.Left);
                 PlayerModel.LeftControllerTouchpadPress(TriggerOnlyThenGrip,
                     leftTouchpadPositionX, leftTouchpadPositionY);
             }
-            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightTouchpadButton]))
+            if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress]))
             {
                 HandleTouchPadPosition(HandType.Right);
                 PlayerModel.RightControllerTouchpadPress(TriggerOnlyThenGrip,

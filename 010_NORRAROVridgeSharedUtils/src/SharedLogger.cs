@@ -123,7 +123,7 @@ namespace NORRARO.Vridge.SharedUtils
       LogManager.EnableLogging();
     }
 
-    public static void WriteToConsole(bool val) {
+    public static void WriteToConsole(bool val = true) {
       LogManager.DisableLogging();
       var cfg = LogManager.Configuration;
       var appConsole = cfg.FindTargetByName("console");

@@ -5,7 +5,7 @@ using NORRARO.Vridge.SharedUtils.Settings;
 
 namespace NORRARO.Vridge.SharedUtils {
   public static class StartupCommon {
-    public static void Init(AppType appType, bool logVerbose = false) {
+    public static void Init(AppType appType = AppType.Vridge, bool logVerbose = false) {
       DiagnosticHelper.Init();
 
       // Diagnostics are started before logging is configured, so anything logged here uses the

@@ -20,6 +20,7 @@ using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Diagnostic;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using NORRARO.Vridge.Transmission.Injection;
 using NORRARO.Vridge.Transmission.IO;
@@ -114,7 +115,7 @@ namespace NORRARO.Vridge.Transmission
                     ToggleConsoleVisibility(false);
                 }
                 else
-                    DiagnosticHelper.HandleException(new Exception("Can't link to parent process events."), ProblemSeverity.NonFatal);
+                    DiagnosticHelper.HandleException(new Exception("Can't link to parent process events."), ProblemSeverity.Warning);
 
             }
 

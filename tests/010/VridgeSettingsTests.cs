@@ -38,6 +38,22 @@ namespace NORRARO.Tests._010
         }
 
         [Fact]
+        public void SnapshotAndCopyFromAreIndependentOfCurrent()
+        {
+            VridgeSettings.UseDefaultSettings();
+            var snapshot = VridgeSettings.Snapshot();
+            snapshot.Codec = NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderCodec.HEVC;
+            snapshot.GamepadControllerSettings.IsEnabled = true;
+            var staged = new VridgeSettings();
+            staged.CopyFrom(VridgeSettings.Current);
+            staged.RemoteSettings.StreamSettings.IPD = 0.07f;
+
+            Assert.Equal(NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderCodec.H264, VridgeSettings.Current.Codec);
+            Assert.False(VridgeSettings.Current.GamepadControllerSettings.IsEnabled);
+            Assert.NotEqual(0.07f, VridgeSettings.Current.RemoteSettings.StreamSettings.IPD);
+        }
+
+        [Fact]
         public void ChangingTheFileOnDiskRaisesSettingsChangedWithTheChangedNames()
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

@@ -21,6 +21,7 @@ using NORRARO.Vridge.Launcher.ViewModels.Integrations;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
+using SteamvrHelper = NORRARO.Vridge.SharedUtils.Settings.Helpers.SteamvrHelper;
 
 using WPFLocalizeExtension.Engine;
 using IntegrationType = NORRARO.Vridge.Launcher.Enums.IntegrationType;
@@ -115,12 +116,12 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
         public bool IsWiFiChecked
         {
-            get => SelectedConnectionType == ConnectionType.Wifi;
+            get => SelectedConnectionType == ConnectionType.WiFi;
             set
             {
                 if (value)
                 {
-                    SelectedConnectionType = ConnectionType.Wifi;
+                    SelectedConnectionType = ConnectionType.WiFi;
                     PhonePopupViewModel.ForceClosePopups();
                 }
             }

@@ -35,6 +35,7 @@ using NORRARO.Vridge.Launcher.Views.Modal.StaticSettingsViews.Integrations;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
+using SteamvrHelper = NORRARO.Vridge.SharedUtils.Settings.Helpers.SteamvrHelper;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using WPFLocalizeExtension.Engine;
@@ -315,7 +316,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
         private static void OpenGameWarpPurchase()
         {
-            SteamHelper.Instance.OpenStoreOnProduct(DlcType.GameWarp);
+            SteamHelper.Instance.OpenStoreOnProduct(DlcType.Gamewarp);
         }
 
         public void ChangeGameWarpActionButtonDisplay(bool isShown)

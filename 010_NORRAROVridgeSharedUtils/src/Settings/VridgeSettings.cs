@@ -75,6 +75,10 @@ namespace NORRARO.Vridge.SharedUtils.Settings
         public double ControllerPoseAgeDefault { get; set; } = 0.04;
         public double ControllerPoseAgeQuest { get; set; } = 0.04;
         public bool MoonlightMode { get; set; }
+        /// <summary>Distortion of the stream view window (003).</summary>
+        public DistortSettings StreamViewDistort { get; set; } = DistortSettings.Default;
+        /// <summary>Name of the screen the stream view window opens on; null for the primary one.</summary>
+        public string MonitorOutput { get; set; }
         public GamewarpSettings GamewarpSettings { get; set; } = GamewarpSettings.Default;
         public bool GamewarpInputSimulationAllowed { get; set; }
         public MouseKeyboardSettings MouseKeyboardControllerSettings { get; set; } = MouseKeyboardSettings.Default;

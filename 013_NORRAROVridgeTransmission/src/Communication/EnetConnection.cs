@@ -7,6 +7,7 @@ using NORRARO.Shared.Config;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
@@ -367,10 +368,10 @@ namespace NORRARO.Vridge.Transmission.Communication
                 case ConnectionMode.Reliable:
                     sendFlags = PacketFlags.Reliable;
                     break;
-                case ConnectionMode.UnreliableLow:
+                case ConnectionMode.Unreliable:
                     sendFlags = PacketFlags.UnreliableFragmented;
                     break;
-                case ConnectionMode.UnreliableHigh:
+                case ConnectionMode.KeyframeReliable:
                     sendFlags = PacketFlags.UnreliableFragmented;
                     break;
                 default:
@@ -413,7 +414,7 @@ namespace NORRARO.Vridge.Transmission.Communication
                     case FPSMode.Native:
                         VridgeSettings.Current.FPS = device.RefreshRateHz;
                         break;
-                    case FPSMode.NativeDiv2:
+                    case FPSMode.HalfNative:
                         VridgeSettings.Current.FPS = device.RefreshRateHz / 2;
                         break;
                 }

@@ -104,7 +104,7 @@ namespace NORRARO.Vridge.Transmission.D3D11
 			var adapters = availableAdapters;
 
 
-			if (VridgeSettings.Current.GPUSelectionMode == GPUSelectionMode.SelectByGameLauncher)
+			if (VridgeSettings.Current.GPUSelectionMode == GPUSelectionMode.Manual)
 			{
 				var first = VridgeSettings.Current.GPUIndex;
 				// The settings index is not range-checked against the adapter list.

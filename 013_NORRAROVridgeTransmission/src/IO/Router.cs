@@ -13,6 +13,7 @@ using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
+using SteamvrHelper = NORRARO.Vridge.SharedUtils.Settings.Helpers.SteamvrHelper;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using NORRARO.Vridge.Transmission.D3D11;
@@ -165,7 +166,7 @@ namespace NORRARO.Vridge.Transmission.IO
             instance.pluginHost.Init();
 
             HotKeyManager.RegisterListener(VridgeHotkeys.Recenter, Recenter);
-            HotKeyManager.RegisterListener(VridgeHotkeys.CameraPreview, ToggleCamera);
+            HotKeyManager.RegisterListener(VridgeHotkeys.ToggleCameraPreview, ToggleCamera);
 
             instance.Gamewarp = new GamewarpSystem();
 
@@ -411,9 +412,9 @@ namespace NORRARO.Vridge.Transmission.IO
                 {
                     var encType = VridgeSettings.Current.PrefEncoder;
                     var codec = VridgeSettings.Current.Codec;
-                    if (encType == EncoderType.NVIDIA || encType == EncoderType.AMD)
+                    if (encType == EncoderType.NVENC || encType == EncoderType.MFAnyGPU)
                     {
-                        VridgeSettings.Current.PrefEncoder = EncoderType.OpenH264;
+                        VridgeSettings.Current.PrefEncoder = EncoderType.MFSoftware;
                         VridgeSettings.Current.Codec = EncoderCodec.H264;
                         UseEncoder(true);
                         VridgeSettings.Current.PrefEncoder = encType;

@@ -11,7 +11,7 @@ namespace NORRARO.Vridge.Transmission.Utils
     {
         public static void WithEnetInitError(Exception x)
         {
-            DiagnosticHelper.HandleException(x, ProblemSeverity.AppCrash);
+            DiagnosticHelper.HandleException(x, ProblemSeverity.FatalControlled);
             Environment.Exit(-100100);
         }
     }

@@ -73,7 +73,7 @@ namespace NORRARO.Vridge.Transmission.Utils
             // Needs both an unlimited service entry and a successful login; because &&
             // short-circuits, the login is tried only when the entry exists.
             return premiumData.UserServices.Any(x => x.Type == ServiceType.SteamVRidge && x.IsUnlimited)
-                            && SteamHelper.Instance.Login(LoginType.AppID_2727870);
+                            && SteamHelper.Instance.Login(LoginType.Full);
         }
 
         internal static void ReadPremiumData()

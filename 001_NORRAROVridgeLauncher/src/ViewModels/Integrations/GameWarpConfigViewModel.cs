@@ -230,13 +230,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         /// </summary>
         public bool ExternalSBS
         {
-            get => (VridgeSettings.Current.GamewarpSettings.ContentType == ContentType.SBS) ? true : false;
+            get => (VridgeSettings.Current.GamewarpSettings.ContentType == ContentType.SideBySide) ? true : false;
             set
             {
                 if (value)
-                    VridgeSettings.Current.GamewarpSettings.ContentType = ContentType.SBS;
+                    VridgeSettings.Current.GamewarpSettings.ContentType = ContentType.SideBySide;
                 else
-                    VridgeSettings.Current.GamewarpSettings.ContentType = ContentType.Mono;
+                    VridgeSettings.Current.GamewarpSettings.ContentType = ContentType.Normal;
                 base.RaisePropertyChanged(nameof(ExternalSBS));
                 UpdateLiveSettingsWithDebounce();
             }

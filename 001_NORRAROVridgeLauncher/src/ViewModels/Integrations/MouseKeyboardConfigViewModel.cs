@@ -19,6 +19,7 @@ using NORRARO.Vridge.Controllers.MouseKeyboard;
 using NORRARO.Vridge.Launcher.Global;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.SharedUtils.Settings;
+using SteamvrHelper = NORRARO.Vridge.SharedUtils.Settings.Helpers.SteamvrHelper;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using System.Collections.Generic;
@@ -408,7 +409,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 });
             }
 
-            MouseWheelActionTypes = new List<SpecialActionType>() { SpecialActionType.None, SpecialActionType.Rotation, SpecialActionType.HotkeyRotation, SpecialActionType.JumpMovement };
+            MouseWheelActionTypes = new List<SpecialActionType>() { SpecialActionType.ExtendArms, SpecialActionType.HeadShouldersDistance, SpecialActionType.HandsTilt, SpecialActionType.ShoulderWidth };
             // The command takes the action as its parameter, so one command serves every binding
             // button on the page.
             BindButtonCommand = new RelayCommand<Model2DOFActionTypes>(BindButton);

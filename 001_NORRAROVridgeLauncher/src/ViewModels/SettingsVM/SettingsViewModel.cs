@@ -28,6 +28,7 @@ using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.Launcher.Views.Modal;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
@@ -265,9 +266,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
 
             // Both the keyboard and the gamepad parts are loaded; UpdateShortcutText shows the
             // gamepad combo whenever it is not None.
-            currentKey = (int)stagedVridgeSettings.Hotkeys[VridgeHotkeys.Center].Key;
-            currentModifiers = (int)stagedVridgeSettings.Hotkeys[VridgeHotkeys.Center].Modifiers;
-            currentGamepadCombo = stagedVridgeSettings.Hotkeys[VridgeHotkeys.Center].GamepadCombo;
+            currentKey = (int)stagedVridgeSettings.Hotkeys[VridgeHotkeys.Recenter].Key;
+            currentModifiers = (int)stagedVridgeSettings.Hotkeys[VridgeHotkeys.Recenter].Modifiers;
+            currentGamepadCombo = stagedVridgeSettings.Hotkeys[VridgeHotkeys.Recenter].GamepadCombo;
             UpdateShortcutText();
         }
 
@@ -280,11 +281,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             if (currentGamepadCombo != GamepadButtonFlags.None)
             {
-                stagedVridgeSettings.Hotkeys[VridgeHotkeys.Center] = new Hotkey(currentGamepadCombo);
+                stagedVridgeSettings.Hotkeys[VridgeHotkeys.Recenter] = new Hotkey(currentGamepadCombo);
             }
             else
             {
-                stagedVridgeSettings.Hotkeys[VridgeHotkeys.Center] = new Hotkey(currentKey, currentModifiers);
+                stagedVridgeSettings.Hotkeys[VridgeHotkeys.Recenter] = new Hotkey(currentKey, currentModifiers);
             }
         }
 
@@ -375,21 +376,21 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
                 // Windows 7, then EncoderTypeQuickSync without IsIntelHDWithQS.
                 VridgeEncoderType newSelection = value.ToVridgeEnum();
 
-                if (newSelection == VridgeEncoderType.EncoderTypeNVENC && HardwareInfo.IsNT6 && HardwareInfo.IsNvidia)
+                if (newSelection == VridgeEncoderType.NVENC && HardwareInfo.IsNT6 && HardwareInfo.IsNvidia)
                 {
                     ShowIncompatibleError();
                 }
-                else if (newSelection != VridgeEncoderType.EncoderTypeMediaFoundation && HardwareInfo.IsWin7)
+                else if (newSelection != VridgeEncoderType.MFAnyGPU && HardwareInfo.IsWin7)
                 {
                     ShowIncompatibleError();
                 }
-                else if (newSelection == VridgeEncoderType.EncoderTypeQuickSync && !HardwareInfo.IsIntelHDWithQS)
+                else if (newSelection == VridgeEncoderType.MFQuickSync && !HardwareInfo.IsIntelHDWithQS)
                 {
                     ShowIncompatibleError();
                 }
 
                 //Automatically disable HEVC if the encoder does not support it
-                if (newSelection != VridgeEncoderType.EncoderTypeNVENC && IsHEVCEnabled)
+                if (newSelection != VridgeEncoderType.NVENC && IsHEVCEnabled)
                 {
                     // Turning HEVC off goes through the IsHEVCEnabled setter, which stores H264
                     // and skips its own encoder switch because the value is false.
@@ -520,7 +521,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
             get
             {
                 // HEVC on means codec Hevc in the staged settings, and off means H264.
-                return (stagedVridgeSettings.Codec == EncoderCodec.Hevc);
+                return (stagedVridgeSettings.Codec == EncoderCodec.HEVC);
             }
             set
             {
@@ -536,7 +537,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
                     SelectedEncoder = HardwareInfo.IsNvidiaWithHEVC ? EncoderType.EncoderTypeNVENC : EncoderType.EncoderTypeMediaFoundation;
                 }
 
-                stagedVridgeSettings.Codec = value ? EncoderCodec.Hevc : EncoderCodec.H264;
+                stagedVridgeSettings.Codec = value ? EncoderCodec.HEVC : EncoderCodec.H264;
                 RaisePropertyChanged("IsHEVCEnabled");
             }
         }

@@ -31,7 +31,7 @@ namespace NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => HandleException((Exception)e.ExceptionObject, ProblemSeverity.Fatal);
         }
 
-        public static void HandleException(Exception exception, ProblemSeverity severity, Dictionary<string, string> extraProps = null)
+        public static void HandleException(Exception exception, ProblemSeverity severity = ProblemSeverity.Warning, Dictionary<string, string> extraProps = null)
         {
             // This dereferences Insights, so Init must run first.
             Insights.TrackException(exception, severity, extraProps);

@@ -73,7 +73,7 @@ namespace NORRARO.Vridge.SharedUtils.Diagnostic.Insights
             Telemetry.TrackEvent(evType);
         }
 
-        public void OnVrLaunch(string type, Stopwatch sw)
+        public void OnVrLaunch(string type, Stopwatch sw = null)
         {
             // The event name embeds the type, so each launch type becomes a separate event name.
             var evType = new EventTelemetry("Play " + type + " clicked");

@@ -31,6 +31,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Enums
         Daydream,
         GearVr,
         Focus,
-        Ios
+        Ios,
+        VSXL,
+        VrHeadset
     }
 }

@@ -24,7 +24,9 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Enums
         MFQuickSync,
         MFSoftware,
         NVENC,
-        LegacyNVENC
+        LegacyNVENC,
+        IntelSW,
+        FFmpeg
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

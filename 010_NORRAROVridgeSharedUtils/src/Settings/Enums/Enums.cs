@@ -53,6 +53,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Enums
     {
         Native,
         HalfNative,
-        Custom
+        Custom,
+        Unlimited
     }
 }

@@ -23,7 +23,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
         {
             // There's no default optix support for legacy machines.
             if (HardwareInfo.IsWin7)
-                bannedEncoders.Add(EncoderType.Nvidia);
+                bannedEncoders.Add(EncoderType.NVENC);
         }
 
         /// <summary> Will either return true and switch <see cref="VridgeSettings.PrefEncoder"/> to something that works. Otherwise false. </summary>
@@ -38,10 +38,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
             if (cfg.Codec == EncoderCodec.H264)
             {
                 // Windows 7 doesn't support direct nvidia, legacy fallback.
-                if (cfg.PrefEncoder == EncoderType.Nvidia)
+                if (cfg.PrefEncoder == EncoderType.NVENC)
                 {
-                    LogDegradation(cfg.PrefEncoder, EncoderType.LegacyNvidia);
-                    cfg.PrefEncoder = EncoderType.LegacyNvidia;
+                    LogDegradation(cfg.PrefEncoder, EncoderType.LegacyNVENC);
+                    cfg.PrefEncoder = EncoderType.LegacyNVENC;
                     return true;
                 }
 
@@ -54,17 +54,17 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
                 }
 
                 // Only applies to Windows 10+ only from here.
-                if (cfg.PrefEncoder == EncoderType.LegacyNvidia)
+                if (cfg.PrefEncoder == EncoderType.LegacyNVENC)
                 {
-                    LogDegradation(cfg.PrefEncoder, EncoderType.IntelHW);
-                    cfg.PrefEncoder = EncoderType.IntelHW;
+                    LogDegradation(cfg.PrefEncoder, EncoderType.MFQuickSync);
+                    cfg.PrefEncoder = EncoderType.MFQuickSync;
 
                     return true;
                 }
 
                 // Intel hardware falls to Intel software only when Quick Sync is reported;
                 // otherwise it goes straight to the generic software encoder.
-                if (cfg.PrefEncoder == EncoderType.IntelHW)
+                if (cfg.PrefEncoder == EncoderType.MFQuickSync)
                 {
                     if (HardwareInfo.IsIntelHDWithQS)
                     {
@@ -73,8 +73,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
                     }
                     else
                     {
-                        LogDegradation(cfg.PrefEncoder, EncoderType.Software);
-                        cfg.PrefEncoder = EncoderType.Software;
+                        LogDegradation(cfg.PrefEncoder, EncoderType.MFSoftware);
+                        cfg.PrefEncoder = EncoderType.MFSoftware;
                     }
 
                     return true;
@@ -82,8 +82,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
 
                 if (cfg.PrefEncoder == EncoderType.IntelSW)
                 {
-                    LogDegradation(cfg.PrefEncoder, EncoderType.Software);
-                    cfg.PrefEncoder = EncoderType.Software;
+                    LogDegradation(cfg.PrefEncoder, EncoderType.MFSoftware);
+                    cfg.PrefEncoder = EncoderType.MFSoftware;
 
                     return true;
                 }

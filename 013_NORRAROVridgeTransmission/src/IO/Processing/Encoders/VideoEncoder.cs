@@ -53,7 +53,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
             if (encoderImpl is NvencEncoder && !GPUContext.Instance.NvidiaAdapterInUse)
             {
                 SharedLogger.Debug("Switching to indirect Nvidia encoder.");
-                LoadEncoder(EncoderType.LegacyNvidia);
+                LoadEncoder(EncoderType.LegacyNVENC);
                 SharedLogger.Debug("Switch complete.");
             }
             
@@ -61,11 +61,11 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
             // Nvidia has not been banned, so a banned direct encoder is not reloaded each frame.
             if (encoderImpl is LegacyNvencEncoder
                 && GPUContext.Instance.NvidiaAdapterInUse
-                && VridgeSettings.Current.PrefEncoder != EncoderType.LegacyNvidia
-                && !compatibilityHandler.IsBanned(EncoderType.Nvidia))
+                && VridgeSettings.Current.PrefEncoder != EncoderType.LegacyNVENC
+                && !compatibilityHandler.IsBanned(EncoderType.NVENC))
             {
                 SharedLogger.Debug("Switching to direct Nvidia encoder.");
-                LoadEncoder(EncoderType.Nvidia);
+                LoadEncoder(EncoderType.NVENC);
                 SharedLogger.Debug("Switch complete.");
             }
 
@@ -115,10 +115,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
             }
 
             // Enforce legacy Nvidia on Windows 7
-            if (settings.PrefEncoder == EncoderType.Nvidia && HardwareInfo.IsWin7)
+            if (settings.PrefEncoder == EncoderType.NVENC && HardwareInfo.IsWin7)
             {
                 SharedLogger.Info("Legacy OS detected (Windows 7). Switching NVENC->LegacyNVENC.");
-                settings.PrefEncoder = EncoderType.LegacyNvidia;
+                settings.PrefEncoder = EncoderType.LegacyNVENC;
             }
 
             SharedLogger.Info("Encoder starting with " + settings);
@@ -129,11 +129,11 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
                 {
                     // Direct Nvidia needs the Nvidia adapter in use; otherwise an Nvidia request
                     // falls through to the legacy path.
-                    case EncoderType.Nvidia when GPUContext.Instance.NvidiaAdapterInUse:
+                    case EncoderType.NVENC when GPUContext.Instance.NvidiaAdapterInUse:
                         encoderImpl = new NvencEncoder(settings);
                         break;
-                    case EncoderType.Nvidia:
-                    case EncoderType.LegacyNvidia:
+                    case EncoderType.NVENC:
+                    case EncoderType.LegacyNVENC:
                         encoderImpl = new LegacyNvencEncoder(settings);
                         break;
                     default:

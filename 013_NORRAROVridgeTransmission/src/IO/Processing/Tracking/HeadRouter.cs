@@ -90,9 +90,9 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             // override.
             switch (FreeTrackUserSetting)
             {
-                case FreeTrackMode.OverridesAll when source != TrackingSampleSource.FreeTrack:
-                case FreeTrackMode.OverriddenByExternalApi when source == TrackingSampleSource.ExternalApi:
-                case FreeTrackMode.OverridesStandardInput when source == TrackingSampleSource.FreeTrack:
+                case FreeTrackMode.FreeTrackFull when source != TrackingSampleSource.FreeTrack:
+                case FreeTrackMode.PhoneOrientationFreeTrackPosition when source == TrackingSampleSource.ExternalApi:
+                case FreeTrackMode.PhoneOrientation when source == TrackingSampleSource.FreeTrack:
                     return;
             }
 

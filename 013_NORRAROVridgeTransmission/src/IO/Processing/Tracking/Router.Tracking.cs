@@ -134,7 +134,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                     if (controller.Position != null) {
                         extraParams.Add("ControllerPosition", string.Join(", ", controller.Position));
                     }
-                    DiagnosticHelper.Insights.TrackException(e, ProblemSeverity.Error, extraParams);
+                    DiagnosticHelper.Insights.TrackException(e, ProblemSeverity.Warning, extraParams);
                     DiagnosticHelper.Insights.Flush();
                     // Rethrows after reporting, so the remaining controllers in this packet are
                     // skipped.

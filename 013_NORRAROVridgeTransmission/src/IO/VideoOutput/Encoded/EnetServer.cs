@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.SharedUtils.Settings;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
 using NORRARO.Vridge.Transmission.Communication;
@@ -65,7 +66,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
 
         // Keyframe detection applies only in Lines mode; in other modes only the ForceIdr flag
         // marks a keyframe.
-        if (VridgeSettings.Current.ConnectionMode == ConnectionMode.Lines)
+        if (VridgeSettings.Current.ConnectionMode == ConnectionMode.KeyframeReliable)
         {
             if (frame.Codec == FrameData.CodecType.H264)
             {

@@ -12,6 +12,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
   using System.Threading;
   using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
   using NORRARO.Vridge.SharedUtils.Settings;
+  using NORRARO.Vridge.SharedUtils.Settings.Enums;
 
   public class VridgeBridge
   {
@@ -162,18 +163,18 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     [MethodImpl(MethodImplOptions.Synchronized)]
     public void UpdateTrackingData(int dataFormat, byte[] data, TrackingSampleSource source) {
 
-      if (FreeTrackMode == FreeTrackMode.Extended) {
+      if (FreeTrackMode == FreeTrackMode.FreeTrackFull) {
         if (source != TrackingSampleSource.FreeTrack)
           return;
-      } else if (FreeTrackMode == FreeTrackMode.Enabled) {
+      } else if (FreeTrackMode == FreeTrackMode.PhoneOrientationFreeTrackPosition) {
         if (source == TrackingSampleSource.APIExternal)
           return;
-      } else if (FreeTrackMode == FreeTrackMode.Disabled) {
+      } else if (FreeTrackMode == FreeTrackMode.PhoneOrientation) {
         if (source == TrackingSampleSource.FreeTrack)
           return;
       }
 
-      if (FreeTrackMode != FreeTrackMode.Disabled && source == TrackingSampleSource.APIExternal)
+      if (FreeTrackMode != FreeTrackMode.PhoneOrientation && source == TrackingSampleSource.APIExternal)
         return;
 
       var packetData = new byte[data.Length + 4];
@@ -303,8 +304,8 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
         if (nptData.IsInitialized) {
           bool res = nptData.FTGetData(ref data);
           if (res) {
-            var head = FreeTrackClient.GetByte(data, FreeTrackMode == FreeTrackMode.Extended);
-            var datatype = FreeTrackMode == FreeTrackMode.Extended ? 3 : 5;
+            var head = FreeTrackClient.GetByte(data, FreeTrackMode == FreeTrackMode.FreeTrackFull);
+            var datatype = FreeTrackMode == FreeTrackMode.FreeTrackFull ? 3 : 5;
             UpdateTrackingData(datatype, head, TrackingSampleSource.FreeTrack);
 
             Thread.Sleep(5);

@@ -223,20 +223,20 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             Logger.Info($"User choice is: {settings.Codec} by {settings.PrefEncoder}");
             // HEVC is rejected early unless the preference is GPU or Quick Sync. The software path
             // never has an HEVC encoder.
-            if (settings.Codec == EncoderCodec.HEVC && settings.PrefEncoder != EncoderType.MediaFoundationGpu && settings.PrefEncoder != EncoderType.MediaFoundationQuickSync)
+            if (settings.Codec == EncoderCodec.HEVC && settings.PrefEncoder != EncoderType.MFAnyGPU && settings.PrefEncoder != EncoderType.MFQuickSync)
             {
                 throw new NotSupportedException("HEVC currently works only with Media Foundation / Quick Sync encoders.");
             }
 
             switch (settings.PrefEncoder)
             {
-                case EncoderType.MediaFoundationQuickSync:
+                case EncoderType.MFQuickSync:
                     {
                         Logger.Info("Selecting Intel Quick Sync");
                         pickedMFT = ChooseBetween264And265(h264IntelMFT, hevcIntelMFT, settings);
                         break;
                     }
-                case EncoderType.MediaFoundationSoftware:
+                case EncoderType.MFSoftware:
                     {
                         Logger.Info("Selecting software encoder.");
                         pickedMFT = h264SoftMFT;

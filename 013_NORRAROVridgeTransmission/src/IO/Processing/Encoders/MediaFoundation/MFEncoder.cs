@@ -223,7 +223,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
                     if (consecutiveFailures++ > 5)
                     {
                         Logger.Fatal("Can't recover from invalid encoder state. Crashing.");
-                        DiagnosticHelper.HandleException(ex, ProblemSeverity.Dangerous);
+                        DiagnosticHelper.HandleException(ex, ProblemSeverity.FatalControlled);
                     }
 
                     // For this specific HRESULT, the encoder is switched with a growing delay:

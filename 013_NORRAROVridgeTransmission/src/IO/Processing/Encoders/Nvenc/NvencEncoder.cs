@@ -95,7 +95,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.Nvenc
                         settings.FPS, nvEncLogger,
                         settings.VideoNvencIntraRefreshPeriod,
                         settings.VideoNvencIntraRefreshDuration,
-                        settings.Codec == SharedUtils.Settings.Enums.EncoderCodec.Hevc, 
+                        settings.Codec == SharedUtils.Settings.Enums.EncoderCodec.HEVC, 
                         GPUContext.Instance.UsedAdapterId);
                 }
                 Logger.Info("NVENC init successful.");
@@ -374,7 +374,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.Nvenc
                             PixelFormatTransformer.BufferManager.ReturnBuffer(lastAwaitingFrame.Value.bitmap);
                             if (res != 0)
                             {
-                                DiagnosticHelper.HandleException(new Exception("NVENC failed with error: " + res), ProblemSeverity.Dangerous);
+                                DiagnosticHelper.HandleException(new Exception("NVENC failed with error: " + res), ProblemSeverity.FatalControlled);
                             }
                         }
                         

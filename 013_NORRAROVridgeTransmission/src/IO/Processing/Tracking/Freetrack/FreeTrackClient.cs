@@ -68,10 +68,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking.Freetrack
 
                     if (isOperational)
                     {
-                        var positionalPose = ftClient.GetByte(data, FreeTrackMode == FreeTrackMode.OverridesAll);
+                        var positionalPose = ftClient.GetByte(data, FreeTrackMode == FreeTrackMode.FreeTrackFull);
                         // Format 0x03 sends orientation plus position; 0x05 sends position only,
                         // matching GetByte's buffer.
-                        var freetrackDof = FreeTrackMode == FreeTrackMode.OverridesAll ? 0x03 : 0x05;
+                        var freetrackDof = FreeTrackMode == FreeTrackMode.FreeTrackFull ? 0x03 : 0x05;
 
                         if (positionalPose != null)
                             Router.Instance.Tracking?.Head?.SubmitHeadTrackingData(freetrackDof, positionalPose, TrackingSampleSource.FreeTrack);
