@@ -1,26 +1,31 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
+using MediaFoundation;
+using MediaFoundation.Transform;
 using SharpDX;
 
 namespace NORRARO.Vridge.SharedUtils
 {
     /// <summary>
     /// Lists the H.264 encoder MFTs that Media Foundation offers, by name in upper case (as
-    /// HardwareInfo matches them). Media Foundation is absent off Windows: the platform offers none.
+    /// HardwareInfo matches them).
     /// </summary>
     public static class MFUtils
     {
         public static List<string> GetAvailableH264MFTs(bool hardwareOnly)
         {
-            return MediaFoundationPlatform.EnumH264Encoders(hardwareOnly).Select(n => n.ToUpperInvariant()).ToList();
-        }
-    }
+            var output = new MFTRegisterTypeInfo { guidMajorType = MFMediaType.Video, guidSubtype = MFMediaType.H264 };
+            var flags = hardwareOnly ? MFT_EnumFlag.Hardware | MFT_EnumFlag.SortAndFilter : MFT_EnumFlag.All;
+            MFExtern.MFTEnumEx(MFTransformCategory.MFT_CATEGORY_VIDEO_ENCODER, flags, null, output, out IMFActivate[] mfts, out int count);
 
-    /// <summary>Stand-in for Media Foundation's MFTEnumEx: a platform with no encoders installed.</summary>
-    static class MediaFoundationPlatform
-    {
-        public static IEnumerable<string> EnumH264Encoders(bool hardwareOnly) => Enumerable.Empty<string>();
+            var names = new List<string>();
+            for (int i = 0; i < count; i++)
+            {
+                mfts[i].GetAllocatedString(MFAttributesClsid.MFT_FRIENDLY_NAME_Attribute, out string name, out _);
+                names.Add(name.ToUpperInvariant());
+            }
+            return names;
+        }
     }
 
     public static class QuaternionHelper

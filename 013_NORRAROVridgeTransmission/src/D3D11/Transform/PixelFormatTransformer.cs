@@ -12,6 +12,7 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.Transmission.Packets.Stream;
 using NORRARO.Vridge.Transmission.Utils;
 using Buffer = SharpDX.Direct3D11.Buffer;
+using MapFlags = SharpDX.Direct3D11.MapFlags;
 using ObjectDisposedException = System.ObjectDisposedException;
 
 namespace NORRARO.Vridge.Transmission.D3D11.Transform
@@ -171,7 +172,7 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
         /// Returns a Media Foundation buffer holding the Y plane then the UV plane back to back.
         /// The buffer is null when allocation fails; the staging maps are still released.
         /// </summary>
-        public (IMFMediaBuffer mediaBuffer, TimeWarpFrameData TimeWarpFrameData) TransformToNV12AsIMFMediaBuffer(ShaderResourceView srvSource)
+        public (IMFMediaBuffer buffer, TimeWarpFrameData timeWarpFrameData) TransformToNV12AsIMFMediaBuffer(ShaderResourceView srvSource)
         {
             preprocessClock.Start();
             
@@ -211,7 +212,7 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
         /// Returns a pooled array that may be larger than bufSizeTotal; only the first bufSizeTotal
         /// bytes hold the frame. The caller should return it to BufferManager.
         /// </summary>
-        public (byte[] array, TimeWarpFrameData TimeWarpFrameData) TransformToNV12AsByteArr(ShaderResourceView srvSource)
+        public (byte[] bitmap, TimeWarpFrameData timeWarpFrameData) TransformToNV12AsByteArr(ShaderResourceView srvSource)
         {
             var context = Device.ImmediateContext;
 

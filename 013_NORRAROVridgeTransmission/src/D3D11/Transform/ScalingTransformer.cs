@@ -67,7 +67,7 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
 
         // Applies a transform filter (rescale and distort) on the source view,
         // and returns a TextureHandle to the transformed texture.
-        public (IntPtr Handle, TimeWarpFrameData TimeWarpFrameData) TransformScalingOnly(ShaderResourceView srvSource)
+        public (IntPtr texPtr, TimeWarpFrameData TimeWarpFrameData) TransformScalingOnly(ShaderResourceView srvSource)
         {
             // Waits up to 1000 ms for key 0. On failure the error is logged and drawing still goes
             // ahead.

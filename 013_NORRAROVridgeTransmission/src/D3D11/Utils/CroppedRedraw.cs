@@ -6,6 +6,7 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.D3D11.Effects;
 using NORRARO.Vridge.Transmission.IO.Capture.Sources.Desktop;
+using MapFlags = SharpDX.Direct3D11.MapFlags;
 
 namespace NORRARO.Vridge.Transmission.D3D11.Utils
 {

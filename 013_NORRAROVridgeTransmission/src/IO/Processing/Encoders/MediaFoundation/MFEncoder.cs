@@ -7,10 +7,9 @@ using SharpDX.Direct3D11;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.Transmission.Diagnostic;
-using NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation.AMDDetection;
 using NORRARO.Vridge.Transmission.D3D11.Transform;
 using NORRARO.Vridge.Transmission.Model.External;
-using NORRARO.Vridge.Transmission.Packets.FrameData;
+using static NORRARO.Vridge.Transmission.Packets.FrameData;
 using NORRARO.Vridge.Transmission.Packets.Stream;
 using NORRARO.Vridge.Transmission.Utils;
 using Process = System.Diagnostics.Process;
@@ -323,7 +322,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             // for it.
             if (twData == null) return;
             var buf = new byte[sizeof(float) * 16];
-            Buffer.BlockCopy(twData.PoseMatrix, 0, buf, 0, buf.Length);
+            System.Buffer.BlockCopy(twData.PoseMatrix, 0, buf, 0, buf.Length);
             sample.SetBlob(PoseKeyGuid, buf, buf.Length);
         }
 

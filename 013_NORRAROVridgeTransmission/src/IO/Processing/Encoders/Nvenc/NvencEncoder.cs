@@ -11,7 +11,7 @@ using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.D3D11;
 using NORRARO.Vridge.Transmission.D3D11.Transform;
 using NORRARO.Vridge.Transmission.Model.External;
-using NORRARO.Vridge.Transmission.Packets.FrameData;
+using static NORRARO.Vridge.Transmission.Packets.FrameData;
 using NORRARO.Vridge.Transmission.Packets.Stream;
 using NORRARO.Vridge.Transmission.Utils;
 using Process = System.Diagnostics.Process;
