@@ -98,7 +98,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             int[] streamIdentifiersOut = new int[outCount.ToInt32()];
             this.mft.GetStreamIDs(inCount.ToInt32(), streamIdentifiersIn, outCount.ToInt32(), streamIdentifiersOut);
             this.InIdentifier = streamIdentifiersIn.First();
-            int outIdentifier = streamIdentifiersIn.First();
+            int outIdentifier = streamIdentifiersOut.First();
 
             // Any profile other than 100 or 77 is replaced with 77. The value is applied only on
             // the H264 path.

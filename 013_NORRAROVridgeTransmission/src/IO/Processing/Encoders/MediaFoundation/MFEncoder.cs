@@ -299,8 +299,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             Helpers.ThrowOnHResultError(() => MFExtern.MFCreateSample(out pSample));
             Helpers.ThrowOnHResultError(() => pSample.AddBuffer(buffer));
             Helpers.ThrowOnHResultError(() => pSample.SetSampleTime(sampleTime));
-            // This value is in milliseconds, not 100 ns units; at 60 FPS it is 16.
-            Helpers.ThrowOnHResultError(() => pSample.SetSampleDuration(1000 / settings.FPS));
+            // One frame's time in the same 100 ns units; at 60 FPS it is 166,666.
+            Helpers.ThrowOnHResultError(() => pSample.SetSampleDuration(10_000_000L / settings.FPS));
             return pSample;
         }
 
