@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
@@ -5,15 +6,16 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.D3D11;
+using NORRARO.Vridge.Transmission.D3D11.Renderables;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using Device = SharpDX.Direct3D11.Device;
 
 namespace NORRARO.Vridge.Transmission.IO.Capture.Sources.Desktop;
 
 /// <summary>
-/// GameWarp's source: one output of the GPU in use, taken through DXGI desktop duplication. Each
-/// frame is shown to both eyes as a flat screen, placed by the Gamewarp scale and aspect-ratio
-/// settings.
+/// GameWarp's source: one output of the GPU in use, taken through DXGI desktop duplication, with
+/// the mouse pointer drawn over it. Each frame is shown to both eyes as a flat screen, placed by
+/// the Gamewarp scale and aspect-ratio settings.
 /// </summary>
 internal class DesktopSource : CaptureSource
 {
@@ -21,7 +23,12 @@ internal class DesktopSource : CaptureSource
     private readonly OutputDuplication duplication;
     private readonly Texture2D frameTexture;
     private readonly CroppedShaderResourceView frameView;
+    private readonly RenderTargetView frameTarget;
     private bool wasFrameAcquired;
+
+    private TexturedQuad pointer;
+    private int pointerWidth, pointerHeight;
+    private OutputDuplicatePointerPosition pointerPosition;
 
     /// <summary>
     /// Throws SharpDXException when the GPU in use has no such output, e.g. when the desktop is on
@@ -46,13 +53,14 @@ internal class DesktopSource : CaptureSource
             Format = Format.B8G8R8A8_UNorm,
             ArraySize = 1,
             MipLevels = 1,
-            BindFlags = BindFlags.ShaderResource,
+            BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget,
             CpuAccessFlags = CpuAccessFlags.None,
             OptionFlags = ResourceOptionFlags.None,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default
         });
         frameView = new CroppedShaderResourceView(device, frameTexture);
+        frameTarget = new RenderTargetView(device, frameTexture);
 
         StartCapture();
     }
@@ -69,7 +77,7 @@ internal class DesktopSource : CaptureSource
     /// </summary>
     public override ShaderResourceView AcquireNextFrame()
     {
-        var result = duplication.TryAcquireNextFrame(1000 / VridgeSettings.Current.FPS, out _, out var resource);
+        var result = duplication.TryAcquireNextFrame(1000 / VridgeSettings.Current.FPS, out var info, out var resource);
         wasFrameAcquired = result.Success;
         if (!wasFrameAcquired)
         {
@@ -87,11 +95,41 @@ internal class DesktopSource : CaptureSource
         {
             device.ImmediateContext.CopyResource(desktop, frameTexture);
         }
+        DrawPointer(info);
 
         PlaceScreen(VridgeSettings.Current.GamewarpSettings.WarpScale, VridgeSettings.Current.GamewarpSettings.WarpAspectRatio,
             VridgeSettings.Current.ResolutionAligned.Width / 2f / VridgeSettings.Current.ResolutionAligned.Height);
         Counters.GamewarpFramesCaptured.Hit();
         return frameView;
+    }
+
+    /// <summary>
+    /// The duplicated image holds no mouse pointer. Its shape comes with the frames that change
+    /// it (monochrome AND/XOR masks, or colour), its place with the frames that move it.
+    /// </summary>
+    private void DrawPointer(OutputDuplicateFrameInformation info)
+    {
+        if (info.PointerShapeBufferSize > 0)
+        {
+            var shapeBuffer = new byte[info.PointerShapeBufferSize];
+            var pin = GCHandle.Alloc(shapeBuffer, GCHandleType.Pinned);
+            duplication.GetFramePointerShape(shapeBuffer.Length, pin.AddrOfPinnedObject(), out var shapeSize, out var shape);
+            pin.Free();
+
+            pointer?.Dispose();
+            pointer = shape.Type == (int)OutputDuplicatePointerShapeType.Monochrome
+                ? new MonoMaskedPointer(device, shapeBuffer, shape.Width, shape.Height, shapeSize)
+                : new ColorPointer(device, shapeBuffer, shape.Width, shape.Height, shapeSize);
+            pointerWidth = shape.Width;
+            pointerHeight = shape.Height;
+        }
+
+        if (info.LastMouseUpdateTime != 0)
+            pointerPosition = info.PointerPosition;
+
+        if (pointer == null || !pointerPosition.Visible) return;
+        pointer.Move(new Rectangle(pointerPosition.Position.X, pointerPosition.Position.Y, pointerWidth, pointerHeight));
+        pointer.Draw(device.ImmediateContext, frameTarget);
     }
 
     protected override void ReleaseLastFrame()
@@ -148,7 +186,9 @@ internal class DesktopSource : CaptureSource
     {
         Logger.Info("Closing desktop source.");
         base.Dispose();
+        pointer?.Dispose();
         frameView.Dispose();
+        frameTarget.Dispose();
         frameTexture.Dispose();
         duplication.Dispose();
     }
