@@ -5,6 +5,10 @@ namespace NORRARO.Shared.Config
         public static int VridgeStreamingDataPort = 18481;
         public static int CyvovexClientServerPort = 38216;
         public static int CyvovexClientBroadcastPort = 38217;
+        // UDP port of phone discovery (beacons out, answers in), and the discovery protocol
+        // version this PC speaks; phones below 3 can never pair.
+        public static int VridgeDiscoveryPort = 18482;
+        public static int VridgeDiscoveryBroadcastVersion = 3;
 
 
 

@@ -424,7 +424,7 @@ namespace NORRARO.Vridge.Transmission.Communication
             // The encoder is only re-applied when a setting changed, but settings are always saved
             // because MostRecentDevice changed.
             if (shouldSave)
-                Router.Instance.UseEncoder();
+                Router.Instance.UseEncoder(true);
 
             VridgeSettings.Save();
         }

@@ -3,7 +3,7 @@
  * remote settings, serialized by protobuf-net field number.
  */
 using ProtoBuf;
-using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
+using NORRARO.Vridge.SharedUtils.Settings.Mobile;
 
 namespace NORRARO.Vridge.Transmission.Packets
 {
@@ -32,9 +32,9 @@ namespace NORRARO.Vridge.Transmission.Packets
             Type = ProtoPacketType.TControl;
         }
         /// <summary>
-        /// Sets only the settings and the matching command.
+        /// Sets the settings and the matching command.
         /// </summary>
-        public ControlPacket(RemoteSettings settings)
+        public ControlPacket(RemoteSettings settings) : this()
         {
             RemoteSettings = settings;
             Command = ControlCommand.SetRemoteSetings;

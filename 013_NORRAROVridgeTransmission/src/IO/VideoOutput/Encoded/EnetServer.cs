@@ -63,7 +63,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
         var packet = Serialization.ProtoSerialize(frame);
         bool isKeyframe = false;
 
-        // Keyframe detection applies only in Lines mode; in other modes only the ForceIdr flag
+        // Keyframe detection applies only in Lines mode; in other modes only the MustBeDelivered flag
         // marks a keyframe.
         if (VridgeSettings.Current.ConnectionMode == ConnectionMode.Lines)
         {
@@ -79,7 +79,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
             }
         }
 
-        if ((frame.FrameFlags & (uint)FrameFlags.ForceIdr) != 0)
+        if ((frame.FrameFlags & (uint)Encoding.Encoders.FrameFlags.MustBeDelivered) != 0)
         {
             isKeyframe = true;
         }
@@ -99,7 +99,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
         if (!connection.IsConnected) return;
         // isEnabled must have a value; a null argument throws here.
         var packet = Serialization.ProtoSerialize(new ControlPacket
-            { Command = isEnabled.Value ? ControlPacket.ControlCommand.EnableMoonlight : ControlPacket.ControlCommand.DisableMoonlight });
+            { Command = isEnabled.Value ? ControlPacket.ControlCommand.SwitchFromRegularToMoonlight : ControlPacket.ControlCommand.SwitchFromMoonlightToRegular });
         connection.Send(packet, ChannelId.Control);
         if (isEnabled == true)
             Router.Instance.UseEncoder(false);
@@ -225,7 +225,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
     private void OnControlPacket(Communication.Event e)
     {
         var controlPacket = Serialization.ProtoDeserialize<ControlPacket>(e.Packet);
-        if (controlPacket.Command == ControlPacket.ControlCommand.Throttled)
+        if (controlPacket.Command == ControlPacket.ControlCommand.SetTrackingOnly)
         {
             // A BoolParam of true means the client wants video turned off.
             if (controlPacket.BoolParam)
