@@ -60,11 +60,9 @@ namespace NORRARO.Vridge.Transmission.D3D11.Effects
 
         public static ShaderBytecode Compile(string source, string entryPoint, string profile)
         {
+            // A compile error throws CompilationException with the compiler's message.
             using (var result = ShaderBytecode.Compile(source, entryPoint, profile, ShaderFlags.OptimizationLevel3))
-            {
-                if (result.HasErrors) throw new InvalidOperationException($"{entryPoint}: {result.Message}");
                 return new ShaderBytecode(result.Bytecode.Data);
-            }
         }
     }
 }

@@ -106,7 +106,7 @@ internal class WindowOutput : IWindowOutput
         get
         {
             if (Router.Instance.CaptureSource == null)
-                return new WindowOutputResponse(WindowOutputResponseCode.CaptureSourceNotRunning);
+                return new WindowOutputResponse(WindowOutputResponseCode.TextureSpecsNotAvailableYet);
 
             // Values are cast to unsigned without checks, so the source must report non-negative
             // sizes.
