@@ -33,11 +33,11 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 				{
 
 					// The SteamVR folder name is tried first, then OpenVR.
-					string standardPath = Path.Combine(steamPath, @"steamapps\common\SteamVR");
+					string standardPath = Path.Combine(steamPath, "steamapps", "common", "SteamVR");
 					if (Directory.Exists(standardPath)) { ret = standardPath; }
 					else
 					{
-						standardPath = Path.Combine(steamPath, @"steamapps\common\OpenVR");
+						standardPath = Path.Combine(steamPath, "steamapps", "common", "OpenVR");
 						if (Directory.Exists(standardPath)) { ret = standardPath; }
 					}
 				}
@@ -183,7 +183,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 		public static string GetOpenvrLocalsPath()
 		{
 			string localAppData = (Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-			string openvrpathLoc = @"openvr\openvrpaths.vrpath";
+			string openvrpathLoc = Path.Combine("openvr", "openvrpaths.vrpath");
 			string localsPath = Path.Combine(localAppData, openvrpathLoc);
 			if (!File.Exists(localsPath)) { return string.Empty; }
 
