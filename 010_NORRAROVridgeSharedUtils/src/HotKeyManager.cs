@@ -22,6 +22,7 @@ namespace NORRARO.Vridge.SharedUtils
 
         private static readonly Dictionary<int, (RegisteredHotkey Hotkey, Action Action)> listeners = new Dictionary<int, (RegisteredHotkey, Action)>();
         private static HotkeyWindow window;
+        private static int lastId;
 
         /// <summary>An action with no key set is not registered; a key taken elsewhere is logged.</summary>
         public static void RegisterListener(VridgeHotkeys type, Action action)
@@ -29,19 +30,21 @@ namespace NORRARO.Vridge.SharedUtils
             if (!VridgeSettings.Current.Hotkeys.TryGetValue(type, out var hotkey) || (hotkey.Key & Keys.KeyCode) == Keys.None)
                 return;
 
+            var registered = new RegisteredHotkey { Type = type, Hotkey = hotkey, ID = Interlocked.Increment(ref lastId) };
+            HotkeyWindow w;
             lock (listeners)
             {
-                var registered = new RegisteredHotkey { Type = type, Hotkey = hotkey, ID = listeners.Count + 1 };
-                var w = window ?? (window = HotkeyWindow.Start());
-                // The window's thread registers, and reads the error there: both are per thread.
-                var error = (int)w.Invoke(new Func<int>(() =>
-                    RegisterHotKey(w.Handle, registered.ID, (int)hotkey.Modifiers, (int)(hotkey.Key & Keys.KeyCode)) ? 0 : Marshal.GetLastWin32Error()));
-                if (error != 0)
-                {
-                    SharedLogger.Warn($"Hotkey {hotkey.Modifiers}+{hotkey.Key} for {type} is taken (error {error}).");
-                    return;
-                }
+                w = window ?? (window = HotkeyWindow.Start());
                 listeners[registered.ID] = (registered, action);
+            }
+
+            // The window's thread registers, and reads the error there: both are per thread.
+            var error = (int)w.Invoke(new Func<int>(() =>
+                RegisterHotKey(w.Handle, registered.ID, (int)hotkey.Modifiers, (int)(hotkey.Key & Keys.KeyCode)) ? 0 : Marshal.GetLastWin32Error()));
+            if (error != 0)
+            {
+                lock (listeners) listeners.Remove(registered.ID);
+                SharedLogger.Warn($"Hotkey {hotkey.Modifiers}+{hotkey.Key} for {type} is taken (error {error}).");
             }
         }
 
