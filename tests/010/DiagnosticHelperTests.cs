@@ -94,7 +94,8 @@ class Child : ITelemetryChannel {
             File.WriteAllText(Path.Combine(dir, "child.cs"), ChildSource);
             var refs = string.Join(" ", new[] { "NORRARO.Vridge.SharedUtils.dll", "Microsoft.ApplicationInsights.dll" }.Select(r => $"-r:\"{Path.Combine(bin, r)}\""));
             Run(dir, "mcs", $"-r:System.Windows.Forms.dll {refs} child.cs");
-            return severity == "Fatal" ? Run(dir, "xvfb-run", "-a mono child.exe " + severity) : Run(dir, "mono", "child.exe " + severity);
+            // A box nobody closes would hang the run: timeout ends the child instead (code 124).
+            return Run(dir, "timeout", (severity == "Fatal" ? "60 xvfb-run -a mono child.exe " : "60 mono child.exe ") + severity);
         }
 
         static (int, string) Run(string dir, string file, string args)
