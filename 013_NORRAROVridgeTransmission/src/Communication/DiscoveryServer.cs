@@ -52,8 +52,9 @@ namespace NORRARO.Vridge.Transmission.Communication
             {
                 udp = new UdpClient(Endpoints.VridgeDiscoveryPort) { EnableBroadcast = true };
                 // Socket control code with a zero four-byte input, applied before the listener
-                // starts.
-                udp.Client.IOControl(-1744830452, new byte[4], null);
+                // starts. It is a Windows socket code; other systems refuse it.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    udp.Client.IOControl(-1744830452, new byte[4], null);
 
                 remoteIpEndPoint = new IPEndPoint(IPAddress.Broadcast, Endpoints.VridgeDiscoveryPort);
 

@@ -3,7 +3,7 @@
  */
 namespace NORRARO.Vridge.Transmission.Packets
 {
-    class ConnectionRequest : ProtoPacket
+    public class ConnectionRequest : ProtoPacket
     {
         public ConnectionRequest()
         {

@@ -9,7 +9,7 @@ namespace NORRARO.Vridge.Transmission.Packets
 {
 
     [ProtoContract]
-    class ControlPacket : ProtoPacket
+    public class ControlPacket : ProtoPacket
     {
         public enum ControlCommand
         {

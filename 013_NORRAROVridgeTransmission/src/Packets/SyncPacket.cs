@@ -6,7 +6,7 @@ using ProtoBuf;
 namespace NORRARO.Vridge.Transmission.Packets
 {
     [ProtoContract]
-    class SyncPacket : ProtoPacket
+    public class SyncPacket : ProtoPacket
     {
         [ProtoMember(1)]
         public long SourceTimestmap;

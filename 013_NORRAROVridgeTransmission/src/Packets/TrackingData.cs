@@ -9,7 +9,7 @@ using NORRARO.Vridge.API.Client.Messages.v3.Controller;
 namespace NORRARO.Vridge.Transmission.Packets
 {
     [ProtoContract]
-    class TrackingData : ProtoPacket
+    public class TrackingData : ProtoPacket
     {
         public TrackingData()
         {

@@ -7,7 +7,7 @@ using ProtoBuf;
 namespace NORRARO.Vridge.Transmission.Packets.Utility
 {
     [ProtoContract]
-    class NotificationPacket : ProtoPacket
+    public class NotificationPacket : ProtoPacket
     {
         [ProtoMember(1)]
         public NotificationType Notification;

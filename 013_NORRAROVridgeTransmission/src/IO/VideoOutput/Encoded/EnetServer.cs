@@ -4,6 +4,7 @@ using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.Transmission.Communication;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.IO.AudioOutput.Encoded;
