@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
+using SharpDX.XInput;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using Xunit;
 
@@ -36,6 +38,22 @@ namespace NORRARO.Tests._010
         }
 
         [Fact]
+        public void SnapshotAndCopyFromAreIndependentOfCurrent()
+        {
+            VridgeSettings.UseDefaultSettings();
+            var snapshot = VridgeSettings.Snapshot();
+            snapshot.Codec = NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderCodec.HEVC;
+            snapshot.GamepadControllerSettings.IsEnabled = true;
+            var staged = new VridgeSettings();
+            staged.CopyFrom(VridgeSettings.Current);
+            staged.RemoteSettings.StreamSettings.IPD = 0.07f;
+
+            Assert.Equal(NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderCodec.H264, VridgeSettings.Current.Codec);
+            Assert.False(VridgeSettings.Current.GamepadControllerSettings.IsEnabled);
+            Assert.NotEqual(0.07f, VridgeSettings.Current.RemoteSettings.StreamSettings.IPD);
+        }
+
+        [Fact]
         public void ChangingTheFileOnDiskRaisesSettingsChangedWithTheChangedNames()
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -51,12 +69,15 @@ namespace NORRARO.Tests._010
                 VridgeSettings.Save();
                 VridgeSettingsWatcher.BeginWatch();
                 VridgeSettingsWatcher.SettingsChanged += h;
-                var changed = VridgeSettings.Current.Snapshot();
+                var changed = VridgeSettings.Snapshot();
                 changed.FPS = 30;
+                changed.MouseKeyboardControllerSettings.IsEnabled = true;
+                changed.GamepadControllerSettings.ButtonBindings[Model2DOFActionTypes.Jump] = GamepadButtonFlags.Y;
                 File.WriteAllText(VridgeSettings.SettingsPath, changed.ToString());
                 Assert.True(raised.Wait(5000));
                 Thread.Sleep(300);
-                lock (got) Assert.Equal(new[] { nameof(VridgeSettings.FPS) }, new HashSet<string>(got));
+                lock (got) Assert.Equal(new HashSet<string> { nameof(VridgeSettings.FPS), "MouseKeyboardControllerSettings.IsEnabled",
+                    "GamepadControllerSettings.ButtonBindings.Jump" }, new HashSet<string>(got));
             }
             finally { VridgeSettingsWatcher.SettingsChanged -= h; Environment.CurrentDirectory = old; }
         }
