@@ -5,7 +5,6 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
-using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.Transmission.Communication;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.IO.AudioOutput.Encoded;
