@@ -27,7 +27,6 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     public VridgeBridge(IRouterRPC router)
     {
       Router                        = router;
-      HeadTracking                  = new HeadTrackingBridge();
       Controller                    = new ControllerBridge();
       Broadcasts                    = new BroadcastBridge();
       WindowOutput                  = new WindowOutputBridge();
@@ -180,11 +179,11 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       var packetData = new byte[data.Length + 4];
       Array.Copy(data, packetData, data.Length);
       Array.Copy(BitConverter.GetBytes(dataFormat), 0, packetData, data.Length, 4);
-      var packet = new Packet(PacketType.TrackingData, packetData);
+      var packet = new Packet(PacketType.HeadOrientation, packetData);
 
       if (dataFormat == 6 || dataFormat == 0) {
         LatestPoseMatrix = UnpackPacketToPoseMatrix(packet);
-        if (source == TrackingSampleSource.Other)
+        if (source == TrackingSampleSource.Internal)
           LatestPhonePoseMatrix = UnpackPacketToPoseMatrix(packet);
         modifiableDataReady.Set();
       }
@@ -202,13 +201,13 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
         }
       }
 
-      if (source == TrackingSampleSource.Other && Mode == WorkingMode.ExternalWritesAllData)
+      if (source == TrackingSampleSource.Internal && Mode == WorkingMode.ExternalWritesAllData)
         return;
 
       // Phone headtracking
-      if (source == TrackingSampleSource.Other && packet.Data.Length == 68) {
+      if (source == TrackingSampleSource.Internal && packet.Data.Length == 68) {
         ApplyOffsetIfNeeded(packet);
-        VridgeAPIServer.Instance.Vridge.Router.HeadTrackingDispatcher?.UpdateTracking(packet);
+        VridgeAPIServer.Instance.Vridge.Router.Tracking.Head.SubmitHeadTrackingData(dataFormat, data, source);
       } else {
         VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(packet);
       }
@@ -240,7 +239,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
     public void Recenter() {
       var data = new byte[4];
       Array.Copy(BitConverter.GetBytes(50), 0, data, 0, 4);
-      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.TrackingData, data));
+      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.HeadOrientation, data));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -248,7 +247,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       var data = new byte[5];
       data[0] = newStatus;
       Array.Copy(BitConverter.GetBytes(254), 0, data, 1, 4);
-      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.TrackingData, data));
+      VridgeAPIServer.Instance.Vridge.Router.SendVrPacket(new Packet(PacketType.HeadOrientation, data));
     }
 
     [MethodImpl(MethodImplOptions.Synchronized)]
@@ -298,7 +297,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       var nptData = new FreeTrackClient();
       TFreeTrackData data = new TFreeTrackData();
       Packet ptrData = new Packet();
-      ptrData.Type = PacketType.TrackingData;
+      ptrData.Type = PacketType.HeadOrientation;
 
       while (true) {
         if (nptData.IsInitialized) {
