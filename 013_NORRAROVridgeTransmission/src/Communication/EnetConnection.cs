@@ -10,6 +10,7 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.IO;
@@ -425,7 +426,7 @@ namespace NORRARO.Vridge.Transmission.Communication
             // The encoder is only re-applied when a setting changed, but settings are always saved
             // because MostRecentDevice changed.
             if (shouldSave)
-                Router.Instance.UseEncoder();
+                Router.Instance.UseEncoder(true);
 
             VridgeSettings.Save();
         }
