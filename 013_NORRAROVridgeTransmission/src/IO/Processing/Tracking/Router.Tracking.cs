@@ -12,7 +12,6 @@ using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Diagnostic.Exceptionless;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.Transmission.Packets;
-using NORRARO.Vridge.Transmission.IO.Client;
 using NORRARO.Vridge.Transmission.Utils;
 
 namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking

@@ -7,7 +7,6 @@ using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
-using NORRARO.Vridge.Transmission.IO.Client;
 
 namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking.Freetrack
 {
