@@ -53,7 +53,7 @@ namespace NORRARO.Vridge.Transmission.IO
         public void StopStreaming()
         {
             Logger.Info("Stopping current stream");
-            VRCommServer.Send(new Packet(PacketType.STOP_IPD, new byte[1]));
+            VRCommServer.Send(new Packet(PacketType.StopStream, new byte[1]));
 
             if (CaptureSource is DesktopSource)
                 DisposeOldCaptureSource();
