@@ -172,9 +172,9 @@ namespace NORRARO.Vridge.Transmission
 
             if (null != injector)
             {
-                // Removal is requested with sync: false and IsDisposed is read right after, so the
+                // IsDisposed is read right after the removal, so the
                 // exit code depends on the injector's state at that moment.
-                injector.RemoveVridge(sync: false);
+                injector.RemoveVridge();
 
                 var processExitCode = injector.ProcessExitCode;
                 if (processExitCode != -15614564)

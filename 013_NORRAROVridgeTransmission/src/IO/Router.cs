@@ -20,6 +20,7 @@ using NORRARO.Vridge.Transmission.D3D11;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.Gamewarp;
 using NORRARO.Vridge.Transmission.Injection;
+using NORRARO.Vridge.Transmission.Injection.LibDrop;
 using NORRARO.Vridge.Transmission.IO.Capture.Sources;
 using NORRARO.Vridge.Transmission.IO.Capture.Sources.Desktop;
 using NORRARO.Vridge.Transmission.IO.CaptureInput.Sources;
@@ -30,6 +31,7 @@ using NORRARO.Vridge.Transmission.IO.VideoOutput.Encoded;
 using NORRARO.Vridge.Transmission.IO.VideoOutput.Window;
 using NORRARO.Vridge.Transmission.Status;
 using NORRARO.Vridge.Transmission.Utils;
+using Logger = NORRARO.Vridge.Transmission.Diagnostic.Logger;
 
 namespace NORRARO.Vridge.Transmission.IO
 {
@@ -53,7 +55,7 @@ namespace NORRARO.Vridge.Transmission.IO
         public void StopStreaming()
         {
             Logger.Info("Stopping current stream");
-            VRCommServer.Send(new Packet(PacketType.STOP_IPD, new byte[1]));
+            VRCommServer.Send(new Packet(PacketType.StopStream, new byte[1]));
 
             if (CaptureSource is DesktopSource)
                 DisposeOldCaptureSource();

@@ -45,14 +45,14 @@ namespace NORRARO.Vridge.Transmission.IO
         }
         public void SetFramerate(int fps)
         {
-            Send(new Packet(PacketType.SET_FPS, BitConverter.GetBytes(fps)));
+            Send(new Packet(PacketType.SetTargetFps, BitConverter.GetBytes(fps)));
         }
 
         private void SendSteamLicenseStatus()
         {
             var hasLicense = DRM.HasSteamVridgeLicense();
             Logger.Info("Sending steam license status: "+hasLicense);
-            Send(new Packet(PacketType.STEAM_LICENSE_STATUS, BitConverter.GetBytes(hasLicense)));
+            Send(new Packet(PacketType.LicenseStatus, BitConverter.GetBytes(hasLicense)));
         }
 
         public void Send(Packet p)
@@ -171,11 +171,11 @@ namespace NORRARO.Vridge.Transmission.IO
         {
             switch (p.Type)
             {
-                case PacketType.VR_FRAME_INFO:
+                case PacketType.FrameInfo:
                     var frameInfo = Helpers.ByteArrayToStructure<Packets.old_Payloads.FrameInfo>(p.Data);
                     Router.Instance.UseVRSource(frameInfo);
                     break;
-                case PacketType.HAPTIC_FEEDBACK:
+                case PacketType.HapticFeedback:
                     var payload = Helpers.ByteArrayToStructure<Packets.old_Payloads.HapticFeedbackPayload>(p.Data);
                     Router.Instance.Tracking.Controllers.SendHapticPulse(
                         payload.ControllerId,
@@ -183,7 +183,7 @@ namespace NORRARO.Vridge.Transmission.IO
                         payload.Timestamp);
 
                     break;
-                case PacketType.TRIAL_STATUS:
+                case PacketType.TrialTimeLeft:
                     var remainingTrialTime = BitConverter.ToInt32(p.Data, 0);
                     Router.Instance.UpdateTrialTime(remainingTrialTime);
                     break;

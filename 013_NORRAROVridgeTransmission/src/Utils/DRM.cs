@@ -46,7 +46,7 @@ namespace NORRARO.Vridge.Transmission.Utils
 
             // Only an unlimited service of this type counts; anything else logs the error code and
             // returns false.
-            if (premiumData.UserServices.Any(x => x.Type == ServiceType.Gamewarp && x.IsUnlimited))
+            if (premiumData.UserServices.Any(x => x.Type == (int)PremiumServiceType.GameWarp && x.IsUnlimited))
                 return true;
             else
             {
@@ -72,7 +72,7 @@ namespace NORRARO.Vridge.Transmission.Utils
 
             // Needs both an unlimited service entry and a successful login; because &&
             // short-circuits, the login is tried only when the entry exists.
-            return premiumData.UserServices.Any(x => x.Type == ServiceType.SteamVRidge && x.IsUnlimited)
+            return premiumData.UserServices.Any(x => x.Type == (int)PremiumServiceType.VRidgeSteam && x.IsUnlimited)
                             && SteamHelper.Instance.Login(LoginType.Full);
         }
 
@@ -96,7 +96,7 @@ namespace NORRARO.Vridge.Transmission.Utils
                 protectedData,
                 Consts.Entropy,
                 DataProtectionScope.LocalMachine);
-            var msgData = Encoding.UTF8.GetString(eData);
+            var msgData = System.Text.Encoding.UTF8.GetString(eData);
             CryptoMessage message = JsonConvert.DeserializeObject<CryptoMessage>(msgData);
 
             if (!message.IsValid)

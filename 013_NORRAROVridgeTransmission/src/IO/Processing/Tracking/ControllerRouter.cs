@@ -162,7 +162,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 
             try
             {
-                Router.Instance.SendVrPacket(new NORRARO.Shared.Config.Vridge.Network.Packet(NORRARO.Shared.Config.Vridge.Network.PacketType.ControllerPose, API.Server.Helpers.StructToByteArray(controllerData)));
+                Router.Instance.SendVrPacket(new NORRARO.Shared.Config.Vridge.Network.Packet(NORRARO.Shared.Config.Vridge.Network.PacketType.ControllerData, API.Server.Helpers.StructToByteArray(controllerData)));
             }
             catch (InvalidOperationException)
             {

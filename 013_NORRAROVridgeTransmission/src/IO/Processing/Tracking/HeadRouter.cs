@@ -182,7 +182,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             packetContents[0] = newStatus;
             Array.Copy(BitConverter.GetBytes(254),
                                       0, packetContents, 1, 4);
-            Router.Instance.VRCommServer.Send(new Shared.Config.Vridge.Network.Packet(Shared.Config.Vridge.Network.PacketType.Position, packetContents));
+            Router.Instance.VRCommServer.Send(new Shared.Config.Vridge.Network.Packet(Shared.Config.Vridge.Network.PacketType.HeadOrientation, packetContents));
         }
         
         [MethodImpl(MethodImplOptions.Synchronized)]

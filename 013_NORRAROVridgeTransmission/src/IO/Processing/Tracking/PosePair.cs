@@ -167,7 +167,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             
             Buffer.BlockCopy(arr, 0, packetBuffer, 0, 28);
             
-            return new Packet(PacketType.Position, packetBuffer);
+            return new Packet(PacketType.HeadOrientation, packetBuffer);
         }
 
         /// <summary>

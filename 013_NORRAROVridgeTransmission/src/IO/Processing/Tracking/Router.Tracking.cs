@@ -95,7 +95,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 
                 // The default quality comes from the remote setting; finch names replace it with
                 // the finch setting.
-                TrackedPoseQuality poseQuality = VridgeSettings.Current.RemoteSettings.IsControllerEnabled ? TrackedPoseQuality.HighQuality : TrackedPoseQuality.DoNotUse;
+                TrackedPoseQuality poseQuality = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled ? TrackedPoseQuality.HighQuality : TrackedPoseQuality.DoNotUse;
                 double? poseAgeSec = null;
                 int poseDofSpace = (int) DevicePoseType.ThreeDoF;
                 

@@ -54,7 +54,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking.Freetrack
 
             var packet = new Packet
             {
-                Type = PacketType.Position
+                Type = PacketType.HeadOrientation
             };
 
             while (true)
