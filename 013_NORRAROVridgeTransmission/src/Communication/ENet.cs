@@ -43,6 +43,14 @@ namespace NORRARO.Vridge.Transmission.Communication
             get => port;
             set => port = value;
         }
+
+        /// <summary>
+        /// The IPv4 address to reach, e.g. "127.0.0.1" (a client connecting to a server).
+        /// </summary>
+        public void SetIP(string ip)
+        {
+            host = BitConverter.ToUInt32(IPAddress.Parse(ip).GetAddressBytes(), 0);
+        }
     }
 
     /// <summary>
@@ -130,6 +138,28 @@ namespace NORRARO.Vridge.Transmission.Communication
             nativeHost = Native.enet_host_create(ref address, (UIntPtr)peerLimit, (UIntPtr)channelLimit, 0, 0);
             if (nativeHost == IntPtr.Zero)
                 throw new InvalidOperationException("Host creation call failed");
+        }
+
+        /// <summary>
+        /// A client host: bound to no fixed address, for connecting out with Connect.
+        /// </summary>
+        public void Create(int peerLimit, int channelLimit)
+        {
+            nativeHost = Native.enet_host_create(IntPtr.Zero, (UIntPtr)peerLimit, (UIntPtr)channelLimit, 0, 0);
+            if (nativeHost == IntPtr.Zero)
+                throw new InvalidOperationException("Host creation call failed");
+        }
+
+        /// <summary>
+        /// Starts connecting to a host with channelCount channels; Service reports the Connect event.
+        /// </summary>
+        public Peer Connect(Address address, int channelCount)
+        {
+            ThrowIfNotSet();
+            var peer = Native.enet_host_connect(nativeHost, ref address, (UIntPtr)channelCount, 0);
+            if (peer == IntPtr.Zero)
+                throw new InvalidOperationException("Host connect call failed");
+            return new Peer(peer);
         }
 
         /// <summary>
@@ -278,6 +308,12 @@ namespace NORRARO.Vridge.Transmission.Communication
 
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr enet_host_create(ref Address address, UIntPtr peerCount, UIntPtr channelLimit, uint incomingBandwidth, uint outgoingBandwidth);
+
+        [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern IntPtr enet_host_create(IntPtr address, UIntPtr peerCount, UIntPtr channelLimit, uint incomingBandwidth, uint outgoingBandwidth);
+
+        [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
+        internal static extern IntPtr enet_host_connect(IntPtr host, ref Address address, UIntPtr channelCount, uint data);
 
         [DllImport(LibraryName, CallingConvention = CallingConvention.Cdecl)]
         internal static extern int enet_host_service(IntPtr host, out Event @event, uint timeout);
