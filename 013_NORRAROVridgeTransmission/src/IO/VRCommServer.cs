@@ -204,6 +204,7 @@ namespace NORRARO.Vridge.Transmission.IO
                         AccessControlType.Allow));
                     ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.FullControl,
                         AccessControlType.Allow));
+                    if (Environment.OSVersion.Platform != PlatformID.Win32NT) ps = null; // Mono: no pipe ACLs (PlatformNotSupportedException)
 
                     var newInIn = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1In", PipeDirection.In, 100,
                         PipeTransmissionMode.Byte,

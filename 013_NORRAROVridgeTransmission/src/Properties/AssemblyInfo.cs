@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("NORRARO.Tests")]
+[assembly: InternalsVisibleTo("Driver")]

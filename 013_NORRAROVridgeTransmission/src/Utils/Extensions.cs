@@ -36,6 +36,8 @@ namespace NORRARO.Vridge.Transmission.Utils
                     throw new InvalidOperationException("Pipe client disconnected.");
 
                 var read = stream.Read(buffer, offset, bytesToRead);
+                if (read == 0) // Mono: a dropped client reads 0 but IsConnected stays true
+                    throw new InvalidOperationException("Pipe client disconnected.");
                 offset += read;
                 bytesToRead -= read;
             }
