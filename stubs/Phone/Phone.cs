@@ -103,6 +103,7 @@ namespace Stubs.Phone
 
         public void Dispose()
         {
+            Disconnect();
             running = false;
             discovery.Close();
             answers.Close();
