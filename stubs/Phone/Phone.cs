@@ -115,6 +115,8 @@ namespace Stubs.Phone
             p.Create(Serialization.ProtoSerialize(packet), PacketFlags.Reliable);
             lock (hostLock)
             {
+                // A link that has just dropped takes nothing more.
+                if (!server.IsSet) { p.Dispose(); return; }
                 server.Send(channel, ref p);
                 host.Flush();
             }

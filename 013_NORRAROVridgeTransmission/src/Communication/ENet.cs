@@ -1,5 +1,5 @@
 /*
- * The ENet types the server uses (Library, Host, Peer, Address, Packet, Event), calling the plain
+ * The ENet types the server and the phone stand-in use (Library, Host, Peer, Address, Packet, Event), calling the plain
  * ENet 1.3 C library through P/Invoke under the name "enet" (App.config maps it to Debian's
  * libenet.so.7 under Mono). Struct layouts follow enet.h of ENet 1.3.17.
  *
