@@ -25,7 +25,7 @@ public class ControlServiceTests
     [Fact]
     public void UnknownEndpointIsRefusedAndControlKeepsAnswering()
     {
-        new VridgeAPIServer(new NoLog(), new NoRouter()).Start();
+        _ = ApiServerHost.Server;
         using (var socket = new RequestSocket($"tcp://127.0.0.1:{Endpoints.APIControlPort}"))
         {
             string Ask(object request)
@@ -46,16 +46,16 @@ public class ControlServiceTests
         }
     }
 
-    private class NoLog : ILogProxy
+    internal class NoLog : ILogProxy
     {
         public void Debug(string msg) { }
         public void Info(string msg) { }
     }
 
     // A host with no phone, no driver and no tracking input.
-    private class NoRouter : IRouterRPC, ITrackingRouter, IControllerRouter
+    internal class NoRouter : IRouterRPC, ITrackingRouter, IControllerRouter
     {
-        public IWindowOutput WindowOutput => null;
+        public IWindowOutput WindowOutput { get; set; }
         public List<PhoneDefinition> ConnectableMobileDevices => new List<PhoneDefinition>();
         public void SendVrPacket(Packet packet) { }
         public bool IsMobileLinkAlive => false;

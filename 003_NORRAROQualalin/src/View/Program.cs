@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
-using NORRARO.Qualalin.API.ClientInternal.Messages.WindowOutput.Responses;
-using NORRARO.Qualalin.SharedUtils;
+using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
+using NORRARO.Vridge.SharedUtils;
 using NORRARO.Qualalin.View.IPC;
 using NORRARO.Qualalin.View.Properties;
 using NORRARO.Qualalin.View.Rendering;
@@ -28,7 +28,7 @@ namespace NORRARO.Qualalin.View
             while (true)
             {
                 WindowOutputResponse info = qualalin.GetTextureSpecs();
-                if (info.Code == WindowOutputResponseCode.SourceNotReady)
+                if (info.Code == WindowOutputResponseCode.TextureSpecsNotAvailableYet)
                 {
                     SharedLogger.Info("Capture source not ready yet, waiting...");
                     System.Threading.Thread.Sleep(2000);

@@ -1,9 +1,9 @@
 using System;
 using System.Threading;
 using NORRARO.Shared.Config;
-using NORRARO.Qualalin.API.ClientInternal.Messages.WindowOutput.Responses;
+using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
 
-using NORRARO.Qualalin.API.ClientInternal.Proxy.WindowOutput;
+using NORRARO.Vridge.API.ClientInternal.Proxy.WindowOutput;
 
 namespace NORRARO.Qualalin.View.IPC
 {
@@ -61,11 +61,11 @@ namespace NORRARO.Qualalin.View.IPC
                     int currentBufferId = doubleBufferSwitch ? 0 : 1;
                     WindowOutputResponse response = this.proxy.RequestFrame(this.stagingTextureHandles[currentBufferId]);
 
-                    if (response.Code == WindowOutputResponseCode.Ok)
+                    if (response.Code == WindowOutputResponseCode.SendingNewFrame)
                     {
                         this.onFrameReady?.Invoke(currentBufferId);
                     }
-                    else if (response.Code == WindowOutputResponseCode.SourceChanged)
+                    else if (response.Code == WindowOutputResponseCode.SendingTextureSpecs)
                     {
                         Logger.Debug("New source. Switching resources.");
                         this.onNewTextureSpecs?.Invoke(response);

@@ -11,11 +11,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using NORRARO.Shared.Config;
-using NORRARO.Qualalin.API.ClientInternal.Messages.WindowOutput.Responses;
-using NORRARO.Qualalin.SharedUtils;
-using NORRARO.Qualalin.SharedUtils.Settings;
-using NORRARO.Qualalin.SharedUtils.Settings.Enums;
-using NORRARO.Qualalin.SharedUtils.Settings.Helpers;
+using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
+using NORRARO.Vridge.SharedUtils;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Enums;
+using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using NORRARO.Qualalin.Transmission.IO.VideoOutput.Window.Rendering;
 using Device = SharpDX.Direct3D11.Device;
 
@@ -95,7 +95,7 @@ namespace NORRARO.Qualalin.View.Rendering
                RenderWindow.Invoke(new Action<TransparencyMode>(SetTransparency), TransparencyMode.TransparentClickthrough);
            });
 
-            QualalinSettingsWatcher.SettingsChanged += (s, e) =>
+            VridgeSettingsWatcher.SettingsChanged += (s, e) =>
             {
                 if (isInConfigMode)
                 {
@@ -267,11 +267,11 @@ namespace NORRARO.Qualalin.View.Rendering
 
         private void RegisterHotkeys()
         {
-            HotKeyManager.RegisterListener(QualalinHotkeys.StreamViewExit, () => System.Environment.Exit(0));
-            HotKeyManager.RegisterListener(QualalinHotkeys.SwapWindowScreen, () => RenderWindow.Invoke(new MethodInvoker(SwitchScreen)));
-            HotKeyManager.RegisterListener(QualalinHotkeys.StreamViewToggleWindowed, () => RenderWindow.Invoke(new MethodInvoker(TogglePreview)));
-            HotKeyManager.RegisterListener(QualalinHotkeys.StreamViewToggleFullscreen, () => RenderWindow.Invoke(new MethodInvoker(ToggleFullscreen)));
-            HotKeyManager.RegisterListener(QualalinHotkeys.StreamViewToggleConfiguration, () => RenderWindow.Invoke(new MethodInvoker(ToggleConfig)));
+            HotKeyManager.RegisterListener(VridgeHotkeys.MoonlightExit, () => System.Environment.Exit(0));
+            HotKeyManager.RegisterListener(VridgeHotkeys.MoonlightSwitchScreen, () => RenderWindow.Invoke(new MethodInvoker(SwitchScreen)));
+            HotKeyManager.RegisterListener(VridgeHotkeys.MoonlightTogglePreview, () => RenderWindow.Invoke(new MethodInvoker(TogglePreview)));
+            HotKeyManager.RegisterListener(VridgeHotkeys.MoonlightToggleFullscreen, () => RenderWindow.Invoke(new MethodInvoker(ToggleFullscreen)));
+            HotKeyManager.RegisterListener(VridgeHotkeys.MoonlightToggleConfig, () => RenderWindow.Invoke(new MethodInvoker(ToggleConfig)));
         }
 
         private void TogglePreview()
@@ -356,11 +356,11 @@ namespace NORRARO.Qualalin.View.Rendering
         [Obsolete("Might be used in the future if we need to restore last screen from stored settings.")]
         private void RetoreLastWindowPosition()
         {
-            if (!string.IsNullOrWhiteSpace(QualalinSettings.Current.MonitorOutput))
+            if (!string.IsNullOrWhiteSpace(VridgeSettings.Current.MonitorOutput))
             {
                 try
                 {
-                    var desiredScreenLocation = Screen.AllScreens.FirstOrDefault(x => x.DeviceName == QualalinSettings.Current.MonitorOutput).WorkingArea.Location;
+                    var desiredScreenLocation = Screen.AllScreens.FirstOrDefault(x => x.DeviceName == VridgeSettings.Current.MonitorOutput).WorkingArea.Location;
                     renderWindow.WindowState = FormWindowState.Normal;
                     renderWindow.Location = desiredScreenLocation;
                     renderWindow.WindowState = FormWindowState.Maximized;

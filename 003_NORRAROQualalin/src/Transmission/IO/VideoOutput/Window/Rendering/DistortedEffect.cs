@@ -5,10 +5,10 @@ using SharpDX.DXGI;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using NORRARO.Qualalin.SharedUtils;
-using NORRARO.Qualalin.SharedUtils.Settings;
-using NORRARO.Qualalin.SharedUtils.Settings.Enums;
-using NORRARO.Qualalin.SharedUtils.Settings.Partials;
+using NORRARO.Vridge.SharedUtils;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Enums;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Qualalin.View.Properties;
 using NORRARO.Qualalin.View.Rendering;
 using Device = SharpDX.Direct3D11.Device;
@@ -50,13 +50,13 @@ namespace NORRARO.Qualalin.Transmission.IO.VideoOutput.Window.Rendering
 
         public void SaveConfigChanges()
         {
-            QualalinSettings.Current.StreamViewDistort = currentSettings;
-            QualalinSettings.Save();
+            VridgeSettings.Current.StreamViewDistort = currentSettings;
+            VridgeSettings.Save();
         }
 
         public void UpdateShaderSettingsFromCfg(Renderer renderer)
         {
-            currentSettings = QualalinSettings.Current.StreamViewDistort;
+            currentSettings = VridgeSettings.Current.StreamViewDistort;
             ApplySettings(renderer);
         }
 
@@ -113,7 +113,7 @@ namespace NORRARO.Qualalin.Transmission.IO.VideoOutput.Window.Rendering
 
         private void ApplySettings(Renderer renderer)
         {
-            float[] col = renderer.InConfigMode ? new float[] { 0f, 0.5f, 0f,  1f} : QualalinSettings.Current.StreamViewDistort.BackgroundColor;
+            float[] col = renderer.InConfigMode ? new float[] { 0f, 0.5f, 0f,  1f} : VridgeSettings.Current.StreamViewDistort.BackgroundColor;
 
             cBufferPerFrame?.Dispose();
 
