@@ -159,7 +159,7 @@ namespace NORRARO.Tests._013
                 var edited = VridgeSettings.Snapshot();
                 edited.RemoteSettings.NoloSettings.IsEnabled = !edited.RemoteSettings.NoloSettings.IsEnabled;
                 File.WriteAllText(VridgeSettings.SettingsPath, edited.ToString());
-                VridgeSettings.Load();
+                VridgeSettings.Load(); // what the settings watcher does when the file changes
                 Assert.NotNull(phone.WaitFor<ControlPacket>(c => c.Command == ControlPacket.ControlCommand.SetRemoteSetings && c.RemoteSettings.NoloSettings.IsEnabled == edited.RemoteSettings.NoloSettings.IsEnabled));
             }
         }
