@@ -31,7 +31,7 @@ internal class WindowOutput : IWindowOutput
     {
         cachedDestination = new Dictionary<IntPtr, Texture2D>();
         cachedRTVs = new Dictionary<IntPtr, RenderTargetView>();
-        redraw = new CroppedRedraw();
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) redraw = new CroppedRedraw(); // no D3D11 off Windows: frames never come there
         Router.Instance.CaptureSourceChanged += OnCaptureSourceChanged;
     }
 
