@@ -15,7 +15,8 @@ public class ViewStartTests
     {
         var output = new NoCaptureSource();
         ApiServerHost.Router.WindowOutput = output;
-        _ = ApiServerHost.Server;
+        var host = ApiServerHost.Server.Vridge.Router;
+        ApiServerHost.Server.Vridge.Router = ApiServerHost.Router;
 
         var root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "NORRARO.slnx"))) root = Path.GetDirectoryName(root);
@@ -47,6 +48,7 @@ public class ViewStartTests
         {
             lock (log) if (viewId != 0 && !view.HasExited) Process.GetProcessById(viewId).Kill();
             view.WaitForExit(10000);
+            ApiServerHost.Server.Vridge.Router = host;
             ApiServerHost.Router.WindowOutput = null;
         }
     }

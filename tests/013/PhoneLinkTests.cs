@@ -29,7 +29,8 @@ namespace NORRARO.Tests._013
         public static readonly string Folder = Environment.CurrentDirectory;
         private static readonly Lazy<Router> Started = new Lazy<Router>(Start);
 
-        public static Router Router => Started.Value;
+        // Other tests replace the settings in between: the server's are read back from its folder.
+        public static Router Router { get { var router = Started.Value; VridgeSettings.Load(Path.Combine(Folder, VridgeSettings.SettingsPath)); return router; } }
 
         private static Router Start()
         {
