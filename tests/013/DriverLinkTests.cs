@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.IO;
+using System.Threading;
+using NetMQ;
+using NetMQ.Sockets;
+using NORRARO.Shared.Config;
+using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages.v3.Broadcast;
+using NORRARO.Vridge.API.Client.Messages.v3.Controller;
+using NORRARO.Vridge.API.Server;
+using NORRARO.Vridge.SharedUtils;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.Transmission.Diagnostic;
+using NORRARO.Vridge.Transmission.IO;
+using NORRARO.Vridge.Transmission.IO.Processing.Tracking;
+using NORRARO.Vridge.Transmission.Packets;
+using SharpDX;
+using Xunit;
+
+namespace NORRARO.Tests._013
+{
+    /// <summary>The streaming server's SteamVR driver link, with the driver stand-in on its two pipes.</summary>
+    [Collection("VridgeSettings")]
+    public class DriverLinkTests
+    {
+        static readonly object StartLock = new object();
+
+        /// <summary>
+        /// The program's standalone start, once per test process, in a folder of its own. No D3D11
+        /// (dxgi.dll) here: the start stops at WindowOutput, after the phone link, tracking and the
+        /// driver link are up.
+        /// </summary>
+        static Router Server()
+        {
+            lock (StartLock)
+            {
+                try { return Router.Instance; }
+                catch (InvalidOperationException) { }
+
+                var old = Environment.CurrentDirectory;
+                var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                Directory.CreateDirectory(Path.Combine(dir, "Config"));
+                Environment.CurrentDirectory = dir;
+                try
+                {
+                    StartupCommon.Init(AppType.Vridge);
+                    Router.StartStandalone();
+                }
+                catch (DllNotFoundException e) when (e.Message.Contains("dxgi")) { }
+                finally { Environment.CurrentDirectory = old; }
+                return Router.Instance;
+            }
+        }
+
+        /// <summary>The driver stand-in in a process of its own, as SteamVR runs the driver: its lines come back here.</summary>
+        class DriverProcess : IDisposable
+        {
+            readonly Process process;
+            public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+
+            public DriverProcess()
+            {
+                process = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Driver.exe"))
+                    { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+                process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Add(e.Data); };
+                process.BeginOutputReadLine();
+                Next("connected", 10000);
+            }
+
+            public void Send(string command) => process.StandardInput.WriteLine(command);
+
+            /// <summary>The next line starting with the prefix (without it); other lines are skipped.</summary>
+            public string Next(string prefix, int timeoutMs = 3000)
+            {
+                var until = DateTime.Now.AddMilliseconds(timeoutMs);
+                while (Lines.TryTake(out var line, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                    if (line.StartsWith(prefix))
+                        return line.Substring(prefix.Length);
+                throw new TimeoutException("the driver printed no line starting with: " + prefix);
+            }
+
+            /// <summary>Ends the driver and waits for the server's reading loop to let it go.</summary>
+            public void Dispose()
+            {
+                Send("quit");
+                if (!process.WaitForExit(5000)) process.Kill();
+                Thread.Sleep(300);
+            }
+        }
+
+        static DriverProcess Connect()
+        {
+            Server();
+            return new DriverProcess();
+        }
+
+        static float[] Floats(string text) => Regex.Matches(text, @"-?\d+\.\d+").Cast<Match>().Select(m => float.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
+
+        static float[] YawMatrix(float yaw)
+        {
+            var m = Matrix.RotationYawPitchRoll(yaw, 0, 0);
+            m.Transpose();
+            return m.ToArray();
+        }
+
+        [Fact]
+        public void ConnectedDriverGetsTheFpsAndNoSteamLicence()
+        {
+            using (var driver = Connect())
+            {
+                Assert.Equal(VridgeSettings.Current.FPS.ToString(), driver.Next("<- target fps "));
+                Assert.Equal("False", driver.Next("<- steam licence "));
+            }
+        }
+
+        [Fact]
+        public void PhoneHeadPoseReachesTheDriverWithRecenterAndApiYawAndController3DofGetsTheArmModelUntilTheWatchdog()
+        {
+            var tracking = (TrackingRouter)Server().Tracking;
+            var nolo = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled;
+            using (var driver = Connect())
+                try
+                {
+                    float HeadYawQuatY() => Floats(driver.Next("<- head pose "))[1];
+
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
+                    Assert.Equal(Math.Sin(0.25), HeadYawQuatY(), 3);
+
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { IsRecenterPacket = true });
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
+                    Assert.Equal(0, HeadYawQuatY(), 3);
+
+                    tracking.SetYawApiOffset(BitConverter.GetBytes(0.2f));
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
+                    Assert.Equal(Math.Sin(0.1), HeadYawQuatY(), 3);
+
+                    // A rotation-only phone controller, controllers switched on in the settings.
+                    VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = true;
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData
+                    {
+                        HeadPose = YawMatrix(0.5f),
+                        Controllers = new List<VRController> { new VRController { ControllerId = 7, Orientation = new float[] { 0, 0, 0, 1 }, Timestamp = 1 } }
+                    });
+                    var on = driver.Next("<- controller 7 ");
+                    Assert.StartsWith("status 0 ", on);
+                    Assert.Contains(Floats(on), f => f != 0);
+
+                    Assert.StartsWith("status 1 ", driver.Next("<- controller 7 ", 8000));
+                }
+                finally
+                {
+                    VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = nolo;
+                    tracking.Recenter();
+                }
+        }
+
+        [Fact]
+        public void DriverHapticPulseReachesTheControllerRouterAndTheApiBroadcast()
+        {
+            var pulses = new BlockingCollection<(int, ushort, uint)>();
+            EventHandler<(int, ushort, uint)> onPulse = (s, p) => pulses.Add(p);
+            Server().Tracking.Controllers.OnHapticPulse += onPulse;
+            try
+            {
+                // The API server as the program makes it (its start joins it to the router).
+                new VridgeAPIServer(new LoggerProxy(), Router.Instance).LoadTCPService(EndpointNames.Broadcast, 3, "test");
+                using (var sub = new SubscriberSocket($"tcp://127.0.0.1:{Endpoints.APIBroadcast}"))
+                using (var driver = Connect())
+                {
+                    sub.Subscribe("haptic");
+                    Thread.Sleep(300);
+                    driver.Send("haptic 3 1000");
+
+                    Assert.True(pulses.TryTake(out var pulse, 3000));
+                    Assert.Equal((3, (ushort)1000, 0u), pulse);
+                    Assert.True(sub.TryReceiveFrameString(TimeSpan.FromSeconds(3), out var topic));
+                    Assert.Equal("haptic", topic);
+                    var sent = NORRARO.Vridge.API.Server.Helpers.ProtoDeserialize<HapticPulse>(sub.ReceiveFrameBytes());
+                    Assert.Equal((3, 1000u), (sent.ControllerId, sent.LengthUs));
+                }
+            }
+            finally { Router.Instance.Tracking.Controllers.OnHapticPulse -= onPulse; }
+        }
+
+        [Fact]
+        public void StopStreamingSendsTheDriverItsStopPacket()
+        {
+            using (var driver = Connect())
+            {
+                driver.Next("<- steam licence ");
+                Router.Instance.StopStreaming();
+                driver.Next("<- stop stream");
+            }
+        }
+
+        /// <summary>
+        /// Frame info opens the driver's textures on the GPU; with no D3D11 here GPUContext throws,
+        /// the reading loop ends the link and no capture source is loaded.
+        /// </summary>
+        [Fact]
+        public void FrameInfoWithoutD3D11EndsTheLinkWithNoCaptureSource()
+        {
+            using (var driver = Connect())
+            {
+                driver.Next("<- steam licence ");
+                driver.Send("frame 1 2 frames");
+                driver.Next("server closed the pipe");
+                Assert.Null(Router.Instance.CaptureSource);
+            }
+        }
+
+        [Fact]
+        public void DriverThatDropsAndReturnsIsServedAgain()
+        {
+            using (var driver = Connect())
+                driver.Next("<- steam licence ");
+
+            using (var driver = Connect())
+                Assert.Equal(VridgeSettings.Current.FPS.ToString(), driver.Next("<- target fps "));
+        }
+    }
+}
