@@ -81,7 +81,7 @@ namespace Stubs.Driver
                     var c = NORRARO.Vridge.API.Server.Helpers.ByteArrayToStruct<VRController>(p.Data);
                     var m = c.OrientationMatrix;
                     return $"controller {c.ControllerId} status {c.Status} role {c.Role} type {c.ControllerType} " +
-                           $"p=({m[12]:F3} {m[13]:F3} {m[14]:F3})";
+                           $"p=({m[3]:F3} {m[7]:F3} {m[11]:F3})";
                 case PacketType.StopStream:
                     return "stop stream";
                 default:

@@ -29,8 +29,7 @@ namespace NORRARO.Tests._013
         public static readonly string Folder = Environment.CurrentDirectory;
         private static readonly Lazy<Router> Started = new Lazy<Router>(Start);
 
-        // Other tests replace the settings in between: the server's are read back from its folder.
-        public static Router Router { get { var router = Started.Value; VridgeSettings.Load(Path.Combine(Folder, VridgeSettings.SettingsPath)); return router; } }
+        public static Router Router => Started.Value;
 
         private static Router Start()
         {
@@ -62,6 +61,7 @@ namespace NORRARO.Tests._013
         {
             Environment.CurrentDirectory = StreamingServer.Folder;
             router = StreamingServer.Router;
+            VridgeSettings.Load(); // other tests replace the settings: the server's (discovery at this machine) are read back
             server = (EnetServer)router.MoonlightHandler;
         }
 
