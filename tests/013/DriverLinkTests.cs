@@ -14,9 +14,7 @@ using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.v3.Broadcast;
 using NORRARO.Vridge.API.Client.Messages.v3.Controller;
 using NORRARO.Vridge.API.Server;
-using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
-using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.IO;
 using NORRARO.Vridge.Transmission.IO.Processing.Tracking;
 using NORRARO.Vridge.Transmission.Packets;
@@ -29,35 +27,6 @@ namespace NORRARO.Tests._013
     [Collection("VridgeSettings")]
     public class DriverLinkTests
     {
-        static readonly object StartLock = new object();
-
-        /// <summary>
-        /// The program's standalone start, once per test process, in a folder of its own. No D3D11
-        /// (dxgi.dll) here: the start stops at WindowOutput, after the phone link, tracking and the
-        /// driver link are up.
-        /// </summary>
-        static Router Server()
-        {
-            lock (StartLock)
-            {
-                try { return Router.Instance; }
-                catch (InvalidOperationException) { }
-
-                var old = Environment.CurrentDirectory;
-                var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-                Directory.CreateDirectory(Path.Combine(dir, "Config"));
-                Environment.CurrentDirectory = dir;
-                try
-                {
-                    StartupCommon.Init(AppType.Vridge);
-                    Router.StartStandalone();
-                }
-                catch (DllNotFoundException e) when (e.Message.Contains("dxgi")) { }
-                finally { Environment.CurrentDirectory = old; }
-                return Router.Instance;
-            }
-        }
-
         /// <summary>The driver stand-in in a process of its own, as SteamVR runs the driver: its lines come back here.</summary>
         class DriverProcess : IDisposable
         {
@@ -96,7 +65,7 @@ namespace NORRARO.Tests._013
 
         static DriverProcess Connect()
         {
-            Server();
+            _ = StreamingServer.Router;
             return new DriverProcess();
         }
 
@@ -122,23 +91,25 @@ namespace NORRARO.Tests._013
         [Fact]
         public void PhoneHeadPoseReachesTheDriverWithRecenterAndApiYawAndController3DofGetsTheArmModelUntilTheWatchdog()
         {
-            var tracking = (TrackingRouter)Server().Tracking;
+            var tracking = (TrackingRouter)StreamingServer.Router.Tracking;
             var nolo = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled;
             using (var driver = Connect())
                 try
                 {
                     float HeadYawQuatY() => Floats(driver.Next("<- head pose "))[1];
 
+                    // The phone looks 0.5 rad aside and recenters there; then turns 0.3 rad further.
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
-                    Assert.Equal(Math.Sin(0.25), HeadYawQuatY(), 3);
-
+                    HeadYawQuatY();
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { IsRecenterPacket = true });
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
                     Assert.Equal(0, HeadYawQuatY(), 3);
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.8f) });
+                    Assert.Equal(Math.Sin(0.15), HeadYawQuatY(), 3);
 
                     tracking.SetYawApiOffset(BitConverter.GetBytes(0.2f));
-                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
-                    Assert.Equal(Math.Sin(0.1), HeadYawQuatY(), 3);
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.8f) });
+                    Assert.Equal(Math.Sin(0.25), HeadYawQuatY(), 3);
 
                     // A rotation-only phone controller, controllers switched on in the settings.
                     VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = true;
@@ -165,11 +136,11 @@ namespace NORRARO.Tests._013
         {
             var pulses = new BlockingCollection<(int, ushort, uint)>();
             EventHandler<(int, ushort, uint)> onPulse = (s, p) => pulses.Add(p);
-            Server().Tracking.Controllers.OnHapticPulse += onPulse;
+            StreamingServer.Router.Tracking.Controllers.OnHapticPulse += onPulse;
             try
             {
-                // The API server as the program makes it (its start joins it to the router).
-                new VridgeAPIServer(new LoggerProxy(), Router.Instance).LoadTCPService(EndpointNames.Broadcast, 3, "test");
+                // The broadcast endpoint as an API client's request loads it.
+                Router.Instance.VridgeAPI.LoadTCPService(EndpointNames.Broadcast, 3, "test");
                 using (var sub = new SubscriberSocket($"tcp://127.0.0.1:{Endpoints.APIBroadcast}"))
                 using (var driver = Connect())
                 {
