@@ -18,6 +18,10 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.Transmission.IO;
 using NORRARO.Vridge.Transmission.IO.Processing.Tracking;
 using NORRARO.Vridge.Transmission.Packets;
+using NORRARO.Vridge.Transmission.Packets.Utility;
+using NORRARO.Vridge.SharedUtils.Settings.Enums;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
+using Stubs.Phone;
 using SharpDX;
 using Xunit;
 
@@ -97,6 +101,7 @@ namespace NORRARO.Tests._013
                 try
                 {
                     float HeadYawQuatY() => Floats(driver.Next("<- head pose "))[1];
+                    driver.Next("<- steam licence "); // the link is up both ways
 
                     // The phone looks 0.5 rad aside and recenters there; then turns 0.3 rad further.
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
@@ -157,6 +162,35 @@ namespace NORRARO.Tests._013
                 }
             }
             finally { Router.Instance.Tracking.Controllers.OnHapticPulse -= onPulse; }
+        }
+
+        [Fact]
+        public void DriverTrialStatusReachesThePhoneAsNotifications()
+        {
+            var oldDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = StreamingServer.Folder;
+            var router = StreamingServer.Router;
+            VridgeSettings.Load(); // the server's settings (other tests load their own): the phone on this machine
+            try
+            {
+                var device = new DeviceDefinition { Name = "Stand-in phone", Type = DeviceType.Daydream, RefreshRateHz = VridgeSettings.Current.FPS, Version = "2.8.0", VersionCode = 2400 };
+                using (var driver = Connect())
+                using (var phone = new Phone(device, "Pixel", (uint)Endpoints.VridgeDiscoveryBroadcastVersion))
+                {
+                    Assert.NotNull(phone.WaitFor<Handshake3ServerDirections>());
+                    foreach (var seconds in new[] { 61, 60, 59, 0 })
+                        driver.Send("trial " + seconds);
+
+                    Assert.NotNull(phone.WaitFor<NotificationPacket>(n => n.Notification == NotificationType.TrialEnded));
+                    var trial = phone.Received.OfType<NotificationPacket>().Where(n => n.Notification == NotificationType.TrialTimeRemaining || n.Notification == NotificationType.TrialEnded);
+                    Assert.Equal(new[] { (NotificationType.TrialTimeRemaining, 1), (NotificationType.TrialEnded, 0) }, trial.Select(n => (n.Notification, n.IntParam)));
+                    phone.Disconnect();
+                }
+                // Lets the server see the phone go before the next test's phone comes.
+                var end = DateTime.Now.AddSeconds(15);
+                while (router.IsMobileLinkAlive && DateTime.Now < end) Thread.Sleep(20);
+            }
+            finally { Environment.CurrentDirectory = oldDirectory; }
         }
 
         [Fact]
