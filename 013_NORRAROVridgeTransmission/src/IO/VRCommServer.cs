@@ -204,6 +204,9 @@ namespace NORRARO.Vridge.Transmission.IO
                         AccessControlType.Allow));
                     ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.FullControl,
                         AccessControlType.Allow));
+                    // Mono has no ACLs on pipes (a pipe security throws there); its pipes are Unix sockets.
+                    if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                        ps = null;
 
                     var newInIn = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1In", PipeDirection.In, 100,
                         PipeTransmissionMode.Byte,

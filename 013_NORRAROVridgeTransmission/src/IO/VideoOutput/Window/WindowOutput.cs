@@ -23,7 +23,10 @@ internal class WindowOutput : IWindowOutput
 
     private readonly Dictionary<IntPtr, Texture2D> cachedDestination;
     private readonly Dictionary<IntPtr, RenderTargetView> cachedRTVs;
-    private readonly CroppedRedraw redraw;
+    // Made on first use, so the GPU is opened by the first frame or window request, not at start
+    // (a machine with no GPU can start the server).
+    private CroppedRedraw redrawField;
+    private CroppedRedraw redraw => redrawField ??= new CroppedRedraw();
     private bool newTextureSpecsAvailable;
     private readonly System.Threading.AutoResetEvent waitHandleFrame = new System.Threading.AutoResetEvent(false);
 
@@ -31,7 +34,6 @@ internal class WindowOutput : IWindowOutput
     {
         cachedDestination = new Dictionary<IntPtr, Texture2D>();
         cachedRTVs = new Dictionary<IntPtr, RenderTargetView>();
-        redraw = new CroppedRedraw();
         Router.Instance.CaptureSourceChanged += OnCaptureSourceChanged;
     }
 
