@@ -58,8 +58,11 @@ namespace NORRARO.Vridge.Transmission
             StartupCommon.Init();
 
             // Attached here so it is in place before Main and covers every assembly loaded from
-            // now on; assemblies already loaded are not rechecked.
+            // now on; those already loaded (Mono loads the program's references up front) are
+            // checked at once.
             AppDomain.CurrentDomain.AssemblyLoad += AssemblySecurity.CurrentDomain_AssemblyLoad;
+            foreach (var loaded in AppDomain.CurrentDomain.GetAssemblies())
+                AssemblySecurity.CurrentDomain_AssemblyLoad(null, new AssemblyLoadEventArgs(loaded));
 
             try
             {
