@@ -457,10 +457,9 @@ namespace NORRARO.Vridge.Transmission.IO
         {
             if (val && !VridgeSettings.Current.MoonlightMode)
             {
-                if (audioSource != null)
-                    audioSource.Start();
-                else
+                if (audioSource == null)
                     UseOpusAudio();
+                audioSource.Start();
             }
             else
             {
