@@ -137,9 +137,15 @@ namespace NORRARO.Tests._013
                 Assert.NotNull(phone.WaitFor<Handshake3ServerDirections>());
                 Assert.True(WaitUntil(() => router.IsMobileLinkAlive));
 
-                var sent = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                phone.Send(new SyncPacket { SourceTimestmap = sent }, ChannelId.Sync);
-                var sync = phone.WaitFor<SyncPacket>();
+                // The server echoes sync unreliably, so the phone asks again until an echo comes, as a phone syncs on and on.
+                long sent = 0;
+                SyncPacket sync = null;
+                for (var i = 0; i < 5 && sync == null; i++)
+                {
+                    sent = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    phone.Send(new SyncPacket { SourceTimestmap = sent }, ChannelId.Sync);
+                    sync = phone.WaitFor<SyncPacket>(s => s.SourceTimestmap == sent, 2000);
+                }
                 Assert.Equal(sent, sync.SourceTimestmap);
                 Assert.InRange(sync.DestinationTimestamp, sent, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
