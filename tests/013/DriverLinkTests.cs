@@ -14,12 +14,14 @@ using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.v3.Broadcast;
 using NORRARO.Vridge.API.Client.Messages.v3.Controller;
 using NORRARO.Vridge.API.Server;
-using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
-using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.IO;
 using NORRARO.Vridge.Transmission.IO.Processing.Tracking;
 using NORRARO.Vridge.Transmission.Packets;
+using NORRARO.Vridge.Transmission.Packets.Utility;
+using NORRARO.Vridge.SharedUtils.Settings.Enums;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
+using Stubs.Phone;
 using SharpDX;
 using Xunit;
 
@@ -29,9 +31,6 @@ namespace NORRARO.Tests._013
     [Collection("VridgeSettings")]
     public class DriverLinkTests
     {
-        /// <summary>The streaming server of the test process (one per process: its ports and pipes are fixed).</summary>
-        static Router Server() => StreamingServer.Router;
-
         /// <summary>The driver stand-in in a process of its own, as SteamVR runs the driver: its lines come back here.</summary>
         class DriverProcess : IDisposable
         {
@@ -70,7 +69,7 @@ namespace NORRARO.Tests._013
 
         static DriverProcess Connect()
         {
-            Server();
+            _ = StreamingServer.Router;
             return new DriverProcess();
         }
 
@@ -96,27 +95,26 @@ namespace NORRARO.Tests._013
         [Fact]
         public void PhoneHeadPoseReachesTheDriverWithRecenterAndApiYawAndController3DofGetsTheArmModelUntilTheWatchdog()
         {
-            var tracking = (TrackingRouter)Server().Tracking;
+            var tracking = (TrackingRouter)StreamingServer.Router.Tracking;
             var nolo = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled;
-            // Earlier tests may leave a recenter offset: the head faces ahead and is recentered first.
-            tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0) });
-            tracking.Recenter();
             using (var driver = Connect())
                 try
                 {
-                    driver.Next("<- steam licence "); // the server's side of the link is up
                     float HeadYawQuatY() => Floats(driver.Next("<- head pose "))[1];
+                    driver.Next("<- steam licence "); // the link is up both ways
 
+                    // The phone looks 0.5 rad aside and recenters there; then turns 0.3 rad further.
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
-                    Assert.Equal(Math.Sin(0.25), HeadYawQuatY(), 3);
-
+                    HeadYawQuatY();
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { IsRecenterPacket = true });
                     tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
                     Assert.Equal(0, HeadYawQuatY(), 3);
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.8f) });
+                    Assert.Equal(Math.Sin(0.15), HeadYawQuatY(), 3);
 
                     tracking.SetYawApiOffset(BitConverter.GetBytes(0.2f));
-                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.5f) });
-                    Assert.Equal(Math.Sin(0.1), HeadYawQuatY(), 3);
+                    tracking.ReceiveFullTrackingPacket(null, new TrackingData { HeadPose = YawMatrix(0.8f) });
+                    Assert.Equal(Math.Sin(0.25), HeadYawQuatY(), 3);
 
                     // A rotation-only phone controller, controllers switched on in the settings.
                     VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = true;
@@ -143,10 +141,10 @@ namespace NORRARO.Tests._013
         {
             var pulses = new BlockingCollection<(int, ushort, uint)>();
             EventHandler<(int, ushort, uint)> onPulse = (s, p) => pulses.Add(p);
-            Server().Tracking.Controllers.OnHapticPulse += onPulse;
+            StreamingServer.Router.Tracking.Controllers.OnHapticPulse += onPulse;
             try
             {
-                // The API server the program's start made (one per process: its ports are fixed).
+                // The broadcast endpoint as an API client's request loads it.
                 Router.Instance.VridgeAPI.LoadTCPService(EndpointNames.Broadcast, 3, "test");
                 using (var sub = new SubscriberSocket($"tcp://127.0.0.1:{Endpoints.APIBroadcast}"))
                 using (var driver = Connect())
@@ -164,6 +162,35 @@ namespace NORRARO.Tests._013
                 }
             }
             finally { Router.Instance.Tracking.Controllers.OnHapticPulse -= onPulse; }
+        }
+
+        [Fact]
+        public void DriverTrialStatusReachesThePhoneAsNotifications()
+        {
+            var oldDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = StreamingServer.Folder;
+            var router = StreamingServer.Router;
+            VridgeSettings.Load(); // the server's settings (other tests load their own): the phone on this machine
+            try
+            {
+                var device = new DeviceDefinition { Name = "Stand-in phone", Type = DeviceType.Daydream, RefreshRateHz = VridgeSettings.Current.FPS, Version = "2.8.0", VersionCode = 2400 };
+                using (var driver = Connect())
+                using (var phone = new Phone(device, "Pixel", (uint)Endpoints.VridgeDiscoveryBroadcastVersion))
+                {
+                    Assert.NotNull(phone.WaitFor<Handshake3ServerDirections>());
+                    foreach (var seconds in new[] { 61, 60, 59, 0 })
+                        driver.Send("trial " + seconds);
+
+                    Assert.NotNull(phone.WaitFor<NotificationPacket>(n => n.Notification == NotificationType.TrialEnded));
+                    var trial = phone.Received.OfType<NotificationPacket>().Where(n => n.Notification == NotificationType.TrialTimeRemaining || n.Notification == NotificationType.TrialEnded);
+                    Assert.Equal(new[] { (NotificationType.TrialTimeRemaining, 1), (NotificationType.TrialEnded, 0) }, trial.Select(n => (n.Notification, n.IntParam)));
+                    phone.Disconnect();
+                }
+                // Lets the server see the phone go before the next test's phone comes.
+                var end = DateTime.Now.AddSeconds(15);
+                while (router.IsMobileLinkAlive && DateTime.Now < end) Thread.Sleep(20);
+            }
+            finally { Environment.CurrentDirectory = oldDirectory; }
         }
 
         [Fact]
