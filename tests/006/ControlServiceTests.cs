@@ -46,12 +46,6 @@ public class ControlServiceTests
         }
     }
 
-    internal class NoLog : ILogProxy
-    {
-        public void Debug(string msg) { }
-        public void Info(string msg) { }
-    }
-
     // A host with no phone, no driver and no tracking input.
     internal class NoRouter : IRouterRPC, ITrackingRouter, IControllerRouter
     {
