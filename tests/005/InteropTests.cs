@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -10,6 +9,7 @@ using Newtonsoft.Json;
 using NORRARO.Shared.Config;
 using NORRARO.Shared.Config.Vridge;
 using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Requests;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.ClientInternal.Proxy;
 using NORRARO.Vridge.SharedUtils.Settings;
@@ -92,10 +92,9 @@ namespace NORRARO.Tests._005
                     Assert.True(WaitUntil(() => message == MessagingClient.Events.MoonlightNeedsToBeDisabled));
 
                     // Nothing on the server takes output settings (resolution and bitrate come from the
-                    // settings file): the request is answered and the settings stay.
-                    var (resolution, bitrate) = (VridgeSettings.Current.Resolution, VridgeSettings.Current.BitrateMbps);
+                    // settings file): the request is refused and the link stays.
                     proxy.TestDesktopToEnet("127.0.0.1");
-                    Assert.Equal((resolution, bitrate), (VridgeSettings.Current.Resolution, VridgeSettings.Current.BitrateMbps));
+                    Assert.Equal(InteropRepCode.Failure, proxy.SendMessage<InteropReply>(InteropRequest.CreateTestDesktopToEnetRequest("127.0.0.1"), 500).Code);
                     Assert.Equal(InteropRepCode.StatusMobileConnected, proxy.CheckStatus());
                 }
             }
