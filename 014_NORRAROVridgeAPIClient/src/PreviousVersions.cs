@@ -5,6 +5,8 @@ namespace NORRARO.VridgeAPI.Client.PreviousVersions.Messages.Control.Requests.v1
 {
     public class RequestEndpoint
     {
+        /// <summary>The control endpoint reads every version's request code from here (1: endpoint request).</summary>
+        public int Code { get; set; }
         public string RequestedEndpointName { get; set; }
         public int ProtocolVersion { get; set; }
     }

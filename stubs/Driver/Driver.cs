@@ -13,7 +13,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using NORRARO.Shared.Config.Vridge.Network;
-using NORRARO.Vridge.API.Server;
 using NORRARO.Vridge.Transmission;
 using NORRARO.Vridge.Transmission.Packets.old_Payloads;
 using VRController = NORRARO.Vridge.API.Server.VridgeInterop.OpenVR.VRController;
@@ -79,10 +78,10 @@ namespace Stubs.Driver
                     var f = HeadPose(p);
                     return $"head pose q=({f[0]:F3} {f[1]:F3} {f[2]:F3} {f[3]:F3}) p=({f[4]:F3} {f[5]:F3} {f[6]:F3})";
                 case PacketType.ControllerData:
-                    var c = Helpers.ByteArrayToStruct<VRController>(p.Data);
+                    var c = NORRARO.Vridge.API.Server.Helpers.ByteArrayToStruct<VRController>(p.Data);
                     var m = c.OrientationMatrix;
                     return $"controller {c.ControllerId} status {c.Status} role {c.Role} type {c.ControllerType} " +
-                           $"p=({m[12]:F3} {m[13]:F3} {m[14]:F3})";
+                           $"p=({m[3]:F3} {m[7]:F3} {m[11]:F3})";
                 case PacketType.StopStream:
                     return "stop stream";
                 default:

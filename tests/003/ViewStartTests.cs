@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
-using NORRARO.Vridge.API.ClientInternal.Messages.WindowOutput.Responses;
-using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using Xunit;
 
 public class ViewStartTests
@@ -13,8 +13,7 @@ public class ViewStartTests
     [Fact]
     public void ViewAsksForTextureSpecsEveryTwoSecondsWhileNoSourceRuns()
     {
-        var output = new NoCaptureSource();
-        ApiServerHost.Router.WindowOutput = output;
+        // The streaming server's window output, while no capture source runs.
         _ = ApiServerHost.Server;
 
         var root = AppDomain.CurrentDomain.BaseDirectory;
@@ -37,34 +36,23 @@ public class ViewStartTests
         try
         {
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (output.Asked.Count < 3 && DateTime.UtcNow < deadline && !view.HasExited) Thread.Sleep(100);
+            while (Answered().Count < 3 && DateTime.UtcNow < deadline && !view.HasExited) Thread.Sleep(100);
 
-            Assert.True(output.Asked.Count >= 3, "the view asked for the texture specs " + output.Asked.Count + " times\n" + log);
-            Assert.InRange((output.Asked[2] - output.Asked[1]).TotalSeconds, 1.8, 3);
-            lock (log) Assert.Contains("Capture source not ready yet", log.ToString());
+            // The view logs each "not ready" answer, stamped HH:mm:ss.fff.
+            List<DateTime> Answered()
+            {
+                lock (log)
+                    return log.ToString().Split('\n').Where(l => l.Contains("Capture source not ready yet"))
+                        .Select(l => DateTime.ParseExact(l.Substring(0, 12), "HH:mm:ss.fff", CultureInfo.InvariantCulture)).ToList();
+            }
+            var answered = Answered();
+            Assert.True(answered.Count >= 3, "the view was answered " + answered.Count + " times\n" + log);
+            Assert.InRange((answered[2] - answered[1]).TotalSeconds, 1.8, 3);
         }
         finally
         {
             lock (log) if (viewId != 0 && !view.HasExited) Process.GetProcessById(viewId).Kill();
             view.WaitForExit(10000);
-            ApiServerHost.Router.WindowOutput = null;
-        }
-    }
-
-    // The server's window output while no capture source runs (013 WindowOutput with no CaptureSource).
-    private class NoCaptureSource : IWindowOutput
-    {
-        public readonly List<DateTime> Asked = new List<DateTime>();
-
-        public WindowOutputResponse RequestNewFrame(IntPtr handle) => new WindowOutputResponse(false);
-
-        public WindowOutputResponse TextureSpecs
-        {
-            get
-            {
-                lock (Asked) Asked.Add(DateTime.UtcNow);
-                return new WindowOutputResponse(WindowOutputResponseCode.TextureSpecsNotAvailableYet);
-            }
         }
     }
 }

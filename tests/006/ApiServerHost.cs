@@ -1,17 +1,9 @@
-using System;
+using NORRARO.Tests._013;
 using NORRARO.Vridge.API.Server;
 
-// The API server's endpoints hold fixed ports, so the tests that need a running server share one.
+// The API server's endpoints hold fixed ports and VridgeAPIServer.Instance names the latest server made:
+// the tests use the one the streaming server's Router starts, once per test process.
 internal static class ApiServerHost
 {
-    public static readonly ControlServiceTests.NoRouter Router = new ControlServiceTests.NoRouter();
-
-    private static readonly Lazy<VridgeAPIServer> server = new Lazy<VridgeAPIServer>(() =>
-    {
-        var s = new VridgeAPIServer(new ControlServiceTests.NoLog(), Router);
-        s.Start();
-        return s;
-    });
-
-    public static VridgeAPIServer Server => server.Value;
+    public static VridgeAPIServer Server => StreamingServer.Router.VridgeAPI;
 }

@@ -45,45 +45,4 @@ public class ControlServiceTests
             Assert.Contains(status.Endpoints, e => e.Name == EndpointNames.HeadTracking);
         }
     }
-
-    internal class NoLog : ILogProxy
-    {
-        public void Debug(string msg) { }
-        public void Info(string msg) { }
-    }
-
-    // A host with no phone, no driver and no tracking input.
-    internal class NoRouter : IRouterRPC, ITrackingRouter, IControllerRouter
-    {
-        public IWindowOutput WindowOutput { get; set; }
-        public List<PhoneDefinition> ConnectableMobileDevices => new List<PhoneDefinition>();
-        public void SendVrPacket(Packet packet) { }
-        public bool IsMobileLinkAlive => false;
-        public bool IsStreaming => false;
-        public StartStatus StartLegacyGame(string gamePath) => StartStatus.UndefinedError;
-        public void StartSteamvr() { }
-        public void StopStreaming() { }
-        public IMoonlightHandler MoonlightHandler => null;
-        public ITrackingRouter Tracking => this;
-
-        public IHeadRouter Head => null;
-        public IControllerRouter Controllers => this;
-        public float RecenterYawOffset => 0;
-        public float ApiYawOffset => 0;
-        public void Recenter() { }
-        public void SetYawApiOffset(byte[] requestData) { }
-        public void ResetYawApiOffset() { }
-        public void MoveToHeadSpace(float[] pose) { }
-        public void Dispose() { }
-
-        public event EventHandler<(int controllerId, ushort pulseDuration, uint pulseTimestamp)> OnHapticPulse;
-        public void UpdateControllerData(int controllerId, int status, float[] orientation, float[] position, VRControllerState_t buttonState,
-            double[] velocity, double[] acceleration, HeadRelation headRelation, HandType suggestedHand, double? timestamp = null,
-            double? poseTimeOffset = null, bool isStickyAutoUpdate = false, int controllerType = 0) { }
-        public void UpdateControllerData(int controllerId, int status, float[] orientationMatrix, VRControllerState_t buttonState,
-            double[] velocity, double[] acceleration, HeadRelation headRelation, HandType suggestedHand, double? timestamp = null,
-            double? poseTimeOffset = null) { }
-        public void SendHapticPulse(int controllerId, ushort pulseDuration, uint pulseTimestamp) { }
-        public void SendStickyControllers(IPosePair finalPose) { }
-    }
 }

@@ -34,9 +34,7 @@ namespace NORRARO.Tests._013
         private static Router Start()
         {
             StartupCommon.Init(AppType.Vridge);
-            VridgeSettings.Current.MobileDeviceIp = "127.0.0.1";
-            VridgeSettings.Current.MobileDeviceName = StaticValues.ManualConnectionDeviceName;
-            VridgeSettings.Save();
+            PointAtThePhone();
             try
             {
                 Router.StartStandalone();
@@ -47,6 +45,14 @@ namespace NORRARO.Tests._013
                 // phone link and the driver link are joined before it.
             }
             return Router.Instance;
+        }
+
+        /// <summary>Other tests may have reset the settings since the server started: discovery reads these live.</summary>
+        public static void PointAtThePhone()
+        {
+            VridgeSettings.Current.MobileDeviceIp = "127.0.0.1";
+            VridgeSettings.Current.MobileDeviceName = StaticValues.ManualConnectionDeviceName;
+            VridgeSettings.Save();
         }
     }
 
@@ -61,6 +67,7 @@ namespace NORRARO.Tests._013
         {
             Environment.CurrentDirectory = StreamingServer.Folder;
             router = StreamingServer.Router;
+            StreamingServer.PointAtThePhone();
             server = (EnetServer)router.MoonlightHandler;
         }
 

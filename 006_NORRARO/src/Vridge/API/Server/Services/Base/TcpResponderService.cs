@@ -72,6 +72,7 @@ namespace NORRARO.Vridge.API.Server.Services.Base
                 if (responseFrame != null && !Socket.TrySendFrame(responseFrame))
                     break;
             }
+            if (isKilled) Thread.Sleep(100); // lets the reply to a kill request leave before the socket closes
             Socket?.Unbind(endpointAddress);
             Socket?.Dispose();
             VridgeAPIServer.Instance.UnloadTCPService(Status.Name);

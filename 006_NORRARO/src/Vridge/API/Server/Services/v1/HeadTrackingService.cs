@@ -6,6 +6,7 @@ using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.VridgeAPI.Client.PreviousVersions.Messages.v2.HeadTracking.Requests;
 using NORRARO.VridgeAPI.Client.PreviousVersions.Messages.v2.HeadTracking.Responses;
 using System;
+using System.Linq;
 using ServicesConfig =  NORRARO.Shared.Config.Endpoints;
 
 namespace NORRARO.Vridge.API.Server.Services.v1
@@ -87,7 +88,8 @@ namespace NORRARO.Vridge.API.Server.Services.v1
             }
             else if (request.TaskType == 201) // Async offset applied
             {
-                Server.Vridge.Router.Tracking.SetYawApiOffset(request.Data);
+                // The struct always carries 64 bytes: the offset is the first DataLength of them.
+                Server.Vridge.Router.Tracking.SetYawApiOffset(request.Data.Take(request.DataLength).ToArray());
                 return BuildHeadTrackingResponse(HeadTrackingResponse.Response.OK);
             }
             else if (request.TaskType == 210) // Async offset reset
