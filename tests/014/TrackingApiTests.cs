@@ -334,9 +334,10 @@ namespace NORRARO.Tests._014
             }
 
             // The driver's haptic pulse, on the broadcast endpoint's "haptic" topic.
+            // Another app of this process may hold the endpoint already: a publisher reaches every subscriber.
             var broadcast = api.RequestEndpoint(EndpointNames.Broadcast);
-            Assert.Equal(ResponseCode.OK, broadcast.Code);
-            using (var subscriber = new SubscriberSocket($"tcp://{Host}:{broadcast.Port}"))
+            Assert.Contains(broadcast.Code, new[] { ResponseCode.OK, ResponseCode.InUse });
+            using (var subscriber = new SubscriberSocket($"tcp://{Host}:{Endpoints.APIBroadcast}"))
             {
                 subscriber.Subscribe("haptic");
                 string topic = null;
