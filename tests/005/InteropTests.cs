@@ -39,7 +39,7 @@ namespace NORRARO.Tests._005
         {
             Environment.CurrentDirectory = StreamingServer.Folder;
             router = StreamingServer.Router;
-            VridgeSettings.Load(); // other tests replace the settings: the server's (discovery at this machine) are read back
+            StreamingServer.PointAtThePhone();
         }
 
         public void Dispose()
