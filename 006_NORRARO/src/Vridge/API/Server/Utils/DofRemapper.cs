@@ -263,7 +263,7 @@ namespace NORRARO.Vridge.API.Server.Utils
             return poseArray != null && poseArray.Length == 16;
         }
 
-        static float Clamp(float value, float min, float max)
+        public static float Clamp(float value, float min, float max)
         {
             if (value < min)
                 value = min;
@@ -273,7 +273,7 @@ namespace NORRARO.Vridge.API.Server.Utils
         }
 
 
-        static Vector3 QuatMulVector(Quaternion rotation, Vector3 point)
+        public static Vector3 QuatMulVector(Quaternion rotation, Vector3 point)
         {
             float x = rotation.X * 2F;
             float y = rotation.Y * 2F;
@@ -296,7 +296,7 @@ namespace NORRARO.Vridge.API.Server.Utils
             return result;
         }
 
-        static float VecAngle(Vector3 from, Vector3 to)
+        public static float VecAngle(Vector3 from, Vector3 to)
         {
             from.Normalize();
             to.Normalize();
@@ -318,7 +318,7 @@ namespace NORRARO.Vridge.API.Server.Utils
             return q;
         }
 
-        static Quaternion FromDirectionalVectors(Vector3 startVector, Vector3 endVector)
+        public static Quaternion FromDirectionalVectors(Vector3 startVector, Vector3 endVector)
         {
             startVector.Normalize();
             endVector.Normalize();
@@ -354,7 +354,7 @@ namespace NORRARO.Vridge.API.Server.Utils
             return q;
         }
 
-        static float QuatAngle(Quaternion a, Quaternion b)
+        public static float QuatAngle(Quaternion a, Quaternion b)
         {
             // The absolute dot value treats q and -q as the same rotation. Min guards Acos against
             // values just above 1. The result is in degrees, from 0 to 180.
