@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using NORRARO.Vridge.API.Client.Converters;
+using NORRARO.Vridge.API.Client.Messages;
 using NORRARO.Vridge.API.Client.Messages.BasicTypes;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
 using NORRARO.Vridge.API.Client.Messages.OpenVR;
@@ -50,8 +51,13 @@ namespace NORRARO.Vridge.API.Client.Remotes
             return reply.Code == Messages.Control.Responses.ResponseCode.OK ? create($"tcp://{api.Ip}:{reply.Port}") : null;
         }
 
+        /// <summary>Lets the endpoints go for the next app; a server that no longer answers lets them time out.</summary>
         public void Dispose()
         {
+            try { head?.SendMessage<HeadTrackingResponse>(new HeadTrackingRequest { Version = 3, TaskType = (int)HeadTrackingRequest.Task.Disconnect }, TimeoutMs); }
+            catch (Exception e) when (e is TimeoutException || e is NetMQ.NetMQException) { }
+            try { controller?.SendMessage<ControllerStateResponse>(new ControllerStateRequest { Version = 3, TaskType = RequestTypes.End }, TimeoutMs); }
+            catch (Exception e) when (e is TimeoutException || e is NetMQ.NetMQException) { }
             head?.Dispose();
             controller?.Dispose();
             head = null;

@@ -51,15 +51,23 @@ namespace NORRARO.Tests._014
         public TrackingApiTests()
         {
             Environment.CurrentDirectory = StreamingServer.Folder;
+            driver = SharedDriver();
+        }
+
+        /// <summary>The driver of the tests on the server started in-process, connected and with nothing received yet.</summary>
+        internal static Driver SharedDriver()
+        {
             _ = StreamingServer.Router;
             if (shared == null || shared.Closed.IsSet)
             {
-                driver = shared = new Driver();
-                driver.Connect();
-                Next(PacketType.SetTargetFps); // the server writes to this driver now
+                shared = new Driver();
+                shared.Connect();
+                Packet p; // until the server writes to this driver
+                do Assert.True(shared.Received.TryTake(out p, 5000), "the server does not write to the driver");
+                while (p.Type != PacketType.SetTargetFps);
             }
-            driver = shared;
-            while (driver.Received.TryTake(out _)) { }
+            while (shared.Received.TryTake(out _)) { }
+            return shared;
         }
 
         public void Dispose()
@@ -92,7 +100,7 @@ namespace NORRARO.Tests._014
             });
         }
 
-        private static DriverController Controller(Packet p) => ApiHelpers.ByteArrayToStruct<DriverController>(p.Data);
+        internal static DriverController Controller(Packet p) => ApiHelpers.ByteArrayToStruct<DriverController>(p.Data);
 
         private static T Ask<T>(object request)
         {
@@ -104,10 +112,10 @@ namespace NORRARO.Tests._014
             }
         }
 
-        private static int StateOf(string endpoint) =>
+        internal static int StateOf(string endpoint) =>
             Ask<APIStatus>(new ControlRequestHeader { Code = RequestCode.RequestStatus, ProtocolVersion = 3 }).Endpoints.Single(e => e.Name == endpoint).Code;
 
-        private static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
+        internal static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition() && DateTime.UtcNow < end)
