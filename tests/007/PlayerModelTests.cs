@@ -25,6 +25,8 @@ namespace NORRARO.Tests._007
         public Quaternion HeadRotation;
         public Vector3 HeadPosition;
         public readonly Dictionary<int, DriverController> Controllers = new Dictionary<int, DriverController>();
+        /// <summary>Stops the emulator under test, so that a failed test leaves the endpoints to the next.</summary>
+        public Action Stop;
 
         public ControllerRig(Action<VridgeSettings> settings)
         {
@@ -39,6 +41,7 @@ namespace NORRARO.Tests._007
 
         public void Dispose()
         {
+            Stop?.Invoke();
             VridgeSettings.Current.MouseKeyboardControllerSettings = MouseKeyboardSettings.Default;
             VridgeSettings.Current.GamepadControllerSettings = XboxSettings.Default;
             VridgeSettings.Save();
@@ -91,6 +94,7 @@ namespace NORRARO.Tests._007
                    }))
             {
                 var model = new PlayerModel("Keyboard Controller", 500);
+                rig.Stop = model.Disconnect;
                 model.Reconnect();
                 model.Update(20);
                 double Step(Action move, long ms)
@@ -128,7 +132,6 @@ namespace NORRARO.Tests._007
                     heights.Add(Math.Round(model.PlayerPosition.Y, 3));
                 }
                 Assert.Equal(new[] { -0.2, -0.4, -0.4, -0.2, 0 }, heights);
-                model.Disconnect();
             }
         }
 
@@ -143,6 +146,7 @@ namespace NORRARO.Tests._007
                    }))
             {
                 var model = new PlayerModel("Keyboard Controller", 600);
+                rig.Stop = model.Disconnect;
                 model.Reconnect();
                 // The right hand (id 601) sits at half the shoulder width, below the head, at arm's length in front.
                 void Expect(double shoulders, double headShoulders, double arms, Action change = null)
@@ -174,7 +178,6 @@ namespace NORRARO.Tests._007
                 Assert.True(rig.WaitUntil(() => Tilt() == 180), "tilt " + Tilt());
 
                 Assert.False(rig.Controllers.ContainsKey(600), "the left hand is off in the settings");
-                model.Disconnect();
             }
         }
     }

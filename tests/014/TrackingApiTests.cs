@@ -381,14 +381,8 @@ namespace NORRARO.Tests._014
                 Assert.Equal((1UL << 1 | 1UL << 33, 0.5f, 1f, 0), (c.ButtonState.ulButtonPressed, c.ButtonState.rAxis0.x, c.ButtonState.rAxis1.x, c.Role));
             }
 
-            // Let the endpoints go for the next app.
-            {
-                using (var head = new ClientProxyBasePB($"tcp://{Host}:{Endpoints.APIHeadTrack}"))
-                    head.SendMessage<HeadTrackingResponse>(new HeadTrackingRequest { Version = 3, TaskType = (int)Task.Disconnect }, 5000);
-                using (var controllers = new ClientProxyBasePB($"tcp://{Host}:{Endpoints.APIControllers}"))
-                    controllers.SendMessage<ControllerStateResponse>(new ControllerStateRequest { Version = 3, TaskType = RequestTypes.End }, 5000);
-                Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK && StateOf(EndpointNames.Controller) == ResponseCode.OK));
-            }
+            // Disposed, it lets the endpoints go for the next app.
+            Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK && StateOf(EndpointNames.Controller) == ResponseCode.OK));
         }
 
         private class FloatComparer : System.Collections.Generic.IEqualityComparer<float>

@@ -1,0 +1,91 @@
+using System.Threading;
+using System.Windows.Forms;
+using Gma.System.MouseKeyHook;
+using NORRARO.Tests._007;
+using NORRARO.Tests._014;
+using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages.Control.Responses;
+using NORRARO.Vridge.Controllers.MouseKeyboard;
+using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
+using SharpDX;
+using Xunit;
+
+namespace NORRARO.Tests._008
+{
+    /// <summary>The mouse-and-keyboard emulator (008) on the server, its input raised through the hook stand-in.</summary>
+    [Collection("VridgeSettings")]
+    public class MouseKeyboardTests
+    {
+        private const int Left = 3598, Right = 3599, MenuButton = 1, TouchpadButton = 32, TriggerButton = 33;
+
+        /// <summary>Holds the key down until the condition holds.</summary>
+        private static bool Hold(Keys key, ControllerRig rig, System.Func<bool> until)
+        {
+            Hook.Key(key);
+            try { return rig.WaitUntil(until); }
+            finally { Hook.Key(key, false); }
+        }
+
+        [Fact]
+        public void KeysWalkTheHeadAndTheMouseDrivesTheControllers()
+        {
+            using (var rig = new ControllerRig(s =>
+                   {
+                       var k = s.MouseKeyboardControllerSettings;
+                       k.IsEnabled = true;
+                       (k.Model2DOFSettings.MovementSpeed, k.Model2DOFSettings.ArmsExtensionSpeed, k.Model2DOFSettings.ShouldersWidthChangeSpeed) = (1, 100, 100);
+                       k.ButtonBindings[Model2DOFActionTypes.SpecialShouldersWidth].KeyBinding = Keys.D2;
+                       k.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].KeyBinding = Keys.Q;
+                       k.ButtonBindings[Model2DOFActionTypes.LeftControllerMenuPress].MouseBinding = MouseButtons.Middle;
+                   }))
+            {
+                var controller = new MouseKeyboardController();
+                rig.Stop = controller.StopController;
+                controller.StartController(Hook.GlobalEvents());
+                Assert.True(rig.WaitUntil(() => rig.Controllers.ContainsKey(Left) && rig.Controllers.ContainsKey(Right) && rig.HeadPosition.Length() < 1e-3), "not connected");
+
+                // Forward walks on the ground; a jump goes up and comes back; a crouch goes down by its depth and back.
+                Assert.True(Hold(Keys.W, rig, () => rig.HeadPosition.Length() > 0.2 && rig.HeadPosition.Y == 0), "no walk: " + rig.HeadPosition);
+                Assert.True(Hold(Keys.Space, rig, () => rig.HeadPosition.Y > 0.2), "no jump");
+                Assert.True(rig.WaitUntil(() => rig.HeadPosition.Y == 0), "not landed");
+                Assert.True(Hold(Keys.C, rig, () => ControllerRig.Near(rig.HeadPosition.Y, -0.5)), "no crouch");
+                Assert.True(rig.WaitUntil(() => rig.HeadPosition.Y == 0), "still crouching");
+
+                // Mouse buttons: the left and right triggers, the left menu button.
+                Hook.MouseButton(MouseButtons.Left);
+                Assert.True(rig.WaitUntil(() => rig.Pressed(Left, TriggerButton) && !rig.Pressed(Right, TriggerButton)));
+                Hook.MouseButton(MouseButtons.Left, false);
+                Hook.MouseButton(MouseButtons.Right);
+                Assert.True(rig.WaitUntil(() => rig.Pressed(Right, TriggerButton) && !rig.Pressed(Left, TriggerButton)));
+                Hook.MouseButton(MouseButtons.Right, false);
+                Hook.MouseButton(MouseButtons.Middle);
+                Assert.True(rig.WaitUntil(() => rig.Pressed(Left, MenuButton) && !rig.Pressed(Right, TriggerButton)));
+                Hook.MouseButton(MouseButtons.Middle, false);
+
+                // The wheel changes the chosen special action within its limits: arms (the default), then shoulders.
+                Hook.MouseWheel(120);
+                Assert.True(rig.WaitUntil(() => ControllerRig.Near(rig.Offset(Right).Z, -0.8)), "arms " + rig.Offset(Right));
+                Assert.True(Hold(Keys.D2, rig, () => VridgeSettings.Current.MouseKeyboardControllerSettings.Model2DOFSettings.ChosenSpecialActionType == SpecialActionType.ShoulderWidth));
+                Hook.MouseWheel(-120);
+                Assert.True(rig.WaitUntil(() => ControllerRig.Near(rig.Offset(Right).X, 0.1)), "shoulders " + rig.Offset(Right));
+
+                // Mouse moves drive the touchpad while it is held.
+                Hook.MouseMove(0, 0);
+                Hook.Key(Keys.Q);
+                Thread.Sleep(100);
+                Hook.MouseMove(6, -12);
+                Assert.True(rig.WaitUntil(() => rig.Pressed(Left, TouchpadButton) && ControllerRig.Near(rig.Controllers[Left].ButtonState.rAxis0.x, 0.4)
+                                                && ControllerRig.Near(rig.Controllers[Left].ButtonState.rAxis0.y, 0.8)));
+                Hook.Key(Keys.Q, false);
+
+                // Stopping saves the settings and lets the endpoints go.
+                controller.StopController();
+                Assert.True(TrackingApiTests.WaitUntil(() => TrackingApiTests.StateOf(EndpointNames.HeadTracking) == ResponseCode.OK
+                                                         && TrackingApiTests.StateOf(EndpointNames.Controller) == ResponseCode.OK), "endpoints held");
+                VridgeSettings.Load();
+                Assert.False(VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled);
+            }
+        }
+    }
+}
