@@ -3,7 +3,11 @@ using System.Windows.Forms;
 using Gma.System.MouseKeyHook;
 using NORRARO.Tests._007;
 using NORRARO.Tests._014;
+using NORRARO.Shared.Config;
 using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages.v3.HeadTracking.Requests;
+using NORRARO.Vridge.API.Client.Messages.v3.HeadTracking.Responses;
+using NORRARO.Vridge.API.Client.Proxy;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
 using NORRARO.Vridge.Controllers.MouseKeyboard;
 using NORRARO.Vridge.SharedUtils.Settings;
@@ -78,6 +82,12 @@ namespace NORRARO.Tests._008
                 Assert.True(rig.WaitUntil(() => rig.Pressed(Left, TouchpadButton) && ControllerRig.Near(rig.Controllers[Left].ButtonState.rAxis0.x, 0.4)
                                                 && ControllerRig.Near(rig.Controllers[Left].ButtonState.rAxis0.y, 0.8)));
                 Hook.Key(Keys.Q, false);
+
+                // The server drops the head endpoint: the controller misses a reply, connects again and walks on.
+                using (var head = new ClientProxyBasePB($"tcp://127.0.0.1:{Endpoints.APIHeadTrack}"))
+                    head.SendMessage<HeadTrackingResponse>(new HeadTrackingRequest { Version = 3, TaskType = (int)HeadTrackingRequest.Task.Disconnect }, 5000);
+                var from = rig.HeadPosition;
+                Assert.True(Hold(Keys.S, rig, () => Vector3.Distance(rig.HeadPosition, from) > 0.2), "not connected again");
 
                 // Stopping saves the settings and lets the endpoints go.
                 controller.StopController();

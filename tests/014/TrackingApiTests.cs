@@ -381,7 +381,9 @@ namespace NORRARO.Tests._014
                 Assert.Equal((1UL << 1 | 1UL << 33, 0.5f, 1f, 0), (c.ButtonState.ulButtonPressed, c.ButtonState.rAxis0.x, c.ButtonState.rAxis1.x, c.Role));
             }
 
-            // Disposed, it lets the endpoints go for the next app.
+            // Disposed, it lets the endpoints go: the same app has them again at once, the next app once they are closed.
+            using (var remote = new VridgeRemote(Host, "tests"))
+                Assert.NotNull(remote.Head.GetCurrentPose());
             Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK && StateOf(EndpointNames.Controller) == ResponseCode.OK));
         }
 

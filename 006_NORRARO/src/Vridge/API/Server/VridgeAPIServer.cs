@@ -49,6 +49,10 @@ namespace NORRARO.Vridge.API.Server {
     }
 
     public IHasTCPEndpoint LoadTCPService(string serviceName, int version, string requestingAppName = null) {
+      // A service killed on request closes its socket a moment after its reply: a new one is made once it is gone.
+      if (CurrentlyLoadedServices.TryGetValue(serviceName, out var closing) && closing is Services.Base.TcpResponderService { IsKilled: true })
+        System.Threading.SpinWait.SpinUntil(() => !CurrentlyLoadedServices.ContainsKey(serviceName), 1000);
+
       //if serice is loaded return it:
 
       // Check if service already exists and throw an ex saying its already been setup if we're creating a new service

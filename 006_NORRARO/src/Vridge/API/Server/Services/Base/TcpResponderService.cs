@@ -11,6 +11,7 @@ namespace NORRARO.Vridge.API.Server.Services.Base
     {
         protected ResponseSocket Socket;
         protected bool isKilled;
+        public bool IsKilled => isKilled;
         
         private string endpointAddress;
         
