@@ -67,7 +67,7 @@ namespace NORRARO.Tests._005
         }
 
         [Fact]
-        public void StatusScanMoonlightAndOutputSettingsFollowThePhone()
+        public void StatusScanAndMoonlightFollowThePhone()
         {
             string message = null;
             using (var messages = new MessagingClient())
@@ -90,14 +90,28 @@ namespace NORRARO.Tests._005
 
                     phone.Send(new ControlPacket { Command = ControlPacket.ControlCommand.MobileDoesntSupportMoonlight }, ChannelId.Control);
                     Assert.True(WaitUntil(() => message == MessagingClient.Events.MoonlightNeedsToBeDisabled));
-
-                    // Nothing on the server takes output settings (resolution and bitrate come from the
-                    // settings file): the request is refused and the link stays.
-                    proxy.TestDesktopToEnet("127.0.0.1");
-                    Assert.Equal(InteropRepCode.Failure, proxy.SendMessage<InteropReply>(InteropRequest.CreateTestDesktopToEnetRequest("127.0.0.1"), 500).Code);
-                    Assert.Equal(InteropRepCode.StatusMobileConnected, proxy.CheckStatus());
                 }
             }
+        }
+
+        [Fact]
+        public void OutputSettingsSetTheResolutionAndBitrateTheServerStreamsAt()
+        {
+            try
+            {
+                // What the encoder and the capture read when they start.
+                (Resolution, int) Streamed() => (VridgeSettings.Current.Resolution, VridgeSettings.Current.BitrateMbps);
+                var request = new InteropRequest(InteropReqCode.SetOutputSettings) { OutputSettings = new OutputSettings(1280, 720, 20, null) };
+                Assert.Equal(InteropRepCode.Ok, proxy.SendMessage<InteropReply>(request, 2000).Code);
+                Assert.Equal((new Resolution(1280, 720), 20), Streamed());
+                Assert.Equal(InteropRepCode.Ok, proxy.SendMessage<InteropReply>(request, 2000).Code);
+                Assert.Equal((new Resolution(1280, 720), 20), Streamed());
+
+                // The debug window's request: 1920 x 1080 at 10 Mbps.
+                proxy.TestDesktopToEnet("127.0.0.1");
+                Assert.Equal((new Resolution(1920, 1080), 10), Streamed());
+            }
+            finally { VridgeSettings.Load(); }
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using NORRARO.Shared.Config.Vridge.Network;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
+using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Requests;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.Server;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
@@ -16,6 +17,7 @@ using NORRARO.Vridge.SharedUtils.Settings;
 using SteamvrHelper = NORRARO.Vridge.SharedUtils.Settings.Helpers.SteamvrHelper;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.D3D11;
 using NORRARO.Vridge.Transmission.Diagnostic;
 using NORRARO.Vridge.Transmission.Gamewarp;
@@ -59,6 +61,34 @@ namespace NORRARO.Vridge.Transmission.IO
 
             if (CaptureSource is DesktopSource)
                 DisposeOldCaptureSource();
+        }
+
+        /// <summary>Applies the request's resolution and bitrate as a change of the same settings in vridge.cfg is applied.</summary>
+        public InteropRepCode SetOutputSettings(OutputSettings settings)
+        {
+            try
+            {
+                var current = VridgeSettings.Current;
+                var differences = settings.GetDifferencesVs(new OutputSettings(current.Resolution.Width, current.Resolution.Height, current.BitrateMbps, null));
+                var changedSettings = new List<string>();
+                if (differences.HasFlag(OutputSettings.Settings.Resolution))
+                {
+                    current.Resolution = new Resolution(settings.Width, settings.Height);
+                    changedSettings.Add(nameof(VridgeSettings.Resolution));
+                }
+                if (differences.HasFlag(OutputSettings.Settings.Bitrate))
+                {
+                    current.BitrateMbps = settings.BitrateMbps;
+                    changedSettings.Add(nameof(VridgeSettings.BitrateMbps));
+                }
+                HandleSettingsChange(this, changedSettings);
+                return InteropRepCode.Ok;
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Output settings could not be applied: " + e);
+                return InteropRepCode.Failure;
+            }
         }
 
         public void RefreshServices()

@@ -54,6 +54,8 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
             var request = Deserialize<InteropRequest>(frame);
             switch (request.Code)
             {
+                case InteropReqCode.SetOutputSettings:
+                    return Serialize(Server.Vridge.Router.SetOutputSettings(request.OutputSettings));
                 case InteropReqCode.CheckStatus:
                     InteropReply response;
                     if (Server.Vridge.Router.IsStreaming)

@@ -16,6 +16,7 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         List<PhoneDefinition> ConnectableMobileDevices { get; }
 
+        InteropRepCode SetOutputSettings(OutputSettings settings);
         void SendVrPacket(Packet packet);
 
         bool IsMobileLinkAlive { get; }
