@@ -77,8 +77,9 @@ namespace NORRARO.Vridge.API.Client.Proxy
         {
             lock (sync)
             {
+                // An exception leaving a timer callback would end the process.
                 try { Exchange(KeepAliveFrame, 1000); }
-                catch (TimeoutException) { }
+                catch (Exception) { }
             }
         }
 
@@ -87,9 +88,8 @@ namespace NORRARO.Vridge.API.Client.Proxy
             socket.SendFrame(frame);
             if (socket.TryReceiveFrameBytes(TimeSpan.FromMilliseconds(timeoutMs), out var reply))
                 return reply;
-            // A request socket that missed its reply cannot send again: rebuild it before the next call.
-            if (AutoRestartOnTimeout)
-                Connect();
+            // A request socket that missed its reply cannot send again: rebuild it for the next call.
+            Connect();
             throw new TimeoutException($"No reply from {endpointAddress} within {timeoutMs} ms");
         }
 

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using NORRARO.Tests._013;
 using Xunit;
 
 public class ViewStartTests
@@ -54,5 +55,24 @@ public class ViewStartTests
             lock (log) if (viewId != 0 && !view.HasExited) Process.GetProcessById(viewId).Kill();
             view.WaitForExit(10000);
         }
+    }
+
+    [Fact]
+    public void ViewOutlivesAServerStopAndIsAnsweredOnceTheServerIsBack()
+    {
+        // The README's starts, in a loopback namespace of their own: the server, the view beside it,
+        // the server stopped for a few keep-alive periods and started again.
+        var root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "NORRARO.slnx"))) root = Path.GetDirectoryName(root);
+        var view = Path.Combine(root, "003_NORRAROQualalin/bin/Debug/net48/NORRARO.Qualalin.View.exe");
+        const string AnsweredMore = "for i in $(seq 60); do [ $(grep -c 'not ready' view.log) -gt $N ] && break; sleep 0.5; done\n";
+        var (output, _) = ServerRunTests.Run(
+            ServerRunTests.Exe + " & P=$!\n" + ServerRunTests.Up + "mono \"" + view + "\" > view.log 2>&1 & V=$!\nN=0\n" + AnsweredMore +
+            "kill $P; wait $P; sleep 4; N=$(grep -c 'not ready' view.log)\n" + ServerRunTests.Exe + " & P=$!\n" + ServerRunTests.Up + AnsweredMore +
+            "[ $(grep -c 'not ready' view.log) -gt $N ] && echo ANSWERED AGAIN; kill -0 $V && echo VIEW UP; echo VIEW LOG; cat view.log; kill $V $P\n");
+
+        Assert.Contains("ANSWERED AGAIN", output);
+        Assert.Contains("VIEW UP", output);
+        Assert.DoesNotContain("Exception", output.Substring(output.IndexOf("VIEW LOG")));
     }
 }

@@ -15,11 +15,11 @@ namespace NORRARO.Tests._013
     /// </summary>
     public class ServerRunTests
     {
-        const string Exe = "mono NORRARO.Vridge.Transmission.exe";
+        internal const string Exe = "mono NORRARO.Vridge.Transmission.exe";
         // waits until the API control endpoint listens (the last thing the start opens)
-        const string Up = "for i in $(seq 60); do ss -ltn | grep -q :38219 && break; sleep 0.5; done\n";
+        internal const string Up = "for i in $(seq 60); do ss -ltn | grep -q :38219 && break; sleep 0.5; done\n";
 
-        static (string output, string log) Run(string script)
+        internal static (string output, string log) Run(string script)
         {
             var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../013_NORRAROVridgeTransmission/bin/Debug/net48"));
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());

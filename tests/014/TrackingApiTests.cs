@@ -383,6 +383,31 @@ namespace NORRARO.Tests._014
             }
         }
 
+        [Fact]
+        public void VridgeRemoteOutlivesItsEndpointGoingAndIsAnsweredOnceItIsBack()
+        {
+            // The server's side goes as when the server stops (the shared server stays for the other tests).
+            void StopHeadEndpoint()
+            {
+                using (var head = new ClientProxyBasePB($"tcp://{Host}:{Endpoints.APIHeadTrack}"))
+                    head.SendMessage<HeadTrackingResponse>(new HeadTrackingRequest { Version = 3, TaskType = (int)Task.Disconnect }, 5000);
+                Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK));
+            }
+
+            using (var remote = new VridgeRemote(Host, "tests"))
+            {
+                remote.Head.SetPosition(0f, 1.7f, 0f);
+                StopHeadEndpoint();
+                Assert.Throws<TimeoutException>(() => remote.Head.SetPosition(0f, 1.7f, 0f));
+                Thread.Sleep(3000); // the keep-alive misses its replies too
+                Assert.Throws<TimeoutException>(() => remote.Head.SetPosition(0f, 1.7f, 0f));
+
+                Assert.Equal(ResponseCode.OK, api.RequestEndpoint(EndpointNames.HeadTracking).Code);
+                remote.Head.SetPosition(0f, 1.7f, 0f);
+            }
+            StopHeadEndpoint();
+        }
+
         private class FloatComparer : System.Collections.Generic.IEqualityComparer<float>
         {
             public bool Equals(float a, float b) => Math.Abs(a - b) < 1e-4;
