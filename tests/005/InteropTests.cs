@@ -97,6 +97,7 @@ namespace NORRARO.Tests._005
         [Fact]
         public void OutputSettingsSetTheResolutionAndBitrateTheServerStreamsAt()
         {
+            var (resolution, bitrate) = (VridgeSettings.Current.Resolution, VridgeSettings.Current.BitrateMbps);
             try
             {
                 // What the encoder and the capture read when they start.
@@ -111,7 +112,7 @@ namespace NORRARO.Tests._005
                 proxy.TestDesktopToEnet("127.0.0.1");
                 Assert.Equal((new Resolution(1920, 1080), 10), Streamed());
             }
-            finally { VridgeSettings.Load(); }
+            finally { proxy.SendMessage<InteropReply>(new InteropRequest(InteropReqCode.SetOutputSettings) { OutputSettings = new OutputSettings(resolution.Width, resolution.Height, bitrate, null) }, 2000); }
         }
 
         [Fact]

@@ -49,8 +49,8 @@ namespace NORRARO.Tests._007
             Environment.CurrentDirectory = oldDirectory;
         }
 
-        /// <summary>Takes what the driver got until the condition holds (false after 5 s).</summary>
-        public bool WaitUntil(Func<bool> condition) => TrackingApiTests.WaitUntil(() =>
+        /// <summary>Takes what the driver got until the condition holds (false after timeoutMs).</summary>
+        public bool WaitUntil(Func<bool> condition, int timeoutMs = 5000) => TrackingApiTests.WaitUntil(() =>
         {
             while (driver.Received.TryTake(out var p))
                 if (p.Type == PacketType.HeadOrientation && p.Length == 32)
@@ -64,7 +64,7 @@ namespace NORRARO.Tests._007
                     Controllers[c.ControllerId] = c;
                 }
             return condition();
-        }, 5000);
+        }, timeoutMs);
 
         /// <summary>A controller's position in the head's space.</summary>
         public Vector3 Offset(int id)

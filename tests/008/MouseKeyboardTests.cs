@@ -24,10 +24,10 @@ namespace NORRARO.Tests._008
         private const int Left = 3598, Right = 3599, MenuButton = 1, TouchpadButton = 32, TriggerButton = 33;
 
         /// <summary>Holds the key down until the condition holds.</summary>
-        private static bool Hold(Keys key, ControllerRig rig, System.Func<bool> until)
+        private static bool Hold(Keys key, ControllerRig rig, System.Func<bool> until, int timeoutMs = 5000)
         {
             Hook.Key(key);
-            try { return rig.WaitUntil(until); }
+            try { return rig.WaitUntil(until, timeoutMs); }
             finally { Hook.Key(key, false); }
         }
 
@@ -87,7 +87,8 @@ namespace NORRARO.Tests._008
                 using (var head = new ClientProxyBasePB($"tcp://127.0.0.1:{Endpoints.APIHeadTrack}"))
                     head.SendMessage<HeadTrackingResponse>(new HeadTrackingRequest { Version = 3, TaskType = (int)HeadTrackingRequest.Task.Disconnect }, 5000);
                 var from = rig.HeadPosition;
-                Assert.True(Hold(Keys.S, rig, () => Vector3.Distance(rig.HeadPosition, from) > 0.2), "not connected again");
+                // Letting the old endpoints go waits for the dropped one's reply first.
+                Assert.True(Hold(Keys.S, rig, () => Vector3.Distance(rig.HeadPosition, from) > 0.2, 15000), "not connected again");
 
                 // Stopping saves the settings and lets the endpoints go.
                 controller.StopController();

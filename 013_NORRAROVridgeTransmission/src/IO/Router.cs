@@ -81,6 +81,9 @@ namespace NORRARO.Vridge.Transmission.IO
                     current.BitrateMbps = settings.BitrateMbps;
                     changedSettings.Add(nameof(VridgeSettings.BitrateMbps));
                 }
+                // Kept in vridge.cfg, so that the next reload of the file keeps the change.
+                if (changedSettings.Count > 0)
+                    VridgeSettings.Save();
                 HandleSettingsChange(this, changedSettings);
                 return InteropRepCode.Ok;
             }
