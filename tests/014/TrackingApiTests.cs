@@ -409,7 +409,7 @@ namespace NORRARO.Tests._014
                 Assert.Equal(ResponseCode.OK, api.RequestEndpoint(EndpointNames.HeadTracking).Code);
                 remote.Head.SetPosition(0f, 1.7f, 0f);
             }
-            StopHeadEndpoint();
+            Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK), "endpoint held");
         }
 
         private class FloatComparer : System.Collections.Generic.IEqualityComparer<float>
