@@ -1,0 +1,41 @@
+// Stand-in for WPFLocalizeExtension's LocProxy (the package is not served): a XAML element whose
+// Result is the localized value of the key in Source, in LocalizeDictionary's culture, kept up to
+// date when either changes.
+using System.Windows;
+
+namespace WPFLocalizeExtension.Engine
+{
+    public class LocProxy : FrameworkElement
+    {
+        public static readonly DependencyProperty SourceProperty =
+            DependencyProperty.Register(nameof(Source), typeof(object), typeof(LocProxy),
+                new PropertyMetadata(null, (d, e) => ((LocProxy)d).Refresh()));
+        public static readonly DependencyProperty ResultProperty =
+            DependencyProperty.Register(nameof(Result), typeof(string), typeof(LocProxy));
+
+        public LocProxy()
+        {
+            LocalizeDictionary.Instance.PropertyChanged += (s, e) => Refresh();
+        }
+
+        /// <summary>The key to localize.</summary>
+        public object Source
+        {
+            get => GetValue(SourceProperty);
+            set => SetValue(SourceProperty, value);
+        }
+
+        public string Result
+        {
+            get => (string)GetValue(ResultProperty);
+            set => SetValue(ResultProperty, value);
+        }
+
+        private void Refresh()
+        {
+            var key = Source?.ToString();
+            Result = string.IsNullOrEmpty(key) ? null
+                : LocalizeDictionary.Instance.GetLocalizedObject(key, this, LocalizeDictionary.Instance.Culture)?.ToString();
+        }
+    }
+}
