@@ -42,7 +42,7 @@ using WPFLocalizeExtension.Engine;
 
 namespace NORRARO.Vridge.Launcher.ViewModels
 {
-    public class ConnectionStateViewModel : ViewModelBase
+    public partial class ConnectionStateViewModel : ViewModelBase
     {
         #region Private parameters
 

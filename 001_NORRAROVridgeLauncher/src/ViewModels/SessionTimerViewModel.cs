@@ -11,7 +11,7 @@ using NORRARO.Vridge.Launcher.Utilities;
 
 namespace NORRARO.Vridge.Launcher.ViewModels
 {
-    public class SessionTimerViewModel : ViewModelBase
+    public partial class SessionTimerViewModel : ViewModelBase
     {
         #region Constructors
 

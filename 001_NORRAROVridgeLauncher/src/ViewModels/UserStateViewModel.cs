@@ -22,7 +22,7 @@ using WPFLocalizeExtension.Engine;
 
 namespace NORRARO.Vridge.Launcher.ViewModels
 {
-    public class UserStateViewModel : ViewModelBase
+    public partial class UserStateViewModel : ViewModelBase
     {
         /// <summary>
         /// The same instance the main window holds, so lock-state changes pushed from
@@ -46,6 +46,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             LoginCommand = new RelayCommand(OpenLogin);
             ForgotPasswordCommand = new RelayCommand(ForgotPassword);
             RegisterCommand = new RelayCommand(Register);
+            SocialLogin = new RelayCommand<string>(ExecuteSocialLogin);
 
             // Every premium-data change refreshes all dependent bindings; sender and arguments are
             // ignored.
