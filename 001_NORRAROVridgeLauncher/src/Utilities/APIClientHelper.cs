@@ -1,5 +1,6 @@
 /*
- * Keeps one APIClientHelper, built on the first read of Instance and returned on every later read.
+ * Keeps one APIClientHelper, built on the first read of Instance and returned on every later read,
+ * with the launcher's one web API client (012).
  */
 namespace NORRARO.Vridge.Launcher.Utilities
 {
@@ -12,5 +13,7 @@ namespace NORRARO.Vridge.Launcher.Utilities
                 return instance;
             }
         }
+
+        public NORRARO.WebAPI.Proxy.APIClient Client { get; } = new NORRARO.WebAPI.Proxy.APIClient();
     }
 }
