@@ -66,5 +66,19 @@ namespace NORRARO.Vridge.Launcher.Enums
         ChannelPreviousStable,
         ChannelCustom
     }
-    
+
+    public enum FPSMode
+    {
+        FPSModeNative,
+        FPSModeHalfNative,
+        FPSModeCustom,
+        FPSMode60
+    }
+
+    public enum LiveSettingsMode
+    {
+        BASIC,
+        ADVANCED,
+        MOONLIGHT
+    }
 }

@@ -241,8 +241,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             get
             {
-                // The bar is hidden only in the AllowConnection state.
-                if (ConnectionState != ConnectionState.AllowConnection) return true;
+                // The bar is hidden only in the Awaiting state.
+                if (ConnectionState != ConnectionState.Awaiting) return true;
                 return false;
             }
         }
@@ -556,7 +556,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             // Manual IP entry is offered only while waiting for a connection; a null device,
             // returned when the popup is dismissed, does nothing.
-            if (ConnectionState == ConnectionState.AllowConnection)
+            if (ConnectionState == ConnectionState.Awaiting)
             {
                 var device = await PhonePopupViewModel.OpenManualIPPopup();
                 if (device != null)
@@ -574,7 +574,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                 {
                     // Polls only while waiting for a connection and not just after a disconnect,
                     // so a phone that was just dropped is not offered again at once.
-                    if (ConnectionState == ConnectionState.AllowConnection && !VridgeService.Instance.RecentlyDisconnect)
+                    if (ConnectionState == ConnectionState.Awaiting && !VridgeService.Instance.RecentlyDisconnect)
                     {
                         var device = VridgeService.Instance.GetNextConnectableDevice(SelectedConnectionType);
                         if (device != null)
@@ -610,7 +610,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             {
                 // The state is checked again on the UI thread because it may have changed since
                 // the background loop checked it.
-                if (ConnectionState == ConnectionState.AllowConnection)
+                if (ConnectionState == ConnectionState.Awaiting)
                 {
                     if (PhonePopupViewModel.IsOpen)
                     {

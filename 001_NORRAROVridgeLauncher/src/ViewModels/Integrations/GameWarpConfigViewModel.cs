@@ -9,7 +9,6 @@ using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.Launcher.Global;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.Launcher.Views.Windows;
-using NORRARO.Vridge.SharedUtils.Enums;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;

@@ -3,9 +3,6 @@
  * change notification and asks the owning gamepad view model to schedule a live save.
  */
 using GalaSoft.MvvmLight;
-using NORRARO.Vridge.API.Client.Remoting.Interfaces;
-using NORRARO.Vridge.Launcher.Global.Services;
-using NORRARO.Vridge.Launcher.ViewModels.Integrations.Services;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 
 namespace NORRARO.Vridge.Launcher.ViewModels.Integrations

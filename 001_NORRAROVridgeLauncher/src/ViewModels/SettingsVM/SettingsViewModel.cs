@@ -39,6 +39,7 @@ using EncoderType = NORRARO.Vridge.Launcher.Enums.EncoderType;
 using FPSMode = NORRARO.Vridge.Launcher.Enums.FPSMode;
 using VridgeEncoderType = NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderType;
 using VridgeFPSMode = NORRARO.Vridge.SharedUtils.Settings.Enums.FPSMode;
+using Resolution = NORRARO.Vridge.SharedUtils.Settings.Partials.Resolution;
 
 namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
 {

@@ -13,6 +13,7 @@ using NORRARO.Vridge.Launcher.Model.Integrations;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Mobile;
+using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
 
 namespace NORRARO.Vridge.Launcher.ViewModels.Integrations.Nolo
 {
