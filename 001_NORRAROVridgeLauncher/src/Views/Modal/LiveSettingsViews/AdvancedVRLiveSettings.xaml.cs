@@ -1,0 +1,10 @@
+namespace NORRARO.Vridge.Launcher.Views.Modal.LiveSettingsViews
+{
+    public partial class AdvancedVRLiveSettings
+    {
+        public AdvancedVRLiveSettings()
+        {
+            InitializeComponent();
+        }
+    }
+}
