@@ -5,5 +5,10 @@ namespace WindowsInput.Native
 {
     public enum VirtualKeyCode
     {
+        LBUTTON = 0x01,
+        RBUTTON = 0x02,
+        MBUTTON = 0x04,
+        XBUTTON1 = 0x05,
+        XBUTTON2 = 0x06,
     }
 }

@@ -17,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using NORRARO.Vridge.Controllers.Xbox;
 using NORRARO.Vridge.Launcher.Global;
+using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
@@ -110,7 +111,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 if (!SetGamepadDriverEnabled(!isActive))
                 {
                     SharedLogger.Warn("Could not disable default gamepad driver for SteamVR when using Xbox integration.");
-                    Toastr.ShowMessage(Localized("XboxCoultNotDisableDriver"), MessageType.WARNING);
+                    Toastr.ShowMessage(Extensions.Localized("XboxCoultNotDisableDriver"), MessageType.WARNING);
                 }
 
                 VridgeSettings.Current.GamepadControllerSettings.IsEnabled = isActive;
@@ -186,7 +187,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
             // Debounce from Extensions is given the save action and a 250 ms interval, and the
             // delegate it returns is invoked at once with a null argument.
-            Debounce<object>(_ =>
+            Extensions.Debounce<object>(_ =>
             {
                 SaveSettings();
             }, 250)(null);
@@ -197,8 +198,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         /// </summary>
         private void ResetToDefault()
         {
-            if (CyvovexMessageBox.Show(Localized("ButtonDefaultIntegrationSettingsLabel"),
-                                       Localized("ButtonDefaultIntegrationSettingsQuestion"),
+            if (CyvovexMessageBox.Show(Extensions.Localized("ButtonDefaultIntegrationSettingsLabel"),
+                                       Extensions.Localized("ButtonDefaultIntegrationSettingsQuestion"),
                                        CyvovexMessageBox.Buttons.YesNo))
             {
                 // The enabled flag is carried over because the defaults would otherwise overwrite
@@ -211,7 +212,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 // After the save, the dialog holding this screen is closed and a success toast is
                 // shown.
                 MainWindowViewModel.CloseRootDialogIfExists();
-                Toastr.ShowMessage(Localized("TextResetToDefaultSuccess"),
+                Toastr.ShowMessage(Extensions.Localized("TextResetToDefaultSuccess"),
                                    MessageType.SUCCESS);
             }
         }
@@ -259,7 +260,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             {
                 if (!controller.IsConnected)
                 {
-                    Toastr.ShowMessage(Localized("ErrorXboxControllerDisconnected"), MessageType.ERROR);
+                    Toastr.ShowMessage(Extensions.Localized("ErrorXboxControllerDisconnected"), MessageType.ERROR);
                     StopKeyBinding(currentBindingAction);
                     break;
                 }
