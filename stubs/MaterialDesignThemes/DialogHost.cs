@@ -33,7 +33,7 @@ namespace MaterialDesignThemes.Wpf
                 new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                     (d, e) => ((DialogHost)d).OnIsOpenChanged((bool)e.NewValue)));
 
-        private static readonly List<DialogHost> LoadedHosts = new List<DialogHost>();
+        private static readonly HashSet<DialogHost> LoadedHosts = new HashSet<DialogHost>();
 
         private DialogSession session;
         private TaskCompletionSource<object> showResult;
@@ -108,6 +108,8 @@ namespace MaterialDesignThemes.Wpf
 
         private void OnIsOpenChanged(bool isOpen)
         {
+            // CloseDialogCommand can run only while a session is open.
+            CommandManager.InvalidateRequerySuggested();
             if (isOpen)
             {
                 session = new DialogSession(this);

@@ -1,6 +1,7 @@
 // Stand-in for WPFLocalizeExtension's LocProxy (the package is not served): a XAML element whose
 // Result is the localized value of the key in Source, in LocalizeDictionary's culture, kept up to
 // date when either changes.
+using System.ComponentModel;
 using System.Windows;
 
 namespace WPFLocalizeExtension.Engine
@@ -15,7 +16,8 @@ namespace WPFLocalizeExtension.Engine
 
         public LocProxy()
         {
-            LocalizeDictionary.Instance.PropertyChanged += (s, e) => Refresh();
+            // A weak subscription, so that the dictionary does not keep proxies of closed views alive.
+            PropertyChangedEventManager.AddHandler(LocalizeDictionary.Instance, (s, e) => Refresh(), nameof(LocalizeDictionary.Culture));
         }
 
         /// <summary>The key to localize.</summary>
