@@ -56,6 +56,11 @@ namespace NORRARO.Vridge.API.ClientInternal.Proxy
             return Send(new InteropRequest(InteropReqCode.StartSteamvr), 5000).Code == InteropRepCode.Ok;
         }
 
+        public bool StartGamewarp()
+        {
+            return Send(new InteropRequest(InteropReqCode.StartGamewarp), 5000).Code == InteropRepCode.Ok;
+        }
+
         public bool StopStreaming()
         {
             return Send(new InteropRequest(InteropReqCode.StopStreaming)).Code == InteropRepCode.Ok;

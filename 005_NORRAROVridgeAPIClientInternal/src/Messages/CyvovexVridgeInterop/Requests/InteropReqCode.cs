@@ -8,6 +8,7 @@ namespace NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Reques
         LegacyGameStart = 3,
         SetMoonlight = 4,
         StartSteamvr = 5,
-        StopStreaming = 6
+        StopStreaming = 6,
+        StartGamewarp = 7
     }
 }

@@ -83,6 +83,8 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
                 case InteropReqCode.StartSteamvr:
                     Server.Vridge.Router.StartSteamvr();
                     return Serialize(new InteropReply(true));
+                case InteropReqCode.StartGamewarp:
+                    return Serialize(new InteropReply(Server.Vridge.Router.StartGamewarp()));
                 case InteropReqCode.StopStreaming:
                     Server.Vridge.Router.StopStreaming();
                     return Serialize(new InteropReply(true));

@@ -27,6 +27,8 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         void StartSteamvr();
 
+        bool StartGamewarp();
+
         void StopStreaming();
 
         IMoonlightHandler MoonlightHandler { get; }
