@@ -472,21 +472,21 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                 StartActiveIntegrations();
                 switch (VridgeService.Instance.StartLegacyGame(fileName))
                 {
-                    case StartStatus.FailedTooSoon:
+                    case StartStatus.AccessDenied:
                         Toastr.ShowMessage(Extensions.Localized("ErrorCouldNotWriteFiles"), MessageType.ERROR);
                         StopStreaming();
                         break;
-                    case StartStatus.Normal:
+                    case StartStatus.Started:
                         // The wait uses the executable's name without its extension, which is also
                         // the name shown in the timeout message.
                         await WaitForProcess(Path.GetFileNameWithoutExtension(fileName));
                         DiagnosticHelper.Insights.OnVrLaunch("Legacy", sw);
                         break;
-                    case StartStatus.FailedOther:
+                    case StartStatus.IncorrectPath:
                         Logger.Error("Process could not be started. More in Vridge log.");
                         StopStreaming();
                         break;
-                    case StartStatus.Failed:
+                    case StartStatus.UndefinedError:
                         Logger.Error("Process could not be started. More in Vridge log.");
                         StopStreaming();
                         break;
