@@ -12,6 +12,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -311,6 +312,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
             // This Nolo integration is built but never added to IntegrationsList, so the start and
             // stop loops never see it.
+            // Moonlight has no card: it is started and stopped with the others and read by the live tabs.
+            MoonlightIntegration = new IntegrationViewModel(new MoonlightIntegrationConfigViewModel(), false, null, null, null, null, null);
+
             new IntegrationViewModel(new NoloIntegrationConfigViewModel(), true, "/Content/Images/IntegrationThumbnails/nolo.png", new NoloWirelessSettingsView(), new NoloWirelessLiveSettings(), null, "IntegrationUseButton");
         }
 
@@ -328,14 +332,14 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             // Only integrations the user has marked active are started; StopActiveIntegrations
             // mirrors this, so it stops what is active at the moment the stream ends.
-            foreach (var integration in IntegrationsList)
+            foreach (var integration in IntegrationsList.Append(MoonlightIntegration))
             {
                 if (integration.IsActive) integration.StartIntegration();
             }
         }
         private void StopActiveIntegrations()
         {
-            foreach (var integration in IntegrationsList)
+            foreach (var integration in IntegrationsList.Append(MoonlightIntegration))
             {
                 if (integration.IsActive) integration.StopIntegration();
             }

@@ -441,12 +441,14 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         {
             // From now on, each property change is also saved.
             ShouldUpdateLive = true;
+            MouseKeyboardController.StartController(Hook.GlobalEvents());
         }
 
         public override void StopIntegration()
         {
             // Later edits stay in memory until they are saved or cancelled.
             ShouldUpdateLive = false;
+            MouseKeyboardController.StopController();
         }
 
         public override IntegrationConfigViewModel GetNewViewModel()

@@ -159,16 +159,18 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         }
 
         /// <summary>
-        /// Only opens the live-save gate; no polling or device work starts here.
+        /// Opens the live-save gate and starts the emulated controllers.
         /// </summary>
         public override void StartIntegration()
         {
             ShouldUpdateLive = true;
+            XboxController.StartController();
         }
 
         public override void StopIntegration()
         {
             ShouldUpdateLive = false;
+            XboxController.StopController();
         }
 
         public override IntegrationConfigViewModel GetNewViewModel()
