@@ -3,14 +3,17 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Gma.System.MouseKeyHook;
 using NORRARO.Shared.Config;
 using NORRARO.Shared.Config.Vridge.Network;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.ClientInternal.Proxy;
+using NORRARO.Vridge.Controllers.MouseKeyboard;
 using NORRARO.Vridge.Launcher.Services;
 using NORRARO.Vridge.Launcher.ViewModels;
 using NORRARO.Vridge.SharedUtils;
+using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
 using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.Communication;
@@ -85,12 +88,18 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
+        public void ActiveMouseKeyboardIntegrationDrivesControllersUntilTheStreamEnds() => Passes(nameof(VridgeServiceJobs.Integrations));
+
+        [Fact]
         public void MoonlightReachesThePhoneAndAPhoneWithoutItAsksToTurnItOff() => Passes(nameof(VridgeServiceJobs.Moonlight));
     }
 
     /// <summary>The jobs, run by the launcher's process (tests/001/Host) in the copied folder.</summary>
     public static class VridgeServiceJobs
     {
+        /// <summary>The mouse-keyboard emulator's right controller (008).</summary>
+        const int RightController = 3599;
+
         class Events : BlockingCollection<string>
         {
             public Events(VridgeService service)
@@ -139,6 +148,24 @@ namespace NORRARO.Tests._001
             popups.ManualIP = "127.0.0.1";
             popups.ConnectManualIPCommand.Execute(null);
             service.SetConnection(answer.Result);
+        }
+
+        /// <summary>A program that prints its usage and ends: Mono's assembly linker, copied as the game.</summary>
+        static string Game()
+        {
+            var game = Path.Combine(Environment.CurrentDirectory, "Games", "game.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(game));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "al.exe"), game, true);
+            return game;
+        }
+
+        /// <summary>The driver's next state of that controller: true while it is connected.</summary>
+        static bool ControllerConnected(Stubs.Driver.Driver driver, int id)
+        {
+            while (driver.Received.TryTake(out var packet, 10000))
+                if (packet.Type == PacketType.ControllerData && Stubs.Driver.Driver.Describe(packet) is var line && line.StartsWith($"controller {id} "))
+                    return line.Contains(" status 0 ");
+            throw new TimeoutException("no state of controller " + id);
         }
 
         public static void ServerStartAndStatus()
@@ -234,10 +261,7 @@ namespace NORRARO.Tests._001
                 var broken = Path.Combine(dir, "broken.exe");
                 File.WriteAllText(broken, "no program");
                 Assert.Equal(StartStatus.UndefinedError, service.StartLegacyGame(broken));
-                // A program that prints its usage and ends: Mono's assembly linker, copied as the game.
-                var game = Path.Combine(dir, "game.exe");
-                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "al.exe"), game);
-                Assert.Equal(StartStatus.Started, service.StartLegacyGame(game));
+                Assert.Equal(StartStatus.Started, service.StartLegacyGame(Game()));
 
                 service.StopStreaming();
                 var stopped = false;
@@ -247,6 +271,31 @@ namespace NORRARO.Tests._001
                 Assert.Equal("StreamEnded", events.Next());
 
                 Assert.False(service.StartGamewarp());
+            }
+        }
+
+        /// <summary>
+        /// The mouse-keyboard card's integration (its view-model holds a WPF window, which Mono lacks:
+        /// its start and stop are these lines) started as the launcher starts the active ones before a
+        /// legacy game, and stopped when the stream ends.
+        /// </summary>
+        public static void Integrations()
+        {
+            var service = Start();
+            var events = new Events(service);
+            VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled = true;
+            var controller = new MouseKeyboardController();
+            service.StreamEnded += (s, e) => controller.StopController();
+            using (var driver = new Stubs.Driver.Driver())
+            {
+                driver.Connect();
+                controller.StartController(Hook.GlobalEvents());
+                Assert.Equal(StartStatus.Started, service.StartLegacyGame(Game()));
+                Assert.True(ControllerConnected(driver, RightController));
+
+                service.StopStreaming();
+                Assert.Equal("StreamEnded", events.Next());
+                while (ControllerConnected(driver, RightController)) { }
             }
         }
 
