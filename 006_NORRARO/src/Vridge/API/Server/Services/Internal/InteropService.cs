@@ -54,6 +54,8 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
             var request = Deserialize<InteropRequest>(frame);
             switch (request.Code)
             {
+                case InteropReqCode.SetOutputSettings:
+                    return Serialize(Server.Vridge.Router.SetOutputSettings(request.OutputSettings));
                 case InteropReqCode.CheckStatus:
                     InteropReply response;
                     if (Server.Vridge.Router.IsStreaming)
@@ -81,6 +83,8 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
                 case InteropReqCode.StartSteamvr:
                     Server.Vridge.Router.StartSteamvr();
                     return Serialize(new InteropReply(true));
+                case InteropReqCode.StartGamewarp:
+                    return Serialize(new InteropReply(Server.Vridge.Router.StartGamewarp()));
                 case InteropReqCode.StopStreaming:
                     Server.Vridge.Router.StopStreaming();
                     return Serialize(new InteropReply(true));

@@ -16,6 +16,7 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         List<PhoneDefinition> ConnectableMobileDevices { get; }
 
+        InteropRepCode SetOutputSettings(OutputSettings settings);
         void SendVrPacket(Packet packet);
 
         bool IsMobileLinkAlive { get; }
@@ -25,6 +26,8 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
         StartStatus StartLegacyGame(string gamePath);
 
         void StartSteamvr();
+
+        bool StartGamewarp();
 
         void StopStreaming();
 
