@@ -583,10 +583,12 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                         var device = VridgeService.Instance.GetNextConnectableDevice(SelectedConnectionType);
                         if (device != null)
                         {
-                            // A declined phone is passed to IgnorePhone with 10 so that it is not
-                            // offered again on the next loop; a skipped dialog also counts as
-                            // declined.
-                            if (!await ShowPhoneConfirmationDialog(device))
+                            // An accepted phone becomes the one the server connects to; a declined
+                            // one is passed to IgnorePhone with 10 so that it is not offered again on
+                            // the next loop; a skipped dialog also counts as declined.
+                            if (await ShowPhoneConfirmationDialog(device))
+                                VridgeService.Instance.SetConnection(device);
+                            else
                                 VridgeService.Instance.IgnorePhone(device, 10);
                         }
                     }
