@@ -12,6 +12,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -42,7 +43,7 @@ using WPFLocalizeExtension.Engine;
 
 namespace NORRARO.Vridge.Launcher.ViewModels
 {
-    public class ConnectionStateViewModel : ViewModelBase
+    public partial class ConnectionStateViewModel : ViewModelBase
     {
         #region Private parameters
 
@@ -241,8 +242,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             get
             {
-                // The bar is hidden only in the AllowConnection state.
-                if (ConnectionState != ConnectionState.AllowConnection) return true;
+                // The bar is hidden only in the Awaiting state.
+                if (ConnectionState != ConnectionState.Awaiting) return true;
                 return false;
             }
         }
@@ -311,6 +312,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
             // This Nolo integration is built but never added to IntegrationsList, so the start and
             // stop loops never see it.
+            // Moonlight has no card: it is started and stopped with the others and read by the live tabs.
+            MoonlightIntegration = new IntegrationViewModel(new MoonlightIntegrationConfigViewModel(), false, null, null, null, null, null);
+
             new IntegrationViewModel(new NoloIntegrationConfigViewModel(), true, "/Content/Images/IntegrationThumbnails/nolo.png", new NoloWirelessSettingsView(), new NoloWirelessLiveSettings(), null, "IntegrationUseButton");
         }
 
@@ -328,14 +332,14 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             // Only integrations the user has marked active are started; StopActiveIntegrations
             // mirrors this, so it stops what is active at the moment the stream ends.
-            foreach (var integration in IntegrationsList)
+            foreach (var integration in IntegrationsList.Append(MoonlightIntegration))
             {
                 if (integration.IsActive) integration.StartIntegration();
             }
         }
         private void StopActiveIntegrations()
         {
-            foreach (var integration in IntegrationsList)
+            foreach (var integration in IntegrationsList.Append(MoonlightIntegration))
             {
                 if (integration.IsActive) integration.StopIntegration();
             }
@@ -472,21 +476,21 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                 StartActiveIntegrations();
                 switch (VridgeService.Instance.StartLegacyGame(fileName))
                 {
-                    case StartStatus.FailedTooSoon:
+                    case StartStatus.AccessDenied:
                         Toastr.ShowMessage(Extensions.Localized("ErrorCouldNotWriteFiles"), MessageType.ERROR);
                         StopStreaming();
                         break;
-                    case StartStatus.Normal:
+                    case StartStatus.Started:
                         // The wait uses the executable's name without its extension, which is also
                         // the name shown in the timeout message.
                         await WaitForProcess(Path.GetFileNameWithoutExtension(fileName));
                         DiagnosticHelper.Insights.OnVrLaunch("Legacy", sw);
                         break;
-                    case StartStatus.FailedOther:
+                    case StartStatus.IncorrectPath:
                         Logger.Error("Process could not be started. More in Vridge log.");
                         StopStreaming();
                         break;
-                    case StartStatus.Failed:
+                    case StartStatus.UndefinedError:
                         Logger.Error("Process could not be started. More in Vridge log.");
                         StopStreaming();
                         break;
@@ -556,7 +560,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             // Manual IP entry is offered only while waiting for a connection; a null device,
             // returned when the popup is dismissed, does nothing.
-            if (ConnectionState == ConnectionState.AllowConnection)
+            if (ConnectionState == ConnectionState.Awaiting)
             {
                 var device = await PhonePopupViewModel.OpenManualIPPopup();
                 if (device != null)
@@ -574,15 +578,17 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                 {
                     // Polls only while waiting for a connection and not just after a disconnect,
                     // so a phone that was just dropped is not offered again at once.
-                    if (ConnectionState == ConnectionState.AllowConnection && !VridgeService.Instance.RecentlyDisconnect)
+                    if (ConnectionState == ConnectionState.Awaiting && !VridgeService.Instance.RecentlyDisconnect)
                     {
                         var device = VridgeService.Instance.GetNextConnectableDevice(SelectedConnectionType);
                         if (device != null)
                         {
-                            // A declined phone is passed to IgnorePhone with 10 so that it is not
-                            // offered again on the next loop; a skipped dialog also counts as
-                            // declined.
-                            if (!await ShowPhoneConfirmationDialog(device))
+                            // An accepted phone becomes the one the server connects to; a declined
+                            // one is passed to IgnorePhone with 10 so that it is not offered again on
+                            // the next loop; a skipped dialog also counts as declined.
+                            if (await ShowPhoneConfirmationDialog(device))
+                                VridgeService.Instance.SetConnection(device);
+                            else
                                 VridgeService.Instance.IgnorePhone(device, 10);
                         }
                     }
@@ -610,7 +616,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             {
                 // The state is checked again on the UI thread because it may have changed since
                 // the background loop checked it.
-                if (ConnectionState == ConnectionState.AllowConnection)
+                if (ConnectionState == ConnectionState.Awaiting)
                 {
                     if (PhonePopupViewModel.IsOpen)
                     {

@@ -15,13 +15,9 @@ using SharpDX.XInput;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using NORRARO.Vridge.API.Client.Remoting.Interfaces;
 using NORRARO.Vridge.Controllers.Xbox;
 using NORRARO.Vridge.Launcher.Global;
-using NORRARO.Vridge.Launcher.Global.Services;
-using NORRARO.Vridge.Launcher.ViewModels.Integrations.Services;
-using NORRARO.Vridge.Launcher.ViewModels.Services;
-using NORRARO.Vridge.Launcher.ViewModels.UserControls.Utilities;
+using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
@@ -115,7 +111,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 if (!SetGamepadDriverEnabled(!isActive))
                 {
                     SharedLogger.Warn("Could not disable default gamepad driver for SteamVR when using Xbox integration.");
-                    Toastr.ShowMessage(Localized("XboxCoultNotDisableDriver"), MessageType.WARNING);
+                    Toastr.ShowMessage(Extensions.Localized("XboxCoultNotDisableDriver"), MessageType.WARNING);
                 }
 
                 VridgeSettings.Current.GamepadControllerSettings.IsEnabled = isActive;
@@ -163,16 +159,18 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         }
 
         /// <summary>
-        /// Only opens the live-save gate; no polling or device work starts here.
+        /// Opens the live-save gate and starts the emulated controllers.
         /// </summary>
         public override void StartIntegration()
         {
             ShouldUpdateLive = true;
+            XboxController.StartController();
         }
 
         public override void StopIntegration()
         {
             ShouldUpdateLive = false;
+            XboxController.StopController();
         }
 
         public override IntegrationConfigViewModel GetNewViewModel()
@@ -191,7 +189,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
             // Debounce from Extensions is given the save action and a 250 ms interval, and the
             // delegate it returns is invoked at once with a null argument.
-            Debounce<object>(_ =>
+            Extensions.Debounce<object>(_ =>
             {
                 SaveSettings();
             }, 250)(null);
@@ -202,8 +200,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         /// </summary>
         private void ResetToDefault()
         {
-            if (CyvovexMessageBox.Show(Localized("ButtonDefaultIntegrationSettingsLabel"),
-                                       Localized("ButtonDefaultIntegrationSettingsQuestion"),
+            if (CyvovexMessageBox.Show(Extensions.Localized("ButtonDefaultIntegrationSettingsLabel"),
+                                       Extensions.Localized("ButtonDefaultIntegrationSettingsQuestion"),
                                        CyvovexMessageBox.Buttons.YesNo))
             {
                 // The enabled flag is carried over because the defaults would otherwise overwrite
@@ -216,7 +214,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 // After the save, the dialog holding this screen is closed and a success toast is
                 // shown.
                 MainWindowViewModel.CloseRootDialogIfExists();
-                Toastr.ShowMessage(Localized("TextResetToDefaultSuccess"),
+                Toastr.ShowMessage(Extensions.Localized("TextResetToDefaultSuccess"),
                                    MessageType.SUCCESS);
             }
         }
@@ -264,7 +262,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             {
                 if (!controller.IsConnected)
                 {
-                    Toastr.ShowMessage(Localized("ErrorXboxControllerDisconnected"), MessageType.ERROR);
+                    Toastr.ShowMessage(Extensions.Localized("ErrorXboxControllerDisconnected"), MessageType.ERROR);
                     StopKeyBinding(currentBindingAction);
                     break;
                 }
