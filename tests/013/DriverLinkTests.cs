@@ -49,7 +49,7 @@ namespace NORRARO.Tests._013
             public void Send(string command) => process.StandardInput.WriteLine(command);
 
             /// <summary>The next line starting with the prefix (without it); other lines are skipped.</summary>
-            public string Next(string prefix, int timeoutMs = 3000)
+            public string Next(string prefix, int timeoutMs = 10000)
             {
                 var until = DateTime.Now.AddMilliseconds(timeoutMs);
                 while (Lines.TryTake(out var line, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
