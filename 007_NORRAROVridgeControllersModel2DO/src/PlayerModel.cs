@@ -175,6 +175,7 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 		public void SelectActionType(SpecialActionType chosenActionType)
 		{
 			CurrentSpecialAction = chosenActionType;
+			selectedIndex = SpecialActionValues.IndexOf(chosenActionType);
 		}
 
 		public void SelectPreviousSpecialAction()

@@ -99,8 +99,6 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
 
                 IsRunning = false;
 
-                GetCurrentSettings.IsEnabled = false;
-
                 Logger.Info("Detaching global input hook.");
                 inputState.MainHook.MouseWheel -= InputHook_MouseWheel;
                 inputState.MainHook.MouseMoveExt -= MainHook_MouseMoveExt;
@@ -164,6 +162,7 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
             while (IsRunning)
             {
                 long deltaMilliseconds = watch.ElapsedMilliseconds - milliseconds;
+                milliseconds += deltaMilliseconds;
                 debounceAccumulator += deltaMilliseconds;
 
                 try
@@ -185,8 +184,6 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
 
                     break;
                 }
-
-                milliseconds = watch.ElapsedMilliseconds;
 
                 // 50 fps
                 Thread.Sleep(20);

@@ -65,7 +65,6 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 XboxLogger.Info("Stopping controller.");
                 IsRunning = false;
-                GetCurrentSettings.IsEnabled = false;
 
                 if (VridgeSettings.Current != null)
                 {
@@ -127,6 +126,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 long curTime = stopWatch.ElapsedMilliseconds;
                 long dt = curTime - prevTime; // difference in ms
+                prevTime = curTime;
                 debounceAccumulator += dt;
                 try
                 {
@@ -147,7 +147,6 @@ namespace NORRARO.Vridge.Controllers.Xbox
                     break;
 
                 }
-                prevTime = stopWatch.ElapsedMilliseconds;
                 Thread.Sleep(20);
             }
             XboxLogger.Info("Stopped.");

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
 using Gma.System.MouseKeyHook;
@@ -38,8 +39,9 @@ namespace NORRARO.Tests._008
                    {
                        var k = s.MouseKeyboardControllerSettings;
                        k.IsEnabled = true;
-                       (k.Model2DOFSettings.MovementSpeed, k.Model2DOFSettings.ArmsExtensionSpeed, k.Model2DOFSettings.ShouldersWidthChangeSpeed) = (1, 100, 100);
-                       k.ButtonBindings[Model2DOFActionTypes.SpecialShouldersWidth].KeyBinding = Keys.D2;
+                       (k.Model2DOFSettings.ArmsExtensionSpeed, k.Model2DOFSettings.ShouldersWidthChangeSpeed) = (100, 100);
+                       k.ButtonBindings[Model2DOFActionTypes.SpecialHandsTilt].KeyBinding = Keys.D2;
+                       k.ButtonBindings[Model2DOFActionTypes.SpecialNext].KeyBinding = Keys.D3;
                        k.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].KeyBinding = Keys.Q;
                        k.ButtonBindings[Model2DOFActionTypes.LeftControllerMenuPress].MouseBinding = MouseButtons.Middle;
                    }))
@@ -49,8 +51,15 @@ namespace NORRARO.Tests._008
                 controller.StartController(Hook.GlobalEvents());
                 Assert.True(rig.WaitUntil(() => rig.Controllers.ContainsKey(Left) && rig.Controllers.ContainsKey(Right) && rig.HeadPosition.Length() < 1e-3), "not connected");
 
-                // Forward walks on the ground; a jump goes up and comes back; a crouch goes down by its depth and back.
-                Assert.True(Hold(Keys.W, rig, () => rig.HeadPosition.Length() > 0.2 && rig.HeadPosition.Y == 0), "no walk: " + rig.HeadPosition);
+                // Forward walks on the ground at the default speed (m/s) for the time held, within a tick; a jump goes up and
+                // comes back; a crouch goes down by its depth and back.
+                var held = Stopwatch.StartNew();
+                Hold(Keys.W, rig, () => held.ElapsedMilliseconds >= 1000);
+                held.Stop();
+                rig.WaitUntil(() => false, 300);
+                var walked = held.Elapsed.TotalSeconds * Model2DOFSettings.Default.MovementSpeed;
+                Assert.True(rig.HeadPosition.Y == 0 && System.Math.Abs(rig.HeadPosition.Length() - walked) < 0.1,
+                            $"walked {rig.HeadPosition.Length()} m, not {walked} m");
                 Assert.True(Hold(Keys.Space, rig, () => rig.HeadPosition.Y > 0.2), "no jump");
                 Assert.True(rig.WaitUntil(() => rig.HeadPosition.Y == 0), "not landed");
                 Assert.True(Hold(Keys.C, rig, () => ControllerRig.Near(rig.HeadPosition.Y, -0.5)), "no crouch");
@@ -67,10 +76,14 @@ namespace NORRARO.Tests._008
                 Assert.True(rig.WaitUntil(() => rig.Pressed(Left, MenuButton) && !rig.Pressed(Right, TriggerButton)));
                 Hook.MouseButton(MouseButtons.Middle, false);
 
-                // The wheel changes the chosen special action within its limits: arms (the default), then shoulders.
+                // The wheel changes the chosen special action within its limits: arms (the default), then shoulders, chosen
+                // as the one after the hands' tilt.
                 Hook.MouseWheel(120);
                 Assert.True(rig.WaitUntil(() => ControllerRig.Near(rig.Offset(Right).Z, -0.8)), "arms " + rig.Offset(Right));
-                Assert.True(Hold(Keys.D2, rig, () => VridgeSettings.Current.MouseKeyboardControllerSettings.Model2DOFSettings.ChosenSpecialActionType == SpecialActionType.ShoulderWidth));
+                SpecialActionType Chosen() => VridgeSettings.Current.MouseKeyboardControllerSettings.Model2DOFSettings.ChosenSpecialActionType;
+                Assert.True(Hold(Keys.D2, rig, () => Chosen() == SpecialActionType.HandsTilt));
+                Assert.True(Hold(Keys.D3, rig, () => Chosen() != SpecialActionType.HandsTilt));
+                Assert.Equal(SpecialActionType.ShoulderWidth, Chosen());
                 Hook.MouseWheel(-120);
                 Assert.True(rig.WaitUntil(() => ControllerRig.Near(rig.Offset(Right).X, 0.1)), "shoulders " + rig.Offset(Right));
 
@@ -90,12 +103,12 @@ namespace NORRARO.Tests._008
                 // Letting the old endpoints go waits for the dropped one's reply first.
                 Assert.True(Hold(Keys.S, rig, () => Vector3.Distance(rig.HeadPosition, from) > 0.2, 15000), "not connected again");
 
-                // Stopping saves the settings and lets the endpoints go.
+                // Stopping saves the settings, the integration still on, and lets the endpoints go.
                 controller.StopController();
                 Assert.True(TrackingApiTests.WaitUntil(() => TrackingApiTests.StateOf(EndpointNames.HeadTracking) == ResponseCode.OK
                                                          && TrackingApiTests.StateOf(EndpointNames.Controller) == ResponseCode.OK), "endpoints held");
                 VridgeSettings.Load();
-                Assert.False(VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled);
+                Assert.True(VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled);
             }
         }
     }

@@ -23,7 +23,6 @@ namespace NORRARO.Tests._009
                    {
                        var x = s.GamepadControllerSettings;
                        x.IsEnabled = true;
-                       x.Model2DOFSettings.MovementSpeed = 1;
                        x.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress] = GamepadButtonFlags.X;
                        x.ButtonBindings[Model2DOFActionTypes.SpecialNext] = GamepadButtonFlags.Y;
                    }))

@@ -11,7 +11,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations
 {
     /// <summary>
     /// The 2-DOF player model of the emulated controllers (007), held by both the mouse-keyboard
-    /// and the gamepad settings. Lengths are metres, speeds are per input step.
+    /// and the gamepad settings. Lengths are metres, speeds are per second (007 scales them by the
+    /// time step).
     /// </summary>
     public class Model2DOFSettings
     {
@@ -25,7 +26,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations
         public double JumpVelocity { get; set; } = 3;
         public double CrouchDistance { get; set; } = 0.5;
         public double CrouchingTimeMiliseconds { get; set; } = 250;
-        public double MovementSpeed { get; set; } = 0.05;
+        public double MovementSpeed { get; set; } = 2;
         public double MaxArmsLength { get; set; } = 0.8;
         public double MinArmsLength { get; set; } = 0.2;
         public double MaxShouldersWidth { get; set; } = 0.8;
