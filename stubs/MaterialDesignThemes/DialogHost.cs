@@ -37,12 +37,10 @@ namespace MaterialDesignThemes.Wpf
 
         private DialogSession session;
         private TaskCompletionSource<object> showResult;
-        private DialogOpenedEventHandler showOpenedHandler;
         private DialogClosingEventHandler showClosingHandler;
         private object closeParameter;
 
         public event DialogOpenedEventHandler DialogOpened;
-        public event DialogClosingEventHandler DialogClosing;
 
         public DialogHost()
         {
@@ -88,18 +86,13 @@ namespace MaterialDesignThemes.Wpf
             set => SetValue(IsOpenProperty, value);
         }
 
-        public static Task<object> Show(object content, object identifier, DialogClosingEventHandler closingEventHandler)
-            => Show(content, identifier, null, closingEventHandler);
-
-        public static Task<object> Show(object content, object identifier,
-            DialogOpenedEventHandler openedEventHandler = null, DialogClosingEventHandler closingEventHandler = null)
+        public static Task<object> Show(object content, object identifier, DialogClosingEventHandler closingEventHandler = null)
         {
             var host = LoadedHosts.FirstOrDefault(h => Equals(h.Identifier, identifier))
                 ?? throw new InvalidOperationException($"No loaded DialogHost has the Identifier '{identifier}'.");
             if (host.IsOpen)
                 throw new InvalidOperationException($"The DialogHost '{identifier}' is already open.");
             host.showResult = new TaskCompletionSource<object>();
-            host.showOpenedHandler = openedEventHandler;
             host.showClosingHandler = closingEventHandler;
             host.DialogContent = content;
             host.IsOpen = true;
@@ -113,9 +106,7 @@ namespace MaterialDesignThemes.Wpf
             if (isOpen)
             {
                 session = new DialogSession(this);
-                var args = new DialogOpenedEventArgs(session);
-                showOpenedHandler?.Invoke(this, args);
-                DialogOpened?.Invoke(this, args);
+                DialogOpened?.Invoke(this, new DialogOpenedEventArgs(session));
                 return;
             }
             if (session != null)
@@ -124,7 +115,6 @@ namespace MaterialDesignThemes.Wpf
             object parameter = closeParameter;
             session = null;
             showResult = null;
-            showOpenedHandler = null;
             showClosingHandler = null;
             closeParameter = null;
             result?.TrySetResult(parameter);
@@ -136,7 +126,6 @@ namespace MaterialDesignThemes.Wpf
                 return;
             var args = new DialogClosingEventArgs(closing, parameter);
             showClosingHandler?.Invoke(this, args);
-            DialogClosing?.Invoke(this, args);
             if (args.IsCancelled || closing != session)
                 return;
             closeParameter = parameter;

@@ -15,8 +15,6 @@ namespace DrWPF.Windows.Data
         public event NotifyCollectionChangedEventHandler CollectionChanged;
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public int Count => entries.Count;
-
         /// <summary>Reading a missing key throws; writing one adds it.</summary>
         public TValue this[TKey key]
         {
@@ -40,7 +38,6 @@ namespace DrWPF.Windows.Data
 
         private void OnChanged()
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Count)));
             // "Item[]" is the name by which WPF refreshes every binding to the indexer.
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));

@@ -25,7 +25,6 @@ using RallaTix.Lib.Client.Crypto;
 using PremiumServiceType = RallaTix.Lib.Client.Model.PremiumServiceType;
 using ServiceContainerDTO = RallaTix.Lib.Client.Model.ServiceContainerDTO;
 using ServiceInfo = RallaTix.Lib.Client.Model.ServiceInfo;
-using Stubs.LicenseServer;
 using Stubs.WebApi;
 using Xunit;
 
@@ -51,31 +50,16 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
-        public async Task LicenceAtStartIsNoneWhenTheServerRefuses()
+        public async Task LicenceAtStartIsNoneWithoutAContainerSignedWithTheBuiltInKey()
         {
             Directory.CreateDirectory("Config");
             File.Delete("Config/service.bin");
             PremiumData fired = null;
             CyvovexServices.Instance.PremiumDataUpdated += (s, data) => fired = data;
-            using (var server = new LicenseServer(38292))
-            {
-                Environment.SetEnvironmentVariable("RALLATIX_API_URL", server.BaseUrl);
-                // No Steam here: nothing to ask the licence server with at start.
-                await AccountService.RefreshPremiumData();
-                Assert.Same(AccountService.PremiumData, fired);
-                Assert.Equal((false, 0, 0, false), (fired.VridgeUnlimited, fired.VridgeTrialLengthMs, fired.VridgeTrialLengthGuestMs, fired.GameWarpUnlocked));
-
-                fired = null;
-                var refused = await Assert.ThrowsAsync<APIClientException>(() => AccountService.Login("user@example.com", "pw", true));
-                Assert.Equal(APIErrors.BAD_CREDENTIALS, refused.Error);
-                Assert.Null(fired);
-                Assert.False(AccountService.HasAccount);
-            }
-            var down = await Assert.ThrowsAsync<APIClientException>(() => AccountService.Login("user@example.com", "pw", true));
-            Assert.Equal(APIErrors.UNAVAILABLE, down.Error);
-            Assert.False(AccountService.PremiumData.GameWarpUnlocked);
-            Assert.False(ConfigStorageService.Instance.HasValidRefreshToken);
-            Assert.False(File.Exists("Config/service.bin"));
+            // No Steam here: nothing to ask the licence server with at start.
+            await AccountService.RefreshPremiumData();
+            Assert.Same(AccountService.PremiumData, fired);
+            Assert.Equal((false, 0, 0, false), (fired.VridgeUnlimited, fired.VridgeTrialLengthMs, fired.VridgeTrialLengthGuestMs, fired.GameWarpUnlocked));
 
             // A container granting Gamewarp to this machine, signed by another key than the built-in one: none.
             CryptoHelper.Init(new[] { new RSACryptoServiceProvider(2048).ToXmlString(true) });
@@ -177,9 +161,7 @@ namespace NORRARO.Tests._001
             {
                 new PhoneControllerConfigViewModel().LaunchInstructions();
                 Assert.True(WaitUntil(() => File.Exists(opened)));
-                RPCHost.Instance.RequestSocialLogin("Google");
-                Assert.True(WaitUntil(() => File.ReadAllLines(opened).Length == 2));
-                Assert.Equal(new[] { "https://go.vendor.example/phone-controller-instructions", "https://vendor.example/account/login?provider=Google" }, File.ReadAllLines(opened));
+                Assert.Equal(new[] { "https://go.vendor.example/phone-controller-instructions" }, File.ReadAllLines(opened));
             }
             finally
             {

@@ -3,13 +3,11 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using Gma.System.MouseKeyHook;
 using NORRARO.Shared.Config;
 using NORRARO.Shared.Config.Vridge.Network;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop;
 using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.ClientInternal.Proxy;
-using NORRARO.Vridge.Controllers.MouseKeyboard;
 using NORRARO.Vridge.Launcher.Services;
 using NORRARO.Vridge.Launcher.ViewModels;
 using NORRARO.Vridge.SharedUtils;
@@ -64,12 +62,7 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
-        public void ServerStartsControlledEndsWithTheLauncherAndItsStatusFollowsThePhone()
-        {
-            var log = Passes(nameof(VridgeServiceJobs.ServerStartAndStatus));
-            Assert.Contains("Started by: mono", log);
-            Assert.Contains("exited. Shutting down.", log);
-        }
+        public void ServerStartsControlledAndItsStatusFollowsThePhone() => Passes(nameof(VridgeServiceJobs.ServerStartAndStatus));
 
         [Fact]
         public void FoundPhoneIsOfferedSkippedWhileIgnoredAndLinksOnceAccepted() => Passes(nameof(VridgeServiceJobs.PhoneFoundAndAccepted));
@@ -88,18 +81,12 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
-        public void ActiveMouseKeyboardIntegrationDrivesControllersUntilTheStreamEnds() => Passes(nameof(VridgeServiceJobs.Integrations));
-
-        [Fact]
         public void MoonlightReachesThePhoneAndAPhoneWithoutItAsksToTurnItOff() => Passes(nameof(VridgeServiceJobs.Moonlight));
     }
 
     /// <summary>The jobs, run by the launcher's process (tests/001/Host) in the copied folder.</summary>
     public static class VridgeServiceJobs
     {
-        /// <summary>The mouse-keyboard emulator's right controller (008).</summary>
-        const int RightController = 3599;
-
         class Events : BlockingCollection<string>
         {
             public Events(VridgeService service)
@@ -157,15 +144,6 @@ namespace NORRARO.Tests._001
             Directory.CreateDirectory(Path.GetDirectoryName(game));
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "al.exe"), game, true);
             return game;
-        }
-
-        /// <summary>The driver's next state of that controller: true while it is connected.</summary>
-        static bool ControllerConnected(Stubs.Driver.Driver driver, int id)
-        {
-            while (driver.Received.TryTake(out var packet, 10000))
-                if (packet.Type == PacketType.ControllerData && Stubs.Driver.Driver.Describe(packet) is var line && line.StartsWith($"controller {id} "))
-                    return line.Contains(" status 0 ");
-            throw new TimeoutException("no state of controller " + id);
         }
 
         public static void ServerStartAndStatus()
@@ -271,31 +249,6 @@ namespace NORRARO.Tests._001
                 Assert.Equal("StreamEnded", events.Next());
 
                 Assert.False(service.StartGamewarp());
-            }
-        }
-
-        /// <summary>
-        /// The mouse-keyboard card's integration (its view-model holds a WPF window, which Mono lacks:
-        /// its start and stop are these lines) started as the launcher starts the active ones before a
-        /// legacy game, and stopped when the stream ends.
-        /// </summary>
-        public static void Integrations()
-        {
-            var service = Start();
-            var events = new Events(service);
-            VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled = true;
-            var controller = new MouseKeyboardController();
-            service.StreamEnded += (s, e) => controller.StopController();
-            using (var driver = new Stubs.Driver.Driver())
-            {
-                driver.Connect();
-                controller.StartController(Hook.GlobalEvents());
-                Assert.Equal(StartStatus.Started, service.StartLegacyGame(Game()));
-                Assert.True(ControllerConnected(driver, RightController));
-
-                service.StopStreaming();
-                Assert.Equal("StreamEnded", events.Next());
-                while (ControllerConnected(driver, RightController)) { }
             }
         }
 

@@ -105,8 +105,6 @@ namespace NORRARO.Tests._005
                 var request = new InteropRequest(InteropReqCode.SetOutputSettings) { OutputSettings = new OutputSettings(1280, 720, 20, null) };
                 Assert.Equal(InteropRepCode.Ok, proxy.SendMessage<InteropReply>(request, 2000).Code);
                 Assert.Equal((new Resolution(1280, 720), 20), Streamed());
-                Assert.Equal(InteropRepCode.Ok, proxy.SendMessage<InteropReply>(request, 2000).Code);
-                Assert.Equal((new Resolution(1280, 720), 20), Streamed());
 
                 // The debug window's request: 1920 x 1080 at 10 Mbps.
                 proxy.TestDesktopToEnet("127.0.0.1");

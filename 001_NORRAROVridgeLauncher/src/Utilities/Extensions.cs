@@ -53,8 +53,6 @@ namespace NORRARO.Vridge.Launcher.Utilities
 
         public static int MsToMin(this int milliseconds) => milliseconds / 60000;
 
-        public static int MinToMs(this int minutes) => minutes * 60000;
-
         /// <summary>The channel's name in the updater's config (004).</summary>
         public static string AsUpdaterString(this UpdateChannel channel)
         {

@@ -3,8 +3,7 @@
  * RallaTixClient.GetLicense returns: it counts only when CryptoMessage verifies it with the built-in
  * key, it names this machine and it does not need revalidation yet (the checks of 013's DRM, which
  * reads the same container back from Config/service.bin, where the launcher keeps it). Without one,
- * PremiumData is all false and zero. Login asks the licence server with the account's e-mail and
- * password; the web API is reached through API (012's APIClient).
+ * PremiumData is all false and zero. The web API is reached through API (012's APIClient).
  */
 using System;
 using System.Collections.Generic;
@@ -19,9 +18,7 @@ using NORRARO.Shared.Config.Vridge;
 using NORRARO.Vridge.Launcher.Services.Config;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.SharedUtils;
-using NORRARO.WebAPI.Contracts;
 using NORRARO.WebAPI.Proxy;
-using NORRARO.WebAPI.Proxy.Exceptions;
 using RallaTix.Lib.Client;
 using RallaTix.Lib.Client.Crypto;
 using RallaTix.Lib.Client.Model;
@@ -59,16 +56,12 @@ namespace NORRARO.Vridge.Launcher.Services.Account
 
         public static APIClient API => APIClientHelper.Instance.Client;
 
-        /// <summary>True after a login, or at start while a remembered login holds.</summary>
-        public static bool HasAccount { get; private set; }
-
         /// <summary>
         /// At start: the container kept in Config/service.bin, else the one the licence server gives
         /// for this Steam user's ticket. PremiumDataUpdated fires either way.
         /// </summary>
         public static async Task RefreshPremiumData()
         {
-            HasAccount = ConfigStorageService.Instance.HasValidRefreshToken;
             ServiceContainerDTO container = ReadServiceFile();
             if (container == null && SteamHelper.Instance.Login())
             {
@@ -84,39 +77,6 @@ namespace NORRARO.Vridge.Launcher.Services.Account
                 }
             }
             SetPremiumData(container);
-        }
-
-        /// <summary>
-        /// Asks the licence server with the account's e-mail and password. A refusal or an
-        /// unreachable server is thrown as the APIClientException the login view maps.
-        /// </summary>
-        public static async Task Login(string user, string password, bool remember)
-        {
-            ServiceContainerDTO container;
-            try
-            {
-                container = await RequestLicense(new AuthData(HardwareInfo.GenerateMachineID(), new CredentialAuthMethod(user, password)));
-            }
-            catch (RallaTixException e)
-            {
-                APIErrors error = e.UserFacingErrorCode == nameof(LicenseResult.InvalidEmailOrPassword) || e.UserFacingErrorCode == nameof(LicenseResult.UserHasNoPasswordSet) ? APIErrors.BAD_CREDENTIALS
-                                : e.UserFacingErrorCode == "REQ_ERR_0" ? APIErrors.UNAVAILABLE : APIErrors.SERVER_ERROR;
-                throw new APIClientException(error, e);
-            }
-            HasAccount = true;
-            ConfigStorageService.Instance.CurrentSettings.DisplayName = user;
-            ConfigStorageService.Instance.CurrentSettings.RememberedLoginUntilUTC = remember && container != null ? container.NeedsRevalidationAtUTC : default;
-            ConfigStorageService.Instance.Save();
-            SetPremiumData(container);
-        }
-
-        public static void Logout()
-        {
-            HasAccount = false;
-            API.Token = null;
-            ConfigStorageService.Instance.CurrentSettings.DisplayName = null;
-            ConfigStorageService.Instance.CurrentSettings.RememberedLoginUntilUTC = default;
-            ConfigStorageService.Instance.Save();
         }
 
         /// <summary>Opens the link in the default browser; no caller asks for more.</summary>

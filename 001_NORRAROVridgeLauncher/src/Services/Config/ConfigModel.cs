@@ -2,7 +2,6 @@
  * The launcher's own settings (the stream settings are 010's VridgeSettings), kept by
  * ConfigStorageService as JSON beside Config/vridge.cfg.
  */
-using System;
 using System.Globalization;
 using Newtonsoft.Json;
 using NORRARO.Vridge.Launcher.Enums;
@@ -34,10 +33,8 @@ namespace NORRARO.Vridge.Launcher.Services.Config
         public bool IsVrViewSettingsExpanded { get; set; }
         public bool IsOtherSettingsExpanded { get; set; }
 
-        /// <summary>The account's name, set at login.</summary>
+        /// <summary>The account's name.</summary>
         public string DisplayName { get; set; }
-        /// <summary>A login kept with "remember me" holds until its licence needs revalidation.</summary>
-        public DateTime RememberedLoginUntilUTC { get; set; }
 
         /// <summary>Takes every setting of other as an independent copy.</summary>
         public void CopyFrom(ConfigModel other) =>

@@ -2,7 +2,6 @@
  * Keeps the launcher's ConfigModel in Config/launcher.cfg, in the JSON style of
  * Config/vridge.cfg; a missing file gives the defaults.
  */
-using System;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -25,8 +24,6 @@ namespace NORRARO.Vridge.Launcher.Services.Config
         public static ConfigStorageService Instance { get; } = new ConfigStorageService();
 
         public ConfigModel CurrentSettings { get; private set; }
-
-        public bool HasValidRefreshToken => CurrentSettings.RememberedLoginUntilUTC > DateTime.UtcNow;
 
         private ConfigStorageService() => Load();
 

@@ -1,7 +1,6 @@
 /*
- * The Nolo card in the newer integration style: switching it on or off goes to the NoloIntegration
- * model, which writes the Nolo settings' enabled flag and saves them at once; start and stop go
- * to the model too.
+ * The Nolo card in the newer integration style: it shows the Nolo settings' enabled flag; start
+ * and stop go to the NoloIntegration model.
  */
 using NORRARO.Vridge.Launcher.Model.Integrations;
 using NORRARO.Vridge.SharedUtils.Settings;
@@ -17,7 +16,6 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations.Nolo
             Name = integration.Name;
             InstructionsLink = integration.InstructionsLink;
             IsActive = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled;
-            ActiveChanged += (sender, active) => integration.IsActive = active;
         }
 
         public override void SaveSettings()
