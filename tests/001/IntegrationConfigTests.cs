@@ -4,6 +4,10 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Gma.System.MouseKeyHook;
+using NORRARO.Tests._007;
+using NORRARO.Tests._014;
+using NORRARO.Vridge.API.Client;
+using NORRARO.Vridge.API.Client.Messages.Control.Responses;
 using NORRARO.Vridge.Launcher.Global;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.Launcher.ViewModels.Integrations;
@@ -66,6 +70,24 @@ namespace NORRARO.Tests._001
                 Assert.Equal((VirtualKeyCode)Keys.Q, VridgeSettings.Current.GamewarpSettings.LeftControllerMapping.Trigger);
                 Assert.True(VridgeSettings.Current.GamewarpSettings.HoldLeftMouseButton);
             });
+        }
+
+        [Fact]
+        public void ActiveGamepadCardStartedAndStoppedWithAStreamStaysOn()
+        {
+            using (var rig = new ControllerRig(s => s.GamepadControllerSettings.IsEnabled = true))
+            {
+                // As the launcher's StartActiveIntegrations and StopActiveIntegrations at a stream's start and end (the
+                // card, WPF's, hands on to it). The mouse-keyboard view-model holds a WPF window, which Mono lacks.
+                var card = new XboxControllerConfigViewModel();
+                rig.Stop = card.StopIntegration;
+                card.StartIntegration();
+                Assert.True(rig.WaitUntil(() => rig.Controllers.ContainsKey(4873)), "not started");
+                card.StopIntegration();
+                Assert.True(TrackingApiTests.WaitUntil(() => TrackingApiTests.StateOf(EndpointNames.HeadTracking) == ResponseCode.OK), "endpoints held");
+                VridgeSettings.Load();
+                Assert.True(VridgeSettings.Current.GamepadControllerSettings.IsEnabled);
+            }
         }
 
         [Fact]

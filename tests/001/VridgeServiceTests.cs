@@ -62,7 +62,10 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
-        public void ServerStartsControlledAndItsStatusFollowsThePhone() => Passes(nameof(VridgeServiceJobs.ServerStartAndStatus));
+        public void ServerStartsControlledAndItsStatusFollowsThePhoneOnTheCreatingThreadsContext() => Passes(nameof(VridgeServiceJobs.ServerStartAndStatus));
+
+        [Fact]
+        public void MissedRepliesGiveTheFailureAnswerAndTheLauncherGoesOn() => Passes(nameof(VridgeServiceJobs.MissedReplies));
 
         [Fact]
         public void FoundPhoneIsOfferedSkippedWhileIgnoredAndLinksOnceAccepted() => Passes(nameof(VridgeServiceJobs.PhoneFoundAndAccepted));
@@ -100,6 +103,21 @@ namespace NORRARO.Tests._001
             public string Next(int timeoutMs = 15000) => TryTake(out var name, timeoutMs) ? name : "nothing";
         }
 
+        /// <summary>A UI thread's context: what is posted to it runs in order on its one thread.</summary>
+        class ThreadContext : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> posted = new BlockingCollection<Action>();
+            public readonly Thread Thread;
+
+            public ThreadContext()
+            {
+                Thread = new Thread(() => { foreach (var run in posted.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+                Thread.Start();
+            }
+
+            public override void Post(SendOrPostCallback callback, object state) => posted.Add(() => callback(state));
+        }
+
         static VridgeService Start()
         {
             StartupCommon.Init(AppType.Launcher);
@@ -132,7 +150,7 @@ namespace NORRARO.Tests._001
         {
             var popups = new PhonePopupViewModel();
             var answer = popups.OpenManualIPPopup();
-            popups.ManualIP = "127.0.0.1";
+            popups.ManualIP = "127.000.000.001";
             popups.ConnectManualIPCommand.Execute(null);
             service.SetConnection(answer.Result);
         }
@@ -148,7 +166,12 @@ namespace NORRARO.Tests._001
 
         public static void ServerStartAndStatus()
         {
+            var ui = new ThreadContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
             var service = Start();
+            var threads = new ConcurrentQueue<Thread>();
+            service.Connected += (s, e) => threads.Enqueue(Thread.CurrentThread);
+            service.Disconnected += (s, e) => threads.Enqueue(Thread.CurrentThread);
             var events = new Events(service);
             ConnectByHand(service);
             using (var phone = NewPhone())
@@ -161,6 +184,26 @@ namespace NORRARO.Tests._001
             }
             Assert.Equal("Disconnected", events.Next());
             Assert.Equal(ConnectionStatus.Alive, service.LastStatus);
+            Assert.Equal(new[] { ui.Thread, ui.Thread, ui.Thread, ui.Thread }, threads);
+        }
+
+        /// <summary>The server stopped (SIGSTOP) answers nothing; once it goes on (SIGCONT), so does the launcher.</summary>
+        public static void MissedReplies()
+        {
+            var service = Start();
+            var events = new Events(service);
+            var missing = Path.Combine(Environment.CurrentDirectory, "missing.exe");
+            void Signal(string signal) => Process.Start("pkill", $"-{signal} -P {Process.GetCurrentProcess().Id}").WaitForExit();
+            Signal("STOP");
+            try
+            {
+                Assert.Equal(StartStatus.UndefinedError, service.StartLegacyGame(missing));
+                service.StopStreaming();
+            }
+            finally { Signal("CONT"); }
+            Assert.Equal("StreamEnded", events.Next());
+            Assert.True(WaitUntil(() => service.LastStatus == ConnectionStatus.Alive));
+            Assert.Equal(StartStatus.IncorrectPath, service.StartLegacyGame(missing));
         }
 
         /// <summary>

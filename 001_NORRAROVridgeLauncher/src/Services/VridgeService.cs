@@ -3,7 +3,9 @@
  * the launcher with "controlled", so that it ends with the launcher, unless one already answers.
  * A background loop asks the server's interop endpoint (005) for its status twice a second, keeps
  * the answer as LastStatus and raises Connected, Disconnected, StreamStarted and StreamEnded on its
- * changes. The server connects to the phone that its settings name, so choosing a phone and letting
+ * changes, on the synchronization context of the thread that made the service (the UI thread in
+ * the launcher), or directly where that thread has none. A request whose reply does not come in
+ * time is logged and answered as a failure. The server connects to the phone that its settings name, so choosing a phone and letting
  * it go are written into Config/vridge.cfg, which the server reads again when it changes.
  */
 using System;
@@ -39,6 +41,7 @@ namespace NORRARO.Vridge.Launcher.Services
 
         private readonly InteropProxy interop = new APIClientInternal().InteropProxy;
         private readonly DeviceFilter deviceFilter = new DeviceFilter();
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
         private DateTime statusChecksSuspendedUntil;
         private DateTime recentlyDisconnectedUntil;
         private bool streamEndRequested;
@@ -94,14 +97,21 @@ namespace NORRARO.Vridge.Launcher.Services
             if (status != ConnectionStatus.Streaming && (last == ConnectionStatus.Streaming || streamEndRequested))
             {
                 streamEndRequested = false;
-                StreamEnded?.Invoke(this, EventArgs.Empty);
+                Raise(StreamEnded);
             }
             if (last < ConnectionStatus.Connected && status >= ConnectionStatus.Connected)
-                Connected?.Invoke(this, EventArgs.Empty);
+                Raise(Connected);
             if (last >= ConnectionStatus.Connected && status < ConnectionStatus.Connected)
-                Disconnected?.Invoke(this, EventArgs.Empty);
+                Raise(Disconnected);
             if (last != ConnectionStatus.Streaming && status == ConnectionStatus.Streaming)
-                StreamStarted?.Invoke(this, EventArgs.Empty);
+                Raise(StreamStarted);
+        }
+
+        private void Raise(EventHandler handler)
+        {
+            if (handler == null) return;
+            if (context == null) handler(this, EventArgs.Empty);
+            else context.Post(_ => handler(this, EventArgs.Empty), null);
         }
 
         /// <summary>Holds the status back while the server switches (Moonlight), so no passing change is reported.</summary>
@@ -150,19 +160,32 @@ namespace NORRARO.Vridge.Launcher.Services
             VridgeSettings.Save();
         }
 
-        public bool StartSteamvr() => interop.StartSteamvr();
+        private static T Ask<T>(string request, Func<T> ask, T failure)
+        {
+            try
+            {
+                return ask();
+            }
+            catch (TimeoutException)
+            {
+                Logger.Error(request + ": the streaming server did not answer in time.");
+                return failure;
+            }
+        }
 
-        public StartStatus StartLegacyGame(string path) => interop.StartLegacyGame(path);
+        public bool StartSteamvr() => Ask(nameof(StartSteamvr), interop.StartSteamvr, false);
 
-        public bool StartGamewarp() => interop.StartGamewarp();
+        public StartStatus StartLegacyGame(string path) => Ask(nameof(StartLegacyGame), () => interop.StartLegacyGame(path), StartStatus.UndefinedError);
 
-        public bool SetMoonlight(bool isActive) => interop.SetMoonlight(isActive);
+        public bool StartGamewarp() => Ask(nameof(StartGamewarp), interop.StartGamewarp, false);
+
+        public bool SetMoonlight(bool isActive) => Ask(nameof(SetMoonlight), () => interop.SetMoonlight(isActive), false);
 
         /// <summary>StreamEnded follows once the server reports no stream, also when none had started.</summary>
         public void StopStreaming()
         {
             streamEndRequested = true;
-            interop.StopStreaming();
+            Ask(nameof(StopStreaming), interop.StopStreaming, false);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         {
             AnswerManualIP(new PhoneDefinition
             {
-                Ip = ManualIP,
+                Ip = IPAddress.Parse(ManualIP).ToString(),
                 DisplayName = StaticValues.ManualConnectionDeviceName,
                 ConnectionType = VridgeSettings.Current.ConnectionType,
                 ProtocolVersion = Endpoints.VridgeDiscoveryBroadcastVersion
