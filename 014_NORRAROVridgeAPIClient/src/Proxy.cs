@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using NetMQ;
 using NetMQ.Sockets;
 using Newtonsoft.Json;
@@ -75,12 +76,14 @@ namespace NORRARO.Vridge.API.Client.Proxy
 
         private void SendKeepAlive()
         {
-            lock (sync)
-            {
-                // An exception leaving a timer callback would end the process.
-                try { Exchange(KeepAliveFrame, 1000); }
-                catch (Exception) { }
-            }
+            // An exchange in flight keeps the link alive itself. Waiting for it would hold a pool thread,
+            // and on Mono NetMQ's socket I/O completes on the pool's few threads.
+            if (!Monitor.TryEnter(sync))
+                return;
+            // An exception leaving a timer callback would end the process.
+            try { Exchange(KeepAliveFrame, 1000); }
+            catch (Exception) { }
+            finally { Monitor.Exit(sync); }
         }
 
         private byte[] Exchange(byte[] frame, int timeoutMs)
