@@ -41,9 +41,11 @@ namespace NORRARO.Tests._013
             {
                 process = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Driver.exe"))
                     { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-                process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Add(e.Data); };
+                // The driver may print what the server sent before its "connected": those lines are kept.
+                var connected = new ManualResetEventSlim();
+                process.OutputDataReceived += (s, e) => { if (e.Data == "connected") connected.Set(); else if (e.Data != null) Lines.Add(e.Data); };
                 process.BeginOutputReadLine();
-                Next("connected", 10000);
+                if (!connected.Wait(10000)) throw new TimeoutException("the driver did not connect");
             }
 
             public void Send(string command) => process.StandardInput.WriteLine(command);
