@@ -57,22 +57,24 @@ namespace NORRARO.Vridge.Transmission.IO
 
         public void Send(Packet p)
         {
-            if (streamOut == null)
+            // The whole packet goes to one client's pipe, even if a newer client replaces the field meanwhile.
+            var stream = streamOut;
+            if (stream == null)
                 return;
 
-            if (!streamOut.IsConnected)
+            if (!stream.IsConnected)
                 return;
 
             try
             {
                 lock (lockSending)
                 {
-                    streamOut.Write(BitConverter.GetBytes(p.Length), 0, 4);
-                    streamOut.Flush();
-                    streamOut.Write(BitConverter.GetBytes((int) p.Type), 0, 4);
-                    streamOut.Flush();
-                    streamOut.Write(p.Data, 0, p.Length);
-                    streamOut.Flush();
+                    stream.Write(BitConverter.GetBytes(p.Length), 0, 4);
+                    stream.Flush();
+                    stream.Write(BitConverter.GetBytes((int) p.Type), 0, 4);
+                    stream.Flush();
+                    stream.Write(p.Data, 0, p.Length);
+                    stream.Flush();
 
                     VridgeStatus.PingVrConnectionState(true);
 
@@ -81,17 +83,24 @@ namespace NORRARO.Vridge.Transmission.IO
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
-                outCancellationTokenSource.Cancel();
-                inCancellationTokenSource.Cancel();
+                // Only the failed pipe's client is let go; a newer one keeps its pipes.
+                if (stream == streamOut)
+                {
+                    outCancellationTokenSource.Cancel();
+                    inCancellationTokenSource.Cancel();
 
-                SafelyClosePipe(streamIn);
-                SafelyClosePipe(streamOut);
+                    SafelyClosePipe(streamIn);
+                }
+                SafelyClosePipe(stream);
             }
         }
 
         private void ReadingLoop(object o)
         {
             var localCancellationToken = inCancellationTokenSource;
+            // This client's own pipe and sending loop: a newer client replaces the fields.
+            var stream = (NamedPipeServerStream) o;
+            var localOutCancellationToken = outCancellationTokenSource;
 
             Logger.Info($"Client connected on thread {Thread.CurrentThread.ManagedThreadId}.");
 
@@ -104,12 +113,12 @@ namespace NORRARO.Vridge.Transmission.IO
             {
                 while (!localCancellationToken.IsCancellationRequested)
                 {
-                    Extensions.BlockingRead(streamIn, headerBuffer, 0, 8);
+                    Extensions.BlockingRead(stream, headerBuffer, 0, 8);
 
                     var length = BitConverter.ToInt32(headerBuffer, 0);
                     var type = BitConverter.ToInt32(headerBuffer, 4);
 
-                    var data = ReadPayload(streamIn, length);
+                    var data = ReadPayload(stream, length);
 
 
                     var packet = new Packet {Length = length, Type = (PacketType) type, Data = data};
@@ -125,8 +134,8 @@ namespace NORRARO.Vridge.Transmission.IO
             VridgeStatus.PingVrConnectionState(false);
 
             Logger.Info("Client disconnecting.");
-            SafelyClosePipe(streamIn);
-            outCancellationTokenSource.Cancel();
+            SafelyClosePipe(stream);
+            localOutCancellationToken.Cancel();
         }
 
         private static byte[] ReadPayload(Stream stream, int length)
@@ -151,12 +160,13 @@ namespace NORRARO.Vridge.Transmission.IO
         private void SendingLoop()
         {
             var localCancellationToken = outCancellationTokenSource;
+            var stream = streamOut;
 
             while (!localCancellationToken.IsCancellationRequested)
             {
                 try
                 {
-                    var packet = packetOutQueue.Take(outCancellationTokenSource.Token);
+                    var packet = packetOutQueue.Take(localCancellationToken.Token);
                     Send(packet);
                 }
                 catch (OperationCanceledException)
@@ -164,7 +174,7 @@ namespace NORRARO.Vridge.Transmission.IO
                 }
             }
 
-            SafelyClosePipe(streamOut);
+            SafelyClosePipe(stream);
         }
 
         private void ProcessIncomingVRPacket(Packet p)
