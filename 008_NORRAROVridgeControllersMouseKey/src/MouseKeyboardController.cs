@@ -108,15 +108,7 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 {
                     VridgeSettings.Save();
                 }
-
-                try
-                {
-                    PlayerModel.Disconnect();
-                }
-                catch (Exception e)
-                {
-                    Logger.Error("API Disconnection: " + e);
-                }
+                // The update loop lets the API go once its current tick is done.
             }
             else
             {
@@ -187,6 +179,15 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
 
                 // 50 fps
                 Thread.Sleep(20);
+            }
+
+            try
+            {
+                PlayerModel.Disconnect();
+            }
+            catch (Exception e)
+            {
+                Logger.Error("API Disconnection: " + e);
             }
 
             Logger.Info("Stopped.");

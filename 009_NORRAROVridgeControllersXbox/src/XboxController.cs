@@ -71,16 +71,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
                     XboxLogger.Info("Savings controllers position.");
                     VridgeSettings.Save();
                 }
-                try
-                {
-                    PlayerModel.Disconnect();
-
-                }
-                catch (Exception e)
-                {
-                    XboxLogger.Error("API Disconnection: " + e);
-                }
-
+                // The update loop lets the API go once its current tick is done.
             }
             else
             {
@@ -148,6 +139,15 @@ namespace NORRARO.Vridge.Controllers.Xbox
 
                 }
                 Thread.Sleep(20);
+            }
+            try
+            {
+                PlayerModel.Disconnect();
+
+            }
+            catch (Exception e)
+            {
+                XboxLogger.Error("API Disconnection: " + e);
             }
             XboxLogger.Info("Stopped.");
 
