@@ -17,7 +17,6 @@ using NORRARO.Vridge.Launcher.Services.Config;
 using NORRARO.Vridge.Launcher.Utilities;
 using NORRARO.Vridge.Launcher.ViewModels.Integrations;
 using NORRARO.Vridge.SharedUtils;
-using NORRARO.WebAPI.Contracts;
 using NORRARO.WebAPI.Contracts.DTO.Responses.Premium;
 using NORRARO.WebAPI.Contracts.DTO.Responses.Updater;
 using NORRARO.WebAPI.Proxy.Exceptions;

@@ -56,7 +56,7 @@ namespace NORRARO.Tests._008
                 var held = Stopwatch.StartNew();
                 Hold(Keys.W, rig, () => held.ElapsedMilliseconds >= 1000);
                 held.Stop();
-                rig.WaitUntil(() => false, 300);
+                rig.WaitUntil(() => false, 300); // takes the poses sent until the walk ended
                 var walked = held.Elapsed.TotalSeconds * Model2DOFSettings.Default.MovementSpeed;
                 Assert.True(rig.HeadPosition.Y == 0 && System.Math.Abs(rig.HeadPosition.Length() - walked) < 0.1,
                             $"walked {rig.HeadPosition.Length()} m, not {walked} m");

@@ -5,8 +5,9 @@
  * the answer as LastStatus and raises Connected, Disconnected, StreamStarted and StreamEnded on its
  * changes, on the synchronization context of the thread that made the service (the UI thread in
  * the launcher), or directly where that thread has none. A request whose reply does not come in
- * time is logged and answered as a failure. The server connects to the phone that its settings name, so choosing a phone and letting
- * it go are written into Config/vridge.cfg, which the server reads again when it changes.
+ * time is logged and answered as a failure. The server connects to the phone that its settings
+ * name, so choosing a phone and letting it go are written into Config/vridge.cfg, which the server
+ * reads again when it changes.
  */
 using System;
 using System.Diagnostics;
