@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.API.Client.Messages.v3.HeadTracking.Requests;
+using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Tests._013;
 using NORRARO.Tests._014;
 using NORRARO.Vridge.Controllers.Model2DOF;
@@ -132,6 +134,21 @@ namespace NORRARO.Tests._007
                     heights.Add(Math.Round(model.PlayerPosition.Y, 3));
                 }
                 Assert.Equal(new[] { -0.2, -0.4, -0.4, -0.2, 0 }, heights);
+
+                // Facing back (a half turn from the phone), forward goes along +Z.
+                void Face(float yaw) => StreamingServer.Router.Tracking.Head.SubmitHeadTrackingData((int)HeadTrackingRequest.Task.RotationalLaserMatrix,
+                    TrackingApiTests.Bytes(TrackingApiTests.Matrix16(Quaternion.RotationYawPitchRoll(yaw, 0, 0), Vector3.Zero)), TrackingSampleSource.Internal);
+                Face((float)Math.PI);
+                try
+                {
+                    model.Update(20);
+                    var from = model.PlayerPosition;
+                    model.MoveForward(1);
+                    model.Update(500);
+                    var moved = model.PlayerPosition - from;
+                    Assert.True(ControllerRig.Near(moved.X, 0) && ControllerRig.Near(moved.Z, 1), $"moved by {moved.X}, {moved.Z}");
+                }
+                finally { Face(0); }
             }
         }
 

@@ -136,7 +136,7 @@ namespace NORRARO.Tests._014
             return ApiHelpers.ByteArrayToStruct<TReply>(reply);
         }
 
-        private static byte[] Bytes(params float[] f)
+        internal static byte[] Bytes(params float[] f)
         {
             var b = new byte[f.Length * 4];
             Buffer.BlockCopy(f, 0, b, 0, b.Length);
@@ -144,7 +144,7 @@ namespace NORRARO.Tests._014
         }
 
         /// <summary>The server's pose matrix as PosePair flattens it: rotation, translation in elements 3, 7, 11.</summary>
-        private static float[] Matrix16(Quaternion q, Vector3 p)
+        internal static float[] Matrix16(Quaternion q, Vector3 p)
         {
             var m = Matrix.RotationQuaternion(q);
             m.TranslationVector = p;

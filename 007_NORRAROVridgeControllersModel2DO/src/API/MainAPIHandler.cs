@@ -146,6 +146,12 @@ namespace NORRARO.Vridge.Controllers.Model2DOF.API
 			float x = (deviceToAbsoluteTrackingMatrix.M32 - deviceToAbsoluteTrackingMatrix.M23) / (w * 4.0f);
 			float y = (deviceToAbsoluteTrackingMatrix.M13 - deviceToAbsoluteTrackingMatrix.M31) / (w * 4.0f);
 			float z = (deviceToAbsoluteTrackingMatrix.M21 - deviceToAbsoluteTrackingMatrix.M12) / (w * 4.0f);
+			//Near a half turn w nears zero, so the rotation is then taken from the largest diagonal term.
+			if (deviceToAbsoluteTrackingMatrix.M11 + deviceToAbsoluteTrackingMatrix.M22 + deviceToAbsoluteTrackingMatrix.M33 < 0)
+			{
+				System.Numerics.Quaternion rotation = System.Numerics.Quaternion.CreateFromRotationMatrix(Matrix4x4.Transpose(deviceToAbsoluteTrackingMatrix));
+				(x, y, z, w) = (rotation.X, rotation.Y, rotation.Z, rotation.W);
+			}
 
 			//Flattening the head rotation to the horizon. Roll and pitch discarded and yaw retained
 			//Pointed angle to the specific direction.
