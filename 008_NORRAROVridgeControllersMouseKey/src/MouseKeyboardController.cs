@@ -123,6 +123,7 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 Logger.Info("Connecting 2DOF model to API.");
                 PlayerModel.Reconnect();
                 Logger.Info("Connection success");
+                reconnectionAttempts = 0;
             }
             catch (Exception e)
             {

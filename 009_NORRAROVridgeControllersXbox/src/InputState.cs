@@ -85,11 +85,8 @@ namespace NORRARO.Vridge.Controllers.Xbox
 
         public void Update()
         {
-            if (!controller.IsConnected)
-            {
-                return;
-            }
-            gamepad = controller.GetState().Gamepad;
+            // A pad unplugged while held reads as released, so nothing it held stays reported.
+            gamepad = controller.IsConnected ? controller.GetState().Gamepad : new Gamepad();
 
             PressedButtons[GamepadButtonFlags.X] = gamepad.Buttons.HasFlag(GamepadButtonFlags.X);
             PressedButtons[GamepadButtonFlags.Y] = gamepad.Buttons.HasFlag(GamepadButtonFlags.Y);

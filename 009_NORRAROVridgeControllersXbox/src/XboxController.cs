@@ -86,6 +86,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
                 XboxLogger.Info("Connecting 2DOF model to API.");
                 PlayerModel.Reconnect();
                 XboxLogger.Info("Connection success");
+                reconnectionAttempts = 0;
             }
             catch (Exception e)
             {

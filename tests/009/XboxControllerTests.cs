@@ -43,6 +43,14 @@ namespace NORRARO.Tests._009
                 Controller.Set(UserIndex.One, new Gamepad { LeftThumbY = short.MaxValue });
                 Assert.True(rig.WaitUntil(() => rig.HeadPosition.Length() > 0.2), "no walk");
 
+                // Unplugged while held, the pad lets go: the walk stops.
+                Controller.Connect(UserIndex.One, false);
+                Thread.Sleep(300);
+                rig.WaitUntil(() => false, 200);
+                var at = rig.HeadPosition;
+                Assert.False(rig.WaitUntil(() => Vector3.Distance(rig.HeadPosition, at) > 0.05, 1000), "walking on unplugged");
+                Controller.Connect(UserIndex.One);
+
                 // The right stick on the touchpad, analog triggers, a bound button.
                 Controller.Set(UserIndex.One, new Gamepad
                 {
