@@ -183,7 +183,7 @@ namespace NORRARO.Shared.Config
             }
             catch (Exception e)
             {
-                return "Can't find: " + e.Message;
+                return gpuNameString = "Can't find: " + e.Message;
             }
         }
 

@@ -31,6 +31,7 @@ namespace NORRARO.Qualalin.View.Rendering
         private static extern bool SetLayeredWindowAttributes(IntPtr hwnd, uint crKey, byte bAlpha, uint dwFlags);
 
         private bool isRenderingStateDirty = true;
+        private volatile bool isEffectReloadPending;
         private readonly SharpDX.Windows.RenderForm renderWindow;
         private readonly IntPtr renderWindowHandle;
         private bool isActive = true;
@@ -134,8 +135,8 @@ namespace NORRARO.Qualalin.View.Rendering
 
         public void ReloadFx()
         {
-            effect?.Dispose();
-            effect = new DistortedEffect(device);
+            // The render thread swaps the effect before its next frame, so none is disposed while it draws.
+            isEffectReloadPending = true;
             isRenderingStateDirty = true;
         }
 
@@ -199,6 +200,12 @@ namespace NORRARO.Qualalin.View.Rendering
 
                 if (isRenderingStateDirty)
                 {
+                    if (isEffectReloadPending)
+                    {
+                        isEffectReloadPending = false;
+                        effect?.Dispose();
+                        effect = new DistortedEffect(device);
+                    }
                     context.InputAssembler.InputLayout = effect.InputLayout;
                     context.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
                     context.VertexShader.Set(effect.VShader);
@@ -227,9 +234,11 @@ namespace NORRARO.Qualalin.View.Rendering
                         mutex.Release(0);
                     }
                 }
-                catch (System.Exception)
+                catch (System.Exception e)
                 {
-                    isActive = false;
+                    // A failed frame (a mutex timeout, a rebuilt device) is not presented; the next one is drawn.
+                    SharedLogger.Periodic("Frame not drawn: " + e.Message);
+                    continue;
                 }
                 swapChain.Present(0, 0);
             }

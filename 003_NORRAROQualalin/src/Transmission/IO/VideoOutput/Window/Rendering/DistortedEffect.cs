@@ -129,7 +129,7 @@ namespace NORRARO.Qualalin.Transmission.IO.VideoOutput.Window.Rendering
             int len = Marshal.SizeOf(obj);
             byte[] arr = new byte[len];
             IntPtr ptr = Marshal.AllocHGlobal(len);
-            Marshal.StructureToPtr(obj, ptr, true);
+            Marshal.StructureToPtr(obj, ptr, false);
             Marshal.Copy(ptr, arr, 0, len);
             Marshal.FreeHGlobal(ptr);
             return arr;
