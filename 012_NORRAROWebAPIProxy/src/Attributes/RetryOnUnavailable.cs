@@ -31,16 +31,20 @@ namespace NORRARO.WebAPI.Proxy.Attributes
                     // Checks if API is Unavailable for whatever reason
                     if (curErr.Error == APIErrors.UNAVAILABLE)
                     {
-                        // Runs exactly MaxTries rounds, each sleeping and then invoking; a
-                        // MaxTries of zero or less gives no retry, and an IntervalSeconds of 5
-                        // blocks this thread for 5000 ms per round.
+                        // Runs up to MaxTries rounds, each sleeping and then invoking, until a call no
+                        // longer fails as unavailable; a MaxTries of zero or less gives no retry, and an
+                        // IntervalSeconds of 5 blocks this thread for 5000 ms per round.
                         for (int i = 0; i < MaxTries; i++)
                         {
                             // Sleep thread for IntervalSeconds times 1000 to get Milliseconds
                             Thread.Sleep(1000 * IntervalSeconds);
 
-                            // Invoke the method again
-                            OnInvoke(args);
+                            // Invoke the method again, and wait for its outcome
+                            args.Proceed();
+                            var retry = args.ReturnValue as Task;
+                            try { retry?.Wait(); } catch (AggregateException) { }
+                            if ((retry?.Exception?.InnerException as APIClientException)?.Error != APIErrors.UNAVAILABLE)
+                                break;
                         }
                     }
                 }

@@ -53,7 +53,7 @@ namespace NORRARO.WebAPI.Proxy.Server
 
         private void Process(HttpListenerContext context)
         {
-            if (context.Request.HttpMethod != "POST" || context.Request.Url.AbsolutePath != "cyvovex" || !context.Request.HasEntityBody)
+            if (context.Request.HttpMethod != "POST" || context.Request.Url.AbsolutePath != "/cyvovex" || !context.Request.HasEntityBody)
             {
                 context.Response.StatusCode = (int)HttpStatusCode.NotFound;
                 context.Response.OutputStream.Flush();
