@@ -6,10 +6,13 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.IO;
+using System.IO.Pipes;
 using System.Threading;
 using NetMQ;
 using NetMQ.Sockets;
 using NORRARO.Shared.Config;
+using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.Transmission;
 using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.v3.Broadcast;
 using NORRARO.Vridge.API.Client.Messages.v3.Controller;
@@ -219,6 +222,24 @@ namespace NORRARO.Tests._013
                 driver.Send("frame 1 2 frames");
                 driver.Next("server closed the pipe");
                 Assert.Null(Router.Instance.CaptureSource);
+            }
+        }
+
+        [Fact]
+        public void DriverThatDropsInsideAPacketIsLetGo()
+        {
+            _ = StreamingServer.Router;
+            using (var toServer = new NamedPipeClientStream(".", SharedStrings.PipeNameIn, PipeDirection.Out))
+            using (var fromServer = new NamedPipeClientStream(".", SharedStrings.PipeNameOut, PipeDirection.In))
+            {
+                toServer.Connect(10000);
+                fromServer.Connect(10000);
+                // A header for 100 bytes, 4 of them sent, then the driver is gone.
+                toServer.Write(new Packet(PacketType.TrialTimeLeft, new byte[100]).ToByteArray(), 0, 12);
+                toServer.Dispose();
+
+                var closed = System.Threading.Tasks.Task.Run(() => { while (fromServer.Read(new byte[64], 0, 64) > 0) { } });
+                Assert.True(closed.Wait(5000), "the server kept the dropped driver's pipes");
             }
         }
 

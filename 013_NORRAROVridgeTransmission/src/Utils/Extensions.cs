@@ -15,13 +15,15 @@ namespace NORRARO.Vridge.Transmission.Utils
 
         /// <summary>
         /// Keeps reading until bytesToRead bytes have arrived or the stream stops reporting
-        /// CanRead, advancing offset by each partial read.
+        /// CanRead, advancing offset by each partial read; a stream that ends first throws.
         /// </summary>
         public static void BlockingRead(this Stream stream, byte[] buffer, int offset, int bytesToRead)
         {
             while (bytesToRead > 0 && stream.CanRead)
             {
                 var read = stream.Read(buffer, offset, bytesToRead);
+                if (read == 0)
+                    throw new EndOfStreamException();
                 offset += read;
                 bytesToRead -= read;
             }
