@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using NORRARO.Shared.Config;
 using NORRARO.Vridge.API.Client.Messages.BasicTypes;
@@ -132,6 +134,16 @@ namespace NORRARO.Tests._013
                 Assert.Null(phone.WaitFor<Handshake3ServerDirections>(timeoutMs: 3000));
                 Assert.False(router.IsMobileLinkAlive);
             }
+        }
+
+        [Fact]
+        public void ForeignDatagramOnTheDiscoveryPortIsSkipped()
+        {
+            using (var udp = new UdpClient())
+                udp.Send(Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1"), 19, "127.0.0.1", Endpoints.VridgeDiscoveryPort);
+
+            using (var phone = new Phone(Device(2400), "Pixel", (uint)Endpoints.VridgeDiscoveryBroadcastVersion))
+                Assert.NotNull(phone.WaitFor<Handshake3ServerDirections>());
         }
 
         [Fact]

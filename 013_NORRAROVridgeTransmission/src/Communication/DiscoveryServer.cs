@@ -90,7 +90,12 @@ namespace NORRARO.Vridge.Transmission.Communication
             {
                 try
                 {
-                    if (!(Serialization.ProtoDeserialize<ProtoPacket>(udp.Receive(ref remote)) is BeaconResponse br)) continue;
+                    var datagram = udp.Receive(ref remote);
+                    ProtoPacket packet;
+                    // A datagram that is no packet of ours is skipped, as a packet of another kind is.
+                    try { packet = Serialization.ProtoDeserialize<ProtoPacket>(datagram); }
+                    catch (Exception) { continue; }
+                    if (!(packet is BeaconResponse br)) continue;
 
                     // Phones echo the beacon timestamp, so latency is the round trip in ms.
                     // Example: 20000 ticks elapsed at 10 MHz gives 2 ms.
