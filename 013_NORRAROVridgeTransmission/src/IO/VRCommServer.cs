@@ -28,8 +28,6 @@ namespace NORRARO.Vridge.Transmission.IO
         private Thread sendingThread;
         private Thread readingThread;
 
-        private readonly byte[] headerBuffer = new byte[8];
-
         private readonly BlockingCollection<Packet> packetOutQueue = new BlockingCollection<Packet>();
 
         private CancellationTokenSource
@@ -101,6 +99,7 @@ namespace NORRARO.Vridge.Transmission.IO
             // This client's own pipe and sending loop: a newer client replaces the fields.
             var stream = (NamedPipeServerStream) o;
             var localOutCancellationToken = outCancellationTokenSource;
+            var headerBuffer = new byte[8];
 
             Logger.Info($"Client connected on thread {Thread.CurrentThread.ManagedThreadId}.");
 
@@ -212,8 +211,10 @@ namespace NORRARO.Vridge.Transmission.IO
                     var ps = new PipeSecurity();
                     ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.ReadWrite,
                         AccessControlType.Allow));
-                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-1-0"), PipeAccessRights.FullControl,
-                        AccessControlType.Allow));
+                    // Only the server's own user may open further instances or change the pipe's security.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                        ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl,
+                            AccessControlType.Allow));
                     if (Environment.OSVersion.Platform != PlatformID.Win32NT) ps = null; // Mono: no pipe ACLs (PlatformNotSupportedException)
 
                     var newInIn = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1In", PipeDirection.In, 100,
@@ -279,7 +280,7 @@ namespace NORRARO.Vridge.Transmission.IO
 
         public void DisconnetCurrentClient()
         {
-            if (readingThread.IsAlive)
+            if (readingThread != null && readingThread.IsAlive)
             {
                 inCancellationTokenSource.Cancel();
                 outCancellationTokenSource.Cancel();
