@@ -281,7 +281,6 @@ namespace NORRARO.Vridge.Transmission.Communication
             // Cleared before the handshake so a new session can disconnect again.
             isStopping = false;
             string endpoint = connectedPeer.IP;
-            readingThread = new Thread(ReadingLoop) { Name = "Enet reading thread" };
 
             client = connectedPeer;
             // Peer timeout limit 5, minimum 2000 ms, maximum 5000 ms.
@@ -291,6 +290,11 @@ namespace NORRARO.Vridge.Transmission.Communication
             // anything sent during it.
             ExecuteHandshake();
 
+            // A failed handshake has reset the peer: no link, no reading thread.
+            if (client.State != PeerState.Connected)
+                return;
+
+            readingThread = new Thread(ReadingLoop) { Name = "Enet reading thread" };
             connected = true;
 
             readingThread.Start(endpoint);
@@ -348,8 +352,7 @@ namespace NORRARO.Vridge.Transmission.Communication
         }
 
         /// <summary>
-        /// Resets the peer but does not stop StartDataConnection, which still marks the link
-        /// connected and starts the reading thread.
+        /// Resets the peer, so StartDataConnection leaves the link unconnected.
         /// </summary>
         private void HandleHandshakeError(string error)
         {
