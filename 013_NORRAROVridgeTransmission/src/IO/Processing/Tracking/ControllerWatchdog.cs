@@ -62,19 +62,23 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 
         public void KeepAlive(int controllerId, int status, VRControllerState_t inputState, HeadRelation headRelation, HandType handType)
         {
-            controllerStates[controllerId] = new State(controllerId, status, inputState, headRelation, handType);
+            lock (controllerStates)
+                controllerStates[controllerId] = new State(controllerId, status, inputState, headRelation, handType);
         }
 
         private void Tick(object @null)
         {
-            // The values are copied with ToList so that entries can be removed inside the loop.
-            foreach (var state in controllerStates.Values.ToList())
-                if (state.IsTimedOut)
-                {
-                    // Sent without a timestamp, so this call bypasses the duplicate filter.
-                    controllerRouter.UpdateControllerData(state.Id, (int)TrackedDeviceStatus.Deactivated, identityQuaternion, threeZeroes, state.InputState, threeDoubleZeroes, threeDoubleZeroes, state.HeadRelation, state.HandType);
-                    controllerStates.Remove(state.Id);
-                }
+            // The values are copied with ToList so that entries can be removed inside the loop. The
+            // lock keeps KeepAlive on the tracking thread from refreshing an entry while it is
+            // checked and removed.
+            lock (controllerStates)
+                foreach (var state in controllerStates.Values.ToList())
+                    if (state.IsTimedOut)
+                    {
+                        // Sent without a timestamp, so this call bypasses the duplicate filter.
+                        controllerRouter.UpdateControllerData(state.Id, (int)TrackedDeviceStatus.Deactivated, identityQuaternion, threeZeroes, state.InputState, threeDoubleZeroes, threeDoubleZeroes, state.HeadRelation, state.HandType);
+                        controllerStates.Remove(state.Id);
+                    }
         }
     }
 }
