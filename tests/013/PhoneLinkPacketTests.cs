@@ -3,6 +3,7 @@ using NORRARO.Shared.Config;
 using NORRARO.Vridge.SharedUtils.Settings.Mobile;
 using NORRARO.Vridge.Transmission.Packets;
 using NORRARO.Vridge.Transmission.Status;
+using NORRARO.Vridge.Transmission.Utils;
 using Xunit;
 
 namespace NORRARO.Tests._013
@@ -43,6 +44,17 @@ namespace NORRARO.Tests._013
         {
             Assert.Equal(keyframe, FrameUtils.IsH265Keyframe(data, 0));
             Assert.Equal(vps, FrameUtils.IsH265Vps(data, 0));
+        }
+
+        [Fact]
+        public void ByteStreamWritesAndReadsAtTheCallersOffsets()
+        {
+            var stream = new ByteStream();
+            stream.Write(new byte[] { 9, 1, 2, 3 }, 1, 3);
+            var read = new byte[] { 7, 0, 0, 0 };
+
+            Assert.Equal(3, stream.Read(read, 1, 3));
+            Assert.Equal(new byte[] { 7, 1, 2, 3 }, read);
         }
 
         [Fact]

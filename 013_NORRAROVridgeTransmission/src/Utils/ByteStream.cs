@@ -62,7 +62,7 @@ namespace NORRARO.Vridge.Transmission.Utils
             mutex.WaitOne();
 
             int recived = Math.Min(count, dataAmount);
-            Array.Copy(this.buffer, 0, buffer, 0, recived);
+            Array.Copy(this.buffer, 0, buffer, offset, recived);
             ShiftLeft(recived);
             mutex.ReleaseMutex();
             return recived;
@@ -75,7 +75,7 @@ namespace NORRARO.Vridge.Transmission.Utils
             // grows to 4096 for a 100-byte write.
             while (count + writePosition > this.buffer.Length)
                 SetLength(this.buffer.Length * 2);
-            Array.Copy(buffer, 0, this.buffer, writePosition, count);
+            Array.Copy(buffer, offset, this.buffer, writePosition, count);
             writePosition += count;
             dataAmount += count;
 
