@@ -43,6 +43,9 @@ namespace NORRARO.WebAPI.Contracts.CDN
             }
             catch (Exception)
             {
+                IsInvalid = true;
+                if (HashingComplete != null)
+                    HashingComplete(this, EventArgs.Empty);
             }
         }
         private void CreateFilesListAbsolute(string root, bool isGzipEnabled)
@@ -55,6 +58,7 @@ namespace NORRARO.WebAPI.Contracts.CDN
 
 
                 long fileLength;
+                byte[] md5;
                 try
                 {
                     using (FileStream file = File.OpenRead(item))
@@ -62,15 +66,17 @@ namespace NORRARO.WebAPI.Contracts.CDN
                         BytesToDownload += file.Length;
                         fileLength = file.Length;
                     }
+
+                    MD5Hasher hasher = new MD5Hasher();
+                    md5 = hasher.Hash(item);
                 }
-                catch (IOException)
+                catch (Exception)
                 {
                     IsInvalid = true;
+                    if (HashingComplete != null)
+                        HashingComplete(this, EventArgs.Empty);
                     return;
                 }
-
-                MD5Hasher hasher = new MD5Hasher();
-                var md5 = hasher.Hash(item);
 
                 GameFileDTO gameFile = new GameFileDTO(Extensions.ConvertAbsolutePathToRelativeToRoot(item, root), null, 0, fileLength, md5, isGzipEnabled);
                 FilesList.Add(gameFile);

@@ -50,8 +50,9 @@ namespace NORRARO.WebAPI.Contracts.Helpers
                 HashingFinished("Hashing done", hash);
                 return;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                HashingFinished(e.Message, null);
                 return;
             }
             finally

@@ -22,7 +22,7 @@ namespace NORRARO.WebAPI.Contracts.i18n
             get
             {
                 return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                    .Where(p => p.PropertyType.IsAssignableFrom(typeof(TranslatableAPIData)));
+                    .Where(p => typeof(TranslatableAPIData).IsAssignableFrom(p.PropertyType));
             }
         }
 
@@ -46,7 +46,7 @@ namespace NORRARO.WebAPI.Contracts.i18n
 
             foreach (TranslatableAPIData child in children)
             {
-                child.Translate(service, locale);
+                child?.Translate(service, locale);
             }
         }
     }
