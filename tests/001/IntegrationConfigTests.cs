@@ -116,5 +116,26 @@ namespace NORRARO.Tests._001
                 finally { Controller.Connect(UserIndex.One, false); }
             });
         }
+
+        [Fact]
+        public void GamepadBindingCancelledBeforeAPressBindsNoLaterPress()
+        {
+            InTempDir(() =>
+            {
+                Controller.Connect(UserIndex.One);
+                try
+                {
+                    var xbox = new XboxControllerConfigViewModel();
+                    xbox.BindButtonCommand.Execute(Model2DOFActionTypes.MoveForward);
+                    Thread.Sleep(100);
+                    xbox.CancelSettings();
+                    Controller.Press(UserIndex.One, GamepadButtonFlags.A);
+                    Thread.Sleep(300);
+                    Assert.Equal(GamepadButtonFlags.DPadUp, xbox.ButtonBindings[Model2DOFActionTypes.MoveForward].ButtonBinding);
+                    Assert.Equal(GamepadButtonFlags.DPadUp, VridgeSettings.Current.GamepadControllerSettings.ButtonBindings[Model2DOFActionTypes.MoveForward]);
+                }
+                finally { Controller.Connect(UserIndex.One, false); }
+            });
+        }
     }
 }

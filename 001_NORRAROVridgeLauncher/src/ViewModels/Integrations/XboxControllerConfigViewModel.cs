@@ -221,8 +221,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
         /// <summary>
         /// Stops any earlier bind, marks this action as waiting, then polls for a press on a
-        /// thread-pool task. The token is only passed to Task.Run, so the UpdateBinding loop ends
-        /// through its own return or break.
+        /// thread-pool task. UpdateBinding is given the token too, so a cancelled bind stops
+        /// polling and binds no later press.
         /// </summary>
         private void BindButton(Model2DOFActionTypes action)
         {
@@ -234,7 +234,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             CancellationToken cancellationToken = tokenSource.Token;
             Task.Run(() =>
             {
-                UpdateBinding();
+                UpdateBinding(cancellationToken);
             }, cancellationToken);
         }
 
@@ -253,12 +253,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         }
 
         /// <summary>
-        /// Polls every 50 ms until a button is pressed or the controller disconnects. A
-        /// disconnected controller shows an error and ends the bind without changing any binding.
+        /// Polls every 50 ms until a button is pressed, the controller disconnects or the bind is
+        /// cancelled. A disconnected controller shows an error and ends the bind without changing
+        /// any binding.
         /// </summary>
-        private void UpdateBinding()
+        private void UpdateBinding(CancellationToken cancellationToken)
         {
-            while (true)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 if (!controller.IsConnected)
                 {
