@@ -431,8 +431,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             }
             else
             {
-                // If the service refuses to start GameWarp, OnStreamEnded returns the state to
-                // Connected and clears the busy flag before the error box is shown.
+                // If the service refuses to start GameWarp, OnStreamEnded undoes the GameWarp
+                // start, returns the state to Connected and clears the busy flag before the error
+                // box is shown.
                 OnStreamEnded();
                 CyvovexMessageBox.Show(Extensions.Localized("Error"), Extensions.Localized("ErrorUndefined"), CyvovexMessageBox.Buttons.Ok);
             }
@@ -544,11 +545,15 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         }
 
         /// <summary>
-        /// Also used as the cleanup for a failed GameWarp start; it stops integrations and the
+        /// Also used as the cleanup for a failed GameWarp start; it clears the GameWarp flag, stops
+        /// its integration and resumes the timer as StopStreaming does, stops integrations and the
         /// timer, returns to Connected and closes any phone popups.
         /// </summary>
         private void OnStreamEnded()
         {
+            IsPlayingWithGameWarp    = false;
+            GameWarpConfig.StopIntegration();
+            SessionTimer.IsSuspended = false;
             StopActiveIntegrations();
             SessionTimer.StopSessionTimer();
             ConnectionState = ConnectionState.Connected;
