@@ -386,8 +386,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             if (!SteamvrHelper.IsSteamRunning()) launchTimeoutSec += 120; // first start of Steam Client and updates can take pretty much time
 
             var sw = Stopwatch.StartNew();
-            await WaitForProcess("vrserver", launchTimeoutSec);
             VridgeService.Instance.StartSteamvr();
+            await WaitForProcess("vrserver", launchTimeoutSec);
             DiagnosticHelper.Insights.OnVrLaunch("SteamVR", sw);
         }
 
@@ -509,7 +509,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         /// </summary>
         private async Task WaitForProcess(string name, int waitTimeSeconds = 30)
         {
-            Task task = new Task(async () =>
+            Task task = Task.Run(async () =>
             {
                 var stopwatch = new Stopwatch();
                 var waitTime = new TimeSpan(0, 0, waitTimeSeconds); // max wait time for process to start
@@ -528,7 +528,6 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                     IsBusy = false;
                 }
             });
-            task.Start();
             await task;
         }
 
