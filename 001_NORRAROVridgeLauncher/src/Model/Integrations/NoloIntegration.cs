@@ -1,13 +1,15 @@
 /*
  * Describes the Nolo add-on as an Integration. Toggling it saves the enabled flag at once. Its
- * config dialog edits the current settings through a NoloIntegrationConfigVM, and those edits are
- * written back and saved only when the dialog closes with a true parameter.
+ * config dialog edits a copy of the current settings through a NoloIntegrationConfigVM, and those
+ * edits are written back and saved only when the dialog closes with a true parameter.
  */
 using GalaSoft.MvvmLight;
 using MaterialDesignThemes.Wpf;
+using Newtonsoft.Json;
 using NORRARO.Vridge.Launcher.ViewModels.Integrations.Nolo;
 using NORRARO.Vridge.Launcher.Views.Modal.StaticSettingsViews.Integrations;
 using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Mobile;
 
 namespace NORRARO.Vridge.Launcher.Model.Integrations
 {
@@ -61,9 +63,10 @@ namespace NORRARO.Vridge.Launcher.Model.Integrations
 
         public override ViewModelBase GetSettingsDataContext(bool asLiveSettingsVM)
         {
-            // Hands over the current settings object itself, so the view model's setters change it
-            // in memory.
-            return new NoloIntegrationConfigVM(VridgeSettings.Current.RemoteSettings.NoloSettings, asLiveSettingsVM);
+            // The dialog edits a copy, which the closing handler stores only on a confirmed close;
+            // the live view model edits the current settings object itself.
+            var settings = VridgeSettings.Current.RemoteSettings.NoloSettings;
+            return new NoloIntegrationConfigVM(asLiveSettingsVM ? settings : JsonConvert.DeserializeObject<NoloSettings>(JsonConvert.SerializeObject(settings)), asLiveSettingsVM);
         }
 
         public override void StartIntegration() { }

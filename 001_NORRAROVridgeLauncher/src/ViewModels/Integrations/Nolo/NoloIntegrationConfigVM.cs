@@ -2,8 +2,8 @@
  * Backs the Nolo settings dialog: each bindable property reads and writes straight through to the
  * NoloSettings object the view model was built with, then raises its change notice. When built for
  * live editing, most setters also queue a save of that object into the global remote settings.
- * NoloIntegration builds it with the current settings object and the live flag. On a confirmed
- * dialog, NoloIntegration saves Model itself.
+ * NoloIntegration builds it with a copy of the current settings for its dialog, or the current
+ * object itself when live. On a confirmed dialog, NoloIntegration saves Model itself.
  */
 using System;
 using System.Collections.Generic;
