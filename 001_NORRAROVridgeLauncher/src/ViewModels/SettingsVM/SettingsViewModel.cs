@@ -846,9 +846,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
                     return;
 
                 this.Quality = value;
-                // Quality changes the bitrate, so the computed value is copied across along with
-                // the staged FPS.
+                // Quality changes the FPS mode, render scale and bitrate, so the computed values
+                // are copied across along with the staged FPS.
                 VridgeSettings.Current.FPS = stagedVridgeSettings.FPS;
+                VridgeSettings.Current.FPSMode = stagedVridgeSettings.FPSMode;
+                VridgeSettings.Current.RenderScale = stagedVridgeSettings.RenderScale;
                 VridgeSettings.Current.BitrateMbps = stagedVridgeSettings.BitrateMbps;
 
                 UpdateLiveSettingsWithDebounce();
@@ -1340,14 +1342,15 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
                 }
                 else
                 {
+                    //This is only used to restore last defult value when advanced mode is reset.
+                    // Stored first, so turning advanced mode off below restores this preset.
+                    lastNonCustomPreset = value;
+
                     //Turn off Advanced mode when a default mode is selected
                     if (IsAdvancedModeActive)
                     {
                         IsAdvancedModeActive = false;
                     }
-
-                    //This is only used to restore last defult value when advanced mode is reset.
-                    lastNonCustomPreset = value;
                 }
 
 
