@@ -50,6 +50,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             catch (UpdateProcessFailedException e)
             {
                 Logger.Error("Error during preparing updates"+e);
+                DisplayUpdateError("ErrorUpdateCouldNotFinish".Localized());
             }
 
             try
@@ -59,9 +60,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             catch (UpdateProcessFailedException e)
             {
                 Logger.Error("Update could not be applied "+e);
+                DisplayUpdateError("ErrorUpdateCouldNotFinish".Localized());
             }
-
-            DisplayUpdateError("ErrorUpdateCouldNotFinish".Localized());
             
         }
     }
