@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using NORRARO.Shared.Config;
 using NORRARO.Shared.Config.Vridge.Network;
@@ -10,6 +11,7 @@ using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.ClientInternal.Proxy;
 using NORRARO.Vridge.Launcher.Services;
 using NORRARO.Vridge.Launcher.ViewModels;
+using NORRARO.Vridge.Launcher.ViewModels.Integrations;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Enums;
@@ -85,6 +87,9 @@ namespace NORRARO.Tests._001
 
         [Fact]
         public void MoonlightReachesThePhoneAndAPhoneWithoutItAsksToTurnItOff() => Passes(nameof(VridgeServiceJobs.Moonlight));
+
+        [Fact]
+        public void MoonlightCardsMadeAgainAndDroppedAreLetGo() => Passes(nameof(VridgeServiceJobs.DroppedMoonlightCard));
     }
 
     /// <summary>The jobs, run by the launcher's process (tests/001/Host) in the copied folder.</summary>
@@ -313,5 +318,18 @@ namespace NORRARO.Tests._001
                 Assert.Equal(MessagingClient.Events.MoonlightNeedsToBeDisabled, message);
             }
         }
+
+        public static void DroppedMoonlightCard()
+        {
+            Start();
+            var dropped = NewMoonlightCard();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(dropped.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static WeakReference NewMoonlightCard() => new WeakReference(new MoonlightIntegrationConfigViewModel().GetNewViewModel());
     }
 }

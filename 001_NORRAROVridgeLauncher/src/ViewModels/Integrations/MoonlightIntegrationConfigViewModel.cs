@@ -3,6 +3,7 @@
  * setting. Toggling IsActive saves that setting at once. A string message from the service turns
  * the integration off, stops streaming and tells the user.
  */
+using System;
 using NORRARO.Vridge.Launcher.Global;
 using NORRARO.Vridge.Launcher.Services;
 using NORRARO.Vridge.Launcher.Services.Account;
@@ -13,6 +14,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 {
     public class MoonlightIntegrationConfigViewModel : IntegrationConfigViewModel
     {
+        private readonly EventHandler<string> messageHandler;
+
         public MoonlightIntegrationConfigViewModel()
         {
             Name = "IntegrationNameMoonlight";
@@ -28,9 +31,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 VridgeSettings.Save();
             };
 
-            // Each instance adds its own handler and none is removed, so every instance created
-            // through GetNewViewModel reacts to the message.
-            VridgeService.Instance.Messenger.StringEvent += (sender, msg) =>
+            // Subscribed while the integration runs (StartIntegration to StopIntegration), so an
+            // instance made through GetNewViewModel and dropped is neither held nor reacts.
+            messageHandler = (sender, msg) =>
             {
                 if (msg == "PleaseDisableMoonlight")
                 {
@@ -65,6 +68,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             if (IsActive)
             {
                 //we start the integration only if the config is set to active
+                VridgeService.Instance.Messenger.StringEvent -= messageHandler;
+                VridgeService.Instance.Messenger.StringEvent += messageHandler;
                 VridgeService.Instance.SetMoonlight(true);
                 VridgeService.Instance.SuspendStatusChecks(5000);
             }
@@ -73,6 +78,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         public override void StopIntegration()
         {
             // Unlike StartIntegration, this turns the mode off whatever IsActive is.
+            VridgeService.Instance.Messenger.StringEvent -= messageHandler;
             VridgeService.Instance.SetMoonlight(false);
             VridgeService.Instance.SuspendStatusChecks(3000);
         }
