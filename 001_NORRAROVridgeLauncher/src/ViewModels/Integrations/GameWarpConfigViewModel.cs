@@ -648,15 +648,16 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
 
         /// <summary>
-        /// Asks for confirmation first. On Yes it swaps in GamewarpSettings.Default and saves
-        /// immediately, which also makes the defaults the new cancel point, so Cancel can't bring
-        /// the old values back afterwards.
+        /// Asks for confirmation first. On Yes it swaps in GamewarpSettings.Default, updates every
+        /// bound property and saves immediately, which also makes the defaults the new cancel
+        /// point, so Cancel can't bring the old values back afterwards.
         /// </summary>
         private void ResetToDefault()
         {
             if (Launcher.Global.CyvovexMessageBox.Show(Extensions.Localized("ButtonDefaultIntegrationSettingsLabel"), Extensions.Localized("ButtonDefaultIntegrationSettingsQuestion"), CyvovexMessageBox.Buttons.YesNo))
             {
                 VridgeSettings.Current.GamewarpSettings = GamewarpSettings.Default;
+                RaisePropertyChanged(null); //force all props to update
                 SaveSettings();
                 // Runs after the save, so the reset is already stored whether or not there is a
                 // dialog to close.

@@ -571,8 +571,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 // Saving also makes the defaults the new snapshot, so a later cancel will not
                 // bring the old values back.
                 SaveSettings();
-                // No property-change notifications are raised for the reset values; the open
-                // dialog is closed instead.
+                // The shown bindings and every bound property are updated to the defaults, then
+                // the open dialog is closed.
+                foreach (var binding in ButtonBindings) {
+                    binding.Value.KeyBinding = VridgeSettings.Current.MouseKeyboardControllerSettings.ButtonBindings[binding.Key].KeyBinding;
+                    binding.Value.MouseBinding = VridgeSettings.Current.MouseKeyboardControllerSettings.ButtonBindings[binding.Key].MouseBinding;
+                }
+                RaisePropertyChanged(null);
                 MainWindowViewModel.CloseRootDialogIfExists();
                 Toastr.ShowMessage("TextResetToDefaultSuccess".Localized(), MessageType.SUCCESS);
             }

@@ -210,6 +210,10 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 VridgeSettings.Current.GamepadControllerSettings = XboxSettings.Default;
                 VridgeSettings.Current.GamepadControllerSettings.IsEnabled = previousIsActiveValue;
                 SaveSettings();
+                // The shown bindings and every bound property are updated to the defaults.
+                foreach (var binding in ButtonBindings)
+                    binding.Value.ButtonBinding = VridgeSettings.Current.GamepadControllerSettings.ButtonBindings[binding.Key];
+                RaisePropertyChanged(null);
 
                 // After the save, the dialog holding this screen is closed and a success toast is
                 // shown.
