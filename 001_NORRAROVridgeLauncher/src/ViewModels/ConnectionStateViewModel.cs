@@ -386,8 +386,8 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             if (!SteamvrHelper.IsSteamRunning()) launchTimeoutSec += 120; // first start of Steam Client and updates can take pretty much time
 
             var sw = Stopwatch.StartNew();
-            await WaitForProcess("vrserver", launchTimeoutSec);
             VridgeService.Instance.StartSteamvr();
+            await WaitForProcess("vrserver", launchTimeoutSec);
             DiagnosticHelper.Insights.OnVrLaunch("SteamVR", sw);
         }
 
@@ -431,8 +431,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             }
             else
             {
-                // If the service refuses to start GameWarp, OnStreamEnded returns the state to
-                // Connected and clears the busy flag before the error box is shown.
+                // If the service refuses to start GameWarp, OnStreamEnded undoes the GameWarp
+                // start, returns the state to Connected and clears the busy flag before the error
+                // box is shown.
                 OnStreamEnded();
                 CyvovexMessageBox.Show(Extensions.Localized("Error"), Extensions.Localized("ErrorUndefined"), CyvovexMessageBox.Buttons.Ok);
             }
@@ -508,7 +509,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         /// </summary>
         private async Task WaitForProcess(string name, int waitTimeSeconds = 30)
         {
-            Task task = new Task(async () =>
+            Task task = Task.Run(async () =>
             {
                 var stopwatch = new Stopwatch();
                 var waitTime = new TimeSpan(0, 0, waitTimeSeconds); // max wait time for process to start
@@ -527,7 +528,6 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                     IsBusy = false;
                 }
             });
-            task.Start();
             await task;
         }
 
@@ -544,11 +544,15 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         }
 
         /// <summary>
-        /// Also used as the cleanup for a failed GameWarp start; it stops integrations and the
+        /// Also used as the cleanup for a failed GameWarp start; it clears the GameWarp flag, stops
+        /// its integration and resumes the timer as StopStreaming does, stops integrations and the
         /// timer, returns to Connected and closes any phone popups.
         /// </summary>
         private void OnStreamEnded()
         {
+            IsPlayingWithGameWarp    = false;
+            GameWarpConfig.StopIntegration();
+            SessionTimer.IsSuspended = false;
             StopActiveIntegrations();
             SessionTimer.StopSessionTimer();
             ConnectionState = ConnectionState.Connected;
