@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 using SharpDX.XInput;
+using VridgeSettingsLock = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsLock;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
 using Xunit;
 
@@ -80,6 +82,17 @@ namespace NORRARO.Tests._010
                     "GamepadControllerSettings.ButtonBindings.Jump" }, new HashSet<string>(got));
             }
             finally { VridgeSettingsWatcher.SettingsChanged -= h; Environment.CurrentDirectory = old; }
+        }
+
+        [Fact]
+        public void ALockLeftByAThreadThatEndedIsFreeAgainOnceTheNextTakerHasBeenTold()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "vridge.cfg");
+            var owner = new Thread(() => new VridgeSettingsLock());
+            owner.Start();
+            owner.Join();
+            Assert.Throws<AbandonedMutexException>(() => new VridgeSettingsLock());
+            Assert.True(Task.Run(() => VridgeSettings.Save(path)).Wait(15000));
         }
     }
 }

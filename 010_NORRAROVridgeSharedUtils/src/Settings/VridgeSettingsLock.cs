@@ -18,6 +18,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             catch (AbandonedMutexException)
             {
                 if (awareOfCrash) return;
+                SettingsLock.ReleaseMutex();
                 throw;
             }
         }

@@ -27,9 +27,10 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
             catch (AbandonedMutexException)
             {
                 // An abandoned mutex is still acquired by this thread; callers that pass
-                // awareOfCrash keep it instead of failing.
+                // awareOfCrash keep it instead of failing, others release it before failing.
                 if (!awareOfCrash)
                 {
+                    SettingsLock.ReleaseMutex();
                     throw;
                 }
             }
