@@ -16,6 +16,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             add { SettingsChangedSource.Subscribe(value); }
             remove { SettingsChangedSource.Unsubscribe(value); }
         }
+        private static FileSystemWatcher watcher;
 
         public static void BeginWatch()
         {
@@ -23,7 +24,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             {
                 Directory.CreateDirectory("Config");
             }
-            var watcher = new FileSystemWatcher("Config", "vridge.cfg");
+            watcher = new FileSystemWatcher("Config", "vridge.cfg");
             watcher.Changed += (sender, args) => { VridgeSettings.Load(); };
             watcher.EnableRaisingEvents = true;
         }

@@ -12,6 +12,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
     public static class VridgeSettingsWatcher
     {
         static readonly WeakEventSource<List<string>> SettingsChangedSource = new WeakEventSource<List<string>>();
+        static FileSystemWatcher watcher;
 
         public static event EventHandler<List<string>> SettingsChanged
         {
@@ -39,9 +40,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
             }
 
        
-            // The watcher is held only in a local variable, with nothing keeping a reference to it
-            // after this method returns.
-            var watcher = new FileSystemWatcher("Config", "vridge.cfg");
+            watcher = new FileSystemWatcher("Config", "vridge.cfg");
             watcher.Changed += (sender, args) =>
             {
                 // Waits briefly so that a save raising two change events reads a finished file.
