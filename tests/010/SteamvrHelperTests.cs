@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using NORRARO.Vridge.SharedUtils.Settings.Helpers;
@@ -27,6 +29,7 @@ namespace NORRARO.Tests._010
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", steam);
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamExe", Path.Combine(steam, "steam.exe"));
                 Assert.Null(SteamvrHelper.FindSteamvrDirectory());
+                Assert.False(SteamvrHelper.SetGamepadDriverEnabled(false));
 
                 var gamepad = Path.Combine(steam, "steamapps", "common", "SteamVR", "drivers", "gamepad");
                 Directory.CreateDirectory(gamepad);
@@ -58,6 +61,28 @@ namespace NORRARO.Tests._010
                     if (oldPath != null) Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", oldPath);
                     if (oldExe != null) Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamExe", oldExe);
                 }
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void ALegacyDriverFoundWhileSteamvrRunsIsNotReportedAsRemoved()
+        {
+            var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var dll = Path.Combine(root, "SteamVR", "drivers\\oculus_legacy\\bin", "win32\\LibOVRRT32_0_8.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(dll));
+            File.WriteAllText(dll, "");
+            File.Copy("/bin/sleep", Path.Combine(root, "vrserver"));
+            var vrserver = Process.Start(Path.Combine(root, "vrserver"), "30");
+            SpinWait.SpinUntil(() => Process.GetProcessesByName("vrserver").Length > 0, 10000);
+            try
+            {
+                Assert.False(SteamvrHelper.IsLegacyRemoved(Path.Combine(root, "SteamVR")));
+                Assert.True(File.Exists(dll));
+            }
+            finally
+            {
+                vrserver.Kill();
                 Directory.Delete(root, true);
             }
         }

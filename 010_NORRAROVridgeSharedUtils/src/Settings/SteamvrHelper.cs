@@ -169,7 +169,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 }
             }
 
-            string steamvrPath = vrpathregDirectory.Remove(vrpathregDirectory.LastIndexOf(steamDirectoryName) + steamDirectoryName.Length);
+            string steamvrPath = vrpathregDirectory.Substring(0, vrpathregDirectory.LastIndexOf(steamDirectoryName) + steamDirectoryName.Length);
             bool status;
 
             try
@@ -214,6 +214,11 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 {
                     status = false;
                 }
+            }
+            catch (HumanReadableException e)
+            {
+                SharedLogger.Error(e.Message);
+                status = false;
             }
             catch (Exception)
             {

@@ -133,8 +133,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 		}
 
 		/// <summary>
-		/// Returns false only when the legacy Oculus driver files exist but could not be deleted;
-		/// throws while Steam or vrserver is running so the files are not in use.
+		/// Returns false when the legacy Oculus driver files exist but could not be deleted, or
+		/// while Steam or vrserver is running (logging the message), so the files are not in use.
 		/// </summary>
 		public static bool IsLegacyRemoved(string vrpathregDirectory)
 		{
@@ -152,7 +152,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 
 				// Cuts the path just after the last "SteamVR" or "OpenVR", so for example
 				// C:\x\SteamVR\bin becomes C:\x\SteamVR.
-				var parsed = vrpathregDirectory.Remove(vrpathregDirectory.LastIndexOf(openvrInfixFilter) + openvrInfixFilter.Length);
+				var parsed = vrpathregDirectory.Substring(0, vrpathregDirectory.LastIndexOf(openvrInfixFilter) + openvrInfixFilter.Length);
 				var legacyDriverPath = Path.Combine(parsed, "drivers\\oculus_legacy\\bin");
 				var legacyPath32 = Path.Combine(legacyDriverPath, "win32\\LibOVRRT32_0_8.dll");
 				var legacyPath64 = Path.Combine(legacyDriverPath, "win64\\LibOVRRT64_0_8.dll");
@@ -173,6 +173,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 				}
 				return true;
 			}
+			catch (HumanReadableException e) { SharedLogger.Error(e.Message); return false; }
 			catch (Exception) { }
 			return true;
 		}
@@ -628,7 +629,9 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 		/// </summary>
 		public static bool SetGamepadDriverEnabled(bool isEnabled)
 		{
-			var vrDrivers = Path.Combine(FindSteamvrDirectory(), "drivers/gamepad");
+			var steamvrDirectory = FindSteamvrDirectory();
+			if (steamvrDirectory == null) { return false; }
+			var vrDrivers = Path.Combine(steamvrDirectory, "drivers/gamepad");
 			var gamepadDriverManifest = Path.Combine(vrDrivers, "driver.vrdrivermanifest");
 			if (File.Exists(gamepadDriverManifest))
 			{
