@@ -4,7 +4,9 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using NORRARO.Vridge.SharedUtils.Settings;
+using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
+using ProtoBuf;
 using SharpDX.XInput;
 using VridgeSettingsLock = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsLock;
 using VridgeSettingsWatcher = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsWatcher;
@@ -93,6 +95,22 @@ namespace NORRARO.Tests._010
             owner.Join();
             Assert.Throws<AbandonedMutexException>(() => new VridgeSettingsLock());
             Assert.True(Task.Run(() => VridgeSettings.Save(path)).Wait(15000));
+        }
+
+        [Fact]
+        public void EqualFinchAndDofRemapperSettingsHashAlikeAndFinchSettingsSurviveProtobuf()
+        {
+            Assert.Equal(FinchSettings.Default.GetHashCode(), FinchSettings.Default.GetCopy().GetHashCode());
+            Assert.Equal(DofRemapperSettings.Default.GetHashCode(), DofRemapperSettings.Default.GetHashCode());
+
+            var sent = FinchSettings.Default;
+            sent.ControllerLocalPositionOffsetLeft[1] = 0.1f;
+            using (var stream = new MemoryStream())
+            {
+                Serializer.Serialize(stream, sent);
+                stream.Position = 0;
+                Assert.Equal(sent, Serializer.Deserialize<FinchSettings>(stream));
+            }
         }
     }
 }

@@ -5,6 +5,7 @@
  */
 using Newtonsoft.Json;
 using System;
+using System.Collections;
 using System.Linq;
 
 namespace NORRARO.Vridge.SharedUtils.Settings.Partials
@@ -53,7 +54,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials
         {
             unchecked
             {
-                return (SmoothFollow.GetHashCode() * 397) ^ HeadToRightElbow.GetHashCode();
+                return (SmoothFollow.GetHashCode() * 397) ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(HeadToRightElbow);
             }
         }
 

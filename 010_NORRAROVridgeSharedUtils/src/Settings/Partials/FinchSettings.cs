@@ -8,6 +8,7 @@
  * arrays element by element.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -48,16 +49,16 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials
         /// Position offsets hold three values and orientation offsets hold four, and GetCopy
         /// depends on these lengths.
         /// </summary>
-        [ProtoMember(3)]
+        [ProtoMember(3, OverwriteList = true)]
         public float[] ControllerLocalPositionOffsetLeft { get; set; }
 
-        [ProtoMember(4)]
+        [ProtoMember(4, OverwriteList = true)]
         public float[] ControllerLocalPositionOffsetRight { get; set; }
 
-        [ProtoMember(5)]
+        [ProtoMember(5, OverwriteList = true)]
         public float[] ControllerLocalOrientationOffsetLeft { get; set; }
 
-        [ProtoMember(6)]
+        [ProtoMember(6, OverwriteList = true)]
         public float[] ControllerLocalOrientationOffsetRight { get; set; }
 
         [ProtoMember(7)]
@@ -69,7 +70,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials
         [ProtoMember(10)]
         public string ControllerToUse { get; set; }
 
-        [ProtoMember(11)]
+        [ProtoMember(11, OverwriteList = true)]
         public float[] HmdTransformUpdateLocalOffset { get; set; }
 
         [ProtoMember(12)]
@@ -171,11 +172,11 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Partials
                 hashCode = hashCode ^ UseVelocity.GetHashCode();
                 hashCode = hashCode ^ PoseAgeSec.GetHashCode();
                 hashCode = hashCode ^ CalibrationType.GetHashCode();
-                hashCode = hashCode ^ ControllerLocalPositionOffsetLeft.GetHashCode();
-                hashCode = hashCode ^ ControllerLocalPositionOffsetRight.GetHashCode();
-                hashCode = hashCode ^ ControllerLocalOrientationOffsetLeft.GetHashCode();
-                hashCode = hashCode ^ ControllerLocalOrientationOffsetRight.GetHashCode();
-                hashCode = hashCode ^ HmdTransformUpdateLocalOffset.GetHashCode();
+                hashCode = hashCode ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(ControllerLocalPositionOffsetLeft);
+                hashCode = hashCode ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(ControllerLocalPositionOffsetRight);
+                hashCode = hashCode ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(ControllerLocalOrientationOffsetLeft);
+                hashCode = hashCode ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(ControllerLocalOrientationOffsetRight);
+                hashCode = hashCode ^ StructuralComparisons.StructuralEqualityComparer.GetHashCode(HmdTransformUpdateLocalOffset);
                 hashCode = hashCode ^ ControllerToUse.GetHashCode();
                 hashCode = hashCode ^ IsEnabled.GetHashCode();
 
