@@ -16,12 +16,13 @@ namespace NORRARO.Vridge.SharedUtils {
     private const string GeForceRegexPattern = @"GeForce.{0,5} ([0-9]{3,4})M?";
     private const string AmdVegaOrNaviPattern = @"RX\ ?(?:Vega|\d\d\d\d)";
 
-    private static string gpuFullString;
+    private static string gpuFullString = string.Empty;
     private static string cpuName;
     private static List<string> mftList;
 
     /// <summary>
-    /// gpuFullString is null until LoadGPUData succeeds, so these checks throw if the query failed.
+    /// gpuFullString is empty until LoadGPUData succeeds, so these checks are false if the query
+    /// failed.
     /// </summary>
     public static bool IsAMD => gpuFullString.ToUpper().Contains("AMD");
     public static bool IsNvidia => (gpuFullString.ToUpper().Contains("NVIDIA") || gpuFullString.ToUpper().Contains("GEFORCE"));
