@@ -70,12 +70,17 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
         {
             IMFMediaEvent ev = null;
             // Each completed BeginGetEvent must be finished with EndGetEvent before the next one
-            // is started. The Set below releases EventLoop to start it.
-            Helpers.ThrowOnHResultError(() => this.eventGenerator.EndGetEvent(pAsyncResult, out ev));
-            RaiseEvent(ev);
-            // Reached only when handling the event did not throw; otherwise the loop stays blocked
-            // in WaitOne.
-            this.eventLock.Set();
+            // is started. The Set below releases EventLoop to start it, also when handling the
+            // event threw.
+            try
+            {
+                Helpers.ThrowOnHResultError(() => this.eventGenerator.EndGetEvent(pAsyncResult, out ev));
+                RaiseEvent(ev);
+            }
+            finally
+            {
+                this.eventLock.Set();
+            }
             return 0;
         }
         #endregion
@@ -127,10 +132,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             }
             catch (Exception ex)
             {
+                // Listening ends here; the process goes on.
                 Logger.Error("Event listener stopped because: \n" + ex);
-                // Rethrowing on this dedicated foreground thread is an unhandled exception and
-                // ends the process.
-                throw;
             }
         }
 
