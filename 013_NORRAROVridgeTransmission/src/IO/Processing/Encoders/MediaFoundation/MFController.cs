@@ -139,7 +139,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
                 Helpers.ThrowOnHResultError(() => typeOut.SetUINT32(MFAttributesClsid.MF_MT_MPEG2_PROFILE, profile));
             }
 
-            this.mft.SetOutputType(outIdentifier, typeOut, 0);
+            Helpers.ThrowOnHResultError(() => this.mft.SetOutputType(outIdentifier, typeOut, 0));
             // Logs which input types the encoder offers now that its output type is fixed. This is
             // only for diagnostics.
             this.ListAvailableInputTypes();
@@ -154,7 +154,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             Helpers.ThrowOnHResultError(() => MFExtern.MFSetAttributeRatio(typeIn, MFAttributesClsid.MF_MT_FRAME_RATE, settings.FPS, 1));
             Helpers.ThrowOnHResultError(() => MFExtern.MFSetAttributeRatio(typeIn, MFAttributesClsid.MF_MT_PIXEL_ASPECT_RATIO, 1, 1));
             Helpers.ThrowOnHResultError(() => typeIn.SetUINT32(MFAttributesClsid.MF_MT_INTERLACE_MODE, 2));
-            this.mft.SetInputType(this.InIdentifier, typeIn, 0);
+            Helpers.ThrowOnHResultError(() => this.mft.SetInputType(this.InIdentifier, typeIn, 0));
 
             this.mft.GetInputStreamInfo(0, out var mftInputStreamInfo);
             this.mft.GetOutputStreamInfo(0, out var mftOutputStreamInfo);

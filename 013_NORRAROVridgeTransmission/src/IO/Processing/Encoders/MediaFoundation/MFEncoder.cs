@@ -330,13 +330,12 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
 
         public virtual void BeginStreaming()
         {
-            // The handler is attached after the listener starts, so events raised in between have
-            // no subscriber and are dropped.
+            // The handler is attached before the listener starts, so the need-input events that
+            // follow the start of stream find it.
+            this.EventRaised += MFEncoder_EventRaised;
             this.bf.ProcessMessage(MFTMessageType.NotifyStartOfStream, IntPtr.Zero);
             this.StartListeningToEvents(this.bf);
             this.IsStreaming = true;
-
-            this.EventRaised += MFEncoder_EventRaised;
         }
 
         public virtual void StopStreaming()

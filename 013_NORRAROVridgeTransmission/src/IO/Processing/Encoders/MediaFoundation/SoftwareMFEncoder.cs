@@ -109,11 +109,12 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
                 outputDataBuffer, out ProcessOutputStatus status);
 
             // A non-zero result, including when the MFT needs more input, just drops this pass;
-            // the sample is freed and nothing is emitted.
+            // the sample and its reference are freed and nothing is emitted.
             if (hr != 0)
             {
                 Logger.Info($"Output error ({hr}): \n {MFError.GetErrorText(hr)}");
                 outSample.Delete(true);
+                Marshal.Release(outputDataBuffer[0].pSample);
                 return;
             }
 
