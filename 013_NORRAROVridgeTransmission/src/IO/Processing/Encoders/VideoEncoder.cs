@@ -119,6 +119,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
             {
                 SharedLogger.Info("Legacy OS detected (Windows 7). Switching NVENC->LegacyNVENC.");
                 settings.PrefEncoder = EncoderType.LegacyNVENC;
+                type = EncoderType.LegacyNVENC;
             }
 
             SharedLogger.Info("Encoder starting with " + settings);

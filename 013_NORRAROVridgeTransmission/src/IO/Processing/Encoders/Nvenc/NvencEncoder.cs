@@ -214,8 +214,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.Nvenc
                 return;
             }
             
-            // This native call is made without nativeLock, unlike the one in RequestKeyframe.
-            NativeNotifyFrameLoss(firstFrameIdx, lastFrameIdx);
+            lock (nativeLock)
+            {
+                NativeNotifyFrameLoss(firstFrameIdx, lastFrameIdx);
+            }
         }
         
 
@@ -375,6 +377,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.Nvenc
                             if (res != 0)
                             {
                                 DiagnosticHelper.HandleException(new Exception("NVENC failed with error: " + res), ProblemSeverity.FatalControlled);
+                                // No output was written: the frame is dropped.
+                                continue;
                             }
                         }
                         
@@ -424,13 +428,15 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.Nvenc
 
         public override void Dispose()
         {
-            // Native Stop runs here on the calling thread, before isRunning is cleared, while the
-            // loop may still be waiting for a frame.
+            // The loop is woken and waited for, so native Stop runs on the calling thread once no
+            // frame is being encoded and none can be after.
+            isRunning = false;
+            isDisposing = true;
+            newFrameReadyForEncoding.Set();
+            if (encodingThread != null && encodingThread.IsAlive) encodingThread.Join();
             Stop();
             transformer.Dispose();
             base.Dispose();
-            isRunning = false;
-            isDisposing = true;
         }
     }
 }
