@@ -75,8 +75,8 @@ namespace NORRARO.Vridge.Transmission.D3D11
 			DeviceCreationFlags creationFlags = DeviceCreationFlags.None;
 			try
 			{
-				// If creation fails, the error is reported as fatal, but execution goes on to the
-				// lines below, which use Device.
+				// If creation fails, the fatal report ends the process, so the lines below always
+				// have a Device.
 				Device = new Device(adapter, creationFlags);
 			}
 			catch (SharpDXException e)
@@ -104,10 +104,10 @@ namespace NORRARO.Vridge.Transmission.D3D11
 			var adapters = availableAdapters;
 
 
-			if (VridgeSettings.Current.GPUSelectionMode == GPUSelectionMode.Manual)
+			// A saved index beyond the adapters now present falls back to the choice by vendor.
+			if (VridgeSettings.Current.GPUSelectionMode == GPUSelectionMode.Manual && VridgeSettings.Current.GPUIndex < adapters.Count)
 			{
 				var first = VridgeSettings.Current.GPUIndex;
-				// The settings index is not range-checked against the adapter list.
 				var selected = adapters[first];
 				return (first, selected);
 			}

@@ -32,28 +32,26 @@ namespace NORRARO.Vridge.Transmission.D3D11
 	    }
 
 		/// <summary>
-		/// The returned converter still reads from the decoder and stream, and the stream is
-		/// disposed when the method returns. CacheOnDemand means pixels are decoded later, on use.
+		/// The returned converter still reads from the decoder and stream, so the stream is left
+		/// open for it. CacheOnDemand means pixels are decoded later, on use.
 		/// </summary>
 		public static BitmapSource LoadBitmap(byte[] bmpPixels)
 		{
-			using (var stream = new MemoryStream(bmpPixels))
-			{
-				var bitmapDecoder = new BitmapDecoder(Factory, stream, DecodeOptions.CacheOnDemand);
-				var formatConverter = new FormatConverter(Factory);
+			var stream = new MemoryStream(bmpPixels);
+			var bitmapDecoder = new BitmapDecoder(Factory, stream, DecodeOptions.CacheOnDemand);
+			var formatConverter = new FormatConverter(Factory);
 
-				// Pixels are converted to premultiplied 32-bit RGBA, which matches the R8G8B8A8
-				// texture format used below.
-				formatConverter.Initialize(
-					bitmapDecoder.GetFrame(0),
-					PixelFormat.Format32bppPRGBA,
-					BitmapDitherType.None,
-					null,
-					0.0,
-					BitmapPaletteType.Custom
-				);
-				return formatConverter;
-			}
+			// Pixels are converted to premultiplied 32-bit RGBA, which matches the R8G8B8A8
+			// texture format used below.
+			formatConverter.Initialize(
+				bitmapDecoder.GetFrame(0),
+				PixelFormat.Format32bppPRGBA,
+				BitmapDitherType.None,
+				null,
+				0.0,
+				BitmapPaletteType.Custom
+			);
+			return formatConverter;
 		}
 
         public static BitmapSource LoadBitmap(string filename)

@@ -51,6 +51,8 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
         private readonly int bufSizeY;
         private readonly int bufSizeUV;
         private readonly int bufSizeTotal;
+        /// <summary>Bytes in a row of either plane: the Y plane's width, or half as many UV pairs.</summary>
+        private readonly int rowBytes;
 
         /// <summary>
         /// Two mip levels with GenerateMipMaps let the UV pass read a half-size level of the
@@ -158,6 +160,7 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
             // e.g. 3840x2160 gives Y 8294400 and UV 4147200.
             bufSizeUV = frameArea * 2 / 4; 
             bufSizeTotal = bufSizeY + bufSizeUV; // 4k == 12441600
+            rowBytes = settings.ResolutionAligned.Width;
             
             // Buffer manager manages total size crop. NV12 stream
             BufferManager = BufferManager.CreateBufferManager(bufSizeTotal * 20L, bufSizeTotal);
@@ -185,10 +188,11 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
             {
                 IntPtr bufferPtr = pBuffer.LockPointerOnly();
                 
-                // Copies assume the mapped row pitch equals the plane width in bytes; padding rows
-                // would shift the picture.
-                CopyMemory(bufferPtr, box.Item1.DataPointer, (uint) bufSizeY);
-                CopyMemory(bufferPtr + bufSizeY, box.Item2.DataPointer, (uint) bufSizeUV);
+                // Rows are copied one by one, as the mapped row pitch may exceed the plane width.
+                for (int row = 0; row < bufSizeY / rowBytes; row++)
+                    CopyMemory(bufferPtr + row * rowBytes, box.Item1.DataPointer + row * box.Item1.RowPitch, (uint) rowBytes);
+                for (int row = 0; row < bufSizeUV / rowBytes; row++)
+                    CopyMemory(bufferPtr + bufSizeY + row * rowBytes, box.Item2.DataPointer + row * box.Item2.RowPitch, (uint) rowBytes);
                     
                 pBuffer.Unlock();
                 pBuffer.SetCurrentLength(bufSizeTotal);
@@ -222,8 +226,10 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
 
             // instead of allocating a new buffer, obtain the buffer pool
             byte[] buffer = BufferManager.TakeBuffer(bufSizeTotal);
-            Marshal.Copy(yPlane.DataPointer, buffer, 0, bufSizeY);
-            Marshal.Copy(uvPlane.DataPointer, buffer, bufSizeY, bufSizeUV);
+            for (int row = 0; row < bufSizeY / rowBytes; row++)
+                Marshal.Copy(yPlane.DataPointer + row * yPlane.RowPitch, buffer, row * rowBytes, rowBytes);
+            for (int row = 0; row < bufSizeUV / rowBytes; row++)
+                Marshal.Copy(uvPlane.DataPointer + row * uvPlane.RowPitch, buffer, bufSizeY + row * rowBytes, rowBytes);
             
             context.UnmapSubresource(texPlaneYStaging, 0);
             context.UnmapSubresource(texPlaneUVStaging, 0);

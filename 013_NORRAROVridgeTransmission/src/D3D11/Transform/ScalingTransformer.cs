@@ -69,9 +69,9 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
         // and returns a TextureHandle to the transformed texture.
         public (IntPtr texPtr, TimeWarpFrameData TimeWarpFrameData) TransformScalingOnly(ShaderResourceView srvSource)
         {
-            // Waits up to 1000 ms for key 0. On failure the error is logged and drawing still goes
-            // ahead.
-            Result result = lockTexDistortAndRescale.Acquire(0, 1000);
+            // Waits up to 1000 ms for key 0 (a texture without keyed mutex is drawn at once). On
+            // failure the error is logged and drawing still goes ahead.
+            Result result = lockTexDistortAndRescale?.Acquire(0, 1000) ?? Result.Ok;
             if (result != Result.Ok)
             {
                 SharedLogger.Error("Managed code can't access distort tex: " + result.Code);
@@ -82,10 +82,11 @@ namespace NORRARO.Vridge.Transmission.D3D11.Transform
             ApplyRescale(srvSource);
 
             // Releasing with key 1 hands the texture to the side that acquires with key 1.
-            lockTexDistortAndRescale.Release(1);
+            lockTexDistortAndRescale?.Release(1);
             Device.ImmediateContext.OutputMerger.SetRenderTargets(null as RenderTargetView);
             var timeWarpFrameData = (srvSource as WarpableShaderResourceView)?.TimeWarpFrameData;
-            return (texDistortAndRescale.QueryInterface<SharpDX.DXGI.Resource>().SharedHandle, timeWarpFrameData);
+            using (var resource = texDistortAndRescale.QueryInterface<SharpDX.DXGI.Resource>())
+                return (resource.SharedHandle, timeWarpFrameData);
         }
         
 

@@ -105,6 +105,8 @@ internal class VRSource : CaptureSource
         // Must agree with the texture chosen below, since ReleaseLastFrame releases this same
         // mutex.
         currentGPUMutex = currentTexture == 0 ? gpuMutex0 : gpuMutex1;
+        // Without keyed mutexes every frame counts as acquired.
+        wasFrameAcquired = true;
         if (currentGPUMutex != null)
         {
             var acquireResult = currentGPUMutex

@@ -49,7 +49,7 @@ internal class WindowOutput : IWindowOutput
             // Waits with no timeout for the window to release its texture, so this call blocks
             // until the window is done with it.
             mutex.Acquire(0, int.MaxValue);
-            var sourceTex = frameSRV.Resource.QueryInterface<Texture2D>();
+            var sourceTex = frameSRV.ResourceAs<Texture2D>();
             // Cropped sources are drawn through a render target; other sources are copied whole,
             // which needs matching size and format.
             if (frameSRV is CroppedShaderResourceView)
@@ -60,6 +60,7 @@ internal class WindowOutput : IWindowOutput
             {
                 GPUContext.Instance.Device.ImmediateContext.CopyResource(sourceTex, nextDestination);
             }
+            sourceTex.Dispose();
 
             mutex.Release(0);
         }
@@ -122,6 +123,8 @@ internal class WindowOutput : IWindowOutput
     public void Dispose()
     {
         Router.Instance.CaptureSourceChanged -= OnCaptureSourceChanged;
+        foreach (var rtv in cachedRTVs.Values) rtv.Dispose();
+        foreach (var tex in cachedDestination.Values) tex.Dispose();
     }
 
     public void OnCaptureSourceChanged(object sender, CaptureSource e)
