@@ -45,4 +45,17 @@ public class ControlServiceTests
             Assert.Contains(status.Endpoints, e => e.Name == EndpointNames.HeadTracking);
         }
     }
+
+    [Fact]
+    public void EmptyMalformedOrUnknownRequestIsAnsweredAsNotUnderstood()
+    {
+        _ = ApiServerHost.Server;
+        using (var socket = new RequestSocket($"tcp://127.0.0.1:{Endpoints.APIControlPort}"))
+            foreach (var request in new[] { "", "{", JsonConvert.SerializeObject(new ControlRequestHeader { Code = 7, ProtocolVersion = 3 }) })
+            {
+                socket.SendFrame(request);
+                Assert.True(socket.TryReceiveFrameString(TimeSpan.FromSeconds(5), out var reply), $"control endpoint did not answer '{request}'");
+                Assert.Equal(NORRARO.Vridge.API.Client.Messages.Control.Responses.ResponseCode.ServerOutdated, JsonConvert.DeserializeObject<ControlResponseHeader>(reply).Code);
+            }
+    }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using NetMQ;
@@ -56,10 +57,18 @@ namespace NORRARO.Vridge.API.Server.Services
                 while (true)
                 {
                     var reqStr = controlSocket.ReceiveFrameString();
-                    // Only the header is parsed first, to learn the protocol version. Unknown
-                    // members are ignored so that any message shape can be read.
-                    var hdr = JsonConvert.DeserializeObject<BaseControlMessage>(reqStr, serializerSettings);
-                    HandleControlRequest(reqStr, hdr.ProtocolVersion);
+                    try
+                    {
+                        // Only the header is parsed first, to learn the protocol version. Unknown
+                        // members are ignored so that any message shape can be read.
+                        var hdr = JsonConvert.DeserializeObject<BaseControlMessage>(reqStr, serializerSettings);
+                        HandleControlRequest(reqStr, hdr.ProtocolVersion);
+                    }
+                    catch (Exception)
+                    {
+                        // Empty or malformed message, or a request that failed before its reply
+                        controlSocket.SendAsJson(ControlResponseHeader.ResponseServerOutdated);
+                    }
 
                 }
             }
@@ -103,6 +112,12 @@ namespace NORRARO.Vridge.API.Server.Services
                 
             }
 
+            // Command not understood - client newer than this server
+            else
+            {
+                controlSocket.SendAsJson(ControlResponseHeader.ResponseServerOutdated);
+            }
+
             return;
         }
 
@@ -125,8 +140,8 @@ namespace NORRARO.Vridge.API.Server.Services
         }
 
         /// <summary>
-        /// Only the two catch types shown produce a reply. Any other exception escapes without a
-        /// send, leaving the socket waiting for one.
+        /// Only the two catch types shown produce a reply here. Any other exception escapes without a
+        /// send, and ControlLoop replies.
         /// </summary>
         private void HandleEndpointRequestV3(NORRARO.Vridge.API.Client.Messages.Control.Requests.RequestEndpoint req)
         {
