@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using NetMQ;
 using NetMQ.Sockets;
 using Newtonsoft.Json;
@@ -18,6 +19,7 @@ using NORRARO.Vridge.API.ClientInternal.Messages.CyvovexVridgeInterop.Responses;
 using NORRARO.Vridge.API.Server;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC.Tracking;
+using NORRARO.Vridge.API.Server.VridgeInterop;
 using Xunit;
 
 public class ControlServiceTests
@@ -57,5 +59,27 @@ public class ControlServiceTests
                 Assert.True(socket.TryReceiveFrameString(TimeSpan.FromSeconds(5), out var reply), $"control endpoint did not answer '{request}'");
                 Assert.Equal(NORRARO.Vridge.API.Client.Messages.Control.Responses.ResponseCode.ServerOutdated, JsonConvert.DeserializeObject<ControlResponseHeader>(reply).Code);
             }
+    }
+
+    [Fact]
+    public void RotationWaitGetsTheUpdateMadeDuringIt()
+    {
+        float[] WaitWhile(Func<float[]> wait, Action update)
+        {
+            float[] rotation = null;
+            var waiter = new Thread(() => rotation = wait());
+            waiter.Start();
+            SpinWait.SpinUntil(() => waiter.ThreadState == ThreadState.WaitSleepJoin, 1000);
+            update();
+            waiter.Join();
+            return rotation;
+        }
+
+        // The streaming server's head router, which the head tracking endpoints wait on, and the older bridge
+        var head = ApiServerHost.Server.Vridge.Router.Tracking.Head;
+        Assert.NotNull(WaitWhile(() => head.WaitForLatestRotation(3), () => head.SubmitHeadTrackingData(5, new byte[12], TrackingSampleSource.APIInternal)));
+        head.DisconnectExternalAPI();
+        var bridge = new HeadTrackingBridge();
+        Assert.NotNull(WaitWhile(() => bridge.WaitForLatestRotation(3), () => bridge.UpdateTrackingData(0, new byte[64], TrackingSampleSource.APIInternal)));
     }
 }

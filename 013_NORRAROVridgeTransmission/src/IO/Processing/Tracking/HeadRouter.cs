@@ -192,10 +192,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             Mode = WorkingMode.InternalOnly;
         }
         
-        [MethodImpl(MethodImplOptions.Synchronized)]
         public float[] WaitForLatestRotation(int callerApiVersion)
         {
-            // Synchronized, so concurrent callers queue behind each other's wait of up to 5 s.
             bool receivedNewRotation = newPoseLock.WaitOne(TimeSpan.FromSeconds(5));
             if (!receivedNewRotation)
                 return null;

@@ -150,7 +150,6 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
       LatestPhonePoseMatrix = Matrix.Identity.ToArray();
     }
 
-    [MethodImpl(MethodImplOptions.Synchronized)]
     public float[] WaitForLatestRotation(int callerApiVersion) {
       var wait = modifiableDataReady.WaitOne(TimeSpan.FromSeconds(5));
       if (!wait)
