@@ -74,7 +74,7 @@ namespace NORRARO.Vridge.API.Server.Services.Base
                     break;
             }
             if (isKilled) Thread.Sleep(100); // lets the reply to a kill request leave before the socket closes
-            Socket?.Unbind(endpointAddress);
+            if (Socket?.IsDisposed == false) Socket.Unbind(endpointAddress); // Kill may have closed it already
             Socket?.Dispose();
             VridgeAPIServer.Instance.UnloadTCPService(Status.Name);
             if (RestartOnFailure)
