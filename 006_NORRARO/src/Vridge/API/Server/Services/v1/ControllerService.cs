@@ -43,13 +43,13 @@ namespace NORRARO.Vridge.API.Server.Services.v1
             LocalAddress = EndpointAddress = "tcp://localhost:" + Port;
             Status = new EndpointStatus(EndpointNames.Controller) {Code = 2}; // running
 
-            StartTCP(EndpointAddress);
-
             OkResponse = Serialize(new ControllerStateResponse
             {
-                Version = 1,
+                Version = CurrentVersion,
                 ReplyCode = 0
             });
+
+            StartTCP(EndpointAddress);
         }
         #endregion
 

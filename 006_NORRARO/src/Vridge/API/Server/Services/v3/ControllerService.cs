@@ -30,12 +30,12 @@ namespace NORRARO.Vridge.API.Server.Services.v3
         {
             EndpointAddress = $"tcp://localhost:{Port}";
             Status = new NORRARO.Vridge.API.Client.Messages.Control.Responses.EndpointStatus(EndpointNames.Controller) { Code = NORRARO.Vridge.API.Client.Messages.BasicTypes.ResponseCode.InUse };
-            StartTCP(EndpointAddress);
             OkResponse = Serialize(new ControllerStateResponse
             {
                 Version = 3,
                 ReplyCode = RequestCode.RequestController
             });
+            StartTCP(EndpointAddress);
         }
 
         /// <summary>
