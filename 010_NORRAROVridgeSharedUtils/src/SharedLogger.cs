@@ -52,7 +52,7 @@ namespace NORRARO.Vridge.SharedUtils
       consoleTarget.Footer = "${date} Session ended";
       
       // Step 4. Define rules
-      var loggingRule = new LoggingRule("*", newLevel, consoleTarget);
+      var loggingRule = new LoggingRule("*", newLevel, asyncTarget);
       config.LoggingRules.Add(loggingRule);
 
       // Step 5. Activate the configuration
