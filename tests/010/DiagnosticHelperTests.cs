@@ -42,6 +42,7 @@ namespace NORRARO.Tests._010
 
             var report = Assert.IsType<ExceptionTelemetry>(Assert.Single(kept.Sent));
             Assert.Equal("Warning", report.Properties["Severity"]);
+            NLog.LogManager.Flush();
             Assert.Contains(Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs")), f => ReadShared(f).Contains("Unexpected (Warning): \n" + typeof(InvalidOperationException).FullName + ": " + message));
         }
 
