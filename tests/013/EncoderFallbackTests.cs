@@ -124,7 +124,7 @@ namespace NORRARO.Tests._013
             finally { listener.Stop(); }
         }
 
-        /// <summary>A job for a process of its own (tests/001/Host), as the program runs it.</summary>
+        /// <summary>A job for a process of its own (tests/NORRARO.Vridge.Launcher/Host), as the program runs it.</summary>
         public static void ListenToAShutDownTransform()
         {
             var queue = new EventQueue { FailFrom = 1 };

@@ -25,7 +25,7 @@ namespace NORRARO.Tests._001
 {
     /// <summary>
     /// The launcher's link to the streaming server, run as the launcher runs it: VridgeService in a
-    /// process of its own (tests/001/Host, in a copy of this folder) inside its own loopback-only
+    /// process of its own (tests/NORRARO.Vridge.Launcher/Host, in a copy of this folder) inside its own loopback-only
     /// network namespace, where it starts the streaming server beside it; the phone and the driver
     /// stand-ins run in that process too (see <see cref="VridgeServiceJobs"/>).
     /// </summary>
@@ -92,7 +92,7 @@ namespace NORRARO.Tests._001
         public void MoonlightCardsMadeAgainAndDroppedAreLetGo() => Passes(nameof(VridgeServiceJobs.DroppedMoonlightCard));
     }
 
-    /// <summary>The jobs, run by the launcher's process (tests/001/Host) in the copied folder.</summary>
+    /// <summary>The jobs, run by the launcher's process (tests/NORRARO.Vridge.Launcher/Host) in the copied folder.</summary>
     public static class VridgeServiceJobs
     {
         class Events : BlockingCollection<string>
