@@ -25,7 +25,7 @@ public class ViewStartTests
         var view = new Process
         {
             // The README's start under Xvfb; the shell prints its id before becoming the view, to stop it by.
-            StartInfo = new ProcessStartInfo("xvfb-run", "-a sh -c 'echo $$; exec mono \"$0\"' " + Path.Combine(root, "003_NORRAROQualalin/bin/Debug/net48/NORRARO.Qualalin.View.exe"))
+            StartInfo = new ProcessStartInfo("xvfb-run", "-a sh -c 'echo $$; exec mono \"$0\"' " + Path.Combine(root, "NORRARO.Qualalin.View/bin/Debug/net48/NORRARO.Qualalin.View.exe"))
             {
                 WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true
             }
@@ -64,7 +64,7 @@ public class ViewStartTests
         // the server stopped for a few keep-alive periods and started again.
         var root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "NORRARO.slnx"))) root = Path.GetDirectoryName(root);
-        var view = Path.Combine(root, "003_NORRAROQualalin/bin/Debug/net48/NORRARO.Qualalin.View.exe");
+        var view = Path.Combine(root, "NORRARO.Qualalin.View/bin/Debug/net48/NORRARO.Qualalin.View.exe");
         const string AnsweredMore = "for i in $(seq 60); do [ $(grep -c 'not ready' view.log) -gt $N ] && break; sleep 0.5; done\n";
         var (output, _) = ServerRunTests.Run(
             ServerRunTests.Exe + " & P=$!\n" + ServerRunTests.Up + "mono \"" + view + "\" > view.log 2>&1 & V=$!\nN=0\n" + AnsweredMore +
