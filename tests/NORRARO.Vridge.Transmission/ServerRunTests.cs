@@ -21,7 +21,7 @@ namespace NORRARO.Tests._013
 
         internal static (string output, string log) Run(string script)
         {
-            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../013_NORRAROVridgeTransmission/bin/Debug/net48"));
+            var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../NORRARO.Vridge.Transmission/bin/Debug/net48"));
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             try
