@@ -1,7 +1,7 @@
 // Example of the tracking API client library (014): with the streaming server running on this
 // machine, it takes the head-tracking and controller endpoints, sends a head position and a
 // right-hand controller state, then prints the head pose the server reads back.
-// Run: mono 014_NORRAROVridgeAPIClient/Example/bin/Debug/net48/NORRARO.Vridge.API.Client.Example.exe [host]
+// Run: mono NORRARO.Vridge.API.Client/Example/bin/Debug/net48/NORRARO.Vridge.API.Client.Example.exe [host]
 using System;
 using System.Numerics;
 using NORRARO.Vridge.API.Client.Messages.BasicTypes;
