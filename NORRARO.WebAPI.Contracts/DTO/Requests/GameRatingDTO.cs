@@ -1,8 +1,8 @@
 namespace NORRARO.WebAPI.Contracts.DTO.Requests
 {
-    public class GemeRatingDTO
+    public class GameRatingDTO
     {
-        public GemeRatingDTO(int rating, int gameId)
+        public GameRatingDTO(int rating, int gameId)
         {
             Rating = rating;
             GameId = gameId;
