@@ -31,8 +31,8 @@ namespace NORRARO.WebAPI.Contracts.CDN
 
             try
             {
-                string[] filesArray = Directory.GetDirectories(gamePath, "*", SearchOption.AllDirectories);
-                foreach (var item in filesArray)
+                string[] foldersArray = Directory.GetDirectories(gamePath, "*", SearchOption.AllDirectories);
+                foreach (var item in foldersArray)
                 {
                     string gameRelative = Extensions.ConvertAbsolutePathToRelativeToRoot(item, gamePath);
                     if (gameRelative != "")

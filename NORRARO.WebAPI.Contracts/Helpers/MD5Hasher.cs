@@ -7,8 +7,8 @@ namespace NORRARO.WebAPI.Contracts.Helpers
 {
     public class MD5Hasher
     {
-        public delegate void DownloadFinishedHandler(object sender, HashingFinishedEventArgs e);
-        public event DownloadFinishedHandler OnFinished;
+        public delegate void HashingFinishedHandler(object sender, HashingFinishedEventArgs e);
+        public event HashingFinishedHandler OnFinished;
 
         public MD5Hasher()
         {
