@@ -37,13 +37,13 @@ namespace NORRARO.Database.Model.Entities
 
         public bool IsValid()
         {
-            bool r1, r2, r3, r4, r5;
-            r1 = !String.IsNullOrWhiteSpace(FirstName) && !String.IsNullOrWhiteSpace(LastName);
-            r2 = !String.IsNullOrWhiteSpace(AddressLine1);
-            r3 = !String.IsNullOrWhiteSpace(PostalCode);
-            r4 = !String.IsNullOrWhiteSpace(City);
-            r5 = !String.IsNullOrWhiteSpace(CountryCode) && CountryCode.Length == 2;
-            return r1 && r2 && r3 && r4 && r5;
+            bool hasName, hasAddress, hasPostalCode, hasCity, hasCountryCode;
+            hasName = !String.IsNullOrWhiteSpace(FirstName) && !String.IsNullOrWhiteSpace(LastName);
+            hasAddress = !String.IsNullOrWhiteSpace(AddressLine1);
+            hasPostalCode = !String.IsNullOrWhiteSpace(PostalCode);
+            hasCity = !String.IsNullOrWhiteSpace(City);
+            hasCountryCode = !String.IsNullOrWhiteSpace(CountryCode) && CountryCode.Length == 2;
+            return hasName && hasAddress && hasPostalCode && hasCity && hasCountryCode;
         }
 
         public void Trim()
