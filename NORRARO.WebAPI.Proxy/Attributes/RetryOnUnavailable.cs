@@ -1,6 +1,6 @@
 /*
  * Retries an intercepted asynchronous call when its task fails with an APIClientException whose
- * error is TryAgainLater, waiting a fixed interval before each new call. PostSharp hands
+ * error is UNAVAILABLE, waiting a fixed interval before each new call. PostSharp hands
  * OnTaskFaulted the failed task and the interception arguments, which are reused to invoke the
  * target method again.
  */
