@@ -10,11 +10,10 @@ namespace NORRARO.WebAPI.Proxy
         {
             try
             {
-                var obj = await content.ReadAsAsync<T>();
+                var result = await content.ReadAsAsync<T>();
 
-                var rea = obj;
-                if ((object)rea != null)
-                    return rea;
+                if (result != null)
+                    return result;
 
                 throw new APIClientException(WebAPI.Contracts.APIErrors.FORMAT_NOT_RECOGNIZED);
             }

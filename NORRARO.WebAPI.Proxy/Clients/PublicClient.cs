@@ -25,9 +25,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             HttpResponseMessage httpResponse = await API.PostAsync("Account/Register", request);
             if (httpResponse.StatusCode == HttpStatusCode.Created)
             {
-                UserInfoDTO response =
-                    await httpResponse.Content.ReadAsAsync<UserInfoDTO>();
-                return response;
+                return await httpResponse.Content.ReadAsAsync<UserInfoDTO>();
             }
             else if (httpResponse.StatusCode == HttpStatusCode.BadRequest)
             {
@@ -87,8 +85,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             HttpResponseMessage response = await API.GetAsync("System/GetUpdaterFeed");
             if (response.IsSuccessStatusCode)
             {
-                string data = await response.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
-                return data;
+                return await response.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
             }
             else
             {
@@ -104,8 +101,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             HttpResponseMessage response = await API.GetAsync(string.Format("Update/GetUpdaterFeed/?channel={0}&name={1}&clientVersion={2}", channel, customName, version));
             if (response.IsSuccessStatusCode)
             {
-                UpdateInfoDTO data = await response.Content.ReadAsAsyncAndThrowIfNotRecognized<UpdateInfoDTO>();
-                return data;
+                return await response.Content.ReadAsAsyncAndThrowIfNotRecognized<UpdateInfoDTO>();
             }
             else
             {

@@ -26,8 +26,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
 
             if (resp.IsSuccessStatusCode)
             {
-                PublisherGameHeaderListDTO list = await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<PublisherGameHeaderListDTO>();
-                return list;
+                return await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<PublisherGameHeaderListDTO>();
             }
             else
             {
@@ -57,8 +56,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             {
                 try
                 {
-                    string sres = await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
-                    return sres;
+                    return await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
                 }
                 catch (Exception e)
                 {
@@ -94,8 +92,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             {
                 try
                 {
-                    WriteAccessGrantForGameVersionSet sres = await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<WriteAccessGrantForGameVersionSet>();
-                    return sres;
+                    return await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<WriteAccessGrantForGameVersionSet>();
                 }
                 catch (Exception e)
                 {
@@ -137,8 +134,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             {
                 try
                 {
-                    string sres = await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
-                    return sres;
+                    return await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<string>();
                 }
                 catch (Exception e)
                 {
@@ -171,9 +167,7 @@ namespace NORRARO.WebAPI.Proxy.Clients
             {
                 try
                 {
-                    List<string> vsets = await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<List<string>>();
-
-                    return vsets;
+                    return await resp.Content.ReadAsAsyncAndThrowIfNotRecognized<List<string>>();
                 }
                 catch (Exception e)
                 {
