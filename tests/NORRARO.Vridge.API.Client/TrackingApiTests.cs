@@ -242,6 +242,11 @@ namespace NORRARO.Tests._014
                 Assert.Equal((3, 254), (state.Data[0], BitConverter.ToInt32(state.Data, 1)));
                 Assert.Equal((byte)HeadTrackingResponse.Response.InvalidRequestCode, Send((Task)60).ReplyCode);
 
+                // Level head and recenter again: the tests after this one start with no yaw offset.
+                Send(Task.Full12DofMultipleMatrices, Bytes(Matrix16(Quaternion.Identity, Vector3.Zero)));
+                Send(Task.Recenter);
+                Assert.Equal(0f, Tracking.RecenterYawOffset);
+
                 Assert.Equal((byte)HeadTrackingResponse.Response.RequestedKillService, Send(Task.Disconnect).ReplyCode);
                 Assert.True(WaitUntil(() => StateOf(EndpointNames.HeadTracking) == ResponseCode.OK));
                 Assert.Equal(HeadRouter.WorkingMode.InternalOnly, ((HeadRouter)Tracking.Head).Mode);

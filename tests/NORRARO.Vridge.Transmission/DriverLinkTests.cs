@@ -149,8 +149,9 @@ namespace NORRARO.Tests._013
             StreamingServer.Router.Tracking.Controllers.OnHapticPulse += onPulse;
             try
             {
-                // The broadcast endpoint as an API client's request loads it.
-                Router.Instance.VridgeAPI.LoadTCPService(EndpointNames.Broadcast, 3, "test");
+                // The broadcast endpoint as an API client's request loads it, under the app name of the tracking API
+                // tests' client, which may hold it already.
+                Router.Instance.VridgeAPI.LoadTCPService(EndpointNames.Broadcast, 3, "tests");
                 using (var sub = new SubscriberSocket($"tcp://127.0.0.1:{Endpoints.APIBroadcast}"))
                 using (var driver = Connect())
                 {
