@@ -28,9 +28,9 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 		private bool isJumping = false;
 		private bool isCrouching = false;
 		private double armsExtension = 0.0;
-		private double handTilt = 0.0;
-		private double headShoulderDistance = 0.0;
-		private double shouldersWidth = 0.0;
+		private double handTiltChangeSpeed = 0.0;
+		private double headShoulderDistanceChangeSpeed = 0.0;
+		private double shouldersWidthChangeSpeed = 0.0;
 		/// <summary>
 		/// Length of the arm in meters.
 		/// The controllers are placed at the negative of this value on the Z axis.
@@ -279,7 +279,7 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 		}
 		private void HandleHandTilt(long deltaTime)
 		{
-			HandsTilt += handTilt * (deltaTime / 1000.0);
+			HandsTilt += handTiltChangeSpeed * (deltaTime / 1000.0);
 			// Tilt is kept within plus or minus 180 degrees.
 			if (HandsTilt > 180.0)
 			{
@@ -289,11 +289,11 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 			{
 				HandsTilt = -180.0;
 			}
-			handTilt = 0.0;
+			handTiltChangeSpeed = 0.0;
 		}
 		private void HandleShoulderWidthChange(long deltaTime)
 		{
-			ShouldersWidth +=shouldersWidth * (deltaTime / 1000.0);
+			ShouldersWidth +=shouldersWidthChangeSpeed * (deltaTime / 1000.0);
 			if (ShouldersWidth > GetCurrentSettings.MaxShouldersWidth)
 			{
 				ShouldersWidth = GetCurrentSettings.MaxShouldersWidth;
@@ -302,11 +302,11 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 			{
 				ShouldersWidth = GetCurrentSettings.MinShouldersWidth;
 			}
-			shouldersWidth = 0.0;
+			shouldersWidthChangeSpeed = 0.0;
 		}
 		private void HandleHeadShoulderDistance(long deltaTime)
 		{
-			HeadShoulderDistance += headShoulderDistance * (deltaTime / 1000.0);
+			HeadShoulderDistance += headShoulderDistanceChangeSpeed * (deltaTime / 1000.0);
 			if (HeadShoulderDistance > GetCurrentSettings.MaxHeadShoulderDistance)
 			{
 				HeadShoulderDistance = GetCurrentSettings.MaxHeadShoulderDistance;
@@ -317,7 +317,7 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 			{
 				HeadShoulderDistance = -GetCurrentSettings.MinHeadShoulderDistance;
 			}
-			headShoulderDistance = 0.0;
+			headShoulderDistanceChangeSpeed = 0.0;
 		}
 		#endregion
 
@@ -348,27 +348,27 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 		}
 		public void IncreaseHandTilt()
 		{
-			handTilt += GetCurrentSettings.ControllersTiltingSpeed;
+			handTiltChangeSpeed += GetCurrentSettings.ControllersTiltingSpeed;
 		}
 		public void DecreaseHandTilt()
 		{
-			handTilt -= GetCurrentSettings.ControllersTiltingSpeed;
+			handTiltChangeSpeed -= GetCurrentSettings.ControllersTiltingSpeed;
 		}
 		public void IncreaseHeadShouldersDistance()
 		{
-			headShoulderDistance += GetCurrentSettings.HeadShoulderDistanceChangeSpeed;
+			headShoulderDistanceChangeSpeed += GetCurrentSettings.HeadShoulderDistanceChangeSpeed;
 		}
 		public void DecreaseHeadShouldersDistance()
 		{
-			headShoulderDistance -= GetCurrentSettings.HeadShoulderDistanceChangeSpeed;
+			headShoulderDistanceChangeSpeed -= GetCurrentSettings.HeadShoulderDistanceChangeSpeed;
 		}
 		public void IncreaseShouldersWidth()
 		{
-			shouldersWidth += GetCurrentSettings.ShouldersWidthChangeSpeed;
+			shouldersWidthChangeSpeed += GetCurrentSettings.ShouldersWidthChangeSpeed;
 		}
 		public void DecreaseShouldersWidth()
 		{
-			shouldersWidth -= GetCurrentSettings.ShouldersWidthChangeSpeed;
+			shouldersWidthChangeSpeed -= GetCurrentSettings.ShouldersWidthChangeSpeed;
 		}
 		public void MoveForward(double speedPercentage)
 		{
