@@ -2,8 +2,7 @@ using SharpDX;
 using System;
 using System.Numerics;
 using System.Windows.Media.Media3D;
-using MatrixMath = System.Windows.Media.Media3D.Matrix3D;
-using QuaternionMath = System.Windows.Media.Media3D.Quaternion;
+using Quaternion = System.Windows.Media.Media3D.Quaternion;
 using Vector3 = SharpDX.Vector3;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
@@ -46,7 +45,7 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 		/// <summary>
 		/// Quaternion from yaw, pitch and roll in radians
 		/// </summary>
-		public static QuaternionMath QuaternionFromYawPitchRoll(float yaw, float pitch, float roll)
+		public static Quaternion QuaternionFromYawPitchRoll(float yaw, float pitch, float roll)
 		{
 			// Treats (pitch, yaw, roll) as a rotation vector (axis times angle), not as sequential
 			// Euler angles. Its length is the total rotation angle.
@@ -65,14 +64,14 @@ namespace NORRARO.Vridge.Controllers.Model2DOF
 				c = Math.Cos(mag * 0.5);
 			}
 
-			return new QuaternionMath(pitch * s, yaw * s, roll * s, c);
+			return new Quaternion(pitch * s, yaw * s, roll * s, c);
 		}
 		/// <summary>
 		/// Converts matrix to a flattened column-major order matrix.
 		/// </summary>
 		/// <param name="matrix">Matrix to change memory layout of.</param>
 		/// <returns>Flattened matrix.</returns>
-		public static float[] FlattenAsColumnMajor(this MatrixMath matrix)
+		public static float[] FlattenAsColumnMajor(this Matrix3D matrix)
 		{
 			// Matrix3D keeps translation in OffsetX/Y/Z rather than M41..M43, so those fields end
 			// each column.
