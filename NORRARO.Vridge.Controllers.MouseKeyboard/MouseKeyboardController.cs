@@ -469,7 +469,7 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
                 PlayerModel.RightControllerGripPress();
             }
 
-            var handle = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode].KeyBinding) ||
+            var isTouchModeEnabled = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode].MouseBinding);
 
             var leftTouchpadPress = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].KeyBinding) ||
@@ -478,8 +478,8 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
             var rightTouchpadPress = inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress].MouseBinding);
 
-            HandleTouchPadPosition(handle || leftTouchpadPress, HandType.Left);
-            HandleTouchPadPosition(handle || rightTouchpadPress, HandType.Right);
+            HandleTouchPadPosition(isTouchModeEnabled || leftTouchpadPress, HandType.Left);
+            HandleTouchPadPosition(isTouchModeEnabled || rightTouchpadPress, HandType.Right);
 
             mousePositionDeltaX = 0;
             mousePositionDeltaY = 0;
@@ -487,25 +487,25 @@ namespace NORRARO.Vridge.Controllers.MouseKeyboard
             if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTriggerPress].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTriggerPress].MouseBinding))
             {
-                PlayerModel.LeftControllerTriggerPress(handle, 1);
+                PlayerModel.LeftControllerTriggerPress(isTouchModeEnabled, 1);
             }
 
             if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTriggerPress].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTriggerPress].MouseBinding))
             {
-                PlayerModel.RightControllerTriggerPress(handle, 1);
+                PlayerModel.RightControllerTriggerPress(isTouchModeEnabled, 1);
             }
 
             if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress].MouseBinding))
             {
-                PlayerModel.LeftControllerTouchpadPress(handle, leftTouchpadPositionX, leftTouchpadPositionY);
+                PlayerModel.LeftControllerTouchpadPress(isTouchModeEnabled, leftTouchpadPositionX, leftTouchpadPositionY);
             }
 
             if (inputState.IsKeyPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress].KeyBinding) ||
                 inputState.IsMouseButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress].MouseBinding))
             {
-                PlayerModel.RightControllerTouchpadPress(handle, rightTouchpadPositionX, rightTouchpadPositionY);
+                PlayerModel.RightControllerTouchpadPress(isTouchModeEnabled, rightTouchpadPositionX, rightTouchpadPositionY);
             }
 
             previousInputState = inputState.GetCopy();
