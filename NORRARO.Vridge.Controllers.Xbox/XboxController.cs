@@ -214,7 +214,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 PlayerModel.MoveForward(1);
             }
-            else if (inputState.LeftThumbPosition.Y > 0.2)
+            else if (inputState.LeftThumbPosition.Y > ANALOG_TRIGGER_THRESHOLD)
             {
                 PlayerModel.MoveForward(Math.Abs(inputState.LeftThumbPosition.Y));
             }
@@ -222,7 +222,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 PlayerModel.MoveBackward(1);
             }
-            else if (inputState.LeftThumbPosition.Y < -0.2)
+            else if (inputState.LeftThumbPosition.Y < -ANALOG_TRIGGER_THRESHOLD)
             {
                 PlayerModel.MoveBackward(Math.Abs(inputState.LeftThumbPosition.Y));
             }
@@ -230,7 +230,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 PlayerModel.StrafeLeft(1);
             }
-            else if (inputState.LeftThumbPosition.X < -0.2)
+            else if (inputState.LeftThumbPosition.X < -ANALOG_TRIGGER_THRESHOLD)
             {
                 PlayerModel.StrafeLeft(Math.Abs(inputState.LeftThumbPosition.X));
             }
@@ -238,7 +238,7 @@ namespace NORRARO.Vridge.Controllers.Xbox
             {
                 PlayerModel.StrafeRight(1);
             }
-            else if (inputState.LeftThumbPosition.X > 0.2)
+            else if (inputState.LeftThumbPosition.X > ANALOG_TRIGGER_THRESHOLD)
             {
                 PlayerModel.StrafeRight(Math.Abs(inputState.LeftThumbPosition.X));
             }
@@ -365,41 +365,41 @@ namespace NORRARO.Vridge.Controllers.Xbox
                 PlayerModel.RightControllerGripPress();
             }
 
-            bool TriggerOnlyThenGrip = inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode]);
+            bool isTouchModeEnabled = inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.EnableTouchMode]);
 
             if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTriggerPress]) || inputState.LeftTrigger > 0)
             {
                 if (inputState.LeftTrigger > 0.95)
                 {
-                    PlayerModel.LeftControllerTriggerPress(TriggerOnlyThenGrip, 1);
+                    PlayerModel.LeftControllerTriggerPress(isTouchModeEnabled, 1);
                 }
                 else
                 {
-                    PlayerModel.LeftControllerTriggerPress(TriggerOnlyThenGrip, inputState.LeftTrigger);
+                    PlayerModel.LeftControllerTriggerPress(isTouchModeEnabled, inputState.LeftTrigger);
                 }
             }
             if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTriggerPress]) || inputState.RightTrigger > 0)
             {
                 if (inputState.RightTrigger > 0.95)
                 {
-                    PlayerModel.RightControllerTriggerPress(TriggerOnlyThenGrip, 1);
+                    PlayerModel.RightControllerTriggerPress(isTouchModeEnabled, 1);
                 }
                 else
                 {
-                    PlayerModel.RightControllerTriggerPress(TriggerOnlyThenGrip, inputState.RightTrigger);
+                    PlayerModel.RightControllerTriggerPress(isTouchModeEnabled, inputState.RightTrigger);
                 }
             }
 
             if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.LeftControllerTouchpadPress]))
             {
                 HandleTouchPadPosition(HandType.Left);
-                PlayerModel.LeftControllerTouchpadPress(TriggerOnlyThenGrip,
+                PlayerModel.LeftControllerTouchpadPress(isTouchModeEnabled,
                     leftTouchpadPositionX, leftTouchpadPositionY);
             }
             if (inputState.IsButtonPressed(GetCurrentSettings.ButtonBindings[Model2DOFActionTypes.RightControllerTouchpadPress]))
             {
                 HandleTouchPadPosition(HandType.Right);
-                PlayerModel.RightControllerTouchpadPress(TriggerOnlyThenGrip,
+                PlayerModel.RightControllerTouchpadPress(isTouchModeEnabled,
                     rightTouchpadPositionX, rightTouchpadPositionY);
             }
 
