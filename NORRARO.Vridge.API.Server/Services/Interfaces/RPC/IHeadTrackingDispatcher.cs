@@ -13,7 +13,7 @@ namespace NORRARO.Vridge.API.Server.Services.Interfaces.RPC
 
         float[] LatestDispatchedPoseMatrix { get; }
 
-        void UpdateLastestPose(float[] pose);
+        void UpdateLatestPose(float[] pose);
 
     }
 }
