@@ -36,7 +36,7 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
         public HeadTrackingServiceInternal(VridgeAPIServer server, string requestingAppName) : base(server, requestingAppName)
         {
             // This is always available. The external one isn't since it's routed through the upper context and its client env vars.
-            Status = new EndpointStatus(EndpointNamesInternal.HeadTrackingInternal){ Code = 2 }; // running
+            Status = new EndpointStatus(EndpointNamesInternal.HeadTrackingInternal){ Code = ResponseCode.InUse };
         }
     }
 }

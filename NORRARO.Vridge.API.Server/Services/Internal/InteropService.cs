@@ -42,7 +42,7 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
         public InteropService(VridgeAPIServer server, string requestingAppName) : base(server, requestingAppName)
         {
             EndpointAddress = "tcp://localhost:" + ServicesConfig.APICyvovexVridgeInterop;
-            Status = new EndpointStatus(EndpointNamesInternal.Interop){ Code = 2 }; // running
+            Status = new EndpointStatus(EndpointNamesInternal.Interop){ Code = ResponseCode.InUse };
             IsPublic = false;
             StartTCP(EndpointAddress);
         }

@@ -34,7 +34,7 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
         public MessagingService(VridgeAPIServer server, string requestingAppName) : base(server, TimeoutSecConst, requestingAppName)
         {
             LocalAddress = "tcp://localhost:" + Port;
-            Status = new EndpointStatus("InternalMessenger"){ Code = 2 }; // running
+            Status = new EndpointStatus("InternalMessenger"){ Code = ResponseCode.InUse };
             StartTCP(LocalAddress, false);
         }
         #endregion

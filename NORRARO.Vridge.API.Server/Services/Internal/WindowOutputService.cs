@@ -41,7 +41,7 @@ namespace NORRARO.Vridge.API.Server.Services.Internal
         public WindowOutputService(VridgeAPIServer server, string requestingAppName) : base(server, requestingAppName)
         {
             EndpointAddress = "tcp://localhost:" + ServicesConfig.APIWindowOut;
-            Status = new EndpointStatus(EndpointNamesInternal.WindowOutput){ Code = 2 }; // running
+            Status = new EndpointStatus(EndpointNamesInternal.WindowOutput){ Code = ResponseCode.InUse };
             IsPublic = false;
             StartTCP(EndpointAddress);
         }

@@ -41,7 +41,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
         public ControllerService(VridgeAPIServer server) : base(server, null)
         {
             LocalAddress = EndpointAddress = "tcp://localhost:" + Port;
-            Status = new EndpointStatus(EndpointNames.Controller) {Code = 2}; // running
+            Status = new EndpointStatus(EndpointNames.Controller) {Code = ResponseCode.InUse};
 
             OkResponse = Serialize(new ControllerStateResponse
             {

@@ -35,7 +35,7 @@ namespace NORRARO.Vridge.API.Server.Services.v1
         public HeadTrackingService(VridgeAPIServer server) : base(server, null)
         {
             LocalAddress = "tcp://localhost:" + Port;
-            Status = new EndpointStatus(EndpointNames.HeadTracking){ Code = 2 }; // running
+            Status = new EndpointStatus(EndpointNames.HeadTracking){ Code = ResponseCode.InUse };
             IsPublic = true;
             StartTCP(LocalAddress);
         }

@@ -43,7 +43,7 @@ namespace NORRARO.Vridge.API.Server.Services.v3
         public HeadTrackingService(VridgeAPIServer server, string requestingAppName) : base(server, requestingAppName)
         {
             EndpointAddress = "tcp://localhost:" + Port;
-            Status = new EndpointStatus(EndpointNames.HeadTracking) { Code = 2 }; // running
+            Status = new EndpointStatus(EndpointNames.HeadTracking) { Code = ResponseCode.InUse };
             StartTCP(EndpointAddress);
         }
         #endregion
