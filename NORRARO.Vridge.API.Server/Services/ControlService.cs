@@ -22,8 +22,8 @@ namespace NORRARO.Vridge.API.Server.Services
         private readonly APIStatus currentStatus;
         
         /// <summary>
-        /// The outer loop only rebinds when the inner loop is left by an exception, and nothing in
-        /// the code shown decrements this counter.
+        /// The outer loop only rebinds when the inner loop is left by an exception, and nothing
+        /// decrements this counter.
         /// </summary>
         private int restartAttempts = 10;
 
@@ -126,11 +126,11 @@ namespace NORRARO.Vridge.API.Server.Services
             // The status list is rebuilt on every request. Broadcast is always reported with the
             // default code, whether or not it is loaded.
             currentStatus.Endpoints.Clear();
-            this.currentStatus.Endpoints.Add((this.server.CurrentlyLoadedServices.ContainsKey(EndpointNames.HeadTracking)) ? new EndpointStatus(EndpointNames.HeadTracking)
+            currentStatus.Endpoints.Add(server.CurrentlyLoadedServices.ContainsKey(EndpointNames.HeadTracking) ? new EndpointStatus(EndpointNames.HeadTracking)
             {
                 Code = ResponseCode.InUse
             } : new EndpointStatus(EndpointNames.HeadTracking));
-            this.currentStatus.Endpoints.Add((this.server.CurrentlyLoadedServices.ContainsKey(EndpointNames.Controller)) ? new EndpointStatus(EndpointNames.Controller)
+            currentStatus.Endpoints.Add(server.CurrentlyLoadedServices.ContainsKey(EndpointNames.Controller) ? new EndpointStatus(EndpointNames.Controller)
             {
                 Code = ResponseCode.InUse
             } : new EndpointStatus(EndpointNames.Controller));
@@ -140,7 +140,7 @@ namespace NORRARO.Vridge.API.Server.Services
         }
 
         /// <summary>
-        /// Only the two catch types shown produce a reply here. Any other exception escapes without a
+        /// Only the two caught exception types produce a reply here. Any other exception escapes without a
         /// send, and ControlLoop replies.
         /// </summary>
         private void HandleEndpointRequestV3(NORRARO.Vridge.API.Client.Messages.Control.Requests.RequestEndpoint req)
