@@ -73,10 +73,10 @@ namespace NORRARO.Vridge.API.Server.Utils
             if (isLeadingController)
                 UpdateBodyRotation(transposedHeadPoseMatrix, transposedControllerPoseMatrix);
 
-            Matrix transposedControllerPoseMatrix2 = RemapController(transposedControllerPoseMatrix, hand);
+            Matrix remappedPoseMatrix = RemapController(transposedControllerPoseMatrix, hand);
 
-            transposedControllerPoseMatrix2.Transpose();
-            Array.Copy(transposedControllerPoseMatrix2.ToArray(), controllerPoseArray, 16);
+            remappedPoseMatrix.Transpose();
+            Array.Copy(remappedPoseMatrix.ToArray(), controllerPoseArray, 16);
         }
 
         private void UpdateBodyRotation(Matrix headPoseMatrix, Matrix controllerPoseMatrix)
@@ -192,17 +192,14 @@ namespace NORRARO.Vridge.API.Server.Utils
 
             try
             {
-                Quaternion prevControllerRotationInv = prevLeadingControllerRotation;
-                Quaternion curControllerRotationInv = curControllerRotation;
-
                 // change in angle
                 float angleA = 0;
                 Vector3 forwardA = Vector3.Zero;
 
-                forwardA = QuatMulVector(prevControllerRotationInv, Vector3.ForwardRH);
+                forwardA = QuatMulVector(prevLeadingControllerRotation, Vector3.ForwardRH);
                 angleA = QuatAngle(FromDirectionalVectors(Vector3.ForwardRH, forwardA), Quaternion.Identity);
 
-                forwardA = QuatMulVector(curControllerRotationInv, Vector3.ForwardRH);
+                forwardA = QuatMulVector(curControllerRotation, Vector3.ForwardRH);
                 float angleB = QuatAngle(FromDirectionalVectors(Vector3.ForwardRH, forwardA), Quaternion.Identity);
 
                 float angle = (angleB - angleA);
