@@ -293,14 +293,14 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
 
     private void FreetrackTracking()
     {
-      var nptData = new FreeTrackClient();
+      var freeTrackClient = new FreeTrackClient();
       TFreeTrackData data = new TFreeTrackData();
       Packet ptrData = new Packet();
       ptrData.Type = PacketType.HeadOrientation;
 
       while (true) {
-        if (nptData.IsInitialized) {
-          bool res = nptData.FTGetData(ref data);
+        if (freeTrackClient.IsInitialized) {
+          bool res = freeTrackClient.FTGetData(ref data);
           if (res) {
             var head = FreeTrackClient.GetByte(data, FreeTrackMode == FreeTrackMode.FreeTrackFull);
             var datatype = FreeTrackMode == FreeTrackMode.FreeTrackFull ? 3 : 5;
@@ -309,7 +309,7 @@ namespace NORRARO.Vridge.API.Server.VridgeInterop
             Thread.Sleep(5);
           }
         } else {
-          if (!nptData.FTCreateMapping()) {
+          if (!freeTrackClient.FTCreateMapping()) {
             Thread.Sleep(5000);
             continue;
           }
