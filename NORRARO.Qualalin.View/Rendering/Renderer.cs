@@ -124,8 +124,8 @@ namespace NORRARO.Qualalin.View.Rendering
 
         private void SetClickthrough(bool isClickthrough)
         {
-            int windowToSet = isClickthrough ? (initialWindowStyle | (int)WS_EX.Layered | (int)WS_EX.Transparent) : initialWindowStyle;
-            SetWindowLong(RenderWindow.Handle, -20, windowToSet);
+            int windowStyle = isClickthrough ? (initialWindowStyle | (int)WS_EX.Layered | (int)WS_EX.Transparent) : initialWindowStyle;
+            SetWindowLong(RenderWindow.Handle, -20, windowStyle);
         }
 
         public void Stop()
@@ -363,7 +363,7 @@ namespace NORRARO.Qualalin.View.Rendering
         }
 
         [Obsolete("Might be used in the future if we need to restore last screen from stored settings.")]
-        private void RetoreLastWindowPosition()
+        private void RestoreLastWindowPosition()
         {
             if (!string.IsNullOrWhiteSpace(VridgeSettings.Current.MonitorOutput))
             {
