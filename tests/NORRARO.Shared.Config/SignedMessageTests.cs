@@ -12,10 +12,10 @@ namespace NORRARO.Tests.SharedConfig
         public void SignsWithPrivateKeyVerifiesWithPublicAndRefusesTampering()
         {
             var rsa = new RSACryptoServiceProvider(2048);
-            AssymetricCrypto.Init(new[] { rsa.ToXmlString(true) });
+            AsymmetricCrypto.Init(new[] { rsa.ToXmlString(true) });
             var message = new SignedMessage(new[] { 7, 8 }, 0, SignedMessage.MessageType.PremiumData);
 
-            AssymetricCrypto.Init(new[] { rsa.ToXmlString(false) });
+            AsymmetricCrypto.Init(new[] { rsa.ToXmlString(false) });
             Assert.True(message.IsValid);
             Assert.Equal(new[] { 7, 8 }, message.Extract<int[]>());
 

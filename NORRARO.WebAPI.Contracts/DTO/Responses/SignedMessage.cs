@@ -19,7 +19,7 @@ namespace NORRARO.WebAPI.Contracts.DTO.Responses
         public SignedMessage(object objectToSign, int keyId, MessageType type)
         {
             Data = JsonConvert.SerializeObject(objectToSign);
-            Signature = AssymetricCrypto.SignToBase64(Encoding.UTF8.GetBytes(Data), keyId);
+            Signature = AsymmetricCrypto.SignToBase64(Encoding.UTF8.GetBytes(Data), keyId);
             KeyId = keyId;
             Type = type;
         }
@@ -47,7 +47,7 @@ namespace NORRARO.WebAPI.Contracts.DTO.Responses
         {
             get
             {
-                return AssymetricCrypto.VerifyBase64Signature(Encoding.UTF8.GetBytes(Data),KeyId , Signature);
+                return AsymmetricCrypto.VerifyBase64Signature(Encoding.UTF8.GetBytes(Data),KeyId , Signature);
             }
         }
     }

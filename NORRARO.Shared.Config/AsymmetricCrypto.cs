@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 
 namespace NORRARO.Shared.Config
 {
-    public static class AssymetricCrypto
+    public static class AsymmetricCrypto
     {
         private static RSACryptoServiceProvider[ ] crypto;
         private static SHA1CryptoServiceProvider   sha1;
