@@ -196,8 +196,7 @@ namespace NORRARO.Shared.Config
 
                 while (queryEnumer.MoveNext())
                 {
-                    var item   = queryEnumer.Current;
-                    return item["Name"].ToString();
+                    return queryEnumer.Current["Name"].ToString();
                 }
 
                 return "Not found";

@@ -15,7 +15,7 @@ namespace NORRARO.Shared.Config
         public const string ManifestSource = "https://updates.example/updates/updatesFeedv2.xml";
 
         /* Misc. App Settings */
-        public static string CyvovexClientBroadcasstHelloMessage   = "Vridge10";
+        public static string CyvovexClientBroadcastHelloMessage    = "Vridge10";
         public const bool          IsDebug                         = false;
         public const string        AzureCDNBasePath                = "https://cdn.example/";
         public const int           AvatarMaxWidthHeight            = 150;            // max avatar width/height in pixels
