@@ -97,20 +97,20 @@ namespace NORRARO.Vridge.SharedUtils.Settings
         {
             string steamvrPath = null;
             //first try to find where the steamvr is installed
-            string sv = FindSteamvrDirectory();
-            if (!string.IsNullOrEmpty(sv))
+            string steamvrDirectory = FindSteamvrDirectory();
+            if (!string.IsNullOrEmpty(steamvrDirectory))
             {
                 const string vrpathregPathX86 = @"bin\win32\vrpathreg.exe";
                 const string vrpathregPathX64 = @"bin\win64\vrpathreg.exe";
 
-                string temp = Path.Combine(sv, vrpathregPathX86);
+                string temp = Path.Combine(steamvrDirectory, vrpathregPathX86);
                 if (File.Exists(temp))
                 {
                     steamvrPath = temp;
                 }
                 else
                 {
-                    temp = Path.Combine(sv, vrpathregPathX64);
+                    temp = Path.Combine(steamvrDirectory, vrpathregPathX64);
                     if (File.Exists(temp))
                     {
                         steamvrPath = temp;
@@ -264,8 +264,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 return;
             }
 
-            JObject obj = LoadVrPaths(GetOpenvrLocalsPath());
-            if (obj == null)
+            JObject vrPaths = LoadVrPaths(GetOpenvrLocalsPath());
+            if (vrPaths == null)
             {
                 return;
             }
@@ -273,7 +273,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             JArray runtimes = null;
             try
             {
-                runtimes = (JArray)obj["config"];
+                runtimes = (JArray)vrPaths["config"];
             }
             catch (Exception)
             {
@@ -302,18 +302,18 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                     manifest = new JObject();
                 }
 
-                JToken obj1 = manifest["driver_vridge"];
-                if (obj1 == null)
+                JToken vridgeSection = manifest["driver_vridge"];
+                if (vridgeSection == null)
                 {
-                    obj1 = new JObject();
+                    vridgeSection = new JObject();
                 }
 
-                obj1["windowWidth"] = width;
-                obj1["windowHeight"] = height;
-                obj1["renderScale"] = scale;
-                obj1["fakeSensorEnabled"] = fakeSensorEnabled;
+                vridgeSection["windowWidth"] = width;
+                vridgeSection["windowHeight"] = height;
+                vridgeSection["renderScale"] = scale;
+                vridgeSection["fakeSensorEnabled"] = fakeSensorEnabled;
 
-                manifest["driver_vridge"] = obj1;
+                manifest["driver_vridge"] = vridgeSection;
 
                 var dirName = Path.GetDirectoryName(path);
                 if(dirName != null && Directory.Exists(dirName))
@@ -556,8 +556,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 return;
             }
 
-            JObject obj = LoadVrPaths(GetOpenvrLocalsPath());
-            if (obj == null)
+            JObject vrPaths = LoadVrPaths(GetOpenvrLocalsPath());
+            if (vrPaths == null)
             {
                 return;
             }
@@ -565,7 +565,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             JArray runtimes = null;
             try
             {
-                runtimes = (JArray)obj["config"];
+                runtimes = (JArray)vrPaths["config"];
             }
             catch (Exception)
             {
@@ -594,19 +594,19 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                     manifest = new JObject();
                 }
 
-                JToken obj1 = manifest["driver_vridge"];
-                if (obj1 == null)
+                JToken vridgeSection = manifest["driver_vridge"];
+                if (vridgeSection == null)
                 {
-                    obj1 = new JObject();
+                    vridgeSection = new JObject();
                 }
 
-                obj1["windowWidth"] = width;
-                obj1["windowHeight"] = height;
-                obj1["renderScale"] = scale;
-                obj1["fakeSensorEnabled"] = fakeSensorEnabled;
-                obj1["hmdMode"] = displayMode;
+                vridgeSection["windowWidth"] = width;
+                vridgeSection["windowHeight"] = height;
+                vridgeSection["renderScale"] = scale;
+                vridgeSection["fakeSensorEnabled"] = fakeSensorEnabled;
+                vridgeSection["hmdMode"] = displayMode;
 
-                manifest["driver_vridge"] = obj1;
+                manifest["driver_vridge"] = vridgeSection;
 
                 var dirName = Path.GetDirectoryName(path);
                 if (dirName != null && Directory.Exists(dirName))
@@ -623,8 +623,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 return false;
             }
 
-            JObject obj = LoadVrPaths(GetOpenvrLocalsPath());
-            if (obj == null)
+            JObject vrPaths = LoadVrPaths(GetOpenvrLocalsPath());
+            if (vrPaths == null)
             {
                 return false;
             }
@@ -632,7 +632,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
             JArray runtimes = null;
             try
             {
-                runtimes = (JArray)obj["config"];
+                runtimes = (JArray)vrPaths["config"];
             }
             catch (Exception)
             {
@@ -662,9 +662,9 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                     return false;
                 }
 
-                JToken obj1 = steamvrManifest["allowAsyncReprojection"];
+                JToken reprojectionToken = steamvrManifest["allowAsyncReprojection"];
 
-                if (obj1 != null && obj1.Type == JTokenType.Boolean && obj1.Value<Boolean>())
+                if (reprojectionToken != null && reprojectionToken.Type == JTokenType.Boolean && reprojectionToken.Value<Boolean>())
                 {
                     return true;
                 }
@@ -681,8 +681,8 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                     return;
                 }
 
-                JObject obj = LoadVrPaths(GetOpenvrLocalsPath());
-                if (obj == null)
+                JObject vrPaths = LoadVrPaths(GetOpenvrLocalsPath());
+                if (vrPaths == null)
                 {
                     return;
                 }
@@ -690,7 +690,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 JArray runtimes = null;
                 try
                 {
-                    runtimes = (JArray)obj["config"];
+                    runtimes = (JArray)vrPaths["config"];
                 }
                 catch (Exception)
                 {
@@ -719,15 +719,15 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                         manifest = new JObject();
                     }
 
-                    JToken obj1 = manifest["steamvr"];
-                    if (obj1 == null)
+                    JToken steamvrSection = manifest["steamvr"];
+                    if (steamvrSection == null)
                     {
-                        obj1 = new JObject();
+                        steamvrSection = new JObject();
                     }
 
-                    obj1["allowAsyncReprojection"] = asyncReprojectionEnabled;
+                    steamvrSection["allowAsyncReprojection"] = asyncReprojectionEnabled;
 
-                    manifest["steamvr"] = obj1;
+                    manifest["steamvr"] = steamvrSection;
 
                     var dirName = Path.GetDirectoryName(path);
                     if (dirName != null && Directory.Exists(dirName))

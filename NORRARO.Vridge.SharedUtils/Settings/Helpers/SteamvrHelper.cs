@@ -90,14 +90,14 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 			string steamvrPath = FindSteamvrDirectory();
 			if (!string.IsNullOrEmpty(steamvrPath))
 			{
-				const string clientDllFileName32 = @"bin\win32\vrpathreg.exe";
-				const string clientDllFileName64 = @"bin\win64\vrpathreg.exe";
+				const string pathRegFileName32 = @"bin\win32\vrpathreg.exe";
+				const string pathRegFileName64 = @"bin\win64\vrpathreg.exe";
 
-				string standardPath = Path.Combine(steamvrPath, clientDllFileName32);
+				string standardPath = Path.Combine(steamvrPath, pathRegFileName32);
 				if (File.Exists(standardPath)) { ret = standardPath; }
 				else
 				{
-					standardPath = Path.Combine(steamvrPath, clientDllFileName64);
+					standardPath = Path.Combine(steamvrPath, pathRegFileName64);
 					if (File.Exists(standardPath)) { ret = standardPath; }
 				}
 			}
@@ -139,12 +139,12 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 		public static bool IsLegacyRemoved(string vrpathregDirectory)
 		{
 			string openvrInfixFilter = "SteamVR";
-			var index = vrpathregDirectory.Contains(openvrInfixFilter);
-			if (!index)
+			var found = vrpathregDirectory.Contains(openvrInfixFilter);
+			if (!found)
 			{
 				openvrInfixFilter = "OpenVR";
-				index = vrpathregDirectory.Contains(openvrInfixFilter);
-				if (!index) { return true; }
+				found = vrpathregDirectory.Contains(openvrInfixFilter);
+				if (!found) { return true; }
 			}
 
 			try
@@ -234,9 +234,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 			try { config = (JArray)json["config"]; }
 			catch (Exception) { return string.Empty; }
 
-			var vrsettingFileName = Path.Combine(config.Select(d => (string)d).ToList().First(), vrsettingsName);
-
-			return vrsettingFileName;
+			return Path.Combine(config.Select(d => (string)d).ToList().First(), vrsettingsName);
 		}
 
 		/// <summary>
@@ -336,8 +334,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 
 			foreach (var path in pathsToRemove)
 			{
-				var argsRemove = $"removedriver \"{path}\"";
-				proc.StartInfo.Arguments = argsRemove;
+				proc.StartInfo.Arguments = $"removedriver \"{path}\"";
 				proc.Start();
 			}
 			Thread.Sleep(500);
@@ -362,8 +359,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 				}
 			};
 
-			var argsAdd = $"adddriver \"{driverPath}\"";
-			proc.StartInfo.Arguments = argsAdd;
+			proc.StartInfo.Arguments = $"adddriver \"{driverPath}\"";
 			proc.Start();
 			Thread.Sleep(1000);
 		}
@@ -391,28 +387,28 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 
 			if (json != null)
 			{
-				JArray external_drivers = null;
-				try { external_drivers = (JArray)json["external_drivers"]; }
+				JArray externalDrivers = null;
+				try { externalDrivers = (JArray)json["external_drivers"]; }
 				catch (Exception) { }
 
-				if (external_drivers != null)
+				if (externalDrivers != null)
 				{
-					var ed = external_drivers.Select(d => (string)d).ToList();
+					var driverPaths = externalDrivers.Select(d => (string)d).ToList();
 
-					if (ed.Contains(driverPath))
+					if (driverPaths.Contains(driverPath))
 					{
 						vridgeDriverAdded = true;
 					}
 
-					foreach (var str in ed)
+					foreach (var registeredPath in driverPaths)
 					{
 						foreach (var driverName in driverNamesToRemove)
 						{
 							// Skips our own driver path, so it is never removed after being
 							// registered.
-							if (str.Contains(driverName) && str != driverPath)
+							if (registeredPath.Contains(driverName) && registeredPath != driverPath)
 							{
-								pathsToRemove.Add(str);
+								pathsToRemove.Add(registeredPath);
 							}
 						}
 					}
@@ -635,9 +631,9 @@ namespace NORRARO.Vridge.SharedUtils.Settings.Helpers
 			var gamepadDriverManifest = Path.Combine(vrDrivers, "driver.vrdrivermanifest");
 			if (File.Exists(gamepadDriverManifest))
 			{
-				var obj = JObject.Parse(File.ReadAllText(gamepadDriverManifest));
-				obj["resourceOnly"] = !isEnabled;
-				if (SaveConfigToFile(gamepadDriverManifest, obj.ToString()))
+				var manifest = JObject.Parse(File.ReadAllText(gamepadDriverManifest));
+				manifest["resourceOnly"] = !isEnabled;
+				if (SaveConfigToFile(gamepadDriverManifest, manifest.ToString()))
 				{ return true; }
 			}
 			return false;
