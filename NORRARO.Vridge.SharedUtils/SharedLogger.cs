@@ -34,10 +34,10 @@ namespace NORRARO.Vridge.SharedUtils
       var config = new LoggingConfiguration();
 
       // Step 2. Create targets and add them to the configuration 
-      var consoleTarget = new FileTarget();
+      var fileTarget = new FileTarget();
       // Writes are queued and flushed on a background thread, so the newest lines may be lost if
       // the process is killed.
-      var asyncTarget = new AsyncTargetWrapper(consoleTarget);
+      var asyncTarget = new AsyncTargetWrapper(fileTarget);
       config.AddTarget("file", asyncTarget);
 
       // Step 3. Set target properties 
@@ -45,11 +45,11 @@ namespace NORRARO.Vridge.SharedUtils
       currentLevel = newLevel;
 
       // One log file per process name, under Logs in the application base directory.
-      consoleTarget.FileName = "${basedir}/Logs/${processname}.log";
-      consoleTarget.Layout = "${date:format=HH\\:mm\\:ss.fff} [${level} - ${processname}]: ${message}";
-      consoleTarget.Encoding = Encoding.UTF8;
-      consoleTarget.Header  = "${date} Session started";
-      consoleTarget.Footer = "${date} Session ended";
+      fileTarget.FileName = "${basedir}/Logs/${processname}.log";
+      fileTarget.Layout = "${date:format=HH\\:mm\\:ss.fff} [${level} - ${processname}]: ${message}";
+      fileTarget.Encoding = Encoding.UTF8;
+      fileTarget.Header  = "${date} Session started";
+      fileTarget.Footer = "${date} Session ended";
       
       // Step 4. Define rules
       var loggingRule = new LoggingRule("*", newLevel, asyncTarget);

@@ -42,8 +42,8 @@ namespace NORRARO.Vridge.SharedUtils {
           continue;
         }
 
-        var s = controller.GetState();
-        var currentButtonState = s.Gamepad.Buttons;
+        var state = controller.GetState();
+        var currentButtonState = state.Gamepad.Buttons;
 
         // recenter hotkey
         if (recenterCombo != GamepadButtonFlags.None && previousButtonState == recenterCombo && previousButtonState != currentButtonState) {

@@ -81,8 +81,7 @@ namespace NORRARO.Vridge.SharedUtils.Diagnostic.Insights
             // A null stopwatch sends the event with no startup-time metric.
             if (sw != null)
             {
-                var vridgeStartTimer = sw.ElapsedMilliseconds;
-                evType.Metrics.Add("VR startup time", vridgeStartTimer);
+                evType.Metrics.Add("VR startup time", sw.ElapsedMilliseconds);
             }
 
             Telemetry.TrackEvent(evType);
@@ -181,7 +180,7 @@ namespace NORRARO.Vridge.SharedUtils.Diagnostic.Insights
             Telemetry.Context.Device.OperatingSystem = Environment.OSVersion.ToString();
             Telemetry.Context.Session.Id = session.SessionId;
             Telemetry.Context.User.Id = HardwareInfo.GenerateLocalId();
-            Telemetry.Context.Component.Version = "2.8.0.0";
+            Telemetry.Context.Component.Version = Version.VersionString;
             // RoleInstance is set to the local user id so events group by machine.
             Telemetry.Context.Cloud.RoleInstance = Telemetry.Context.User.Id;
 

@@ -1,14 +1,5 @@
-using System.Drawing;
-using NORRARO.Vridge.SharedUtils.Settings.Enums;
-using NORRARO.Vridge.SharedUtils.Settings.Partials;
-using NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
-using NORRARO.Vridge.SharedUtils.Settings.Partials.Gamewarp;
-using Newtonsoft.Json.Serialization;
-using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
 
 namespace NORRARO.Vridge.SharedUtils.Settings.Partials.Mobile
 {
