@@ -95,7 +95,7 @@ namespace NORRARO.Vridge.SharedUtils.Settings
         /// </summary>
         public static string FindPathReg()
         {
-            string steamvrPath = null;
+            string vrpathregPath = null;
             //first try to find where the steamvr is installed
             string steamvrDirectory = FindSteamvrDirectory();
             if (!string.IsNullOrEmpty(steamvrDirectory))
@@ -106,24 +106,24 @@ namespace NORRARO.Vridge.SharedUtils.Settings
                 string temp = Path.Combine(steamvrDirectory, vrpathregPathX86);
                 if (File.Exists(temp))
                 {
-                    steamvrPath = temp;
+                    vrpathregPath = temp;
                 }
                 else
                 {
                     temp = Path.Combine(steamvrDirectory, vrpathregPathX64);
                     if (File.Exists(temp))
                     {
-                        steamvrPath = temp;
+                        vrpathregPath = temp;
                     }
                 }
             }
 
-            if (steamvrPath == null)
+            if (vrpathregPath == null)
             {
                 return null;
             }
 
-            return Path.GetFullPath(steamvrPath);
+            return Path.GetFullPath(vrpathregPath);
         }
 
         /// <summary>
