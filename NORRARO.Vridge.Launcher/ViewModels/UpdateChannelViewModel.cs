@@ -237,14 +237,4 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 			return info;
 		}
 	}
-
-	public partial class UserStateViewModel : ViewModelBase
-	{
-		public RelayCommand<string> SocialLogin { get; }
-
-		private void ExecuteSocialLogin(string provider)
-		{
-			RPCHost.Instance.RequestSocialLogin(provider);
-		}
-	}
 }
