@@ -168,7 +168,6 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 			{
 			case UpdateChannel.ChannelStable:
 				ChannelDescription = "ChannelStableDescription";
-				ChannelDescription = "ChannelStableDescription";
 				AndroidVersionLink = "http://go.vendor.example/settings-vridge-stable";
 				AndroidVersionLinkLabel = "ChannelStableLinkLabel";
 				InstallInstructions = "ChannelStableInstructions";
@@ -210,15 +209,15 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
 		public UpdateInfoDTO DownloadUpdateInfo()
 		{
-			string text = ChannelName.AsUpdaterString();
-			string text2 = ((ChannelName == UpdateChannel.ChannelCustom) ? ChannelDescription : "0");
-			if (text == "CUSTOM" && (text2 == null || text2.Length < 2))
+			string channel = ChannelName.AsUpdaterString();
+			string customName = (ChannelName == UpdateChannel.ChannelCustom) ? ChannelDescription : "0";
+			if (channel == UpdaterConfigModel.CustomChannelName && (customName == null || customName.Length < 2))
 			{
 				PatchNotes = "";
 				Version = "";
 				return null;
 			}
-			UpdateInfoDTO info = AccountService.API.Public.GetUpdaterInfo(text, text2, "2.0.3.0").Result;
+			UpdateInfoDTO info = AccountService.API.Public.GetUpdaterInfo(channel, customName, "2.0.3.0").Result;
 			Application.Current.Dispatcher.Invoke(delegate
 			{
 				Version = info.VersionString;
