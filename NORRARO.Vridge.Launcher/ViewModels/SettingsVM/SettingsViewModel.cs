@@ -225,7 +225,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         /// <summary>
         /// Working copy of the launcher config, copied back by SaveLauncherSettings.
         /// </summary>
-        private ConfigModel stagedLauncherSetings;
+        private ConfigModel stagedLauncherSettings;
 
         /// <summary>
         /// Its CumulativeStateReleased event carries the gamepad button flags; the constructor
@@ -256,7 +256,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         public List<Resolution> Resolutions { get; private set; }
 
         /// <summary>
-        /// Must run after LoadVridgeSettings because it reads the Center entry of the staged hotkey
+        /// Must run after LoadVridgeSettings because it reads the Recenter entry of the staged hotkey
         /// table.
         /// </summary>
         void LoadHotkeySettings()
@@ -447,7 +447,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         /// Reads the shared current settings, not the staged copy, so it reflects the last saved or
         /// live-pushed codec.
         /// </summary>
-        public bool IsH254Active
+        public bool IsH264Active
         {
             get
             {
@@ -607,11 +607,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.Quality;
+                return stagedLauncherSettings.Quality;
             }
             set
             {
-                stagedLauncherSetings.Quality = value;
+                stagedLauncherSettings.Quality = value;
 
                 stagedVridgeSettings.FPSMode = Quality <= 2 ? VridgeFPSMode.HalfNative : VridgeFPSMode.Native;
                 switch (Quality)
@@ -1059,7 +1059,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
                 stagedVridgeSettings.CopyFrom(VridgeSettings.Current);
 
                 // Update and save launcher settings
-                ConfigStorageService.Instance.CurrentSettings.Quality = stagedLauncherSetings.Quality;
+                ConfigStorageService.Instance.CurrentSettings.Quality = stagedLauncherSettings.Quality;
                 ConfigStorageService.Instance.Save();
             }, 1500).Invoke(null);
         }
@@ -1091,9 +1091,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
 
 
             // Listen to VridgeService connection for keeping sync with IP changes
-            VridgeService.Instance.Connected += UdpateIPFromFreshSettings;
+            VridgeService.Instance.Connected += UpdateIPFromFreshSettings;
             // Connects and disconnects both refresh the device fields in the staged copy.
-            VridgeService.Instance.Disconnected += UdpateIPFromFreshSettings;
+            VridgeService.Instance.Disconnected += UpdateIPFromFreshSettings;
 
             // Update settings on control change
             VridgeSettingsWatcher.SettingsChanged += (sender, changedSettings) =>
@@ -1111,7 +1111,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
 
             // Copies only the device address, name and most recent device, so saving on close does
             // not write back device values from before the connection change.
-            void UdpateIPFromFreshSettings(object s, EventArgs e)
+            void UpdateIPFromFreshSettings(object s, EventArgs e)
             {
                 // Returns early when no staged copy exists yet.
                 if (stagedVridgeSettings == null) { return; }
@@ -1182,11 +1182,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.SelectedLanguage;
+                return stagedLauncherSettings.SelectedLanguage;
             }
             set
             {
-                stagedLauncherSetings.SelectedLanguage = value;
+                stagedLauncherSettings.SelectedLanguage = value;
                 RaisePropertyChanged(() => SelectedLanguage);
             }
         }
@@ -1209,11 +1209,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsAdvancedModeActive;
+                return stagedLauncherSettings.IsAdvancedModeActive;
             }
             set
             {
-                stagedLauncherSetings.IsAdvancedModeActive = value;
+                stagedLauncherSettings.IsAdvancedModeActive = value;
                 RaisePropertyChanged(() => IsAdvancedModeActive);
 
                 // Force advance mode to custom
@@ -1243,11 +1243,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsShowLoginOptionOnConnectionEnabled;
+                return stagedLauncherSettings.IsShowLoginOptionOnConnectionEnabled;
             }
             set
             {
-                stagedLauncherSetings.IsShowLoginOptionOnConnectionEnabled = value;
+                stagedLauncherSettings.IsShowLoginOptionOnConnectionEnabled = value;
                 RaisePropertyChanged(() => IsShowLoginOnConnectionEnabled);
             }
         }
@@ -1260,11 +1260,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsEncoderSettingExpanded;
+                return stagedLauncherSettings.IsEncoderSettingExpanded;
             }
             set
             {
-                stagedLauncherSetings.IsEncoderSettingExpanded = value;
+                stagedLauncherSettings.IsEncoderSettingExpanded = value;
                 RaisePropertyChanged(() => IsEncoderSettingExpanded);
             }
         }
@@ -1273,11 +1273,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsTrackingSettingExpanded;
+                return stagedLauncherSettings.IsTrackingSettingExpanded;
             }
             set
             {
-                stagedLauncherSetings.IsTrackingSettingExpanded = value;
+                stagedLauncherSettings.IsTrackingSettingExpanded = value;
                 RaisePropertyChanged(() => IsTrackingSettingExpanded);
             }
         }
@@ -1286,11 +1286,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsSteamVRSettingExpanded;
+                return stagedLauncherSettings.IsSteamVRSettingExpanded;
             }
             set
             {
-                stagedLauncherSetings.IsSteamVRSettingExpanded = value;
+                stagedLauncherSettings.IsSteamVRSettingExpanded = value;
                 RaisePropertyChanged(() => IsSteamVRSettingExpanded);
             }
         }
@@ -1299,11 +1299,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsVrViewSettingsExpanded;
+                return stagedLauncherSettings.IsVrViewSettingsExpanded;
             }
             set
             {
-                stagedLauncherSetings.IsVrViewSettingsExpanded = value;
+                stagedLauncherSettings.IsVrViewSettingsExpanded = value;
                 RaisePropertyChanged("IsVrViewSettingsExpanded");
             }
         }
@@ -1312,11 +1312,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.IsOtherSettingsExpanded;
+                return stagedLauncherSettings.IsOtherSettingsExpanded;
             }
             set
             {
-                stagedLauncherSetings.IsOtherSettingsExpanded = value;
+                stagedLauncherSettings.IsOtherSettingsExpanded = value;
                 RaisePropertyChanged(() => IsOtherSettingsExpanded);
             }
         }
@@ -1325,13 +1325,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         {
             get
             {
-                return stagedLauncherSetings.StreamingPreset;
+                return stagedLauncherSettings.StreamingPreset;
             }
             set
             {
                 // Storing the preset before touching advanced mode lets IsAdvancedModeActive see
                 // the new preset and not set it a second time.
-                stagedLauncherSetings.StreamingPreset = value;
+                stagedLauncherSettings.StreamingPreset = value;
                 if (value == Preset.PresetOptionCustom)
                 {
                     // Force Advance mode when custom setting applies
@@ -1369,11 +1369,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         /// </summary>
         public void LoadLauncherSettings()
         {
-            stagedLauncherSetings = new ConfigModel();
-            stagedLauncherSetings.CopyFrom(ConfigStorageService.Instance.CurrentSettings);
+            stagedLauncherSettings = new ConfigModel();
+            stagedLauncherSettings.CopyFrom(ConfigStorageService.Instance.CurrentSettings);
 
             //We'll need those later
-            int iQuality = stagedLauncherSetings.Quality;
+            int iQuality = stagedLauncherSettings.Quality;
             var resolution = stagedVridgeSettings.Resolution;
 
             LanguagesList = App.GetSupportedLanguages();
@@ -1383,7 +1383,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
 
 
             Presets = new List<Preset> { Preset.PresetOptionLow, Preset.PresetOptionMedium, Preset.PresetOptionHigh, Preset.PresetOptionVeryHigh, Preset.PresetOptionCustom };
-            LoadPresetAndQuality(stagedLauncherSetings.StreamingPreset);
+            LoadPresetAndQuality(stagedLauncherSettings.StreamingPreset);
 
             //If the default widget was selected then reload the the same resolution and quality values
             if (SelectedPreset != Preset.PresetOptionCustom)
@@ -1404,7 +1404,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.SettingsVM
         /// </summary>
         public void SaveLauncherSettings()
         {
-            ConfigStorageService.Instance.CurrentSettings.CopyFrom(stagedLauncherSetings);
+            ConfigStorageService.Instance.CurrentSettings.CopyFrom(stagedLauncherSettings);
             ConfigStorageService.Instance.Save();
             WPFLocalizeExtension.Engine.LocalizeDictionary.Instance.Culture = SelectedLanguage;
             RaisePropertyChanged(() => IsChineseSelected);
