@@ -223,13 +223,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             }
         }
         /// <summary>
-        /// Two-state view over ContentType that is true only when it is SBS. Setting false always
-        /// writes Mono, so any other content type the setting held is replaced by Mono once the box
-        /// is unchecked.
+        /// Two-state view over ContentType that is true only when it is SideBySide. Setting false
+        /// always writes Normal, so any other content type the setting held is replaced by Normal
+        /// once the box is unchecked.
         /// </summary>
         public bool ExternalSBS
         {
-            get => (VridgeSettings.Current.GamewarpSettings.ContentType == ContentType.SideBySide) ? true : false;
+            get => VridgeSettings.Current.GamewarpSettings.ContentType == ContentType.SideBySide;
             set
             {
                 if (value)
@@ -512,23 +512,23 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 UpdateLiveSettingsWithDebounce();
             }
         }
-        public float LeftMousePadSensivity
+        public float LeftMousePadSensitivity
         {
             get => VridgeSettings.Current.GamewarpSettings.LeftControllerMapping.MousePadSensitivity;
             set
             {
                 VridgeSettings.Current.GamewarpSettings.LeftControllerMapping.MousePadSensitivity = value;
-                base.RaisePropertyChanged(nameof(LeftMousePadSensivity));
+                base.RaisePropertyChanged(nameof(LeftMousePadSensitivity));
                 UpdateLiveSettingsWithDebounce();
             }
         }
-        public float RightMousePadSensivity
+        public float RightMousePadSensitivity
         {
             get => VridgeSettings.Current.GamewarpSettings.RightControllerMapping.MousePadSensitivity;
             set
             {
                 VridgeSettings.Current.GamewarpSettings.RightControllerMapping.MousePadSensitivity = value;
-                base.RaisePropertyChanged(nameof(RightMousePadSensivity));
+                base.RaisePropertyChanged(nameof(RightMousePadSensitivity));
                 UpdateLiveSettingsWithDebounce();
             }
         }
@@ -654,7 +654,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
         /// </summary>
         private void ResetToDefault()
         {
-            if (Launcher.Global.CyvovexMessageBox.Show(Extensions.Localized("ButtonDefaultIntegrationSettingsLabel"), Extensions.Localized("ButtonDefaultIntegrationSettingsQuestion"), CyvovexMessageBox.Buttons.YesNo))
+            if (CyvovexMessageBox.Show(Extensions.Localized("ButtonDefaultIntegrationSettingsLabel"), Extensions.Localized("ButtonDefaultIntegrationSettingsQuestion"), CyvovexMessageBox.Buttons.YesNo))
             {
                 VridgeSettings.Current.GamewarpSettings = GamewarpSettings.Default;
                 RaisePropertyChanged(null); //force all props to update
@@ -662,7 +662,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                 // Runs after the save, so the reset is already stored whether or not there is a
                 // dialog to close.
                 MainWindowViewModel.CloseRootDialogIfExists();
-                Launcher.Global.Toastr.ShowMessage(Extensions.Localized("TextResetToDefaultSuccess"), MessageType.SUCCESS);
+                Toastr.ShowMessage(Extensions.Localized("TextResetToDefaultSuccess"), MessageType.SUCCESS);
             }
         }
 
