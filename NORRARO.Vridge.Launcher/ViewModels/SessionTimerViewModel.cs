@@ -65,10 +65,10 @@ namespace NORRARO.Vridge.Launcher.ViewModels
 
         public void RefreshTimerTime()
         {
-            double lastFifth = MaxTopBarValue / 3;
+            double lastThird = MaxTopBarValue / 3;
             // With that example, a limited account starts at 1800000 - 600000 = 1200000, while an
             // unlimited account fills the bar at 1800000.
-            CurrentTimeValue = AccountService.PremiumData.VridgeUnlimited ? MaxTopBarValue : MaxTopBarValue - lastFifth;
+            CurrentTimeValue = AccountService.PremiumData.VridgeUnlimited ? MaxTopBarValue : MaxTopBarValue - lastThird;
             RaisePropertyChanged(() => MaxTopBarValue);
             RaisePropertyChanged(() => TrialTimeInMinutes);
         }
