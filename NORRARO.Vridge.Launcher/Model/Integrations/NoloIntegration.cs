@@ -27,7 +27,7 @@ namespace NORRARO.Vridge.Launcher.Model.Integrations
 
         public NoloIntegration()
         {
-            ActiveChanged += (d, isActive) =>
+            ActiveChanged += (sender, isActive) =>
             {
                 VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = isActive;
                 VridgeSettings.Save(null);

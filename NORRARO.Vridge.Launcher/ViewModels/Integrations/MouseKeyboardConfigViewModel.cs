@@ -384,7 +384,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
             // A toggle is persisted only when the helper finds a directory. When it returns null,
             // the stored enabled flag is left unchanged and nothing is saved.
-            ActiveChanged += (i, isActive) => {
+            ActiveChanged += (sender, isActive) => {
                 if ( SteamvrHelper.FindSteamvrDirectory() == null ) {
                     return;
                 }
@@ -465,7 +465,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
             if ( !ShouldUpdateLive ) {
                 return;
             }
-            ((Action<object>)(@null => {
+            ((Action<object>)(_ => {
                 SaveSettings();
             })).Debounce(250)(null);
         }

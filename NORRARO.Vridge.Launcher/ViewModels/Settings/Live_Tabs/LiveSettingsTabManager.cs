@@ -197,13 +197,13 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Settings.Live_Tabs
             // Reset before counting so a refresh never adds to the previous total; for example,
             // two integrations that are active with a live config give 2.
             activeIntegrationsNumber = 0;
-            foreach (var i in MainWindowViewModel.Instance.ConnectionStateViewModel.IntegrationsList)
+            foreach (var integration in MainWindowViewModel.Instance.ConnectionStateViewModel.IntegrationsList)
             {
-                if (i.HasLiveConfig && i.IsActive)
+                if (integration.HasLiveConfig && integration.IsActive)
                 {
                     // A new tab wrapper is made for each such integration on every reload, titled
                     // with its configuration's Name.
-                    SettingsTabs.Add(new SettingsTabViewModel(i.ConfigurationViewModel.Name, i.GetLiveSettingsView()));
+                    SettingsTabs.Add(new SettingsTabViewModel(integration.ConfigurationViewModel.Name, integration.GetLiveSettingsView()));
                     activeIntegrationsNumber++;
                 }
             }
