@@ -96,9 +96,9 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
 
             // Taken before any edit, so cancelling straight after opening restores the settings as
             // loaded.
-            settingsSnapshot = settingsSnapshot = VridgeSettings.Current.GamepadControllerSettings.GetCopy();
+            settingsSnapshot = VridgeSettings.Current.GamepadControllerSettings.GetCopy();
 
-            ActiveChanged += (object n, bool isActive) =>
+            ActiveChanged += (object sender, bool isActive) =>
             {
                 // Without a SteamVR directory the handler returns early, so neither the driver nor
                 // the stored IsEnabled flag changes.
@@ -287,12 +287,12 @@ namespace NORRARO.Vridge.Launcher.ViewModels.Integrations
                         // example, with A bound to action X, binding A to Y leaves X at None and Y
                         // at A. The break ends the enumeration right after the settings dictionary
                         // being enumerated is written.
-                        foreach (var n in VridgeSettings.Current.GamepadControllerSettings.ButtonBindings)
+                        foreach (var binding in VridgeSettings.Current.GamepadControllerSettings.ButtonBindings)
                         {
-                            if (n.Value == buttonValue)
+                            if (binding.Value == buttonValue)
                             {
-                                ButtonBindings[n.Key].ButtonBinding = GamepadButtonFlags.None;
-                                VridgeSettings.Current.GamepadControllerSettings.ButtonBindings[n.Key] = GamepadButtonFlags.None;
+                                ButtonBindings[binding.Key].ButtonBinding = GamepadButtonFlags.None;
+                                VridgeSettings.Current.GamepadControllerSettings.ButtonBindings[binding.Key] = GamepadButtonFlags.None;
                                 break;
                             }
                         }
