@@ -279,7 +279,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             // Mouse/keyboard and Xbox controller exclude each other: turning one on turns the
             // other off. If no SteamVR directory is found, an error toast is shown and the option
             // is switched back off, but the other option is still turned off.
-            mouseKeyboardConfig.ActiveChanged += (e, isActive) =>
+            mouseKeyboardConfig.ActiveChanged += (sender, isActive) =>
             {
                 var steamvrDir = SteamvrHelper.FindSteamvrDirectory();
                 if (isActive && steamvrDir == null)
@@ -294,7 +294,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                     xboxControllerConfig.IsActive      = false;
                 }
             };
-            xboxControllerConfig.ActiveChanged += (n, isActive) =>
+            xboxControllerConfig.ActiveChanged += (sender, isActive) =>
             {
                 var steamvrDir = SteamvrHelper.FindSteamvrDirectory();
                 if (isActive && steamvrDir == null)
@@ -310,11 +310,11 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                 }
             };
 
-            // This Nolo integration is built but never added to IntegrationsList, so the start and
-            // stop loops never see it.
             // Moonlight has no card: it is started and stopped with the others and read by the live tabs.
             MoonlightIntegration = new IntegrationViewModel(new MoonlightIntegrationConfigViewModel(), false, null, null, null, null, null);
 
+            // This Nolo integration is built but never added to IntegrationsList, so the start and
+            // stop loops never see it.
             new IntegrationViewModel(new NoloIntegrationConfigViewModel(), true, "/Content/Images/IntegrationThumbnails/nolo.png", new NoloWirelessSettingsView(), new NoloWirelessLiveSettings(), null, "IntegrationUseButton");
         }
 
@@ -509,7 +509,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
         /// </summary>
         private async Task WaitForProcess(string name, int waitTimeSeconds = 30)
         {
-            Task task = Task.Run(async () =>
+            await Task.Run(async () =>
             {
                 var stopwatch = new Stopwatch();
                 var waitTime = new TimeSpan(0, 0, waitTimeSeconds); // max wait time for process to start
@@ -528,7 +528,6 @@ namespace NORRARO.Vridge.Launcher.ViewModels
                     IsBusy = false;
                 }
             });
-            await task;
         }
 
         /// <summary>
