@@ -91,7 +91,7 @@ namespace NORRARO.Vridge.Launcher
 		    if (e.Key == Key.Return)
 		    {
 			    try {
-				    var parsedIp = IPAddress.Parse(((TextBox) sender).Text);
+				    IPAddress.Parse(((TextBox) sender).Text);
 			    }
 			    catch (Exception exception) {
 				    Logger.Error("Invalid ip address: \n" + exception);

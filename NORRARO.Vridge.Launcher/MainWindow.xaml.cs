@@ -25,18 +25,18 @@ namespace NORRARO.Vridge.Launcher
         private void BindDebugKeys() {
             KeyUp += (sender, args) => {
                            if (args.Key == System.Windows.Input.Key.Scroll) {
-                               var conn_vm = (DataContext as MainWindowViewModel).ConnectionStateViewModel;
-                               conn_vm.RaisePropertyChanged(() => conn_vm.ConnectionState);
-                               conn_vm.RaisePropertyChanged(() => conn_vm.ConnectionStateIndex);
-                               conn_vm.RaisePropertyChanged(() => conn_vm.IsTopBarVisible);
+                               var connectionStateViewModel = (DataContext as MainWindowViewModel).ConnectionStateViewModel;
+                               connectionStateViewModel.RaisePropertyChanged(() => connectionStateViewModel.ConnectionState);
+                               connectionStateViewModel.RaisePropertyChanged(() => connectionStateViewModel.ConnectionStateIndex);
+                               connectionStateViewModel.RaisePropertyChanged(() => connectionStateViewModel.IsTopBarVisible);
                            }
                        };
         }
 
         private void innerDialog_DialogOpened(object sender, DialogOpenedEventArgs eventArgs)
         {
-              var stateVm = new PlayStateView(){DataContext = DataContext};
-              innerDialog.DialogContent = stateVm;
+              var playStateView = new PlayStateView(){DataContext = DataContext};
+              innerDialog.DialogContent = playStateView;
         }
     }
 }

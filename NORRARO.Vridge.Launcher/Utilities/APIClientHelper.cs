@@ -1,6 +1,6 @@
 /*
  * Keeps one APIClientHelper, built on the first read of Instance and returned on every later read,
- * with the launcher's one web API client (012).
+ * with the launcher's one web API client.
  */
 namespace NORRARO.Vridge.Launcher.Utilities
 {

@@ -145,7 +145,7 @@ namespace NORRARO.Vridge.Launcher.ViewModels
             // reports failure.
             if (string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password))
             {
-                Toastr.ShowMessage(LocalizeDictionary.Instance.GetLocalizedObject("ErrorLoginEmptyFields", (DependencyObject)null, LocalizeDictionary.Instance.Culture).ToString(), MessageType.ERROR);
+                Toastr.ShowMessage(LocalizeDictionary.Instance.GetLocalizedObject("ErrorLoginEmptyFields", null, LocalizeDictionary.Instance.Culture).ToString(), MessageType.ERROR);
                 IsBusy = false;
                 return false;
             }
