@@ -347,7 +347,7 @@ namespace NORRARO.Vridge.Transmission.IO
         {
             DisposeOldCaptureSource();
             SwitchAudioStreaming(false);
-            VRCommServer.DisconnetCurrentClient();
+            VRCommServer.DisconnectCurrentClient();
         }
 
         public void NotifyReprojectionState()

@@ -217,11 +217,11 @@ namespace NORRARO.Vridge.Transmission.IO
                             AccessControlType.Allow));
                     if (Environment.OSVersion.Platform != PlatformID.Win32NT) ps = null; // Mono: no pipe ACLs (PlatformNotSupportedException)
 
-                    var newInIn = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1In", PipeDirection.In, 100,
+                    var newStreamIn = new NamedPipeServerStream(SharedStrings.PipeNameIn, PipeDirection.In, 100,
                         PipeTransmissionMode.Byte,
                         PipeOptions.WriteThrough, 0, 0, ps);
 
-                    newInIn.WaitForConnection();
+                    newStreamIn.WaitForConnection();
                     Logger.Info("New pipe client connecting.");
 
                     inCancellationTokenSource.Cancel();
@@ -229,8 +229,8 @@ namespace NORRARO.Vridge.Transmission.IO
                     outCancellationTokenSource.Cancel();
                     outCancellationTokenSource = new CancellationTokenSource();
 
-                    streamIn = newInIn;
-                    streamOut = new NamedPipeServerStream("CyvoVexVridgeTransmissionPipeV1Out", PipeDirection.Out, 100,
+                    streamIn = newStreamIn;
+                    streamOut = new NamedPipeServerStream(SharedStrings.PipeNameOut, PipeDirection.Out, 100,
                         PipeTransmissionMode.Byte,
                         PipeOptions.WriteThrough, 0, 0, ps);
                     streamOut.WaitForConnection();
@@ -278,7 +278,7 @@ namespace NORRARO.Vridge.Transmission.IO
             }
         }
 
-        public void DisconnetCurrentClient()
+        public void DisconnectCurrentClient()
         {
             if (readingThread != null && readingThread.IsAlive)
             {
