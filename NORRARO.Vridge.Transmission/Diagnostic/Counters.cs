@@ -125,12 +125,12 @@ namespace NORRARO.Vridge.Transmission.Diagnostic
 				// A mode counts as dominant when it has more than 70% of captured frames. Example:
 				// 800 VR and 200 Gamewarp gives a threshold of 700, so "VR". With no frames at all
 				// the threshold is 0, neither test passes, and the mode stays "Mix".
-				var threashold = (GamewarpFramesCaptured.TotalHits + VrFramesCaptured.TotalHits) * 0.7;
-				if (VrFramesCaptured.TotalHits > threashold)
+				var threshold = (GamewarpFramesCaptured.TotalHits + VrFramesCaptured.TotalHits) * 0.7;
+				if (VrFramesCaptured.TotalHits > threshold)
 				{
 					detectedMode = "VR";
 				}
-				else if (GamewarpFramesCaptured.TotalHits > threashold)
+				else if (GamewarpFramesCaptured.TotalHits > threshold)
 				{
 					detectedMode = "Gamewarp";
 					// Gamewarp settings are added only when Gamewarp dominated, so other sessions

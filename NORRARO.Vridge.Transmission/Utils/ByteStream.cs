@@ -61,11 +61,11 @@ namespace NORRARO.Vridge.Transmission.Utils
 
             mutex.WaitOne();
 
-            int recived = Math.Min(count, dataAmount);
-            Array.Copy(this.buffer, 0, buffer, offset, recived);
-            ShiftLeft(recived);
+            int received = Math.Min(count, dataAmount);
+            Array.Copy(this.buffer, 0, buffer, offset, received);
+            ShiftLeft(received);
             mutex.ReleaseMutex();
-            return recived;
+            return received;
         }
 
         public override void Write(byte[] buffer, int offset, int count)

@@ -51,8 +51,8 @@ namespace NORRARO.Vridge.Transmission.Utils.Benchmarking
             // An end with no pending start is ignored.
             if (textureStartMarks.ContainsKey(textureIndex))
             {
-                long starMsTimestamp = textureStartMarks[textureIndex];
-                long delta = endMsTimestamp - starMsTimestamp;
+                long startMsTimestamp = textureStartMarks[textureIndex];
+                long delta = endMsTimestamp - startMsTimestamp;
                 textureStartMarks.Remove(textureIndex);
 
                 totalTimeMs += delta;

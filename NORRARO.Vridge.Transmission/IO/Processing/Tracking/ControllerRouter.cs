@@ -40,7 +40,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
         /// Head-locked controllers keyed by id. wasIn3DoF records that the sample had no position,
         /// so re-sends keep it rotation-only and do not apply the head rotation to its orientation.
         /// </summary>
-        private readonly Dictionary<int, (VRController controlerData, bool wasIn3DoF)> stickyControllers =
+        private readonly Dictionary<int, (VRController controllerData, bool wasIn3DoF)> stickyControllers =
             new Dictionary<int, (VRController, bool)>();
 
         private readonly ControllerWatchdog watchdog;
@@ -190,12 +190,12 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                     // The stored matrix is column-major, so inverting the flattened array as
                     // SharpDX's row-major layout yields the rotation. Elements 3, 7 and 11 hold
                     // the translation.
-                    Matrix inverted = new Matrix(entry.controlerData.OrientationMatrix);
+                    Matrix inverted = new Matrix(entry.controllerData.OrientationMatrix);
                     inverted.Invert();
 
                     var orientation = Quaternion.RotationMatrix(inverted); // reverse rotation of the controller
-                    var translation = new Vector3(entry.controlerData.OrientationMatrix[3],
-                        entry.controlerData.OrientationMatrix[7], entry.controlerData.OrientationMatrix[11]); // reverse the translation of the controller
+                    var translation = new Vector3(entry.controllerData.OrientationMatrix[3],
+                        entry.controllerData.OrientationMatrix[7], entry.controllerData.OrientationMatrix[11]); // reverse the translation of the controller
 
                     IPosePair pose = new PosePair(orientation, translation);
                     pose.Position = Math3D.QuatMulVector(headPose.Orientation.Value, pose.Position.Value) +
@@ -216,11 +216,11 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                     // Calling this method while holding the stickyControllers lock is allowed
                     // because the Monitor lock is re-entrant on the same thread. Because the
                     // status passed is 0, the deactivation branches are never taken on this path.
-                    UpdateControllerData(entry.controlerData.ControllerId, 0, orientationArray,
-                        entry.wasIn3DoF ? null : positionArray, entry.controlerData.ButtonState, null, null,
+                    UpdateControllerData(entry.controllerData.ControllerId, 0, orientationArray,
+                        entry.wasIn3DoF ? null : positionArray, entry.controllerData.ButtonState, null, null,
                         HeadRelation.LockedInRoomSpace,
-                        entry.controlerData.Role == 1 ? HandType.Left : HandType.Right,
-                        stopwatch.Elapsed.TotalSeconds, entry.controlerData.PoseTimeOffset, true);
+                        entry.controllerData.Role == 1 ? HandType.Left : HandType.Right,
+                        stopwatch.Elapsed.TotalSeconds, entry.controllerData.PoseTimeOffset, true);
                 }
 
             lastStickyReferenceHeadPose = headPose;
