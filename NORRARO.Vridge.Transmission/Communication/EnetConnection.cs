@@ -204,10 +204,10 @@ namespace NORRARO.Vridge.Transmission.Communication
                     Event ev;
                     // Service is called under the lock with a 1 ms timeout so Send waits at most
                     // about that long.
-                    bool noLock = server.Service(1, out ev) > 0;
+                    bool hasEvent = server.Service(1, out ev) > 0;
                     hostLock.Exit();
                     
-                    if (noLock)
+                    if (hasEvent)
                     {
                         ProcessEvent(ev);
 
@@ -314,11 +314,11 @@ namespace NORRARO.Vridge.Transmission.Communication
             Logger.Handshake("Awaiting response.");
             // Blocks up to 3 seconds for the client introduction; any other first event fails the
             // handshake.
-            bool r = server.Service(3000, out Event ev) > 0;
+            bool received = server.Service(3000, out Event ev) > 0;
 
-            if (!r || ev.Type != EventType.Receive || ev.ChannelID != 10)
+            if (!received || ev.Type != EventType.Receive || ev.ChannelID != 10)
             {
-                HandleHandshakeError($"Handshake failed, service result: {r}, event type: {ev.Type} channel: {ev.ChannelID}");
+                HandleHandshakeError($"Handshake failed, service result: {received}, event type: {ev.Type} channel: {ev.ChannelID}");
                 return;
             }
 

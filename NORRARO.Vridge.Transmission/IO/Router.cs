@@ -232,7 +232,7 @@ namespace NORRARO.Vridge.Transmission.IO
             instance.enetServer.ToggleCameraPreview();
         }
 
-        public void UseVRSource(Packets.old_Payloads.FrameInfo vrSource)
+        public void UseVRSource(Packets.old_Payloads.FrameInfo frameInfo)
         {
             lock (captureSourceLock)
             {
@@ -240,15 +240,15 @@ namespace NORRARO.Vridge.Transmission.IO
                 if (GPUContext.Instance.InitializeWithRecommendedAdapter())
                     UseEncoder(true);
 
-                LoadNewSource(new VRSource(vrSource));
+                LoadNewSource(new VRSource(frameInfo));
 
                 
                 SwitchAudioStreaming(VridgeSettings.Current.IsAudioStreamingEnabled);
 
-                streamedProcess = Process.GetProcessById(vrSource.ProcessId);
+                streamedProcess = Process.GetProcessById(frameInfo.ProcessId);
 
                 SharedLogger.Debug(
-                    $"Starting vr source with params {vrSource.MutexName} - {vrSource.TexHandle1} / {vrSource.TexHandle2} from process {streamedProcess?.ProcessName}.");
+                    $"Starting vr source with params {frameInfo.MutexName} - {frameInfo.TexHandle1} / {frameInfo.TexHandle2} from process {streamedProcess?.ProcessName}.");
             }
         }
 

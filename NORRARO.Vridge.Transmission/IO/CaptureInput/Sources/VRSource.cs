@@ -36,7 +36,7 @@ internal class VRSource : CaptureSource
     private int lastMutexError;
     private readonly Stopwatch timeouter = new Stopwatch();
 
-    public VRSource(FrameInfo vrSource)
+    public VRSource(FrameInfo frameInfo)
     {
         var device = GPUContext.Instance.Device;
 
@@ -44,8 +44,8 @@ internal class VRSource : CaptureSource
         {
             // Both handles must open; on failure the process exits, so the fields below are never
             // used unset.
-            tex0 = device.OpenSharedResource<Texture2D>(new IntPtr(vrSource.TexHandle1));
-            tex1 = device.OpenSharedResource<Texture2D>(new IntPtr(vrSource.TexHandle2));
+            tex0 = device.OpenSharedResource<Texture2D>(new IntPtr(frameInfo.TexHandle1));
+            tex1 = device.OpenSharedResource<Texture2D>(new IntPtr(frameInfo.TexHandle2));
         }
         catch (SharpDXException e)
         {
@@ -64,7 +64,7 @@ internal class VRSource : CaptureSource
             Environment.Exit(-56549);
         }
 
-        mmfReader = new MMFReader(vrSource.MutexName);
+        mmfReader = new MMFReader(frameInfo.MutexName);
         srvSource0 = new WarpableShaderResourceView(device, tex0);
         srvSource1 = new WarpableShaderResourceView(device, tex1);
 

@@ -159,14 +159,14 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders
                     // type being built when a switch was requested with another type.
                     compatibilityHandler.LogCrash(settings.PrefEncoder, ex);
 
-                    var fixXD = compatibilityHandler.FixEncoderSettings(settings);
+                    var hasWorkingEncoder = compatibilityHandler.FixEncoderSettings(settings);
                     // The next attempt uses whatever FixEncoderSettings picked, or the same type
                     // again if it was not yet banned.
                     type = settings.PrefEncoder;
 
                     // Gives up when no working encoder remains or after more than 10 retries;
                     // throw rethrows the original load failure.
-                    if (!fixXD || retryCount > MAX_CRASH_RETRIES)
+                    if (!hasWorkingEncoder || retryCount > MAX_CRASH_RETRIES)
                         throw;
 
                     continue;

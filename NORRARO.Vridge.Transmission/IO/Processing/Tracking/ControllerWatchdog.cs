@@ -66,7 +66,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                 controllerStates[controllerId] = new State(controllerId, status, inputState, headRelation, handType);
         }
 
-        private void Tick(object @null)
+        private void Tick(object timerState)
         {
             // The values are copied with ToList so that entries can be removed inside the loop. The
             // lock keeps KeepAlive on the tracking thread from refreshing an entry while it is

@@ -115,14 +115,14 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
         {
             var position = Position.GetValueOrDefault(Vector3.Zero);
             var orientation = Orientation.GetValueOrDefault(Quaternion.Identity);
-            var recenterOffsetRad = Router.Instance.Tracking.ApiYawOffset;
+            var orientationOffsetYaw = Router.Instance.Tracking.ApiYawOffset;
 
             if (isOrientationInHeadSpace)
             {
-                recenterOffsetRad += Router.Instance.Tracking.RecenterYawOffset;
+                orientationOffsetYaw += Router.Instance.Tracking.RecenterYawOffset;
             }
             
-            var newOrientation = Quaternion.RotationYawPitchRoll(recenterOffsetRad, 0f, 0f) * orientation;
+            var newOrientation = Quaternion.RotationYawPitchRoll(orientationOffsetYaw, 0f, 0f) * orientation;
             var positionOffsetYaw = isPositionAlignedToHeadSpace
                                          ? Router.Instance.Tracking.ApiYawOffset + Router.Instance.Tracking.RecenterYawOffset
                                          : Router.Instance.Tracking.ApiYawOffset;

@@ -30,7 +30,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
         /// Hardware transform that receives NV12 samples and raises need-input and have-output
         /// events. Its lifetime ends in Dispose through IMFShutdown.
         /// </summary>
-        protected IMFTransform bf;
+        protected IMFTransform mft;
 
         protected ICodecAPI Codec;
 
@@ -67,7 +67,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
         /// </summary>
         protected MFEncoder(VridgeSettings settings, IMFTransform mft) : base(settings)
         {
-            this.bf = mft;
+            this.mft = mft;
             this.transformer = new PixelFormatTransformer(settings);
             this.settings = settings;
         }
@@ -92,7 +92,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
         {
             // The cast does a COM QueryInterface and throws if the interface is missing, so the
             // null check after it is a second guard.
-            this.Codec = (ICodecAPI) this.bf;
+            this.Codec = (ICodecAPI) this.mft;
             if (this.Codec == null)
                 throw new NotSupportedException("Codec API not found on MFT.");
 
@@ -124,7 +124,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             this.transformer.Dispose();
             base.Dispose();
 
-            (this.bf as IMFShutdown)?.Shutdown();
+            (this.mft as IMFShutdown)?.Shutdown();
             Helpers.ThrowOnHResultError(() => MFExtern.MFShutdown());
 
             // Release a frame that was queued but never handed to the transform.
@@ -170,10 +170,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
         {
             if (sampleDirectOverride != null)
             {
-                var res1= this.bf.ProcessInput(0, sampleDirectOverride, 0);
+                var result= this.mft.ProcessInput(0, sampleDirectOverride, 0);
                 sampleDirectOverride?.Delete();
-                if(res1 != 0)
-                    Logger.Info($"{res1} {MFError.GetErrorText(res1)}");
+                if(result != 0)
+                    Logger.Info($"{result} {MFError.GetErrorText(result)}");
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
 
                     // The sample is deleted only after the transform accepted it. On failure it
                     // stays queued until a newer frame replaces it.
-                    Helpers.ThrowOnHResultError(() => this.bf.ProcessInput(0, this.CurrentlyEnqueuedSample, 0));
+                    Helpers.ThrowOnHResultError(() => this.mft.ProcessInput(0, this.CurrentlyEnqueuedSample, 0));
                     
                     consecutiveFailures=0;
                     this.CurrentlyEnqueuedSample.Delete();
@@ -242,7 +242,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             IMFMediaBuffer outBuffer;
             var outputDataBuffer = new MFTOutputDataBuffer[1];
 
-            var res = this.bf.ProcessOutput(0, 1, outputDataBuffer, out var status);
+            var res = this.mft.ProcessOutput(0, 1, outputDataBuffer, out var status);
 
             if (res != 0)
             {
@@ -251,8 +251,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
                 // returns without output; the next have-output event retries.
                 if (res == unchecked((int)0xC00D6D61))
                 {
-                    bf.GetOutputAvailableType(0, 0, out IMFMediaType type);
-                    bf.SetOutputType(0, type, 0);
+                    mft.GetOutputAvailableType(0, 0, out IMFMediaType type);
+                    mft.SetOutputType(0, type, 0);
                     Logger.Info("Reconfiguring encoder to new output type.");
                 }
                 return;
@@ -333,8 +333,8 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             // The handler is attached before the listener starts, so the need-input events that
             // follow the start of stream find it.
             this.EventRaised += MFEncoder_EventRaised;
-            this.bf.ProcessMessage(MFTMessageType.NotifyStartOfStream, IntPtr.Zero);
-            this.StartListeningToEvents(this.bf);
+            this.mft.ProcessMessage(MFTMessageType.NotifyStartOfStream, IntPtr.Zero);
+            this.StartListeningToEvents(this.mft);
             this.IsStreaming = true;
         }
 
@@ -345,7 +345,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             this.EventRaised -= MFEncoder_EventRaised;
             this.StopListeningToEvents();
 
-            this.bf.ProcessMessage(MFTMessageType.NotifyEndOfStream, IntPtr.Zero);
+            this.mft.ProcessMessage(MFTMessageType.NotifyEndOfStream, IntPtr.Zero);
             this.IsStreaming = false;
         }
         #endregion
