@@ -57,10 +57,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
 
             UpdateBodyRotation(headPoseMatrix, controllerPose.Orientation.Value, isSticky);
 
-            var la = RemapController(controllerPose.Orientation.Value, hand);
+            var armPose = RemapController(controllerPose.Orientation.Value, hand);
 
-            controllerPose.Orientation = Quaternion.RotationMatrix(la);
-            controllerPose.Position = la.TranslationVector;
+            controllerPose.Orientation = Quaternion.RotationMatrix(armPose);
+            controllerPose.Position = armPose.TranslationVector;
         }
 
         void UpdateBodyRotation(Matrix headPoseMatrix, Quaternion controllerOrientation, bool isSticky)
@@ -73,13 +73,13 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             headForward.Y = 0;
             headForward.Normalize();
 
-            var lf = BodyRotationFilter2(controllerOrientation, headPoseMatrix.TranslationVector, isSticky);
+            var followFactor = BodyRotationFilter2(controllerOrientation, headPoseMatrix.TranslationVector, isSticky);
             prevLeadingControllerRotation = controllerOrientation;
 
             var newRotation = Math3D.FromDirectionalVectors(Vector3.ForwardRH, headForward);
             // Sticky updates snap the body to the head yaw. Otherwise the body slerps toward it by
             // the filter factor, which is divided by 5 when SmoothFollow is on.
-            bodyRotation = isSticky ? newRotation : Quaternion.Slerp(bodyRotation, newRotation, lf/(VridgeSettings.Current.DofRemapperSettings.SmoothFollow ? 5 : 1));
+            bodyRotation = isSticky ? newRotation : Quaternion.Slerp(bodyRotation, newRotation, followFactor/(VridgeSettings.Current.DofRemapperSettings.SmoothFollow ? 5 : 1));
         }
 
         void UpdateBodyRotation_Simple(Matrix headPoseMatrix, Matrix controllerPoseMatrix)
@@ -100,7 +100,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
         Matrix RemapController(Quaternion controllerLocalRotation, HandType hand)
         {
             // Here come defining Body Orientation, rotation transm
-            Vector3 trek = new Vector3(hand == HandType.Left ? -1 : 1, 1, 1);
+            Vector3 handScalar = new Vector3(hand == HandType.Left ? -1 : 1, 1, 1);
 
             controllerLocalRotation.Normalize();
 
@@ -108,7 +108,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             controllerBodyRelRot.Normalize();
 
             // The main offset (head to right eblow)
-            Vector3 elbowHMD = trek * new Vector3(VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[0], VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[1], VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[2]);
+            Vector3 elbowHMD = handScalar * new Vector3(VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[0], VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[1], VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[2]);
 
             //Customized Elbow Behavior
             //  Input: Elbow's Z axis placement Delta in meter, Vertical placement Delta in meter
@@ -116,29 +116,29 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             // Make elbow go more up:  ElbowRaiseYaxis = -0.1f    
             // Make elbow placemented farther from the shoulder:  ElbowRaiseZaxis = -0.1f
             
-            float ELBOW_Y_OFFSET = Math.Max(0, -VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[1] - 0.15f);  //up/down distance from head - min Distance 0.15
-            Vector3 eloffset = new Vector3(-0.1f, ELBOW_Y_OFFSET, -0.08f);  //their inital value 
+            float elbowYOffset = Math.Max(0, -VridgeSettings.Current.DofRemapperSettings.HeadToRightElbow[1] - 0.15f);  //up/down distance from head - min Distance 0.15
+            Vector3 elbowOffset = new Vector3(-0.1f, elbowYOffset, -0.08f);  //their inital value 
   
-            eloffset = trek * eloffset + new Vector3( 0f, ElbowRaiseYaxis, ElbowRaiseZaxis);     // offset elbow for custom movement
+            elbowOffset = handScalar * elbowOffset + new Vector3( 0f, ElbowRaiseYaxis, ElbowRaiseZaxis);     // offset elbow for custom movement
            
             // Calculate the pitch rotation of the wrist (0 ~ 60 deg)
-            var ForwardDir = Math3D.QuatMulVector(controllerBodyRelRot, Vector3.ForwardRH);        
+            var relForward = Math3D.QuatMulVector(controllerBodyRelRot, Vector3.ForwardRH);        
             // Maps controller pitch to 0..1 over 0 to 60 degrees. Level (90 degrees from up) gives
             // 0 and 60 degrees raised gives 1, so the elbow offset grows as the controller points
             // up.
-            float angleFR = (90 - Math3D.VecAngle(ForwardDir, Vector3.Up) - ELBOW_PITCH_ANGLE_MIN) / (ELBOW_PITCH_ANGLE_MAX);
+            float elbowPitchAngle = (90 - Math3D.VecAngle(relForward, Vector3.Up) - ELBOW_PITCH_ANGLE_MIN) / (ELBOW_PITCH_ANGLE_MAX);
 
-            angleFR = Math3D.Clamp(angleFR, 0, 1);
+            elbowPitchAngle = Math3D.Clamp(elbowPitchAngle, 0, 1);
 
             // Add the wrist pitch offsets
-            elbowHMD = elbowHMD + eloffset * angleFR;
+            elbowHMD = elbowHMD + elbowOffset * elbowPitchAngle;
 
             // Transfrom the body rotation from body-centric to world-centric
             elbowHMD = controllerAnchor + Math3D.QuatMulVector(bodyRotation, elbowHMD);
 
 
             //wristRot, Z-dragged by viveTms
-                var zForward = Math3D.FromDirectionalVectors(Vector3.ForwardRH, ForwardDir);
+                var zForward = Math3D.FromDirectionalVectors(Vector3.ForwardRH, relForward);
                 var zRollAngle = Math3D.QuatAngle(zForward, Quaternion.Identity) / 180.0f;
                 // Blends the forearm's share of the controller's direction from 0.45 to 0.65 as
                 // its angle from straight ahead goes from 0 to 180 degrees. For example, 90
@@ -150,7 +150,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                 wristRotFactor.Invert();
 
                 //the offset calculation 
-                Vector3 offsetElbowWrist = ELBOWTOWRIST_OFFSET * trek;
+                Vector3 offsetElbowWrist = ELBOWTOWRIST_OFFSET * handScalar;
                 var rotWristWorld = bodyRotation * wristRotFactor * zForward; //wristRot to world
 
                 offsetElbowWrist = elbowHMD + Math3D.QuatMulVector(rotWristWorld, offsetElbowWrist);
@@ -168,7 +168,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
         /// </summary>
         float BodyRotationFilter2(Quaternion curControllerRotation, Vector3 headPosition, bool isSticky)
         {
-            float LPF_Beta2 = 0;
+            float followFactor = 0;
             try
             {
 
@@ -186,11 +186,11 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                 // forward.
                 curControllerBodyAngle = curControllerBodyAngle > 0 ? curControllerBodyAngle : -curControllerBodyAngle;
                                 
-                LPF_Beta2 = Math3D.Clamp((curControllerBodyAngle - BodyAngleBound) / BodyAngleLimitation, 0, 1);
+                followFactor = Math3D.Clamp((curControllerBodyAngle - BodyAngleBound) / BodyAngleLimitation, 0, 1);
 
                 // Counts consecutive frames of slow controller motion. Fast motion resets the
                 // count.
-                framesOfFreeze = LPF_Beta2 < 1 ? framesOfFreeze + 1 : 0;
+                framesOfFreeze = followFactor < 1 ? framesOfFreeze + 1 : 0;
                 // Within about one second at 75 frames, the anchor keeps following the head. After
                 // that, body rotation stops following.
                 bool freezing = framesOfFreeze < mFPS;
@@ -201,10 +201,10 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                 else if (freezing)
                     controllerAnchor = VridgeSettings.Current.DofRemapperSettings.SmoothFollow ? Vector3.Lerp(controllerAnchor, headPosition, 0.02f) : headPosition;
                 else
-                    LPF_Beta2 = 0;
+                    followFactor = 0;
 
                 if (framesOfFreeze > mFPS)
-                    LPF_Beta2 = 0;
+                    followFactor = 0;
             }
             catch (System.NullReferenceException)
             {
@@ -213,7 +213,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             {
             }
             
-            return LPF_Beta2;
+            return followFactor;
         }
 
         public void Remap3To6Dof_GazeModel(float[] controllerPoseArray, HandType hand)
