@@ -336,7 +336,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             }
 
             SharedLogger.Debug("Configuring rate control.");
-            Helpers.ThrowOnHResultError(() => attributes.SetUINT32(MFExternExtended.IID_AVEncCommonRateControlMode, 0)); // cbr
+            Helpers.ThrowOnHResultError(() => attributes.SetUINT32(MFExternExtended.CODECAPI_AVEncCommonRateControlMode, 0)); // cbr
             SharedLogger.Info("MFT is loaded.");
         }
 

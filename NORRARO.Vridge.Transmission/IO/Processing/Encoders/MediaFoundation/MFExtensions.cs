@@ -15,7 +15,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Encoders.MediaFoundation
             Helpers.ThrowOnHResultError(() =>
             {
                 object value = (int)gopSize;
-                return codec.SetValue(MFExternExtended.IID_AVEncMPVGOPSize, ref value);
+                return codec.SetValue(MFExternExtended.CODECAPI_AVEncMPVGOPSize, ref value);
             });
         }
 
