@@ -44,7 +44,7 @@ namespace NORRARO.Vridge.Transmission.Packets
                 Data = frame,
                 Width = (ushort)width,
                 Height = (ushort)height,
-                FrameFlags = (byte)(0 | (mustBeDelivered ? 2 : 0)),
+                FrameFlags = (byte)(mustBeDelivered ? Encoding.Encoders.FrameFlags.MustBeDelivered : Encoding.Encoders.FrameFlags.None),
                 IsKeyframe = null,
                 Codec = codec
                 };

@@ -180,7 +180,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             // A 5-byte payload: the status byte, then the int 254 in platform byte order.
             var packetContents = new byte[5];
             packetContents[0] = newStatus;
-            Array.Copy(BitConverter.GetBytes(254),
+            Array.Copy(BitConverter.GetBytes((int) HeadTrackingRequest.Task.ChangeState),
                                       0, packetContents, 1, 4);
             Router.Instance.VRCommServer.Send(new Shared.Config.Vridge.Network.Packet(Shared.Config.Vridge.Network.PacketType.HeadOrientation, packetContents));
         }

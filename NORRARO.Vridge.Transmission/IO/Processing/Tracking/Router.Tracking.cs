@@ -183,7 +183,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             Buffer.BlockCopy(pose, 0, poseBuf, 0, 64);
             // Format 6 is read here as a 64-byte matrix; the pose needs 16 floats. Both yaw
             // offsets are undone and the result overwrites the input array in place.
-            var position = new PosePair(6, poseBuf);
+            var position = new PosePair((int) HeadTrackingRequest.Task.Full12DofMultipleMatrices, poseBuf);
             position.Orientation = Quaternion.RotationYawPitchRoll(-RecenterYawOffset - ApiYawOffset, 0f, 0f) * position.Orientation;
             position.Position = Math3D.QuatMulVector(Quaternion.RotationYawPitchRoll(0 - Router.Instance.Tracking.ApiYawOffset - Router.Instance.Tracking.RecenterYawOffset, 0f, 0f), position.Position.GetValueOrDefault(Vector3.Zero));
             Array.Copy(position.ToColumnMajorFlattenArray(), pose, 16);

@@ -3,6 +3,7 @@ using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Threading;
 using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Vridge.API.Client.Messages.v3.HeadTracking.Requests;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
 using NORRARO.Vridge.SharedUtils;
 using NORRARO.Vridge.SharedUtils.Settings;
@@ -70,7 +71,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking.Freetrack
                         var positionalPose = ftClient.GetByte(data, FreeTrackMode == FreeTrackMode.FreeTrackFull);
                         // Format 0x03 sends orientation plus position; 0x05 sends position only,
                         // matching GetByte's buffer.
-                        var freetrackDof = FreeTrackMode == FreeTrackMode.FreeTrackFull ? 0x03 : 0x05;
+                        var freetrackDof = FreeTrackMode == FreeTrackMode.FreeTrackFull ? (int) HeadTrackingRequest.Task.Positional7DoFEuler : (int) HeadTrackingRequest.Task.PositionalPose16;
 
                         if (positionalPose != null)
                             Router.Instance.Tracking?.Head?.SubmitHeadTrackingData(freetrackDof, positionalPose, TrackingSampleSource.FreeTrack);
