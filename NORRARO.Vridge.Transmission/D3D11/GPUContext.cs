@@ -107,9 +107,8 @@ namespace NORRARO.Vridge.Transmission.D3D11
 			// A saved index beyond the adapters now present falls back to the choice by vendor.
 			if (VridgeSettings.Current.GPUSelectionMode == GPUSelectionMode.Manual && VridgeSettings.Current.GPUIndex < adapters.Count)
 			{
-				var first = VridgeSettings.Current.GPUIndex;
-				var selected = adapters[first];
-				return (first, selected);
+				var savedIndex = VridgeSettings.Current.GPUIndex;
+				return (savedIndex, adapters[savedIndex]);
 			}
 
 			foreach (var dedicatedGpu in adapters)
@@ -119,8 +118,7 @@ namespace NORRARO.Vridge.Transmission.D3D11
 				return (adapters.IndexOf(dedicatedGpu), dedicatedGpu);
 			}
 
-			var takeFirst = adapters[0];
-			return (0, takeFirst);
+			return (0, adapters[0]);
 		}
 
         public bool InitializeWithNextAdapter()

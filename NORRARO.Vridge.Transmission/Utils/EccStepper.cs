@@ -64,8 +64,7 @@ namespace NORRARO.Vridge.Transmission.Utils
             }
             else
             {
-                var t = 1;
-                currentEccPercent += t * 1f;
+                currentEccPercent += 1f;
                 packetsLost++;
             }
 

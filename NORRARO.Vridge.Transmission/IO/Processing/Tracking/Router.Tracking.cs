@@ -69,12 +69,6 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
             if (trackingData.Controllers.Count == 0)
                 return;
 
-            var remapIndex = trackingData.Controllers.FindIndex(x => x.ShouldRemap3To6Dof);
-            if (remapIndex >= 0)
-            {
-                var controller = trackingData.Controllers[remapIndex];
-            }
-            
             for(int i=0; i< trackingData.Controllers.Count; i++)
             {
                 VRController controller = trackingData.Controllers[i];
@@ -85,7 +79,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                     // clamped to 0..1; for example 0.8 × 1.5 = 1.2 becomes 1.
                     if (!VridgeSettings.Current.FinchSettings.UseVelocity)
                         controller.Timestamp = 0;
-                    controller.ButtonState.rAxis1.x *= (float) VridgeSettings.Current.FinchSettings.TriggerAnalogMultiplier;
+                    controller.ButtonState.rAxis1.x *= VridgeSettings.Current.FinchSettings.TriggerAnalogMultiplier;
                     if (controller.ButtonState.rAxis1.x > 1.0)
                         controller.ButtonState.rAxis1.x = 1.0f;
                     if (controller.ButtonState.rAxis1.x < 0)
@@ -105,7 +99,7 @@ namespace NORRARO.Vridge.Transmission.IO.Processing.Tracking
                     {
                         poseQuality = VridgeSettings.Current.FinchSettings.IsEnabled ? TrackedPoseQuality.HighQuality : TrackedPoseQuality.DoNotUse;
                         if (name.Contains("shift"))
-                            poseAgeSec = (double)VridgeSettings.Current.FinchSettings.PoseAgeSec;
+                            poseAgeSec = VridgeSettings.Current.FinchSettings.PoseAgeSec;
                     }
                     if (name.Contains("oculus") && name.Contains("6dof"))
                     {
