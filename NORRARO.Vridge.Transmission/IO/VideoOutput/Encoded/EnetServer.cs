@@ -64,7 +64,7 @@ internal class EnetServer : IEncodedOutput, IEncodedAudioOutput, ITrackingSource
         var packet = Serialization.ProtoSerialize(frame);
         bool isKeyframe = false;
 
-        // Keyframe detection applies only in Lines mode; in other modes only the MustBeDelivered flag
+        // Keyframe detection applies only in KeyframeReliable mode; in other modes only the MustBeDelivered flag
         // marks a keyframe.
         if (VridgeSettings.Current.ConnectionMode == ConnectionMode.KeyframeReliable)
         {
