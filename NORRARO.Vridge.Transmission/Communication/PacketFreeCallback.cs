@@ -1,3 +1,0 @@
-namespace NORRARO.Vridge.Transmission.Communication
-{
-}
