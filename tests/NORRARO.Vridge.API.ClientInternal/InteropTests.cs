@@ -18,6 +18,7 @@ using NORRARO.Vridge.SharedUtils.Settings.Partials;
 using NORRARO.Vridge.Transmission.Communication;
 using NORRARO.Vridge.Transmission.IO;
 using NORRARO.Vridge.Transmission.Packets;
+using NORRARO.Tests._010;
 using NORRARO.Tests._013;
 using RallaTix.Lib.Client.Crypto;
 using RallaTix.Lib.Client.Model;
@@ -95,7 +96,7 @@ namespace NORRARO.Tests._005
         }
 
         [Fact]
-        public void OutputSettingsSetTheResolutionAndBitrateTheServerStreamsAt()
+        public void OutputSettingsSetTheResolutionAndBitrateTheServerStreamsAt() => SettingsReloads.Run(() =>
         {
             var (resolution, bitrate) = (VridgeSettings.Current.Resolution, VridgeSettings.Current.BitrateMbps);
             try
@@ -111,7 +112,7 @@ namespace NORRARO.Tests._005
                 Assert.Equal((new Resolution(1920, 1080), 10), Streamed());
             }
             finally { proxy.SendMessage<InteropReply>(new InteropRequest(InteropReqCode.SetOutputSettings) { OutputSettings = new OutputSettings(resolution.Width, resolution.Height, bitrate, null) }, 2000); }
-        }
+        });
 
         [Fact]
         public void StopSteamvrAndLegacyGameReachTheServer()

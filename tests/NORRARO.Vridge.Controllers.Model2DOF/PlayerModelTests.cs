@@ -4,6 +4,7 @@ using System.Threading;
 using NORRARO.Shared.Config.Vridge.Network;
 using NORRARO.Vridge.API.Client.Messages.v3.HeadTracking.Requests;
 using NORRARO.Vridge.API.Server.Services.Interfaces.RPC;
+using NORRARO.Tests._010;
 using NORRARO.Tests._013;
 using NORRARO.Tests._014;
 using NORRARO.Vridge.Controllers.Model2DOF;
@@ -87,7 +88,7 @@ namespace NORRARO.Tests._007
         private static Model2DOFSettings Body(VridgeSettings s) => s.MouseKeyboardControllerSettings.Model2DOFSettings;
 
         [Fact]
-        public void WalksJumpsAndCrouchesAsTheSettingsSay()
+        public void WalksJumpsAndCrouchesAsTheSettingsSay() => SettingsReloads.Run(() =>
         {
             using (var rig = new ControllerRig(s =>
                    {
@@ -150,10 +151,10 @@ namespace NORRARO.Tests._007
                 }
                 finally { Face(0); }
             }
-        }
+        });
 
         [Fact]
-        public void SpecialActionsStayWithinTheirLimitsAndDisabledControllersAreNotSent()
+        public void SpecialActionsStayWithinTheirLimitsAndDisabledControllersAreNotSent() => SettingsReloads.Run(() =>
         {
             using (var rig = new ControllerRig(s =>
                    {
@@ -196,6 +197,6 @@ namespace NORRARO.Tests._007
 
                 Assert.False(rig.Controllers.ContainsKey(600), "the left hand is off in the settings");
             }
-        }
+        });
     }
 }

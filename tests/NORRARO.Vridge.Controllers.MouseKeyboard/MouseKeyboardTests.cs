@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Gma.System.MouseKeyHook;
 using NORRARO.Tests._007;
+using NORRARO.Tests._010;
 using NORRARO.Tests._014;
 using NORRARO.Shared.Config;
 using NORRARO.Vridge.API.Client;
@@ -33,7 +34,7 @@ namespace NORRARO.Tests._008
         }
 
         [Fact]
-        public void KeysWalkTheHeadAndTheMouseDrivesTheControllers()
+        public void KeysWalkTheHeadAndTheMouseDrivesTheControllers() => SettingsReloads.Run(() =>
         {
             using (var rig = new ControllerRig(s =>
                    {
@@ -110,6 +111,6 @@ namespace NORRARO.Tests._008
                 VridgeSettings.Load();
                 Assert.True(VridgeSettings.Current.MouseKeyboardControllerSettings.IsEnabled);
             }
-        }
+        });
     }
 }

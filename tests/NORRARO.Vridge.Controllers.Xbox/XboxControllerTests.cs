@@ -1,5 +1,6 @@
 using System.Threading;
 using NORRARO.Tests._007;
+using NORRARO.Tests._010;
 using NORRARO.Vridge.Controllers.Xbox;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Integrations;
@@ -16,7 +17,7 @@ namespace NORRARO.Tests._009
         private const int Left = 4872, Right = 4873, MenuButton = 1, TouchpadButton = 32, TriggerButton = 33;
 
         [Fact]
-        public void PadWalksTouchesAndPressesThroughTheDriver()
+        public void PadWalksTouchesAndPressesThroughTheDriver() => SettingsReloads.Run(() =>
         {
             Controller.Connect(UserIndex.One, false);
             using (var rig = new ControllerRig(s =>
@@ -71,6 +72,6 @@ namespace NORRARO.Tests._009
                 Assert.Equal(SpecialActionType.HeadShouldersDistance, VridgeSettings.Current.GamepadControllerSettings.Model2DOFSettings.ChosenSpecialActionType);
                 Controller.Connect(UserIndex.One, false);
             }
-        }
+        });
     }
 }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Gma.System.MouseKeyHook;
 using NORRARO.Tests._007;
+using NORRARO.Tests._010;
 using NORRARO.Tests._014;
 using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.Control.Responses;
@@ -24,7 +25,7 @@ namespace NORRARO.Tests._001
     [Collection("VridgeSettings")]
     public class IntegrationConfigTests
     {
-        static void InTempDir(Action run)
+        static void InTempDir(Action run) => SettingsReloads.Run(() =>
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
@@ -32,7 +33,7 @@ namespace NORRARO.Tests._001
             Environment.CurrentDirectory = dir;
             try { VridgeSettings.UseDefaultSettings(); run(); }
             finally { Environment.CurrentDirectory = old; }
-        }
+        });
 
         static void WaitFor(Func<bool> condition)
         {
@@ -73,7 +74,7 @@ namespace NORRARO.Tests._001
         }
 
         [Fact]
-        public void ActiveGamepadCardStartedAndStoppedWithAStreamStaysOn()
+        public void ActiveGamepadCardStartedAndStoppedWithAStreamStaysOn() => SettingsReloads.Run(() =>
         {
             using (var rig = new ControllerRig(s => s.GamepadControllerSettings.IsEnabled = true))
             {
@@ -88,7 +89,7 @@ namespace NORRARO.Tests._001
                 VridgeSettings.Load();
                 Assert.True(VridgeSettings.Current.GamepadControllerSettings.IsEnabled);
             }
-        }
+        });
 
         [Fact]
         public void GamepadButtonBindingMovesThePressedButtonAndNeedsAPad()

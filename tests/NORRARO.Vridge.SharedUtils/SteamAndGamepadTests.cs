@@ -16,7 +16,7 @@ namespace NORRARO.Tests._010
         }
 
         [Fact]
-        public void PressingTheRecenterComboOnTheGamepadRaisesRecenterPressed()
+        public void PressingTheRecenterComboOnTheGamepadRaisesRecenterPressed() => SettingsReloads.Run(() =>
         {
             VridgeSettings.UseDefaultSettings();
             var combo = VridgeSettings.Current.Hotkeys[NORRARO.Vridge.SharedUtils.Settings.Enums.VridgeHotkeys.Recenter].GamepadCombo;
@@ -28,6 +28,6 @@ namespace NORRARO.Tests._010
             Thread.Sleep(200);
             Controller.Press(UserIndex.One, GamepadButtonFlags.None);
             Assert.True(pressed.Wait(2000));
-        }
+        });
     }
 }

@@ -14,11 +14,35 @@ using Xunit;
 
 namespace NORRARO.Tests._010
 {
+    /// <summary>
+    /// Once a test has started the settings watcher, each save of Config/vridge.cfg is followed, some time later, by a
+    /// reload that replaces VridgeSettings.Current, and one that an earlier test started may land during the next.
+    /// </summary>
+    internal static class SettingsReloads
+    {
+        /// <summary>Runs a test that changes Current and reads it back, again when it failed after a reload replaced Current (five runs at most).</summary>
+        public static void Run(Action test)
+        {
+            for (var run = 1; ; run++)
+            {
+                var current = VridgeSettings.Current;
+                try
+                {
+                    test();
+                    return;
+                }
+                catch when (run < 5 && VridgeSettings.Current != current)
+                {
+                }
+            }
+        }
+    }
+
     [Collection("VridgeSettings")]
     public class VridgeSettingsTests
     {
         [Fact]
-        public void SaveWritesWhatLoadReadsBackAndMissingFileIsCreatedWithDefaults()
+        public void SaveWritesWhatLoadReadsBackAndMissingFileIsCreatedWithDefaults() => SettingsReloads.Run(() =>
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var path = Path.Combine(dir, "vridge.cfg");
@@ -39,10 +63,10 @@ namespace NORRARO.Tests._010
                 Assert.Equal(new VridgeSettings().BitrateMbps, VridgeSettings.Current.BitrateMbps);
             }
             finally { Environment.CurrentDirectory = old; }
-        }
+        });
 
         [Fact]
-        public void SnapshotAndCopyFromAreIndependentOfCurrent()
+        public void SnapshotAndCopyFromAreIndependentOfCurrent() => SettingsReloads.Run(() =>
         {
             VridgeSettings.UseDefaultSettings();
             var snapshot = VridgeSettings.Snapshot();
@@ -55,7 +79,7 @@ namespace NORRARO.Tests._010
             Assert.Equal(NORRARO.Vridge.SharedUtils.Settings.Enums.EncoderCodec.H264, VridgeSettings.Current.Codec);
             Assert.False(VridgeSettings.Current.GamepadControllerSettings.IsEnabled);
             Assert.NotEqual(0.07f, VridgeSettings.Current.RemoteSettings.StreamSettings.IPD);
-        }
+        });
 
         [Fact]
         public void ChangingTheFileOnDiskRaisesSettingsChangedWithTheChangedNames()
@@ -77,7 +101,8 @@ namespace NORRARO.Tests._010
                 changed.FPS = 30;
                 changed.MouseKeyboardControllerSettings.IsEnabled = true;
                 changed.GamepadControllerSettings.ButtonBindings[Model2DOFActionTypes.Jump] = GamepadButtonFlags.Y;
-                File.WriteAllText(VridgeSettings.SettingsPath, changed.ToString());
+                using (new VridgeSettingsLock()) // not while a reload reads it
+                    File.WriteAllText(VridgeSettings.SettingsPath, changed.ToString());
                 Assert.True(raised.Wait(5000));
                 Thread.Sleep(300);
                 lock (got) Assert.Equal(new HashSet<string> { nameof(VridgeSettings.FPS), "MouseKeyboardControllerSettings.IsEnabled",

@@ -12,6 +12,7 @@ using NetMQ;
 using NetMQ.Sockets;
 using NORRARO.Shared.Config;
 using NORRARO.Shared.Config.Vridge.Network;
+using NORRARO.Tests._010;
 using NORRARO.Vridge.Transmission;
 using NORRARO.Vridge.API.Client;
 using NORRARO.Vridge.API.Client.Messages.v3.Broadcast;
@@ -98,7 +99,7 @@ namespace NORRARO.Tests._013
         }
 
         [Fact]
-        public void PhoneHeadPoseReachesTheDriverWithRecenterAndApiYawAndController3DofGetsTheArmModelUntilTheWatchdog()
+        public void PhoneHeadPoseReachesTheDriverWithRecenterAndApiYawAndController3DofGetsTheArmModelUntilTheWatchdog() => SettingsReloads.Run(() =>
         {
             var tracking = (TrackingRouter)StreamingServer.Router.Tracking;
             var nolo = VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled;
@@ -139,7 +140,7 @@ namespace NORRARO.Tests._013
                     VridgeSettings.Current.RemoteSettings.NoloSettings.IsEnabled = nolo;
                     tracking.Recenter();
                 }
-        }
+        });
 
         [Fact]
         public void DriverHapticPulseReachesTheControllerRouterAndTheApiBroadcast()

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Numerics;
+using NORRARO.Tests._010;
 using NORRARO.Vridge.API.Client.Messages.OpenVR;
 using NORRARO.Vridge.SharedUtils.Settings;
 using NORRARO.Vridge.SharedUtils.Settings.Partials.Gamewarp;
@@ -18,13 +19,19 @@ namespace NORRARO.Tests._013
         readonly List<(int dx, int dy)> moves = new List<(int, int)>();
         readonly List<(VirtualKeyCode key, bool down)> keys = new List<(VirtualKeyCode, bool)>();
 
-        GamewarpInput NewInput() => new GamewarpInput((x, y) => moves.Add((x, y)), (k, d) => keys.Add((k, d)));
+        GamewarpInput NewInput()
+        {
+            // A test run again after a settings reload starts with nothing recorded.
+            moves.Clear();
+            keys.Clear();
+            return new GamewarpInput((x, y) => moves.Add((x, y)), (k, d) => keys.Add((k, d)));
+        }
 
         static PosePair Head(float yawDeg, float pitchDeg) =>
             new PosePair(SharpDX.Quaternion.RotationYawPitchRoll(SharpDX.MathUtil.DegreesToRadians(yawDeg), SharpDX.MathUtil.DegreesToRadians(pitchDeg), 0), SharpDX.Vector3.Zero);
 
         [Fact]
-        public void HeadTurnsMoveTheMouseByPointsPerDegreeWithTheChosenButtonHeld()
+        public void HeadTurnsMoveTheMouseByPointsPerDegreeWithTheChosenButtonHeld() => SettingsReloads.Run(() =>
         {
             var saved = VridgeSettings.Current.GamewarpSettings;
             var settings = VridgeSettings.Current.GamewarpSettings = saved.GetCopy();
@@ -44,10 +51,10 @@ namespace NORRARO.Tests._013
             input.Release();
             Assert.Equal(((VirtualKeyCode)2, false), keys[1]);
             VridgeSettings.Current.GamewarpSettings = saved;
-        }
+        });
 
         [Fact]
-        public void ControllerButtonsAndThumbPressTheMappedKeysOncePerPress()
+        public void ControllerButtonsAndThumbPressTheMappedKeysOncePerPress() => SettingsReloads.Run(() =>
         {
             var saved = VridgeSettings.Current.GamewarpSettings;
             var settings = VridgeSettings.Current.GamewarpSettings = saved.GetCopy();
@@ -78,7 +85,7 @@ namespace NORRARO.Tests._013
             input.OnControllerData(Left(1UL << 33, 0));
             Assert.Equal(4, keys.Count);
             VridgeSettings.Current.GamewarpSettings = saved;
-        }
+        });
 
         [Fact]
         public void WithoutALicenceGamewarpIsRefused()

@@ -18,6 +18,7 @@ using NORRARO.Vridge.Transmission.IO.VideoOutput.Encoded;
 using NORRARO.Vridge.Transmission.Packets;
 using Stubs.Phone;
 using Xunit;
+using VridgeSettingsLock = NORRARO.Vridge.SharedUtils.Settings.Helpers.VridgeSettingsLock;
 
 namespace NORRARO.Tests._013
 {
@@ -183,7 +184,8 @@ namespace NORRARO.Tests._013
 
                 var edited = VridgeSettings.Snapshot();
                 edited.RemoteSettings.NoloSettings.IsEnabled = !edited.RemoteSettings.NoloSettings.IsEnabled;
-                File.WriteAllText(VridgeSettings.SettingsPath, edited.ToString());
+                using (new VridgeSettingsLock()) // not while a reload reads it
+                    File.WriteAllText(VridgeSettings.SettingsPath, edited.ToString());
                 VridgeSettings.Load(); // what the settings watcher does when the file changes
                 Assert.NotNull(phone.WaitFor<ControlPacket>(c => c.Command == ControlPacket.ControlCommand.SetRemoteSetings && c.RemoteSettings.NoloSettings.IsEnabled == edited.RemoteSettings.NoloSettings.IsEnabled));
             }
